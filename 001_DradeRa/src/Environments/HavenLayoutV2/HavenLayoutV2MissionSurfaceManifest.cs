@@ -1,0 +1,16 @@
+using System;
+using UnityEngine;
+
+namespace DradeRa.Environments.HavenLayoutV2
+{
+    /// <summary>
+    /// Entries returns the stored array itself, so changes to it change the asset's data.
+    /// </summary>
+    public sealed class HavenLayoutV2MissionSurfaceManifest : ScriptableObject
+    {
+        [SerializeField] private string manifestVersion = string.Empty;
+        [SerializeField] private HavenLayoutV2MissionSurfaceEntry[] entries = Array.Empty<HavenLayoutV2MissionSurfaceEntry>();
+        public string ManifestVersion => manifestVersion;
+        public HavenLayoutV2MissionSurfaceEntry[] Entries => entries;
+    }
+}
