@@ -44,7 +44,7 @@ public sealed class CharacterContactReview : MonoBehaviour {
         player.enabled = false;
         foreach (var dragon in dragons) { dragon.enabled = false; var follower=dragon.GetComponent<FollowMyLeader>(); if(follower) follower.enabled=false; }
         foreach (var cat in cats) cat.enabled = false;
-        foreach (var contact in bodySet) contact.enabled = false;
+        foreach (var bodyContact in bodySet) bodyContact.enabled = false;
         var gale = dragons.Single(r => r.RecoveryOrder == 0);
         var playerContact = player.GetComponent<CharacterBodyContact>();
         var galeContact = gale.GetComponent<CharacterBodyContact>();

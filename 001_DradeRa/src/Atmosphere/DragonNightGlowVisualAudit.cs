@@ -27,7 +27,7 @@ namespace DradeRa.Atmosphere
             {
                 // Matching is case-insensitive, and the switch may appear anywhere among the
                 // arguments.
-                return Environment.GetCommandLineArgs()
+                return System.Environment.GetCommandLineArgs()
                     .Any(value => string.Equals(value, Argument, StringComparison.OrdinalIgnoreCase));
             }
         }

@@ -66,7 +66,7 @@ namespace DradeRa.Atmosphere
         /// The flag must match a whole argument, ignoring case. An argument that only contains the
         /// flag does not count.
         /// </summary>
-        public static bool IsRequested => Environment.GetCommandLineArgs()
+        public static bool IsRequested => System.Environment.GetCommandLineArgs()
             .Any(value => string.Equals(value, Argument, StringComparison.OrdinalIgnoreCase));
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]

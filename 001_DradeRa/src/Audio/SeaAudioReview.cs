@@ -29,7 +29,7 @@ namespace DradeRa.Audio
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         static void Install()
         {
-            if (!Environment.GetCommandLineArgs().Contains(Flag)) return;
+            if (!System.Environment.GetCommandLineArgs().Contains(Flag)) return;
             DradeRaSave.BeginIsolatedContractTest("SeaAudio");
             new GameObject("Sea Audio Review").AddComponent<SeaAudioReview>();
         }
@@ -41,7 +41,7 @@ namespace DradeRa.Audio
 
         IEnumerator Start()
         {
-            var args = Environment.GetCommandLineArgs();
+            var args = System.Environment.GetCommandLineArgs();
             directory = args[Array.IndexOf(args, Flag) + 1];
             Directory.CreateDirectory(directory);
             // Saved here and restored after the loop on both pass and failure, because a failure

@@ -19,8 +19,8 @@ namespace DradeRa.Branding
         /// </summary>
         public static string PersistentDataPath =>
             Application.platform is RuntimePlatform.OSXPlayer or RuntimePlatform.OSXEditor
-                && Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Library", "Application Support", "ZalreTia", "DradeRa"))
-                    ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Library", "Application Support", "ZalreTia", "DradeRa")
+                && Directory.Exists(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), "Library", "Application Support", "ZalreTia", "DradeRa"))
+                    ? Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), "Library", "Application Support", "ZalreTia", "DradeRa")
                     : Application.persistentDataPath;
     }
 }

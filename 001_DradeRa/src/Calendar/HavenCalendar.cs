@@ -65,7 +65,7 @@ namespace DradeRa.Calendar
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         static void Bootstrap()
         {
-            string[] arguments = Environment.GetCommandLineArgs();
+            string[] arguments = System.Environment.GetCommandLineArgs();
             int index = Array.FindIndex(arguments, value => string.Equals(value, "-havenCalendarReview", StringComparison.OrdinalIgnoreCase));
             if (index < 0) return;
             if (index + 1 >= arguments.Length) throw new ArgumentException("Calendar review requires an output directory.");
@@ -86,7 +86,7 @@ namespace DradeRa.Calendar
         {
             Application.runInBackground = true;
             Directory.CreateDirectory(output);
-            string[] arguments = Environment.GetCommandLineArgs();
+            string[] arguments = System.Environment.GetCommandLineArgs();
             bool persistence = System.Array.Exists(arguments, value => value == "-havenCalendarPersistenceWrite" || value == "-havenCalendarPersistenceRead");
             // Read mode expects a previous write-mode process to have left day 49 in the isolated
             // save.

@@ -33,7 +33,7 @@ namespace DradeRa.CharacterReview
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void Install()
         {
-            if (!Environment.GetCommandLineArgs().Contains(Flag)) { return; }
+            if (!System.Environment.GetCommandLineArgs().Contains(Flag)) { return; }
             DradeRaSave.BeginIsolatedContractTest("DragonLocomotionReview");
             var reviewer = new GameObject("Catalog Run and Jump Review");
             // The reviewer must survive the scene load in Start.
@@ -45,7 +45,7 @@ namespace DradeRa.CharacterReview
         private MidnightMovementPilot pilot;
         private int character;
         private bool sideView;
-        private readonly bool runOnly = Environment.GetCommandLineArgs().Contains("-dragonLocomotionRunOnly");
+        private readonly bool runOnly = System.Environment.GetCommandLineArgs().Contains("-dragonLocomotionRunOnly");
         private GUIStyle style;
         private Animator loggedAnimator;
         private RuntimeAnimatorController baseline;
@@ -178,7 +178,7 @@ namespace DradeRa.CharacterReview
 
                 File.WriteAllText(Path.Combine(captureDirectory, "passed.txt"),
                     "Midnight Adult: standing and lower-platform native input jumps completed. Human style acceptance pending.");
-                if (Array.IndexOf(Environment.GetCommandLineArgs(), "-dragonLocomotionVerifyQuit") >= 0) { Application.Quit(0); }
+                if (Array.IndexOf(System.Environment.GetCommandLineArgs(), "-dragonLocomotionVerifyQuit") >= 0) { Application.Quit(0); }
             }
             finally
             {
@@ -208,7 +208,7 @@ namespace DradeRa.CharacterReview
         private IEnumerator Start()
         {
             Application.runInBackground = true;
-            var arguments = Environment.GetCommandLineArgs();
+            var arguments = System.Environment.GetCommandLineArgs();
             int option = Array.IndexOf(arguments, "-dragonLocomotionCapture");
             // Captures need a path argument after the switch, and its full path must contain
             // "/LocalDebugRuns/". Without it, captureDirectory stays null, which disables run
@@ -306,7 +306,7 @@ namespace DradeRa.CharacterReview
                 previousRunPhase = -1f;
                 // The lion leap is set up only for Midnight (index 0) at Adult, and never in
                 // run-only or jump-verification runs.
-                if (!runOnly && !Environment.GetCommandLineArgs().Contains("-dragonLocomotionVerifyJumps") &&
+                if (!runOnly && !System.Environment.GetCommandLineArgs().Contains("-dragonLocomotionVerifyJumps") &&
                     character == 0 && pilot.Stage == DragonetteDevelopmentStage.Adult)
                 {
                     ConfigureAdultLeap();

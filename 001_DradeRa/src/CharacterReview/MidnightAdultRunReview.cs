@@ -27,7 +27,7 @@ namespace DradeRa.CharacterReview
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         static void Install()
         {
-            if (!Environment.GetCommandLineArgs().Contains(Flag)) return;
+            if (!System.Environment.GetCommandLineArgs().Contains(Flag)) return;
             DradeRaSave.BeginIsolatedContractTest("MidnightAdultRunReview");
             var host = new GameObject("Midnight Five-Stage Run A-B Review");
             // Keeps the host alive through the scene load in Start.

@@ -61,7 +61,7 @@ namespace DradeRa.CharacterReview
         {
             // Each verification run gets a fresh isolated save, named with a new GUID, before the
             // first scene loads. This keeps repeated runs from sharing save state.
-            if (Environment.GetCommandLineArgs().Contains("-midnightStageVerify"))
+            if (System.Environment.GetCommandLineArgs().Contains("-midnightStageVerify"))
             { DradeRaSave.BeginIsolatedContractTest("MidnightStageVerify." + Guid.NewGuid().ToString("N")); }
             // Unsubscribing first means calling Register more than once still leaves exactly one
             // handler.
@@ -72,7 +72,7 @@ namespace DradeRa.CharacterReview
         private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
             if (scene.name != "CartoonDargonVerySmall") return;
-            if (Environment.GetCommandLineArgs().Contains("-noMidnightMovementPilot")) return;
+            if (System.Environment.GetCommandLineArgs().Contains("-noMidnightMovementPilot")) return;
             var settings = Resources.Load<MidnightMovementPilotSettings>(SettingsName);
             if (settings == null || !settings.EnabledForReview) return;
             var origin = scene.GetRootGameObjects().FirstOrDefault(item => item.name == "DragonOrigin");
@@ -87,7 +87,7 @@ namespace DradeRa.CharacterReview
 
         private void Start()
         {
-            var arguments = Environment.GetCommandLineArgs();
+            var arguments = System.Environment.GetCommandLineArgs();
             // The HUD flags also turn on the F6 controls, but the locomotion flags turn on the
             // controls without the HUD.
             showReviewHud = arguments.Contains("-midnightMovementReviewHud") || arguments.Contains("-midnightStageVerify");
@@ -117,7 +117,7 @@ namespace DradeRa.CharacterReview
                 // would return early at the equality check.
                 SelectStageInternal(DragonetteDevelopmentStage.Adolescent, true);
             }
-            if (Environment.GetCommandLineArgs().Contains("-midnightStageVerify"))
+            if (System.Environment.GetCommandLineArgs().Contains("-midnightStageVerify"))
             {
                 StartCoroutine(VerifyStages());
             }
@@ -222,7 +222,7 @@ namespace DradeRa.CharacterReview
         public bool SelectCatalogPaletteForReview(DragonettePalette palette)
         {
             // Outside the editor this only works with the locomotion review flag.
-            if (!Application.isEditor && !Environment.GetCommandLineArgs().Contains("-dragonLocomotionReview")) return false;
+            if (!Application.isEditor && !System.Environment.GetCommandLineArgs().Contains("-dragonLocomotionReview")) return false;
             if (!Enum.IsDefined(typeof(DragonettePalette), palette) || !settings || !settings.Catalog || !player) return false;
             if (palette == reviewPalette) return true;
             if (!player.IsOnGround || player.IsFlying || player.IsSwimming) return false;

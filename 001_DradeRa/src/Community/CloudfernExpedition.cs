@@ -4182,7 +4182,7 @@ namespace DradeRa.Community
                 if (!Ready() || Time.timeScale <= 0f)
                 {
                     // Diagnostic output only when the process was launched with this flag.
-                    if (Environment.GetCommandLineArgs().Contains(
+                    if (System.Environment.GetCommandLineArgs().Contains(
                             "-cloudfernInvitationOnly"))
                     {
                         var wings = player.GetComponent<
@@ -4217,7 +4217,7 @@ namespace DradeRa.Community
                         .CalendarDate.TotalDays;
                     bool saved = HavenOccasionController.Active
                         .RecordCloudfernInvitation(day, 3);
-                    if (Environment.GetCommandLineArgs().Contains(
+                    if (System.Environment.GetCommandLineArgs().Contains(
                             "-cloudfernInvitationOnly"))
                     {
                         Debug.Log(

@@ -88,8 +88,8 @@ namespace DradeRa.Community
                     && HasHeardStory(firstStoryTopic)
                     && HasHeardStory(latestStoryTopic)
                 : latestStoryTopic == HavenCampfireTopic.None
-                    && firstStoryFriend == HavenFriend.None
-                    && latestStoryFriend == HavenFriend.None
+                    && firstStoryFriend == HavenFriend.Midnight
+                    && latestStoryFriend == HavenFriend.Midnight
                     && firstStoryDay == 0
                     && latestStoryDay == 0
                     && firstStoryParty == 0
@@ -144,7 +144,7 @@ namespace DradeRa.Community
         /// friend.
         /// </summary>
         private static bool StoryCompany(int mask, HavenFriend friend, HavenCampfireTopic topic) =>
-            ValidParty(mask) && friend != HavenFriend.None
+            ValidParty(mask) && friend != HavenFriend.Midnight
                 && Enum.IsDefined(typeof(HavenFriend), friend)
                 && (mask & (1 << (int)friend)) != 0
                 && HavenCampfireConversation.Topic(friend) == topic;

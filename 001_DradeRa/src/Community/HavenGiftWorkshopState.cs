@@ -233,12 +233,12 @@ namespace DradeRa.Community
         public int LatestJourneyDay => latestJourneyDay;
 
         /// <summary>
-        /// Pip's bit must be set and nothing above bit 7 may be, so a negative mask fails. Between
+        /// Midnight's bit must be set and nothing above bit 7 may be, so a negative mask fails. Between
         /// 1 and 3 of bits 1 to 7 must be set, and bit 0 is not counted toward that.
         /// </summary>
         private static bool ValidJourneyParty(int mask)
         {
-            if ((mask & (1 << (int)HavenFriend.Pip)) == 0 || (mask & ~0xff) != 0)
+            if ((mask & (1 << (int)HavenFriend.Midnight)) == 0 || (mask & ~0xff) != 0)
                 return false;
             int count = 0;
             for (int bit = 1; bit <= 7; bit++)
@@ -270,23 +270,23 @@ namespace DradeRa.Community
         }
 
         /// <summary>
-        /// The keeper is Tide for the shoreline and Sage for every other destination. The party
+        /// The keeper is Tide for the shoreline and Rosie for every other destination. The party
         /// must include that keeper, and the keeper's interest must already be recorded.
         /// </summary>
         private bool ValidJourneyChoice(HavenGiftJourneyDestination destination, int mask)
         {
             HavenFriend keeper = destination == HavenGiftJourneyDestination.HavenShoreline
-                ? HavenFriend.Tide : HavenFriend.Sage;
+                ? HavenFriend.Tide : HavenFriend.Rosie;
             return destination != HavenGiftJourneyDestination.None && ValidJourneyParty(mask)
                 && (mask & (1 << (int)keeper)) != 0 && HasJourneyInterest(keeper);
         }
 
         public bool HasJourneyInterest(HavenFriend friend) =>
-            Defined(friend) && friend != HavenFriend.Pip && (journeyInterests & (1 << (int)friend)) != 0;
+            Defined(friend) && friend != HavenFriend.Midnight && (journeyInterests & (1 << (int)friend)) != 0;
 
         public bool RecordJourneyInterest(HavenFriend friend)
         {
-            if (!Defined(friend) || friend == HavenFriend.Pip || HasJourneyInterest(friend))
+            if (!Defined(friend) || friend == HavenFriend.Midnight || HasJourneyInterest(friend))
                 return false;
             journeyInterests |= 1 << (int)friend;
             return true;
@@ -371,11 +371,11 @@ namespace DradeRa.Community
         }
 
         public bool HasBelongingConversation(HavenFriend friend) =>
-            Defined(friend) && friend != HavenFriend.Pip && (belongingConversations & (1 << (int)friend)) != 0;
+            Defined(friend) && friend != HavenFriend.Midnight && (belongingConversations & (1 << (int)friend)) != 0;
 
         public bool RecordBelongingConversation(HavenFriend friend)
         {
-            if (!Defined(friend) || friend == HavenFriend.Pip || HasBelongingConversation(friend))
+            if (!Defined(friend) || friend == HavenFriend.Midnight || HasBelongingConversation(friend))
                 return false;
             belongingConversations |= 1 << (int)friend;
             return true;

@@ -1869,7 +1869,7 @@ namespace DradeRa.Community
                 foreach (DragonetteIdentity candidate in root.GetComponentsInChildren<DragonetteIdentity>(false))
                 {
                     if (Enum.TryParse(candidate.DisplayName, out HavenFriend friend) &&
-                        friend != HavenFriend.None && Enum.IsDefined(typeof(HavenFriend), friend) &&
+                        friend != HavenFriend.Midnight && Enum.IsDefined(typeof(HavenFriend), friend) &&
                         candidate.TryGetComponent(out DragonetteRecoveryController recovery))
                     {
                         residents.TryAdd(friend, recovery);
@@ -1996,7 +1996,7 @@ namespace DradeRa.Community
                 !Enum.TryParse(recovery.Identity.DisplayName,
                     out HavenFriend selected) ||
                 !Enum.IsDefined(typeof(HavenFriend), selected) ||
-                selected == HavenFriend.None)
+                selected == HavenFriend.Midnight)
             {
                 return false;
             }

@@ -22,7 +22,7 @@ namespace DradeRa.Community
         /// The party must be version 1 with a non-null list of at most three companions. None may
         /// be Unknown or undefined, and none may repeat.
         /// </summary>
-        private bool Valid() => this.version == 1 && this.companions != null && this.companions.Count <= MaxCompanions && this.companions.All((HavenFriend friend) => friend != HavenFriend.Unknown && Enum.IsDefined(typeof(HavenFriend), friend)) && this.companions.Distinct().Count() == this.companions.Count;
+        private bool Valid() => this.version == 1 && this.companions != null && this.companions.Count <= MaxCompanions && this.companions.All((HavenFriend friend) => friend != HavenFriend.Midnight && Enum.IsDefined(typeof(HavenFriend), friend)) && this.companions.Distinct().Count() == this.companions.Count;
         /// <summary>
         /// Empty or whitespace JSON counts as success and yields a fresh empty party. Malformed or
         /// invalid JSON returns false and leaves state null.
@@ -37,7 +37,7 @@ namespace DradeRa.Community
         /// Returns false without changing anything for Unknown, undefined, duplicate friends or a
         /// full party.
         /// </summary>
-        public bool TryInvite(HavenFriend friend) { if (friend == HavenFriend.Unknown || !Enum.IsDefined(typeof(HavenFriend), friend) || this.companions.Count >= MaxCompanions || this.companions.Contains(friend)) return false; this.companions.Add(friend); return true; }
+        public bool TryInvite(HavenFriend friend) { if (friend == HavenFriend.Midnight || !Enum.IsDefined(typeof(HavenFriend), friend) || this.companions.Count >= MaxCompanions || this.companions.Contains(friend)) return false; this.companions.Add(friend); return true; }
         public bool Dismiss(HavenFriend friend) => this.companions.Remove(friend);
     }
 }

@@ -359,7 +359,7 @@ namespace DradeRa.Community
             if (anniversary - today <= 2L && !state.HasCelebrated(friend,
                  new HavenDate((int)anniversary, clock.DaysPerSeason).Year))
             {
-                return state.Kind(friend) == HavenAnniversaryKind.Birthday
+                return state.Kind(friend) == HavenOccasionKind.Birthday
                     ? anniversary == today ? "It's my birthday today. I'm glad you're here."
                         : "My birthday is coming up. Shall we spend some time together?"
                     : anniversary == today ? "Today is our chosen welcome day. It feels good to be home."

@@ -444,12 +444,12 @@ namespace DradeRa.Community
                         guest.RetryAt = Time.time + 2f;
                     }
                 },
-                arrivalRadius: 0.65f,
+                stoppingDistance: 0.65f,
                 timeoutSeconds: 45f,
-                speedMultiplier: 7f,
-                placementHeightTolerance: 0.15f,
-                faceOutward: false,
-                stateRevision: 92);
+                stuckSeconds: 7f,
+                minimumProgressDistance: 0.15f,
+                returnHomeAfterArrival: false,
+                priority: 92);
             if (resident.TryBeginTemporaryAssignment(assignment, out int token))
             {
                 guest.AssignmentToken = token;
@@ -498,9 +498,9 @@ namespace DradeRa.Community
                 if (!FamilyGuestSettled(guest))
                 {
                     everyoneSettled = false;
-                    // Moving back uses a 1.4 tolerance, while settling needs 1.2 horizontally and
+                    // Moving back runs at speed scale 1.4, while settling needs 1.2 horizontally and
                     // 0.4 vertically. The sit pose stays off while walking.
-                    guest.Resident.MoveWithinResidentActivity(this, guest.Seat.position, destinationTolerance: 1.4f);
+                    guest.Resident.MoveWithinResidentActivity(this, guest.Seat.position, speedScale: 1.4f);
                     foreach (HatchlingLocomotionAnimator animator in guest.Animators)
                     {
                         if ((bool)(UnityEngine.Object)animator)

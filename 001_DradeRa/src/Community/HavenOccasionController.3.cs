@@ -50,7 +50,7 @@ namespace DradeRa.Community
             // A keeper must be a real friend other than Fern, must be at home and outside the
             // party, and must be free of assignments, tree traversal and other activities.
             if (!FernPartyFree || !NearFernHome || !state.FernOuting.CanChooseKeeper(friend) ||
-                friend == HavenFriend.None || friend == HavenFriend.Fern ||
+                friend == HavenFriend.Midnight || friend == HavenFriend.Fern ||
                 FernParty.State.Contains(friend) || !FernAtHome(friend)) return false;
             var identity = FindCommunityFriend(friend);
             var resident = FernResident(friend);

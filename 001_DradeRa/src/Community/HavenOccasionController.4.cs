@@ -309,6 +309,6 @@ namespace DradeRa.Community
         /// The range check guards the array index. Friends outside Midnight to Gale, or without a
         /// kept gift, give null.
         /// </summary>
-        public Transform KeptGiftAnchor(HavenFriend friend) => friend >= HavenFriend.Midnight && friend <= HavenFriend.Gale && keptGiftVisuals[(int)friend] ? keptGiftVisuals[(int)friend].transform : null;
+        public Transform KeptGiftAnchor(HavenFriend friend) => friend >= HavenFriend.Midnight && friend <= HavenFriend.Fern && keptGiftVisuals[(int)friend] ? keptGiftVisuals[(int)friend].transform : null;
     }
 }

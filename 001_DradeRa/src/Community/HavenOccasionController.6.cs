@@ -9,7 +9,6 @@ namespace DradeRa.Community
 {
     public sealed partial class HavenOccasionController : MonoBehaviour, IGameplayHudSource
     {
-        enum PicnicAction { None, Meal, Company, Swimming }
 
         /// <summary>
         /// Checks whether the current party can take part in the island picnic. With reserved

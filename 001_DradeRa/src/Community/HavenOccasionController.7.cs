@@ -393,9 +393,9 @@ namespace DradeRa.Community
             {
                 return false;
             }
-            // The shoreline outing needs Mangrove in the party, and the other accepted destination
+            // The shoreline outing needs Tide in the party, and the other accepted destination
             // needs Rosie. Each must also have shown interest first.
-            HavenFriend passenger = destination == HavenGiftJourneyDestination.HavenShoreline ? HavenFriend.Mangrove : HavenFriend.Rosie;
+            HavenFriend passenger = destination == HavenGiftJourneyDestination.HavenShoreline ? HavenFriend.Tide : HavenFriend.Rosie;
             WowDragonController playerDragon = player.GetComponent<WowDragonController>();
             if (playerDragon && (playerDragon.IsFlying || playerDragon.IsSwimming))
             {

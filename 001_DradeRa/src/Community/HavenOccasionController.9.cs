@@ -377,9 +377,9 @@ namespace DradeRa.Community
                     return HavenFriend.Midnight;
                 }
 
-                // This relies on the enum order from Tobi to Gale, inclusive. The first friend in
+                // This relies on the enum order from Gale to Fern, inclusive. The first friend in
                 // that order within GreetingDistance of their anchor wins.
-                for (HavenFriend friend = HavenFriend.Tobi; friend <= HavenFriend.Gale; friend++)
+                for (HavenFriend friend = HavenFriend.Gale; friend <= HavenFriend.Fern; friend++)
                 {
                     Transform anchor = KeptGiftAnchor(friend);
                     if (anchor && state.TryGetKeptVolcanoGift(friend, out _, out _)

@@ -304,8 +304,8 @@ namespace DradeRa.Community
         bool FamilyNearHome => FernPlayerGrounded && JourneyPlanningAnchor && Vector3.Distance(FernPlayer.position, JourneyPlanningAnchor.position) <= FernHomeRadius;
         bool FamilyFriendPresent(HavenFriend friend)
         {
-            // Solaris can never be asked for a family favour.
-            if (!FamilyGiftFree || !FamilyNearHome || friend == HavenFriend.Solaris || !Enum.IsDefined(typeof(HavenFriend), friend)) return false;
+            // Midnight can never be asked for a family favour.
+            if (!FamilyGiftFree || !FamilyNearHome || friend == HavenFriend.Midnight || !Enum.IsDefined(typeof(HavenFriend), friend)) return false;
             var resident = FernResident(friend);
             return resident && resident.HasSavedResidence && !resident.HasActiveAssignment && !resident.IsTreeTraversalActive && !resident.IsPerformingResidentActivity && FernSupported(resident.transform) && CanShareCompany(resident.Identity, FernPlayer);
         }

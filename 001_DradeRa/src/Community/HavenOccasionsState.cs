@@ -143,7 +143,7 @@ namespace DradeRa.Community
         public bool AskFamilyFavour(HavenFriend friend, int day)
             => familyGift.Ask(friend, day, FamilyGiftInvitationDay);
         /// <summary>
-        /// Nimbus and undefined values have no material and throw.
+        /// Midnight and undefined values have no material and throw.
         /// </summary>
         public static HavenGiftMaterial FamilyRequestedMaterial(HavenFriend friend)
             => friend == HavenFriend.Gale || friend == HavenFriend.Tide ? HavenGiftMaterial.Shell
@@ -152,22 +152,22 @@ namespace DradeRa.Community
                 : friend == HavenFriend.Glimmer || friend == HavenFriend.Blaze ? HavenGiftMaterial.FallenStone
                 : throw new ArgumentOutOfRangeException(nameof(friend));
         /// <summary>
-        /// IsDefined and the Nimbus exclusion are tested before FamilyRequestedMaterial, which
+        /// IsDefined and the Midnight exclusion are tested before FamilyRequestedMaterial, which
         /// throws for either. A negative invitation day means no introduction yet.
         /// </summary>
         public bool CanContributeFamilyFavour(HavenFriend friend, int day)
-            => Enum.IsDefined(typeof(HavenFriend), friend) && friend != HavenFriend.Nimbus
+            => Enum.IsDefined(typeof(HavenFriend), friend) && friend != HavenFriend.Midnight
                 && FamilyGiftInvitationDay >= 0 && !familyGift.Revealed && familyGift.HasRequest(friend)
                 && !familyGift.HasSharedFavour(friend) && day >= familyGift.LastActionDay
                 && workshop.MaterialCount(FamilyRequestedMaterial(friend)) > 0;
         /// <summary>
-        /// Shift binds tighter than |, so the mask is Nimbus's bit OR'd with the contributor's bit.
+        /// Shift binds tighter than |, so the mask is Midnight's bit OR'd with the contributor's bit.
         /// The favour is shared before the material is taken.
         /// </summary>
         public bool ContributeFamilyFavour(HavenFriend friend, int day)
             => CanContributeFamilyFavour(friend, day)
                 && familyGift.ShareFavour(friend, day,
-                    1 << (int)HavenFriend.Nimbus | 1 << (int)friend)
+                    1 << (int)HavenFriend.Midnight | 1 << (int)friend)
                 && workshop.TakeFamilyContribution(FamilyRequestedMaterial(friend));
         public bool ReceiveFamilyGift(int day, int company)
         {

@@ -51,7 +51,7 @@ namespace DradeRa.Community
         /// Midnight lies outside the valid range. It is the placeholder recipient used when nothing
         /// is carried.
         /// </summary>
-        private static bool Friend(HavenFriend value) { return value > HavenFriend.Midnight && value <= HavenFriend.Coral; }
+        private static bool Friend(HavenFriend value) { return value > HavenFriend.Midnight && value <= HavenFriend.Fern; }
         /// <summary>
         /// A company mask needs bits 0 and 4, nothing above bit 7, and at most four members.
         /// </summary>

@@ -111,33 +111,33 @@ namespace DradeRa.Community
             foreach (RememberedDestination id in System.Enum.GetValues(typeof(RememberedDestination)))
             {
                 var sceneWaypoint = roots.FirstOrDefault(t => t.name == id.ToString());
-                // Only GaleIsland and Lilypond take their targets from scene objects. The others
+                // Only Birchrest and Pinewatch take their targets from scene objects. The others
                 // come from site assets, and Cloudfern from Update.
-                if (sceneWaypoint && (id == RememberedDestination.GaleIsland || id == RememberedDestination.Lilypond)) targets[id] = sceneWaypoint.position;
+                if (sceneWaypoint && (id == RememberedDestination.Birchrest || id == RememberedDestination.Pinewatch)) targets[id] = sceneWaypoint.position;
                 var streamer = roots.Select(t => t.GetComponent<IslandSceneStreamer>()).FirstOrDefault(t => t && t.AdminSceneName == id.ToString());
                 if (streamer) streamers[id] = streamer;
             }
             var bamboohush = Resources.Load<BamboohushSites>("BamboohushSites");
             if (bamboohush && bamboohush.IsValid) targets[RememberedDestination.Bamboohush] = bamboohush.Point(1);
             var lagoonveil = Resources.Load<LagoonveilSites>("LagoonveilSites");
-            var lagoonLagoon = lagoonveil ? lagoonveil.For(LagoonveilExperience.Lagoon) : null;
-            // The last point of the Lagoon list is used.
+            var lagoonLagoon = lagoonveil ? lagoonveil.For(LagoonveilExperience.HiddenLagoon) : null;
+            // The last point of the HiddenLagoon list is used.
             if (lagoonLagoon != null && lagoonLagoon.points.Length > 0) targets[RememberedDestination.Lagoonveil] = lagoonLagoon.points[lagoonLagoon.points.Length - 1];
             var keepsakes = Resources.Load<HavenVolcanoKeepsakeSites>("HavenVolcanoKeepsakeSites");
-            if (keepsakes && keepsakes.IsValid) targets[RememberedDestination.WarmMountain] = keepsakes.Point(0);
+            if (keepsakes && keepsakes.IsValid) targets[RememberedDestination.Emberreach] = keepsakes.Point(0);
             // Active is set before migration so the instance is live when the save is written.
             Active = this;
             var migrate = false;
             // Places reached through missions or occasions are added to memory. A save happens
             // only if something was newly discovered.
-            if (DradeRa.Missions.MissionTimelineController.IsComplete("gale-island-cat")) migrate |= memory.Discover(RememberedDestination.GaleIsland);
-            if (DradeRa.Missions.MissionTimelineController.IsComplete("fern-moonlight-recovery")) migrate |= memory.Discover(RememberedDestination.Lilypond);
+            if (DradeRa.Missions.MissionTimelineController.IsComplete("gale-island-cat")) migrate |= memory.Discover(RememberedDestination.Birchrest);
+            if (DradeRa.Missions.MissionTimelineController.IsComplete("fern-moonlight-recovery")) migrate |= memory.Discover(RememberedDestination.Pinewatch);
             if (HavenOccasionsState.TryRead(DradeRaSave.LoadHavenOccasionsState(), out var state))
             {
                 if (state.Bamboohush.Has(BamboohushExperience.Landing)) migrate |= memory.Discover(RememberedDestination.Bamboohush);
-                if (state.Lagoonveil.Has(LagoonveilExperience.Lagoon)) migrate |= memory.Discover(RememberedDestination.Lagoonveil);
+                if (state.Lagoonveil.Has(LagoonveilExperience.HiddenLagoon)) migrate |= memory.Discover(RememberedDestination.Lagoonveil);
                 if (state.Cloudfern.Arrived) migrate |= memory.Discover(RememberedDestination.Cloudfern);
-                if (state.WarmMountain.LearnedApproach) migrate |= memory.Discover(RememberedDestination.WarmMountain);
+                if (state.WarmMountain.LearnedApproach) migrate |= memory.Discover(RememberedDestination.Emberreach);
             }
             if (migrate) Save();
         }
@@ -161,10 +161,10 @@ namespace DradeRa.Community
         /// </summary>
         bool DetailReady(RememberedDestination id) =>
             id == RememberedDestination.CrystalCave ? SceneManager.GetSceneByName("CrystalCave").isLoaded
-            : id == RememberedDestination.WarmMountain ? emberStreamer && emberStreamer.DetailLoaded
+            : id == RememberedDestination.Emberreach ? emberStreamer && emberStreamer.DetailLoaded
             : !streamers.TryGetValue(id, out var streamer) || streamer.AdminDetailReady;
 
-        public bool IsAvailable(RememberedDestination id) => id == RememberedDestination.CrystalCave ? caveEntranceMarkers.Count > 0 && Application.CanStreamedLevelBeLoaded("CrystalCave") : targets.ContainsKey(id) && (id == RememberedDestination.GaleIsland || id == RememberedDestination.Lilypond || id == RememberedDestination.WarmMountain || streamers.ContainsKey(id));
+        public bool IsAvailable(RememberedDestination id) => id == RememberedDestination.CrystalCave ? caveEntranceMarkers.Count > 0 && Application.CanStreamedLevelBeLoaded("CrystalCave") : targets.ContainsKey(id) && (id == RememberedDestination.Birchrest || id == RememberedDestination.Pinewatch || id == RememberedDestination.Emberreach || streamers.ContainsKey(id));
 
         void RefreshMarkers()
         {
@@ -329,7 +329,7 @@ namespace DradeRa.Community
             try
             {
                 Notice = "Opening the path…";
-                if (destination == RememberedDestination.WarmMountain)
+                if (destination == RememberedDestination.Emberreach)
                 {
                     if (!emberStreamer || !emberStreamer.TryHoldForActivity(this)) { Notice = "The volcanic route is busy or unavailable."; yield break; }
                     emberHeld = true;

@@ -33,9 +33,9 @@ namespace DradeRa.Community
             {
                 waypoint = Mathf.Clamp(waypoint, 0, points.Length - 1);
                 if (previousWaypoint != waypoint) { hint = 0; previousWaypoint = waypoint; }
-                // Only CoralPatch with shore approach points detours, and only on waypoint 1 or
+                // Only PracticeNook with shore approach points detours, and only on waypoint 1 or
                 // the last waypoint. Every other case points straight at the waypoint.
-                if (experience != LagoonveilExperience.CoralPatch || shoreApproach == null || shoreApproach.Length == 0 ||
+                if (experience != LagoonveilExperience.PracticeNook || shoreApproach == null || shoreApproach.Length == 0 ||
                     waypoint != 1 && waypoint != points.Length - 1) return points[waypoint];
                 // The final waypoint walks the shore approach backwards, so the route home
                 // retraces the outbound detour.
@@ -98,7 +98,7 @@ namespace DradeRa.Community
                 For(e) is Route route &&
                 (route.shoreApproach == null || !route.shoreApproach.Any(p => !float.IsFinite(p.x) || !float.IsFinite(p.y) || !float.IsFinite(p.z))) &&
                 Try(() => new LagoonveilRouteProgress(e, "profile-audit", 0,
-                    e == LagoonveilExperience.CoralPatch ? 49 : e == LagoonveilExperience.DrifterSignal ? 37 : 33,
+                    e == LagoonveilExperience.PracticeNook ? 49 : e == LagoonveilExperience.RememberedRest ? 37 : 33,
                     route.points, route.contacts, 3f))) &&
             routes.Length == 7;
         /// <summary>

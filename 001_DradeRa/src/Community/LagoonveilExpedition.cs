@@ -320,7 +320,7 @@ namespace DradeRa.Community
                 for (int i = 0; i < 2; i++)
                     if (!State.HasClue(i) && Planar(player.position, sites.Clue(i)) <= 4f)
                     {
-                        if (!HavenOccasionController.Active.RecordLagoonveil(LagoonveilExperience.ClueDiscovery, Day, nonRouteMask, null, i, false)) return false;
+                        if (!HavenOccasionController.Active.RecordLagoonveil(LagoonveilExperience.MouthClues, Day, nonRouteMask, null, i, false)) return false;
                         if (State.HasClue(0) && State.HasClue(1)) Finish(step, nonRouteMask);
                         else tide.GetComponent<DragonetteSocialActivityPresentation>()?.ShowOccasionResponse(i == 0 ? "Three worn bubbles follow the sheltered water. Let's find the daylight mark too." : "These pale strokes remember daylight. Let's find where the water led them.", 5f);
                         return true;
@@ -350,7 +350,7 @@ namespace DradeRa.Community
             nookHint = 0; nookHintWaypoint = -1;
             // This diagnostic log appears only with the -lagoonveilOnly argument and only when
             // something was in progress.
-            if ((sharedStep >= 0 || route != null) && Environment.GetCommandLineArgs().Contains("-lagoonveilOnly"))
+            if ((sharedStep >= 0 || route != null) && System.Environment.GetCommandLineArgs().Contains("-lagoonveilOnly"))
                 Debug.Log(string.Format("LAGOONVEIL_CANCEL reason={0} sharedStep={1} routeNext={2} state={3} ground={4} swim={5} player={6:F3} tide={7:F3} held={8} elapsed={9:F2}",
                     reason, sharedStep, route?.NextWaypoint, State?.CompletedCount, movement?.IsOnGround, movement?.IsSwimming,
                     player ? player.position : Vector3.zero, tide ? tide.transform.position : Vector3.zero, held.Count, Time.time - sharedStarted));

@@ -22,7 +22,7 @@ namespace DradeRa.EntryReview
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         static void Install()
         {
-            var args = Environment.GetCommandLineArgs();
+            var args = System.Environment.GetCommandLineArgs();
             var i = Array.IndexOf(args, "-havenEntryReview");
             if (i < 0) return;
             if (i + 1 >= args.Length) throw new ArgumentException("Entry review output required.");

@@ -174,7 +174,7 @@ namespace DradeRa.EnvironmentReview { public sealed class PinewatchShoreReview :
     private static void Install() {
         // Does nothing unless the switch is present. It runs before the first scene so the save
         // state is seeded before the game reads it.
-        string[] arguments = Environment.GetCommandLineArgs(); int at = Array.IndexOf(arguments, Flag); if (at < 0) return;
+        string[] arguments = System.Environment.GetCommandLineArgs(); int at = Array.IndexOf(arguments, Flag); if (at < 0) return;
         // The isolated save, named with a fresh GUID, keeps the seeded progress apart from other
         // saves.
         DradeRaSave.BeginIsolatedContractTest("PinewatchShoreReview." + Guid.NewGuid().ToString("N")); DradeRaSave.ClearKnownProgress();
@@ -226,10 +226,10 @@ namespace DradeRa.EnvironmentReview { public sealed class PinewatchShoreReview :
         // SetParent(null, true) keeps the camera's world pose. Audio must already be muted; this
         // check does not mute it.
         camera.transform.SetParent(null, true); camera.fieldOfView = 60f; Time.timeScale = 1f; Require(AudioListener.volume == 0f, "shore review stays muted");
-        if (System.Linq.Enumerable.Contains(Environment.GetCommandLineArgs(), "-allIslandCoastReview")) { yield return ReviewAllIslandCoasts(); yield break; }
+        if (System.Linq.Enumerable.Contains(System.Environment.GetCommandLineArgs(), "-allIslandCoastReview")) { yield return ReviewAllIslandCoasts(); yield break; }
         Transform island = GameObject.Find("Generated/Shoreline/Haven Offshore Islands").transform.Find("Pinewatch"); var lod = island.GetComponent<LODGroup>();
         var ground = island.Find("Ground LOD 97").GetComponent<MeshCollider>(); var centre = island.position;
-        if (System.Linq.Enumerable.Contains(Environment.GetCommandLineArgs(), "-pinewatchContourSitesOnly")) {
+        if (System.Linq.Enumerable.Contains(System.Environment.GetCommandLineArgs(), "-pinewatchContourSitesOnly")) {
             yield return ReviewContourSites(lod, ground); lod.ForceLOD(-1); FantasyDayNightController.Active.ClearLunarDayOverride(); yield break;
         }
         foreach (string phase in new[] { "Day", "NewMoon", "FullMoon" }) {

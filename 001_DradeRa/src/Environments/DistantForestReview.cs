@@ -20,7 +20,7 @@ namespace DradeRa.Environments
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void Install()
         {
-            if (!Environment.GetCommandLineArgs().Contains(Argument)) return;
+            if (!System.Environment.GetCommandLineArgs().Contains(Argument)) return;
             DradeRaSave.BeginIsolatedContractTest("DistantForest");
             GameObject host = new GameObject("Distant Forest Review");
             DontDestroyOnLoad(host);
@@ -29,7 +29,7 @@ namespace DradeRa.Environments
 
         private IEnumerator Start()
         {
-            string[] args = Environment.GetCommandLineArgs();
+            string[] args = System.Environment.GetCommandLineArgs();
             // The flag must be followed by the output directory for the captures.
             string directory = args[Array.IndexOf(args, Argument) + 1];
             Directory.CreateDirectory(directory); Application.runInBackground = true;

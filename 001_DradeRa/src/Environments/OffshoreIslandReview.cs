@@ -467,7 +467,7 @@ namespace DradeRa.Environments
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         static void Install()
         {
-            if (!Environment.GetCommandLineArgs().Contains(Argument))
+            if (!System.Environment.GetCommandLineArgs().Contains(Argument))
                 return;
             DradeRaSave.BeginIsolatedContractTest("OffshoreIslands");
             var review = new GameObject("Offshore Island Review");
@@ -485,7 +485,7 @@ namespace DradeRa.Environments
         /// </summary>
         IEnumerator Start()
         {
-            var arguments = Environment.GetCommandLineArgs();
+            var arguments = System.Environment.GetCommandLineArgs();
             // The argument after the flag is the output directory. If the flag is the last
             // argument, this index is out of range and Start throws before the review begins.
             string directory = arguments[Array.IndexOf(arguments, Argument) + 1];

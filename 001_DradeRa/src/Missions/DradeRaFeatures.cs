@@ -1,5 +1,4 @@
 using UnityEngine;
-using DradeRa.IslandExpeditions.Contracts;
 using UnityEngine.AI;
 using DradeRa.UI;
 

@@ -41,7 +41,7 @@ namespace DradeRa.Missions
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         static void Install()
         {
-            string[] a = Environment.GetCommandLineArgs();
+            string[] a = System.Environment.GetCommandLineArgs();
             int i = Array.IndexOf(a, Argument);
             // Nothing is installed unless the switch is followed by an output folder, so a switch
             // given as the last argument does nothing.

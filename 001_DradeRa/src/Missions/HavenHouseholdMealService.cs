@@ -480,7 +480,7 @@ namespace DradeRa.Missions
                         }
                         if (!BeginCookAssignment(cook)) ReleaseAndRetry();
                     },
-                    toleranceMeters: 0.5f);
+                    stoppingDistance: 0.5f);
                 if (cook.TryBeginTemporaryAssignment(approach, out _)) return true;
                 choreActive = false;
                 return false;

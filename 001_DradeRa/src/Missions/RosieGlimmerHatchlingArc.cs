@@ -428,11 +428,8 @@ namespace DradeRa.Missions
                         $"distance={PlanarDistance(resident.transform.position, place.position):F2}.",
                         this);
                 },
-                movementSpeed: 0.65f,
-                maximumDuration: 55f,
-                arrivalDistance: 8f,
-                arrivalSquaredSlack: 0.12f,
-                releaseAtArrival: false,
+                stoppingDistance: 8f,
+                timeoutSeconds: 55f,
                 priority: 98);
             // The token is written straight into the guest's slot. Zero means there is no
             // assignment to cancel.
@@ -452,7 +449,7 @@ namespace DradeRa.Missions
 
             var resident = stormMealResidents[index];
             resident.GetComponent<DragonetteActivityBrain>()?.SatisfyActivity(DragonetteActivityTags.Social | DragonetteActivityTags.Food);
-            resident.GetComponent<DragonetteSocialActivityPresentation>()?.ShowMealResponse(moodPositive: true);
+            resident.GetComponent<DragonetteSocialActivityPresentation>()?.ShowMealResponse(ate: true);
             DragonetteFeedingPresentation.TryPlay(resident.transform, stormMealPlaces[index]);
             Debug.Log(
                 $"ROSIE_GLIMMER_STORM_MEAL guest='{ResidentName(resident)}' physicalArrival=True " +
@@ -593,8 +590,7 @@ namespace DradeRa.Missions
                     $"assignmentResult={result} distance={PlanarDistance(resident.transform.position, target.position):F2}.",
                     this);
                 completed(result == DragonetteAssignmentResult.Arrived);
-            }, movementSpeed: 0.6f, maximumDuration: 35f, arrivalDistance: 7f,
-                arrivalSquaredSlack: 0.12f, releaseAtArrival: false, priority: 92);
+            }, stoppingDistance: 7f, timeoutSeconds: 35f, priority: 92);
             bool assigned = resident.TryBeginMissionAssignmentFromCurrentState(assignment, out assignmentToken);
             Debug.Log(
                 $"ROSIE_GLIMMER_PATH activity={activePathActivity} resident='{residentName}' assigned={assigned} " +
@@ -665,8 +661,7 @@ namespace DradeRa.Missions
             // sent to help.
             if (helper == null || activity == null || !helper.IsResidentAtHaven || helper.IsFollowingPlayer) return;
             helper.TryBeginTemporaryAssignment(new DragonetteActivityAssignment(
-                this, activity, movementSpeed: 0.8f, maximumDuration: 25f, arrivalDistance: 6f,
-                arrivalSquaredSlack: 0.12f, releaseAtArrival: true, priority: 88),
+                this, activity, stoppingDistance: 6f, timeoutSeconds: 25f, priority: 88),
                 out _);
         }
 

@@ -18,7 +18,7 @@ namespace DradeRa.Missions
         private const string SceneName = "CartoonDargonVerySmall";
         private const string MissionId = "gale-young-friends";
 
-        public static bool IsRequested => Environment.GetCommandLineArgs()
+        public static bool IsRequested => System.Environment.GetCommandLineArgs()
             .Any(value => string.Equals(value, Argument, StringComparison.OrdinalIgnoreCase));
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
@@ -185,7 +185,7 @@ namespace DradeRa.Missions
 
         private static string GetArgument(string name)
         {
-            var arguments = Environment.GetCommandLineArgs();
+            var arguments = System.Environment.GetCommandLineArgs();
             // A flag given as the last argument has no value, so it yields an empty string and the
             // default path is used.
             for (var index = 0; index < arguments.Length - 1; index++)

@@ -30,7 +30,7 @@ Debug.Log("CAT_REVIEW PASS "+message);
 [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
 static void Install()
 {
-if(!Environment.GetCommandLineArgs().Contains(Argument))return;
+if(!System.Environment.GetCommandLineArgs().Contains(Argument))return;
 // All progress writes below go to an isolated save named CabinCat.
 DradeRaSave.BeginIsolatedContractTest("CabinCat");
 DradeRaSave.ClearKnownProgress();
@@ -57,7 +57,7 @@ go.AddComponent<CabinCatReview>();
 
 IEnumerator Start()
 {
-string[] args=Environment.GetCommandLineArgs();
+string[] args=System.Environment.GetCommandLineArgs();
 // The argument after -cabinCatReview is the output folder.
 output=args[Array.IndexOf(args,Argument)+1];
 Directory.CreateDirectory(output);

@@ -28,7 +28,7 @@ namespace DradeRa.Testing
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         static void Bootstrap()
         {
-            string[] c=Environment.GetCommandLineArgs();
+            string[] c=System.Environment.GetCommandLineArgs();
             int i=Array.IndexOf(c,"-ipadAdminReview");
             string marker=Path.Combine(Application.persistentDataPath,
                 "ipad-admin-review.request");
@@ -164,7 +164,7 @@ namespace DradeRa.Testing
                 (!Application.isEditor).ToString()+" realSavesUntouched=True\n");
             Debug.Log("IPAD_ADMIN_REVIEW pass=True output="+output);
             // Without -adminReviewQuit the app keeps running after the review.
-            if(Array.IndexOf(Environment.GetCommandLineArgs(),"-adminReviewQuit")>=0)
+            if(Array.IndexOf(System.Environment.GetCommandLineArgs(),"-adminReviewQuit")>=0)
                 Application.Quit(0);
         }
     }

@@ -33,7 +33,7 @@ namespace DradeRa.Testing
         /// </summary>
         static readonly RememberedDestination[] Live = { RememberedDestination.Haven, RememberedDestination.Birchrest, RememberedDestination.Neverfell, RememberedDestination.Skyfinger, RememberedDestination.Breezestead, RememberedDestination.Trollskin };
         string output;
-        bool VisualReview => Environment.GetCommandLineArgs().Contains("-islandCrystalVisualReview");
+        bool VisualReview => System.Environment.GetCommandLineArgs().Contains("-islandCrystalVisualReview");
 
         /// <summary>
         /// Camera framing is taken over only while a visual proof sets reviewCamera. It is skipped
@@ -47,7 +47,7 @@ namespace DradeRa.Testing
         }
         bool reviewCamera;
         Vector3 reviewFocus;
-        bool CaveOnly => Environment.GetCommandLineArgs().Contains("-islandCrystalCaveOnly");
+        bool CaveOnly => System.Environment.GetCommandLineArgs().Contains("-islandCrystalCaveOnly");
 
         /// <summary>Loads as early as any MonoBehaviour may safely initialize.</summary>
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
@@ -55,7 +55,7 @@ namespace DradeRa.Testing
         {
             // The fixture does nothing unless the flag is present, and the argument after the flag
             // is the output folder.
-            string[] arguments = Environment.GetCommandLineArgs();
+            string[] arguments = System.Environment.GetCommandLineArgs();
             int argument = Array.IndexOf(arguments, "-islandCrystalReview");
             if (argument < 0) return;
             if (argument + 1 >= arguments.Length) throw new ArgumentException("Review output required.");
@@ -78,7 +78,7 @@ namespace DradeRa.Testing
             }
             // Cave-only runs skip island discovery, so all six islands are seeded as discovered
             // and awakened. The later "six persist" and "seven persist" checks still hold.
-            if (Environment.GetCommandLineArgs().Contains("-islandCrystalCaveOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-islandCrystalCaveOnly"))
             {
                 IslandTravelMemory prior = IslandTravelMemory.Create();
                 foreach (RememberedDestination destination in Live) { prior.Discover(destination); }
@@ -371,7 +371,7 @@ namespace DradeRa.Testing
             Debug.Log("ISLAND_CRYSTAL_REVIEW pass=True output=" + output);
             // Manual review ends back at Haven with the selector open and never quits, leaving the
             // game running.
-            if (Environment.GetCommandLineArgs().Contains("-islandCrystalManualReview"))
+            if (System.Environment.GetCommandLineArgs().Contains("-islandCrystalManualReview"))
             {
                 if (VisualReview) yield break;
                 Transform caveMark = Field<Dictionary<RememberedDestination, Transform>>(service, "markers")[RememberedDestination.Caldera];

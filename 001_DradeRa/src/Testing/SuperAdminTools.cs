@@ -86,9 +86,9 @@ namespace DradeRa.Testing
                 else if (destination == "Lagoonveil")
                 {
                     var sites = Resources.Load<LagoonveilSites>("LagoonveilSites");
-                    var route = sites ? sites.For(LagoonveilExperience.Kit) : null;
+                    var route = sites ? sites.For(LagoonveilExperience.HiddenLagoon) : null;
                     if (route == null) { Status = "Lagoonveil landing is unavailable."; yield break; }
-                    // Lagoonveil lands at the last point of the route for the current kit.
+                    // Lagoonveil lands at the last point of the route for the hidden lagoon.
                     target = route.points[route.points.Length - 1];
                 }
                 else if (destination == "Cloudfern")

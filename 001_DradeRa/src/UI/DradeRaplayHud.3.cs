@@ -432,7 +432,7 @@ namespace DradeRa.UI
             if (instance == null) return;
             instance.SetNearbyChooserOpen(false);
             instance.SetPauseMenuOpen(false);
-            if (page == JournalPage.Missions)
+            if (page == JournalPage.Invitations)
             {
                 MissionTimelineController.OpenJournalFromHud();
                 return;

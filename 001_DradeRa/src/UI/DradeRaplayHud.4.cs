@@ -221,7 +221,7 @@ namespace DradeRa.UI
             SharedHudPresentation.Scrim(rect);
             GUI.Label(new Rect(rect.x + 14f, rect.y + 8f, innerWidth, 32f), prompt.Title, SharedHudPresentation.LightHeading);
             GUI.Label(new Rect(rect.x + 14f, rect.y + 42f, innerWidth, detailHeight), prompt.Detail, SharedHudPresentation.Light);
-            if (prompt.HasActionKey && GUI.Button(new Rect(rect.x + 14f, rect.yMax - 50f, innerWidth, 44f), SharedHudPresentation.Touch ? prompt.Action : (RouteForKey(prompt.Key) == InteractionRoute.OpenOccasion ? "Left click" : prompt.Key) + " · " + prompt.Action, SharedHudPresentation.QuietButton))
+            if (prompt.HasActionKey && GUI.Button(new Rect(rect.x + 14f, rect.yMax - 50f, innerWidth, 44f), SharedHudPresentation.Touch ? prompt.Action : (RouteForKey(prompt.Key) == ContextActionRoute.Calendar ? "Left click" : prompt.Key) + " · " + prompt.Action, SharedHudPresentation.QuietButton))
                 PerformPromptAction(source, prompt);
         }
 

@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
-using DradeRa.Collection;
 using DradeRa.Community;
-using DradeRa.Quests;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -260,7 +258,7 @@ namespace DradeRa.UI
                 GUI.enabled = enabled;
                 GUI.Label(new Rect(0f, 282f, width, 90f), "Visit your friend at Haven when they are free. They will keep the gift at their home, with the expedition remembered.", OccasionBodyStyle);
             }
-            else if (occasions.NearbyKeptVolcanoGift != HavenFriend.None)
+            else if (occasions.NearbyKeptVolcanoGift != HavenFriend.Midnight)
             {
                 GUI.Label(new Rect(0f, 100f, width, 150f), occasions.KeptVolcanoGiftRecall, OccasionBodyStyle);
                 GUI.Label(new Rect(0f, 276f, width, 110f), "A little memory brought home. Other friends and different forms can hold another shared adventure.", OccasionBodyStyle);

@@ -136,7 +136,7 @@ namespace DradeRa.UI
         /// <summary>
         /// Null entries count as not found. Every state except Lost counts as found.
         /// </summary>
-        private static bool IsFound(DragonetteRecoveryController item) => item != null && item.State != RecoveryState.Lost;
+        private static bool IsFound(DragonetteRecoveryController item) => item != null && item.State != DragonetteRecoveryState.Lost;
         private static float PlanarDistance(Vector3 a, Vector3 b) => Vector2.Distance(new Vector2(a.x, a.z), new Vector2(b.x, b.z));
         private void DrawPanel(Rect rect, Texture texture, Color border)
         {

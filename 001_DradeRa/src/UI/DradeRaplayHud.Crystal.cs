@@ -119,7 +119,7 @@ namespace DradeRa.UI
             // The early return skips the destination list.
             if (!travel.AtHomeCrystal)
             {
-                var place = travel.AtCaveEntrance ? RememberedDestination.CrystalCaveEntrance : travel.NearbyIsland;
+                var place = travel.AtCaveEntrance ? RememberedDestination.CrystalCave : travel.NearbyIsland;
                 var name = place.HasValue ? IslandTravelArt.DisplayName(place.Value) : "Crystal";
                 GUI.Label(new Rect(x, y, content, 42), name + " · " + (travel.AtCaveEntrance ? "Entrance crystal" : "Return crystal"), crystalCentred);
                 if (place.HasValue && travel.Art.Icon(place.Value)) GUI.DrawTexture(new Rect(x, y + 42, content, Mathf.Max(70, panel.height - 345)), travel.Art.Icon(place.Value), ScaleMode.ScaleToFit, true);
@@ -127,7 +127,7 @@ namespace DradeRa.UI
                 if (travel.AtCaveEntrance)
                 {
                     if (CrystalControl(new Rect(x, panel.yMax - 92, content * 0.58f - 8, 48), "Enter Crystal Cave", false, true))
-                        travel.Travel(RememberedDestination.CrystalCaveEntrance);
+                        travel.Travel(RememberedDestination.CrystalCave);
                     if (CrystalControl(new Rect(x + content * 0.58f, panel.yMax - 92, content * 0.42f, 48), "Return to Haven")) travel.Travel(null);
                 }
                 else if (CrystalControl(new Rect(x, panel.yMax - 92, content, 48), "Return to Haven", false, true)) travel.Travel(null);

@@ -122,6 +122,22 @@ namespace DradeRa.UI
             return scroll;
         }
 
+        /// <summary>
+        /// Closes the view BeginScrollView opened. A pointer drag inside its viewport is stored
+        /// for that control id, so touch screens scroll by dragging the content; the next
+        /// BeginScrollView of the same id applies it.
+        /// </summary>
+        public static void EndScrollView()
+        {
+            GUI.EndScrollView();
+            if (scrollFrames.Count == 0) return;
+            ScrollFrame frame = scrollFrames.Pop();
+            Event current = Event.current;
+            if (current == null || current.type != EventType.MouseDrag || !frame.View.Contains(current.mousePosition)) return;
+            dragScroll[frame.Id] = ClampScroll(frame.Scroll - current.delta, frame.View, frame.Content);
+            current.Use();
+        }
+
         const string TextKey = "DradeRa.Hud.TextSize";
         const string ContrastKey = "DradeRa.Hud.HighContrast";
         const string GuidanceKey = "DradeRa.Hud.PersistentGuidance";

@@ -36,7 +36,7 @@ namespace DradeRa.UI
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         static void Bootstrap()
         {
-            string[] args = Environment.GetCommandLineArgs();
+            string[] args = System.Environment.GetCommandLineArgs();
             int option = Array.IndexOf(args, "-sharedHudReview");
             if (option < 0) return;
             // Throwing here stops before isolation begins, so no save state is touched when the
@@ -88,7 +88,7 @@ namespace DradeRa.UI
             // Real-time waits keep working when the HUD sets timeScale to 0.
             yield return new WaitForSecondsRealtime(3f);
 
-            FantasyTouchControls.Preview = Environment.GetCommandLineArgs().Contains("-sharedHudTouch");
+            FantasyTouchControls.Preview = System.Environment.GetCommandLineArgs().Contains("-sharedHudTouch");
             var hud = FindAnyObjectByType<DradeRaplayHud>();
             var mission = FindAnyObjectByType<MissionTimelineController>();
             if (hud == null || mission == null)
@@ -122,7 +122,7 @@ namespace DradeRa.UI
             foreach (var dragon in reviewedDragons)
                 dragon.TrySelectFromHudWithSource("shared-hud-isolated-review");
             // This mode captures four lighting states and finishes without any HUD pages.
-            if (Environment.GetCommandLineArgs().Contains("-terrainSurfaceReview"))
+            if (System.Environment.GetCommandLineArgs().Contains("-terrainSurfaceReview"))
             {
                 (float time, int day, string name)[] lighting =
                 {
@@ -145,7 +145,7 @@ namespace DradeRa.UI
             FantasyDayNightController.Active?.SetTimeOfDay(12f);
 
             yield return Capture("01-gameplay-day");
-            if (Environment.GetCommandLineArgs().Contains("-sharedHudCompassReview"))
+            if (System.Environment.GetCommandLineArgs().Contains("-sharedHudCompassReview"))
             {
                 // Data only; the first HUD frame already exists so the shipping clock-synchronized refresh runs.
                 // No mission-accept ritual, save gesture or reward path executes for these checkpoints.

@@ -109,7 +109,7 @@ namespace DradeRa.Weather
             AfterSceneLoad)]
         private static void Install()
         {
-            string[] args = Environment.GetCommandLineArgs();
+            string[] args = System.Environment.GetCommandLineArgs();
             int index = Array.IndexOf(args, Flag);
             if (index < 0) return;
             if (index + 1 >= args.Length)

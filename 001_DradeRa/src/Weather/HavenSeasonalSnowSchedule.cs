@@ -31,7 +31,7 @@ namespace DradeRa.Weather
         public const double HoldDays = 60d / 1440d;
         public const double MeltDays = 240d / 1440d;
         public static HavenSeasonalSnowState Evaluate(int seed,
-            int elapsedDays, float normalizedTime, int daysPerSeason)
+            int elapsedDays, float normalizedTime, int daysPerSeason = 12)
         {
             if (elapsedDays < 0 || elapsedDays > 536870910)
                 throw new ArgumentOutOfRangeException("elapsedDays");

@@ -260,7 +260,7 @@ namespace DradeRa.Weather
         }
         private static Vector3 GeometryCameraPosition()
         {
-            string[] args=Environment.GetCommandLineArgs();int i=Array.IndexOf(args,"-havenGeometryCamera");
+            string[] args=System.Environment.GetCommandLineArgs();int i=Array.IndexOf(args,"-havenGeometryCamera");
             if(i<0)return new Vector3(-415f,13f,-70f);
             // The flag must be followed by x, y and z. They are parsed with invariant culture so a
             // decimal point reads the same under any locale.
@@ -380,7 +380,7 @@ namespace DradeRa.Weather
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         static void Install()
         {
-            string[] args=Environment.GetCommandLineArgs();int i=Array.IndexOf(args,Flag);
+            string[] args=System.Environment.GetCommandLineArgs();int i=Array.IndexOf(args,Flag);
             if(i<0)return;
             if(i+1>=args.Length)throw new ArgumentException("Weather review requires an output directory.");
             // Isolation starts before anything is cleared or written. Snapshot import later
@@ -449,7 +449,7 @@ namespace DradeRa.Weather
             // try/catch around MoveNext sees an exception from any depth. C# does not allow yield
             // return inside a try that has a catch. Only values that are not enumerators, such as
             // waits and async loads, are handed back to Unity.
-            var stack=new Stack<IEnumerator>();stack.Push(Environment.GetCommandLineArgs().Contains("-havenJournalTabsOnly")?RunJournalTabs():Environment.GetCommandLineArgs().Contains("-havenWeatherGeometryOnly")?RunGeometry():Environment.GetCommandLineArgs().Contains(IntensityFlag)?RunIntensity():Run());bool failed=false;
+            var stack=new Stack<IEnumerator>();stack.Push(System.Environment.GetCommandLineArgs().Contains("-havenJournalTabsOnly")?RunJournalTabs():System.Environment.GetCommandLineArgs().Contains("-havenWeatherGeometryOnly")?RunGeometry():System.Environment.GetCommandLineArgs().Contains(IntensityFlag)?RunIntensity():Run());bool failed=false;
             while(stack.Count>0)
             {
                 object value=null;bool moved;

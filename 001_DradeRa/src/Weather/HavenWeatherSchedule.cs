@@ -33,7 +33,7 @@ namespace DradeRa.Weather
         public const float TransitionDays=30f/1440f;
 
         public static HavenWeatherState Evaluate(int seed,int elapsedDays,float normalizedTime,
-            int daysPerSeason)
+            int daysPerSeason=12)
         {
             // Caps days so observedDay*4 still fits an int: at the limit, 4*536870910+3 stays
             // below int.MaxValue.
@@ -204,7 +204,7 @@ namespace DradeRa.Weather
             return "No rain forecast in the next eight Haven days";
         }
 
-        public static string ForecastDaySummary(int seed,int totalDay,int daysPerSeason)
+        public static string ForecastDaySummary(int seed,int totalDay,int daysPerSeason=12)
         {
             System.Collections.Generic.List<(double Start,string Text)> lines=new();
             bool hasSnow=HavenSeasonalSnowSchedule.TryEvent(seed,totalDay,daysPerSeason,

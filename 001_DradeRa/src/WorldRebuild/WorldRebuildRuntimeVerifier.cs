@@ -16,7 +16,7 @@ namespace DradeRa.WorldRebuild
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void ScheduleVerification()
         {
-            string[] arguments = Environment.GetCommandLineArgs();
+            string[] arguments = System.Environment.GetCommandLineArgs();
             if (!Array.Exists(arguments, argument => argument == "-worldRebuildVerify"))
             {
                 return;

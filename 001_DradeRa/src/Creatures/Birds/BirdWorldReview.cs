@@ -17,7 +17,7 @@ namespace DradeRa.Creatures.Birds
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Install()
         {
-            if (!Environment.GetCommandLineArgs().Contains(Argument)) return;
+            if (!System.Environment.GetCommandLineArgs().Contains(Argument)) return;
             DradeRaSave.BeginIsolatedContractTest("HavenBirds");
             var go = new GameObject("Haven Bird Review");
             // This keeps the component alive across the scene load in Start.
@@ -27,7 +27,7 @@ namespace DradeRa.Creatures.Birds
 
         IEnumerator Start()
         {
-            var args = Environment.GetCommandLineArgs();
+            var args = System.Environment.GetCommandLineArgs();
             // The switch must be followed by the output directory. If the switch is the last
             // argument, this index is out of range.
             var output = args[Array.IndexOf(args, Argument) + 1];

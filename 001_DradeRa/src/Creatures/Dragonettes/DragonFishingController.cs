@@ -119,7 +119,7 @@ namespace DradeRa.Creatures.Dragonettes
                     DradeRaControls.ContextActionLabel,
                     "Catch fish",
                     priority: 100,
-                    color: new Color(.45f, .92f, 1f));
+                    accent: new Color(.45f, .92f, 1f));
                 return true;
             }
             if (Time.time < messageUntil)
@@ -130,7 +130,7 @@ namespace DradeRa.Creatures.Dragonettes
                     string.Empty,
                     "Take it to the Haven fire",
                     priority: 112,
-                    color: new Color(.45f, .92f, 1f));
+                    accent: new Color(.45f, .92f, 1f));
                 return true;
             }
             prompt = default;

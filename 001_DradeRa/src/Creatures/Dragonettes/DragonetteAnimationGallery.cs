@@ -250,7 +250,7 @@ namespace DradeRa.Creatures.Dragonettes
             // Arguments are applied in order, so later ones win. The verify flag overrides the
             // Midnight stage, and the generic stage and palette arguments override both.
             // Split('=')[1] is the text after the first '='.
-            var stageArg = Environment.GetCommandLineArgs().FirstOrDefault(
+            var stageArg = System.Environment.GetCommandLineArgs().FirstOrDefault(
                 arg => arg.StartsWith("-midnightGalleryStage=", StringComparison.Ordinal));
             if (stageArg != null &&
                 Enum.TryParse(stageArg.Split('=')[1], out DragonetteDevelopmentStage requestedMidnightStage))
@@ -258,13 +258,13 @@ namespace DradeRa.Creatures.Dragonettes
                 selectedPalette = DragonettePalette.Midnight;
                 selectedStage = requestedMidnightStage;
             }
-            if (Environment.GetCommandLineArgs()
+            if (System.Environment.GetCommandLineArgs()
                 .Contains("-midnightAdultGalleryVerify"))
             {
                 selectedPalette = DragonettePalette.Midnight;
                 selectedStage = DragonetteDevelopmentStage.Adult;
             }
-            var requestedStageArg = Environment.GetCommandLineArgs().FirstOrDefault(
+            var requestedStageArg = System.Environment.GetCommandLineArgs().FirstOrDefault(
                 arg => arg.StartsWith("-dragonetteGalleryStage=", StringComparison.Ordinal));
             // Enum.TryParse also accepts numeric strings, so IsDefined rejects numbers outside the
             // enum.
@@ -273,7 +273,7 @@ namespace DradeRa.Creatures.Dragonettes
                               out DragonetteDevelopmentStage requestedStage) &&
                 Enum.IsDefined(typeof(DragonetteDevelopmentStage), requestedStage))
                 selectedStage = requestedStage;
-            var requestedPaletteArg = Environment.GetCommandLineArgs().FirstOrDefault(
+            var requestedPaletteArg = System.Environment.GetCommandLineArgs().FirstOrDefault(
                 arg => arg.StartsWith("-dragonetteGalleryPalette=", StringComparison.Ordinal));
             if (requestedPaletteArg != null &&
                 Enum.TryParse(requestedPaletteArg.Split('=')[1],

@@ -20,7 +20,7 @@ namespace DradeRa.Creatures.Moonlight
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         private static void Install()
         {
-            var arguments = Environment.GetCommandLineArgs();
+            var arguments = System.Environment.GetCommandLineArgs();
             if (!System.Linq.Enumerable.Contains(arguments, Argument) && !System.Linq.Enumerable.Contains(arguments, "-moonlightVisit")) return;
             Application.runInBackground = true;
             // A fresh Guid suffix gives every run its own save, so review runs never see each
@@ -41,7 +41,7 @@ namespace DradeRa.Creatures.Moonlight
 
         private IEnumerator Start()
         {
-            var arguments = Environment.GetCommandLineArgs();
+            var arguments = System.Environment.GetCommandLineArgs();
             if (System.Linq.Enumerable.Contains(arguments, "-moonlightVisit")) { yield return Visit(); yield break; }
             // The output folder is the argument right after -moonlightReview. If the switch is the
             // last argument, the index is out of range and Start throws.
@@ -184,7 +184,7 @@ namespace DradeRa.Creatures.Moonlight
             // here and restored in finally.
             var original = skin.sharedMaterial; var texture = (Texture2D)original.GetTexture("_BaseMap"); var filter = texture.filterMode; var originalMSAA = camera.allowMSAA;
             var material = new Material(original); var originalMesh = skin.sharedMesh; var preciseMesh = UnityEngine.Object.Instantiate(originalMesh);
-            var arguments = Environment.GetCommandLineArgs();
+            var arguments = System.Environment.GetCommandLineArgs();
             var sourceIndex = Array.IndexOf(arguments, "-moonlightCoatSource");
             var rawTexture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
             // Without -moonlightCoatSource, the RawSourceTexture variant renders the same as

@@ -18,14 +18,14 @@ namespace DradeRa.Creatures.Penguins
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Install()
         {
-            if (!Environment.GetCommandLineArgs().Contains(Argument)) return;
+            if (!System.Environment.GetCommandLineArgs().Contains(Argument)) return;
             var host = new GameObject("Penguin Colony Review");
             DontDestroyOnLoad(host); host.AddComponent<PenguinColonyReview>();
         }
 
         IEnumerator Start()
         {
-            var arguments = Environment.GetCommandLineArgs();
+            var arguments = System.Environment.GetCommandLineArgs();
             string directory = arguments[Array.IndexOf(arguments, Argument) + 1];
             Application.runInBackground = true;
             yield return SceneManager.LoadSceneAsync("CrystalCave");

@@ -20,7 +20,7 @@ namespace DradeRa.Creatures.Rabbits
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         private static void Install()
         {
-            if (!Environment.GetCommandLineArgs().Contains(Argument))
+            if (!System.Environment.GetCommandLineArgs().Contains(Argument))
             {
                 return;
             }
@@ -33,7 +33,7 @@ namespace DradeRa.Creatures.Rabbits
 
         private IEnumerator Start()
         {
-            var args = Environment.GetCommandLineArgs();
+            var args = System.Environment.GetCommandLineArgs();
             // The output folder must be the argument right after the flag. If the flag is last,
             // the index runs past the end and Start throws before any report exists.
             var directory = args[Array.IndexOf(args, Argument) + 1];

@@ -1,0 +1,8 @@
+namespace DradeRa.Community
+{
+    public enum HavenFernDestination
+    {
+        NearbyPicnic = 0,
+        PinewatchVisit = 1,
+    }
+}

@@ -1,0 +1,8 @@
+namespace DradeRa.Community
+{
+    public enum HavenOccasionKind
+    {
+        Birthday = 0,
+        WelcomeDay = 1,
+    }
+}

@@ -1,0 +1,8 @@
+namespace DradeRa.Creatures.Birds
+{
+    public enum BirdSpecies
+    {
+        Swallow,
+        Seagull,
+    }
+}

@@ -1,0 +1,18 @@
+namespace DradeRa.Creatures.Dragonettes
+{
+    /// <summary>How a temporary resident assignment ended, reported once to its owner.</summary>
+    public enum DragonetteAssignmentResult
+    {
+        /// <summary>Reached the assigned destination.</summary>
+        Arrived,
+        /// <summary>The owner finished the assignment after arrival.</summary>
+        Completed,
+        Cancelled,
+        /// <summary>A newer assignment replaced this one.</summary>
+        Superseded,
+        OwnerLost,
+        TargetLost,
+        TimedOut,
+        Stuck,
+    }
+}

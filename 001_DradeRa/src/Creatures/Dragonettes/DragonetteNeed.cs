@@ -1,0 +1,10 @@
+namespace DradeRa.Creatures.Dragonettes
+{
+    public enum DragonetteNeed
+    {
+        Energy,
+        Hunger,
+        Play,
+        Companionship,
+    }
+}

@@ -1,0 +1,9 @@
+namespace DradeRa.Creatures.Dragonettes
+{
+    public enum DragonetteSocialActivityOutcome
+    {
+        None,
+        Completed,
+        Interrupted,
+    }
+}

@@ -1,0 +1,9 @@
+namespace DradeRa.Creatures.Dragonettes
+{
+    public enum DragonetteSocialActivityPhase
+    {
+        Idle,
+        Travelling,
+        Performing,
+    }
+}

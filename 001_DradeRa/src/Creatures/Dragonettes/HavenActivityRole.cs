@@ -1,0 +1,7 @@
+namespace DradeRa.Creatures.Dragonettes
+{
+    public enum HavenActivityRole
+    {
+        Participant,
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace DradeRa.Environments.HavenLayoutV2
+{
+    [Serializable]
+    public sealed class HavenLayoutCameraBookmark
+    {
+    }
+}

@@ -1,0 +1,59 @@
+// Stand-in for the Unity engine: audio clips, written from the game's calls. A clip really holds its
+// interleaved sample data; nothing is heard.
+using System;
+
+namespace UnityEngine
+{
+    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
+
+    public sealed partial class AudioClip : Object
+    {
+        private float[] data = new float[0];
+
+        public int samples { get; private set; }
+        public int channels { get; private set; } = 1;
+        public int frequency { get; private set; } = 44100;
+        public float length => frequency > 0 ? (float)samples / frequency : 0f;
+        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
+        public bool preloadAudioData => true;
+        public bool loadInBackground => false;
+        public bool ambisonic => false;
+
+        private AudioClip() { }
+
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
+        {
+            if (lengthSamples <= 0) throw new ArgumentException("Length of created clip must be larger than 0");
+            if (channels <= 0) throw new ArgumentException("Number of channels in created clip must be greater than 0");
+            if (frequency <= 0) throw new ArgumentException("Frequency in created clip must be greater than 0");
+            return new AudioClip
+            {
+                name = name ?? string.Empty,
+                samples = lengthSamples,
+                channels = channels,
+                frequency = frequency,
+                data = new float[lengthSamples * channels],
+            };
+        }
+
+        // Offsets count sample frames; the data is interleaved by channel and wraps at the end of the clip.
+        public bool SetData(float[] values, int offsetSamples)
+        {
+            if (values == null || data.Length == 0) return false;
+            int start = (offsetSamples % samples) * channels;
+            for (int i = 0; i < values.Length; i++) data[(start + i) % data.Length] = values[i];
+            return true;
+        }
+
+        public bool GetData(float[] values, int offsetSamples)
+        {
+            if (values == null || data.Length == 0) return false;
+            int start = (offsetSamples % samples) * channels;
+            for (int i = 0; i < values.Length; i++) values[i] = data[(start + i) % data.Length];
+            return true;
+        }
+
+        public bool LoadAudioData() => true;
+        public bool UnloadAudioData() => true;
+    }
+}

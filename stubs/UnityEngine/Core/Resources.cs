@@ -1,0 +1,104 @@
+// Stand-in for the Unity engine: Resources and TextAsset. Assets come from the folder `Resources` beside
+// the game's assembly (AppContext.BaseDirectory/Resources) when a data file is there: .txt/.json/.bytes
+// (and any other file) load as TextAsset; a ScriptableObject type is made with CreateInstance and filled
+// from a .json file with JsonUtility.FromJsonOverwrite. Any other asset is missing: null, or empty for
+// LoadAll, as Unity answers for a missing asset. A loaded asset is kept and given again until
+// PlayerLoopRunner.Reset.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace UnityEngine
+{
+    public partial class TextAsset : Object
+    {
+        readonly byte[] data;
+        public TextAsset() : this("") { }
+        public TextAsset(string text) { data = Encoding.UTF8.GetBytes(text ?? ""); }
+        internal TextAsset(byte[] bytes) { data = bytes; }
+        public string text => Encoding.UTF8.GetString(data);
+        public byte[] bytes => data;
+        public long dataSize => data.Length;
+        public override string ToString() => text;
+    }
+
+    public static class Resources
+    {
+        static readonly Dictionary<(string, Type), Object> cache = new();
+        internal static void ClearCache() => cache.Clear();
+        static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
+
+        static Object FromFile(string file, Type type)
+        {
+            var key = (Path.GetFullPath(file), type);
+            if (cache.TryGetValue(key, out Object hit) && hit) return hit;
+            Object made = null;
+            string name = Path.GetFileNameWithoutExtension(file);
+            bool json = string.Equals(Path.GetExtension(file), ".json", StringComparison.OrdinalIgnoreCase);
+            if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract && json)
+            {
+                ScriptableObject so = ScriptableObject.CreateInstance(type);
+                JsonUtility.FromJsonOverwrite(File.ReadAllText(file), so);
+                made = so;
+            }
+            else if (type.IsAssignableFrom(typeof(TextAsset)))
+                made = new TextAsset(File.ReadAllBytes(file));
+            if (made == null) return null;
+            made.name = name;
+            cache[key] = made;
+            return made;
+        }
+
+        static IEnumerable<string> Candidates(string path)
+        {
+            path = (path ?? "").Replace('\\', '/').Trim('/');
+            string full = Path.Combine(Root, path);
+            string dir = Path.GetDirectoryName(full), stem = Path.GetFileName(full);
+            if (!Directory.Exists(dir)) return Enumerable.Empty<string>();
+            return Directory.GetFiles(dir).Where(f => Path.GetFileNameWithoutExtension(f) == stem).OrderBy(f => f, StringComparer.Ordinal);
+        }
+
+        public static Object Load(string path) => Load(path, typeof(Object));
+        public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
+        public static Object Load(string path, Type systemTypeInstance)
+        {
+            foreach (string file in Candidates(path))
+            {
+                Object o = FromFile(file, systemTypeInstance);
+                if (o != null) return o;
+            }
+            return null;
+        }
+
+        public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
+        public static T[] LoadAll<T>(string path) where T : Object => LoadAll(path, typeof(T)).Cast<T>().ToArray();
+        public static Object[] LoadAll(string path, Type systemTypeInstance)
+        {
+            string dir = Path.Combine(Root, (path ?? "").Replace('\\', '/').Trim('/'));
+            IEnumerable<string> files = Directory.Exists(dir)
+                ? Directory.GetFiles(dir, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal)
+                : Candidates(path);
+            return files.Select(f => FromFile(f, systemTypeInstance)).Where(o => o != null).ToArray();
+        }
+
+        public static T GetBuiltinResource<T>(string path) where T : Object => (T)GetBuiltinResource(typeof(T), path);
+        public static Object GetBuiltinResource(Type type, string path)
+        {
+            var o = (Object)Activator.CreateInstance(type, true);
+            o.name = Path.GetFileNameWithoutExtension(path);
+            return o;
+        }
+
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => PlayerLoopRunner.Find(typeof(T), true).Cast<T>().ToArray();
+        public static Object[] FindObjectsOfTypeAll(Type type) => PlayerLoopRunner.Find(type, true).ToArray();
+        public static void UnloadAsset(Object assetToUnload) { }
+        public static AsyncOperation UnloadUnusedAssets()
+        {
+            var op = new AsyncOperation();
+            op.Complete();
+            return op;
+        }
+    }
+}

@@ -1,0 +1,110 @@
+// Stand-in for the Input System package: devices, written from the game's calls. No device is attached, so
+// every current device is null and every device list is empty.
+using System.Collections.Generic;
+using UnityEngine.InputSystem.Controls;
+using UnityEngine.InputSystem.Layouts;
+using UnityEngine.InputSystem.Utilities;
+
+namespace UnityEngine.InputSystem
+{
+    public partial class InputDevice : InputControl
+    {
+        public InputDeviceDescription description { get; internal set; }
+        public bool wasUpdatedThisFrame => false;
+
+        public IReadOnlyList<InputControl> allControls
+        {
+            get
+            {
+                var all = new List<InputControl>();
+                foreach (InputControl child in m_Children) child.Collect(all);
+                return all;
+            }
+        }
+
+        public override object ReadValueAsObject() => null;
+    }
+
+    public partial class Gamepad : InputDevice
+    {
+        public static Gamepad current => null;
+        public static ReadOnlyArray<Gamepad> all => new ReadOnlyArray<Gamepad>(new Gamepad[0]);
+
+        public StickControl leftStick { get; }
+        public StickControl rightStick { get; }
+        public DpadControl dpad { get; }
+        public ButtonControl buttonSouth { get; }
+        public ButtonControl buttonEast { get; }
+        public ButtonControl buttonWest { get; }
+        public ButtonControl buttonNorth { get; }
+        public ButtonControl leftShoulder { get; }
+        public ButtonControl rightShoulder { get; }
+        public ButtonControl leftTrigger { get; }
+        public ButtonControl rightTrigger { get; }
+        public ButtonControl selectButton { get; }
+        public ButtonControl startButton { get; }
+
+        public Gamepad()
+        {
+            name = "Gamepad";
+            layout = "Gamepad";
+            displayName = "Gamepad";
+            dpad = AddChild<DpadControl>("dpad", "Dpad", "D-Pad");
+            buttonSouth = AddChild<ButtonControl>("buttonSouth", "Button", "Button South");
+            buttonEast = AddChild<ButtonControl>("buttonEast", "Button", "Button East");
+            buttonWest = AddChild<ButtonControl>("buttonWest", "Button", "Button West");
+            buttonNorth = AddChild<ButtonControl>("buttonNorth", "Button", "Button North");
+            leftShoulder = AddChild<ButtonControl>("leftShoulder", "Button", "Left Shoulder");
+            rightShoulder = AddChild<ButtonControl>("rightShoulder", "Button", "Right Shoulder");
+            leftTrigger = AddChild<ButtonControl>("leftTrigger", "Button", "Left Trigger");
+            rightTrigger = AddChild<ButtonControl>("rightTrigger", "Button", "Right Trigger");
+            startButton = AddChild<ButtonControl>("start", "Button", "Start");
+            selectButton = AddChild<ButtonControl>("select", "Button", "Select");
+            leftStick = AddChild<StickControl>("leftStick", "Stick", "Left Stick");
+            rightStick = AddChild<StickControl>("rightStick", "Stick", "Right Stick");
+        }
+    }
+
+    public partial class Joystick : InputDevice
+    {
+        public static Joystick current => null;
+        public static ReadOnlyArray<Joystick> all => new ReadOnlyArray<Joystick>(new Joystick[0]);
+
+        public StickControl stick { get; }
+        public ButtonControl trigger { get; }
+
+        public Joystick()
+        {
+            name = "Joystick";
+            layout = "Joystick";
+            displayName = "Joystick";
+            trigger = AddChild<ButtonControl>("trigger", "Button", "Trigger");
+            stick = AddChild<StickControl>("stick", "Stick", "Stick");
+        }
+    }
+
+    public partial class Keyboard : InputDevice
+    {
+        public static Keyboard current => null;
+
+        public KeyControl pageUpKey { get; }
+        public KeyControl pageDownKey { get; }
+        public KeyControl rKey { get; }
+        public KeyControl sKey { get; }
+        public KeyControl uKey { get; }
+        public KeyControl wKey { get; }
+
+        public Keyboard()
+        {
+            name = "Keyboard";
+            layout = "Keyboard";
+            displayName = "Keyboard";
+            pageUpKey = AddChild<KeyControl>("pageUp", "Key", "Page Up");
+            pageDownKey = AddChild<KeyControl>("pageDown", "Key", "Page Down");
+            rKey = AddChild<KeyControl>("r", "Key", "R");
+            sKey = AddChild<KeyControl>("s", "Key", "S");
+            uKey = AddChild<KeyControl>("u", "Key", "U");
+            wKey = AddChild<KeyControl>("w", "Key", "W");
+        }
+    }
+}

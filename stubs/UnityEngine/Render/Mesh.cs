@@ -1,0 +1,246 @@
+// Stand-in for the Unity engine: meshes, written from the game's calls. A mesh holds its vertex data in arrays;
+// bounds and normals are computed from it.
+using System.Collections.Generic;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+
+    public partial struct BoneWeight
+    {
+        public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
+        public float weight0, weight1, weight2, weight3;
+    }
+
+    public sealed partial class Mesh : Object
+    {
+        private Vector3[] vertices_ = new Vector3[0];
+        private Vector3[] normals_ = new Vector3[0];
+        private Vector4[] tangents_ = new Vector4[0];
+        private Vector2[] uv_ = new Vector2[0], uv2_ = new Vector2[0], uv3_ = new Vector2[0], uv4_ = new Vector2[0];
+        private Color[] colors_ = new Color[0];
+        private List<int[]> subMeshes = new List<int[]> { new int[0] };
+        private List<MeshTopology> topologies = new List<MeshTopology> { MeshTopology.Triangles };
+        private BoneWeight[] boneWeights_ = new BoneWeight[0];
+        private Matrix4x4[] bindposes_ = new Matrix4x4[0];
+        private List<string> blendShapeNames = new List<string>();
+
+        public Bounds bounds;
+        public IndexFormat indexFormat = IndexFormat.UInt16;
+        public bool isReadable => true;
+        public int vertexCount => vertices_.Length;
+        public int blendShapeCount => blendShapeNames.Count;
+
+        public Mesh() { }
+
+        public Vector3[] vertices
+        {
+            get => (Vector3[])vertices_.Clone();
+            set { vertices_ = value != null ? (Vector3[])value.Clone() : new Vector3[0]; RecalculateBounds(); }
+        }
+
+        public Vector3[] normals { get => (Vector3[])normals_.Clone(); set => normals_ = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
+        public Vector4[] tangents { get => (Vector4[])tangents_.Clone(); set => tangents_ = value != null ? (Vector4[])value.Clone() : new Vector4[0]; }
+        public Vector2[] uv { get => (Vector2[])uv_.Clone(); set => uv_ = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
+        public Vector2[] uv2 { get => (Vector2[])uv2_.Clone(); set => uv2_ = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
+        public Vector2[] uv3 { get => (Vector2[])uv3_.Clone(); set => uv3_ = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
+        public Vector2[] uv4 { get => (Vector2[])uv4_.Clone(); set => uv4_ = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
+        public Color[] colors { get => (Color[])colors_.Clone(); set => colors_ = value != null ? (Color[])value.Clone() : new Color[0]; }
+        public BoneWeight[] boneWeights { get => (BoneWeight[])boneWeights_.Clone(); set => boneWeights_ = value != null ? (BoneWeight[])value.Clone() : new BoneWeight[0]; }
+        public Matrix4x4[] bindposes { get => (Matrix4x4[])bindposes_.Clone(); set => bindposes_ = value != null ? (Matrix4x4[])value.Clone() : new Matrix4x4[0]; }
+
+        // All submeshes' indices together.
+        public int[] triangles
+        {
+            get
+            {
+                var all = new List<int>();
+                foreach (int[] indices in subMeshes) all.AddRange(indices);
+                return all.ToArray();
+            }
+            set
+            {
+                subMeshes = new List<int[]> { value != null ? (int[])value.Clone() : new int[0] };
+                topologies = new List<MeshTopology> { MeshTopology.Triangles };
+            }
+        }
+
+        public int subMeshCount
+        {
+            get => subMeshes.Count;
+            set
+            {
+                subMeshes = new List<int[]>(subMeshes);
+                topologies = new List<MeshTopology>(topologies);
+                while (subMeshes.Count < value) { subMeshes.Add(new int[0]); topologies.Add(MeshTopology.Triangles); }
+                while (subMeshes.Count > value && subMeshes.Count > 1) { subMeshes.RemoveAt(subMeshes.Count - 1); topologies.RemoveAt(topologies.Count - 1); }
+            }
+        }
+
+        public void Clear() => Clear(true);
+
+        public void Clear(bool keepVertexLayout)
+        {
+            vertices_ = new Vector3[0]; normals_ = new Vector3[0]; tangents_ = new Vector4[0];
+            uv_ = new Vector2[0]; uv2_ = new Vector2[0]; uv3_ = new Vector2[0]; uv4_ = new Vector2[0];
+            colors_ = new Color[0]; boneWeights_ = new BoneWeight[0];
+            subMeshes = new List<int[]> { new int[0] };
+            topologies = new List<MeshTopology> { MeshTopology.Triangles };
+            bounds = new Bounds(Vector3.zero, Vector3.zero);
+        }
+
+        public void MarkDynamic() { }
+        public void UploadMeshData(bool markNoLongerReadable) { }
+        public void Optimize() { }
+
+        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices?.ToArray();
+        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
+        public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
+        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
+        public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
+        public void SetColors(Color[] inColors) => colors = inColors;
+        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents?.ToArray();
+
+        public void SetUVs(int channel, List<Vector2> uvs) => SetUVs(channel, uvs?.ToArray());
+
+        public void SetUVs(int channel, Vector2[] uvs)
+        {
+            switch (channel)
+            {
+                case 0: uv = uvs; break;
+                case 1: uv2 = uvs; break;
+                case 2: uv3 = uvs; break;
+                default: uv4 = uvs; break;
+            }
+        }
+
+        public void GetVertices(List<Vector3> list) { list.Clear(); list.AddRange(vertices_); }
+        public void GetNormals(List<Vector3> list) { list.Clear(); list.AddRange(normals_); }
+
+        public int[] GetTriangles(int submesh) => (int[])subMeshes[submesh].Clone();
+        public int[] GetIndices(int submesh) => GetTriangles(submesh);
+        public MeshTopology GetTopology(int submesh) => topologies[submesh];
+
+        public void SetTriangles(int[] inTriangles, int submesh) => SetIndices(inTriangles, MeshTopology.Triangles, submesh);
+        public void SetTriangles(List<int> inTriangles, int submesh) => SetIndices(inTriangles?.ToArray(), MeshTopology.Triangles, submesh);
+        public void SetTriangles(int[] inTriangles, int submesh, bool calculateBounds) => SetTriangles(inTriangles, submesh);
+        public void SetIndices(List<int> indices, MeshTopology topology, int submesh) => SetIndices(indices?.ToArray(), topology, submesh);
+
+        public void SetIndices(int[] indices, MeshTopology topology, int submesh)
+        {
+            // The lists are replaced rather than changed in place, so a copied mesh never shares them.
+            subMeshes = new List<int[]>(subMeshes);
+            topologies = new List<MeshTopology>(topologies);
+            if (submesh >= subMeshCount) subMeshCount = submesh + 1;
+            subMeshes[submesh] = indices != null ? (int[])indices.Clone() : new int[0];
+            topologies[submesh] = topology;
+        }
+
+        public void RecalculateBounds()
+        {
+            if (vertices_.Length == 0) { bounds = new Bounds(Vector3.zero, Vector3.zero); return; }
+            Vector3 min = vertices_[0], max = vertices_[0];
+            foreach (Vector3 v in vertices_)
+            {
+                min = Vector3.Min(min, v);
+                max = Vector3.Max(max, v);
+            }
+            bounds = new Bounds((min + max) * 0.5f, max - min);
+        }
+
+        // Each vertex normal is the normalized sum of the normals of the triangles that use it.
+        public void RecalculateNormals()
+        {
+            var sums = new Vector3[vertices_.Length];
+            for (int s = 0; s < subMeshes.Count; s++)
+            {
+                if (topologies[s] != MeshTopology.Triangles) continue;
+                int[] t = subMeshes[s];
+                for (int i = 0; i + 2 < t.Length; i += 3)
+                {
+                    Vector3 n = Vector3.Cross(vertices_[t[i + 1]] - vertices_[t[i]], vertices_[t[i + 2]] - vertices_[t[i]]);
+                    sums[t[i]] += n; sums[t[i + 1]] += n; sums[t[i + 2]] += n;
+                }
+            }
+            for (int i = 0; i < sums.Length; i++) sums[i] = sums[i].normalized;
+            normals_ = sums;
+        }
+
+        // Tangents along each triangle's u direction, when there are uvs.
+        public void RecalculateTangents()
+        {
+            var result = new Vector4[vertices_.Length];
+            if (uv_.Length == vertices_.Length)
+            {
+                int[] t = triangles;
+                for (int i = 0; i + 2 < t.Length; i += 3)
+                {
+                    Vector3 e1 = vertices_[t[i + 1]] - vertices_[t[i]], e2 = vertices_[t[i + 2]] - vertices_[t[i]];
+                    Vector2 d1 = uv_[t[i + 1]] - uv_[t[i]], d2 = uv_[t[i + 2]] - uv_[t[i]];
+                    float det = d1.x * d2.y - d2.x * d1.y;
+                    if (Mathf.Approximately(det, 0f)) continue;
+                    Vector3 tangent = (e1 * d2.y - e2 * d1.y) / det;
+                    for (int k = 0; k < 3; k++) result[t[i + k]] += new Vector4(tangent.x, tangent.y, tangent.z, 0f);
+                }
+            }
+            for (int i = 0; i < result.Length; i++)
+            {
+                Vector3 tangent = new Vector3(result[i].x, result[i].y, result[i].z).normalized;
+                result[i] = new Vector4(tangent.x, tangent.y, tangent.z, 1f);
+            }
+            tangents_ = result;
+        }
+
+        public int GetBlendShapeIndex(string blendShapeName) => blendShapeNames.IndexOf(blendShapeName);
+        public string GetBlendShapeName(int shapeIndex) => blendShapeNames[shapeIndex];
+        public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
+        {
+            if (!blendShapeNames.Contains(shapeName)) blendShapeNames = new List<string>(blendShapeNames) { shapeName };
+        }
+        public void ClearBlendShapes() { blendShapeNames = new List<string>(); }
+
+        public bool HasVertexAttribute(VertexAttribute attribute) => attribute switch
+        {
+            VertexAttribute.Position => vertices_.Length > 0,
+            VertexAttribute.Normal => normals_.Length > 0,
+            VertexAttribute.Tangent => tangents_.Length > 0,
+            VertexAttribute.Color => colors_.Length > 0,
+            VertexAttribute.TexCoord0 => uv_.Length > 0,
+            VertexAttribute.TexCoord1 => uv2_.Length > 0,
+            VertexAttribute.TexCoord2 => uv3_.Length > 0,
+            VertexAttribute.TexCoord3 => uv4_.Length > 0,
+            VertexAttribute.BlendWeight or VertexAttribute.BlendIndices => boneWeights_.Length > 0,
+            _ => false,
+        };
+
+        public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attribute) =>
+            attribute == VertexAttribute.Color ? VertexAttributeFormat.UNorm8 : VertexAttributeFormat.Float32;
+
+        public int GetVertexAttributeDimension(VertexAttribute attribute) => attribute switch
+        {
+            VertexAttribute.Tangent or VertexAttribute.Color or VertexAttribute.BlendWeight or VertexAttribute.BlendIndices => 4,
+            VertexAttribute.TexCoord0 or VertexAttribute.TexCoord1 or VertexAttribute.TexCoord2 or VertexAttribute.TexCoord3 => 2,
+            _ => 3,
+        };
+
+        internal void CopyFrom(Mesh source)
+        {
+            vertices_ = (Vector3[])source.vertices_.Clone(); normals_ = (Vector3[])source.normals_.Clone();
+            tangents_ = (Vector4[])source.tangents_.Clone(); colors_ = (Color[])source.colors_.Clone();
+            uv_ = (Vector2[])source.uv_.Clone(); uv2_ = (Vector2[])source.uv2_.Clone(); uv3_ = (Vector2[])source.uv3_.Clone(); uv4_ = (Vector2[])source.uv4_.Clone();
+            boneWeights_ = (BoneWeight[])source.boneWeights_.Clone(); bindposes_ = (Matrix4x4[])source.bindposes_.Clone();
+            subMeshes = source.subMeshes.ConvertAll(indices => (int[])indices.Clone());
+            topologies = new List<MeshTopology>(source.topologies);
+            blendShapeNames = new List<string>(source.blendShapeNames);
+            bounds = source.bounds; indexFormat = source.indexFormat;
+        }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
+    public enum VertexAttribute { Position = 0, Normal = 1, Tangent = 2, Color = 3, TexCoord0 = 4, TexCoord1 = 5, TexCoord2 = 6, TexCoord3 = 7, BlendWeight = 12, BlendIndices = 13 }
+    public enum VertexAttributeFormat { Float32 = 0, Float16 = 1, UNorm8 = 2, SNorm8 = 3, UNorm16 = 4, SNorm16 = 5, UInt8 = 6, SInt8 = 7, UInt16 = 8, SInt16 = 9, UInt32 = 10, SInt32 = 11 }
+}

@@ -1,0 +1,57 @@
+using DradeRa.Audio;
+using UnityEngine;
+using Xunit;
+
+namespace DradeRa.Tests.World
+{
+    [Collection("Engine")]
+    public class MusicTests : WorldEngine
+    {
+        [Fact]
+        public void TheStartInstallsMusicAndSeaAmbienceAndTheMusicFollowsAZoneRequest()
+        {
+            global::Player.Program.Boot();
+            PlayerLoopRunner.Step(2);
+            AdaptiveMusicController music = AdaptiveMusicController.Active;
+            Assert.NotNull(music);
+            Assert.NotNull(SeaAmbienceController.Active);
+            Assert.Equal(FantasyMusicState.Exploration, music.CurrentState);
+
+            var zoneObject = new GameObject("Haven music zone");
+            zoneObject.AddComponent<BoxCollider>();
+            MusicStateZone zone = zoneObject.AddComponent<MusicStateZone>();
+            music.RequestState(zone, FantasyMusicState.Haven, 10);
+            Assert.Equal(FantasyMusicState.Haven, music.CurrentState);
+
+            // A disabled zone gives its request back.
+            zone.enabled = false;
+            Assert.Equal(FantasyMusicState.Exploration, music.CurrentState);
+        }
+
+        [Fact]
+        public void TheHighestPriorityRequestWinsAndAnEqualOneDoesNotDisplaceIt()
+        {
+            var music = new GameObject("Music").AddComponent<AdaptiveMusicController>();
+            var first = new GameObject("First");
+            var second = new GameObject("Second");
+            var third = new GameObject("Third");
+            music.RequestState(first, FantasyMusicState.Cave, 5);
+            music.RequestState(second, FantasyMusicState.Night, 5);
+            Assert.Equal(FantasyMusicState.Cave, music.CurrentState);
+            music.RequestState(third, FantasyMusicState.Flight, 6);
+            Assert.Equal(FantasyMusicState.Flight, music.CurrentState);
+            music.ReleaseState(third);
+            Assert.Equal(FantasyMusicState.Cave, music.CurrentState);
+        }
+
+        [Fact]
+        public void ASecondControllerDestroysItselfAndTheFirstStaysActive()
+        {
+            var first = new GameObject("Music").AddComponent<AdaptiveMusicController>();
+            var second = new GameObject("Music again").AddComponent<AdaptiveMusicController>();
+            PlayerLoopRunner.Step(1);
+            Assert.Same(first, AdaptiveMusicController.Active);
+            Assert.True(second == null);
+        }
+    }
+}
