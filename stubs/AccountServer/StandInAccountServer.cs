@@ -210,7 +210,7 @@ namespace AccountServer
                 StandInAccountServer.Device owner = server.CreateAccount(accountName);
                 Console.WriteLine("Owner device for '" + owner.accountName + "': accountId=" + owner.accountId + " token=" + owner.token);
             }
-            using var stop = new ManualResetEventSlim();
+            var stop = new ManualResetEventSlim();
             Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
             AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.Set();
             stop.Wait();

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using Encounters;
-using DradeRa.IslandExpeditions.Contracts;
 using UnityEngine;
 using UnityEngine.InputSystem;
 namespace DradeRa.Community {

@@ -1,5 +1,4 @@
 using System;
-using DradeRa.IslandExpeditions.Contracts;
 using UnityEngine;
 
 namespace DradeRa.Community

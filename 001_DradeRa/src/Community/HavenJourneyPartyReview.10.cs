@@ -25,7 +25,7 @@ namespace DradeRa.Community
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Bootstrap()
         {
-            var args = Environment.GetCommandLineArgs();
+            var args = System.Environment.GetCommandLineArgs();
             int index = Array.IndexOf(args, Flag);
             if (index < 0) return;
             if (index + 1 >= args.Length) throw new ArgumentException("Journey party review output required.");
@@ -52,7 +52,7 @@ namespace DradeRa.Community
                 // The source session ended before the save could identify the
                 // character. Replace that historical unknown with actual prior
                 // community/activity evidence.
-                DradeRaSave.MarkCanonicalActivity(CanonicalCommunityActivity.Fishing);
+                DradeRaSave.MarkCanonicalActivity(10);
             }
             if (args.Contains("-havenAssignedCampEnvelopesOnly"))
             {
@@ -142,7 +142,7 @@ namespace DradeRa.Community
             // learned return milestone has been reached-including the same
             // boundary over a lost-progress landbridge retry. A real player
             // closes the identical tested modal.
-            if (!Environment.GetCommandLineArgs().Contains("-havenPhysicalCampJourneyOnly")
+            if (!System.Environment.GetCommandLineArgs().Contains("-havenPhysicalCampJourneyOnly")
                 || !DradeRa.Missions.MissionTimelineController.IsModalOpen
                 || !DradeRa.Missions.MissionTimelineController.IsComplete("haven-first-night-away"))
                 return;
@@ -155,7 +155,7 @@ namespace DradeRa.Community
             // Keeps the unattended run ticking when the window loses focus.
             Application.runInBackground = true;
             Directory.CreateDirectory(output);
-            var args = Environment.GetCommandLineArgs();
+            var args = System.Environment.GetCommandLineArgs();
             // This path leaves Start without the stack runner, without writing a report, and
             // without calling Quit from this method.
             if (args.Contains("-havenManualControlReview"))
@@ -294,74 +294,74 @@ namespace DradeRa.Community
             Require(party && party.OwnsCurrentSave && !HavenJourneyPartyController.HasActiveStory(), "older completed save has a canonical leisure party owner");
             // Each scenario flag returns early. When several flags are present, the first match in
             // this order wins.
-            if (Environment.GetCommandLineArgs().Contains("-havenPoweredFlightOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-havenPoweredFlightOnly"))
             {
                 yield return VerifyPoweredFlight();
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains("-havenDawnBreakfastOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-havenDawnBreakfastOnly"))
             {
                 yield return VerifyDawnBreakfast();
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains("-havenSavedPartyBusyOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-havenSavedPartyBusyOnly"))
             {
                 yield return VerifySavedBusyParty();
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains("-havenPondLayersOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-havenPondLayersOnly"))
             {
                 yield return InspectPondLayers();
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains("-havenSouthernPondsOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-havenSouthernPondsOnly"))
             {
                 yield return VerifySouthernPonds();
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains("-havenShelterCameraOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-havenShelterCameraOnly"))
             {
                 yield return VerifyShelterCameras(null);
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains("-havenShelterCameraEdgesOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-havenShelterCameraEdgesOnly"))
             {
                 yield return VerifyShelterCameras(new[] { "Haven Rain Pavilion", "Moon and Wave Tipi", "Whispering Timber Cabin", "Pinewatch Communal Camp" });
                 yield return VerifyShelterCameraEdges();
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains("-havenCommunalCampCameraOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-havenCommunalCampCameraOnly"))
             {
                 yield return VerifyShelterCameras(new[] { "Pinewatch Communal Camp" });
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains("-havenCommunalCampEnvelopeOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-havenCommunalCampEnvelopeOnly"))
             {
                 yield return VerifyCommunalCampEnvelope();
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains("-havenCampConstructionOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-havenCampConstructionOnly"))
             {
                 yield return VerifyCampConstruction();
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains("-havenAwayRestServiceOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-havenAwayRestServiceOnly"))
             {
                 yield return VerifyAwayRestService();
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains("-havenCampComfortOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-havenCampComfortOnly"))
             {
                 yield return VerifyCampComfort();
                 yield return VerifyOvernightVisit();
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains("-havenOvernightVisitOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-havenOvernightVisitOnly"))
             {
                 yield return VerifyOvernightVisit();
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains("-havenStrandedReinviteOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-havenStrandedReinviteOnly"))
             {
                 yield return VerifyStrandedReinvite();
                 yield break;
@@ -374,7 +374,7 @@ namespace DradeRa.Community
             var fern = residents.Single(r => r.Identity.DisplayName == "Fern");
             // The flags from here on run after residents are found. Those after the three
             // invitations below also start from a full party.
-            if (Environment.GetCommandLineArgs().Contains("-havenJourneyNaturalReturnOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-havenJourneyNaturalReturnOnly"))
             {
                 Require(gale.TrySelectFromHud() && tide.TrySelectFromHud(), "natural-return diagnosis invites its teacher through the HUD API");
                 yield return CaptureCompanionPanel();
@@ -383,27 +383,27 @@ namespace DradeRa.Community
             }
             Require(gale.TrySelectFromHud() && rosie.TrySelectFromHud() && tide.TrySelectFromHud(), "existing HUD selection invites three distinct companions");
             Require(new[] { gale, rosie, tide }.All(r => r.State == DragonetteRecoveryState.ResidentFollowing), "new invitations retain all three resident followers");
-            if (Environment.GetCommandLineArgs().Contains("-havenFishingMealPartyOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-havenFishingMealPartyOnly"))
             {
                 yield return VerifyFishingMealParty(residents, party);
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains("-havenPavilionGatheringOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-havenPavilionGatheringOnly"))
             {
                 yield return VerifyPavilionGathering();
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains("-havenJourneyCrossingOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-havenJourneyCrossingOnly"))
             {
                 yield return VerifyCulvertCrossing(gale, rosie, tide);
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains("-havenJourneyCampOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-havenJourneyCampOnly"))
             {
                 yield return VerifyAuthoredCamp();
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains("-havenJourneyFormationOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-havenJourneyFormationOnly"))
             {
                 yield return VerifyFormationMovement();
                 yield break;

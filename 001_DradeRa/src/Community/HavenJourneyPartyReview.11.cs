@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace DradeRa.Community
 {
-#if UNITY_EDITOR
+#if UNITY_EDITOR || DEVELOPMENT_BUILD
     public sealed partial class HavenJourneyPartyReview : MonoBehaviour
     {
         IEnumerator VerifySavedBusyParty()

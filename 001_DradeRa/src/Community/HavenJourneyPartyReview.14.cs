@@ -13,7 +13,7 @@ namespace DradeRa.Community
 {
     public sealed partial class HavenJourneyPartyReview : MonoBehaviour
     {
-        private IEnumerator Start()
+        private IEnumerator VerifyOvernightVisit()
         {
             // The first-camp memory is snapshotted before any travel, so the first night can later
             // prove nothing was written before homecoming.
@@ -219,7 +219,7 @@ namespace DradeRa.Community
                     if (System.Environment.GetCommandLineArgs().Contains("-havenCampRampProbeOnly"))
                     {
                         Vector3 rampFoot = campRoot.Find("Ramp foot").position;
-                        Move(player.transform, GroundPoint(rampFoot - Vector3.forward * 5f));
+                        Move(player.transform, Sit(rampFoot - Vector3.forward * 5f));
                         Quaternion facing = Quaternion.LookRotation(
                             campRoot.Find("Camp entry").position - rampFoot);
                         player.transform.rotation = Quaternion.Euler(0f, facing.eulerAngles.y, 0f);
@@ -231,7 +231,7 @@ namespace DradeRa.Community
                         // and +2.
                         for (int index = 0; index < friends.Length; index++)
                             Move(friends[index].transform,
-                                 GroundPoint(rampFoot - Vector3.forward * (5f + index * 2f) +
+                                 Sit(rampFoot - Vector3.forward * (5f + index * 2f) +
                                              Vector3.right * ((index - 1) * 2f)));
                         yield return new WaitForSeconds(2f);
                     }
@@ -546,7 +546,7 @@ namespace DradeRa.Community
 
                         // The departure counter must change, proving a departure actually
                         // completed rather than only the active flag clearing.
-                        int completedDeparturesBeforeFinal = readyCompany.CompletedCampDepartures;
+                        uint completedDeparturesBeforeFinal = readyCompany.CompletedCampDepartures;
                         HavenCampVisitStage stageBeforeDeparture = visit.State.Stage;
                         readyCompany.EndCampActivity(true);
                         float departureDeadlineActual = Time.time + 180f;

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace DradeRa.Community
 {
-    public sealed class HavenJourneyPartyReview : MonoBehaviour
+    public sealed partial class HavenJourneyPartyReview : MonoBehaviour
     {
         private System.Collections.IEnumerator Review()
         {
@@ -12,7 +12,7 @@ namespace DradeRa.Community
             // re-enter Fail.
             Application.logMessageReceived += Fail;
             ResetEssentialFriendships();
-            PlayerPrefs.DeleteKey(HavenJourneyPartyState.Key);
+            PlayerPrefs.DeleteKey(DradeRaSave.HavenJourneyPartyStateKey);
             var sceneSearch = FindFirstObjectByType<SeedCrafting.SeedCraftingIsland>();
             // The review runs on a copy of the first island found, not on the island itself.
             var scene = Instantiate(sceneSearch.gameObject).GetComponent<SeedCrafting.SeedCraftingIsland>();

@@ -162,7 +162,7 @@ namespace DradeRa.Community
         private void VerifyCommunityActivityReceipt(HavenCommunityTradition kind,
             HavenMemoryKind memory, int day, int company, int count)
         {
-            if (!Environment.GetCommandLineArgs()
+            if (!System.Environment.GetCommandLineArgs()
                 .Contains("-havenCommunityActivityReceipts")) return;
             Require(HavenOccasionsState.TryRead(
                         DradeRaSave.LoadHavenOccasionsState(), out var state),

@@ -43,7 +43,7 @@ namespace DradeRa.Community
                 : new[] { bridgeEndA, bridgeEndB, bank, terminal, mouth, shore, rampFoot, campEntry };
             // Probe mode replaces the route with the ramp foot and camp entry only. The swim
             // requirement is also skipped, because that route has no water.
-            var rampProbe = Environment.GetCommandLineArgs().Contains("-havenCampRampProbeOnly");
+            var rampProbe = System.Environment.GetCommandLineArgs().Contains("-havenCampRampProbeOnly");
             if (rampProbe) outward = new[] { rampFoot, campEntry };
             var followers = friends.Select(f => f.GetComponent<FollowMyLeader>()).ToArray();
             // Each follower's teleport-recovery timestamp is snapshotted here. Any later change

@@ -6,6 +6,7 @@ using System.Reflection;
 using AbstractOcclusion.WebGpuWater;
 using DradeRa.CharacterReview;
 using DradeRa.Creatures.Dragonettes;
+using DradeRa.Environments;
 using DradeRa.Habitats;
 using DradeRa.Missions;
 using DradeRa.Water;

@@ -395,7 +395,7 @@ namespace DradeRa.Community
             hud.SetCalendarOpen(false);
             // With this switch the outing runs to a finished meal and the review stops; otherwise
             // the unfinished outing is cancelled.
-            if (Environment.GetCommandLineArgs().Contains("-havenDawnBreakfastMealOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-havenDawnBreakfastMealOnly"))
             {
                 yield return FinishRealDawnBreakfast(visit, party, clock, player, friends, legacy);
                 yield break;

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using DradeRa.Creatures.Dragonettes;
-using DradeRa.Dragons;
-using DradeRa.Player;
 using DradeRa.UI;
 
 namespace DradeRa.Community

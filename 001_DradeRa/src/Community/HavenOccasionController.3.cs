@@ -6,7 +6,6 @@ using DradeRa.Weather;
 using DradeRa.Water;
 using DradeRa.Atmosphere;
 using DradeRa.Community;
-using DradeRa.Story;
 using DradeRa.Creatures.Dragonettes;
 
 namespace DradeRa.Community

@@ -126,7 +126,7 @@ namespace DradeRa.Community
             {
                 // Real Midnight geometry supplies the event's dry footing. The
                 // observable supper itself remains the normal household service.
-                Vector3 supperFooting;
+                Vector3 supperFooting = default;
                 Require(HavenHouseholdMealService.DiningAnchor &&
                         glimmer.TryGetActivityGround(HavenHouseholdMealService.DiningAnchor.position +
                             Vector3.forward * 4f, out supperFooting, .35f),

@@ -318,7 +318,7 @@ namespace DradeRa.Community
         /// present, and checks that flying alone earns nothing. Flying with the player must record
         /// the second birthday once and survive a reload.
         /// </summary>
-        private IEnumerator RunNextBirthdayFlight(HavenOccasionController owner, HavenJourneyPartyController party,
+        private IEnumerator RunBirthdayViewpoint(HavenOccasionController owner, HavenJourneyPartyController party,
             Atmosphere.FantasyDayNightController clock, Transform player, HavenFriend[] guests)
         {
             int firstYear = owner.State.Workshop.FirstBirthdayYear;
@@ -401,7 +401,7 @@ namespace DradeRa.Community
 
             // The command-line flag picks real following. Otherwise the player is placed 2 to
             // Gale's right every frame.
-            bool physical = Environment.GetCommandLineArgs()
+            bool physical = System.Environment.GetCommandLineArgs()
                 .Contains("-havenPhysicalBirthdayFlight");
             if (physical)
                 yield return FollowBirthdayFlightPhysically(movement, gale.transform, owner,

@@ -12,7 +12,7 @@ namespace DradeRa.Community
     {
         private IEnumerator RunCloudfernFoundation()
         {
-            string[] arguments = Environment.GetCommandLineArgs();
+            string[] arguments = System.Environment.GetCommandLineArgs();
             if (!Application.isEditor)
             {
                 if (SceneManager.GetActiveScene().name != "CartoonDargonVerySmall")
@@ -52,28 +52,28 @@ namespace DradeRa.Community
                 yield return RunCloudfernV46InstalledViews();
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains("-cloudfernViewsOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-cloudfernViewsOnly"))
             {
                 yield return RunCloudfernViews();
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains(CloudfernWelcomeFlag))
+            if (System.Environment.GetCommandLineArgs().Contains(CloudfernWelcomeFlag))
             {
                 yield return RunCloudfernWelcome();
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains(CloudfernHomeFlag))
+            if (System.Environment.GetCommandLineArgs().Contains(CloudfernHomeFlag))
             {
                 yield return RunCloudfernHomeMission();
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains(CloudfernPerchFlag))
+            if (System.Environment.GetCommandLineArgs().Contains(CloudfernPerchFlag))
             {
                 yield return RunCloudfernPerchMission();
                 yield break;
             }
-            if (Environment.GetCommandLineArgs().Contains("-cloudfernGuideCourseOnly") ||
-                Environment.GetCommandLineArgs().Contains("-cloudfernGuideMissionOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-cloudfernGuideCourseOnly") ||
+                System.Environment.GetCommandLineArgs().Contains("-cloudfernGuideMissionOnly"))
             {
                 yield return RunCloudfernGuideCourse();
                 yield break;
@@ -290,7 +290,7 @@ namespace DradeRa.Community
                 "actualPlayerAndGale=True samples=" + samples +
                 " capacity=" + capacity +
                 " energySpeedRigOverride=False nativeManualAcceptance=False");
-            if (Environment.GetCommandLineArgs().Contains("-cloudfernLoopMissionOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-cloudfernLoopMissionOnly"))
                 yield return RunCloudfernLoopMission(
                     player, motion, friends, followers, driver);
         }
@@ -357,7 +357,7 @@ namespace DradeRa.Community
             var flight = gale.GetComponent<HavenGaleThankYouFlight>();
             if (flight == null)
                 flight = gale.gameObject.AddComponent<HavenGaleThankYouFlight>();
-            if (Environment.GetCommandLineArgs().Contains("-cloudfernGuideMissionOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-cloudfernGuideMissionOnly"))
             {
                 yield return RunCloudfernGuideMission(owner, player, gale.transform,
                     flight, points);

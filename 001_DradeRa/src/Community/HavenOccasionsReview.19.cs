@@ -184,7 +184,7 @@ namespace DradeRa.Community
                 throw new InvalidOperationException("Prior01-08 fixture must seed no mission09 progress");
             // Only with the practice flag on the command line are the return and ribbon receipts
             // added. Fields absent from either JSON keep the values from Create.
-            if (Enumerable.Contains(Environment.GetCommandLineArgs(), CloudfernHomePracticeFlag))
+            if (Enumerable.Contains(System.Environment.GetCommandLineArgs(), CloudfernHomePracticeFlag))
                 JsonUtility.FromJsonOverwrite(
                     "{\"homeReturned\":true,\"homeReturnDay\":39,\"homeReturnCompany\":3,"
                     + "\"homeReturnSamples\":100,\"homeReturnMetres\":1200,\"homeReturnSeconds\":20,"
@@ -526,7 +526,7 @@ namespace DradeRa.Community
             // IndexOf returns -1 when the flag is absent, so this logs whether the arrival-only
             // flag was passed.
             Debug.Log("CLOUDFERN_INVITATION_PROOF priorFamilyFixture=True priorGaleLessonsFixture="
-                + (Array.IndexOf(Environment.GetCommandLineArgs(), "-cloudfernArrivalOnly") >= 0)
+                + (Array.IndexOf(System.Environment.GetCommandLineArgs(), "-cloudfernArrivalOnly") >= 0)
                 + " cloudfernReceiptSeed=False actualJournalHudHorizonGuideSave=True remainingNine=False manualInput=False");
         }
 

@@ -121,7 +121,7 @@ namespace DradeRa.Community
             Require(!expedition.TryInteract(), "completed sheltered rest cannot duplicate progress");
             Debug.Log("CLOUDFERN_REST_MISSION_PROOF actualGuideCrossingAndRest=True actualPlayerAndGale=True groundedSamples=" + samples + " swayDegrees=" + largestSway + " relocationAfterInitialSetup=False movementOverride=False forces=False cueCapture=SecondaryRender");
 
-            if (Environment.GetCommandLineArgs().Contains("-cloudfernGlideMissionOnly"))
+            if (System.Environment.GetCommandLineArgs().Contains("-cloudfernGlideMissionOnly"))
             {
                 yield return RunCloudfernGlideMission(player, motion, friends, followers, driver);
             }
@@ -227,8 +227,8 @@ namespace DradeRa.Community
             foreach (MonoBehaviour behaviour in Camera.main.GetComponents<MonoBehaviour>())
                 if (!(behaviour is UniversalAdditionalCameraData)) behaviour.enabled = false;
             CloudfernReviewRoutes profile = JsonUtility.FromJson<CloudfernReviewRoutes>(Resources.Load<TextAsset>("CloudfernReturnRoutes").text);
-            bool crossingMission = Environment.GetCommandLineArgs().Contains("-cloudfernCrossingMissionOnly");
-            bool crossingOnly = crossingMission || Environment.GetCommandLineArgs().Contains("-cloudfernCrossingOnly");
+            bool crossingMission = System.Environment.GetCommandLineArgs().Contains("-cloudfernCrossingMissionOnly");
+            bool crossingOnly = crossingMission || System.Environment.GetCommandLineArgs().Contains("-cloudfernCrossingOnly");
             // The full run chains every route in file order. Crossing-only runs replace it with
             // the fallen trunk crossing alone.
             Vector3[] route = profile.routes.SelectMany(r => r.points).Select(p => anchor + p).ToArray();

@@ -15,7 +15,7 @@ namespace DradeRa.Community
     /// </summary>
     public sealed partial class HavenOccasionsReview : MonoBehaviour
     {
-        private IEnumerator ReviewGaleThankYouFlight(WowDragonController movement, Transform gale, Vector3 landing, HavenOccasionController owner)
+        private IEnumerator FollowBirthdayFlightPhysically(WowDragonController movement, Transform gale, HavenOccasionController owner, Vector3 landing)
         {
             // The controller's private update steps are invoked by hand once per fixed step, so
             // flight runs through its own physics rather than positions being set.
@@ -252,7 +252,7 @@ namespace DradeRa.Community
                 + " actualPhysicsAndWater=True shippingOceanOwner=True meanAndCurrentDepth=True globallyAlignedGrid=True clearanceMetres=2.3 depthMinimum=.55");
         }
 
-        private IEnumerator PreparePicnicGuests(params HavenFriend[] invited)
+        private IEnumerator PreparePicnicCompany(params HavenFriend[] invited)
         {
             // With no arguments, the three default guests are invited.
             if (invited.Length == 0)

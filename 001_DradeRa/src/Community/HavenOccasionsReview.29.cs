@@ -10,7 +10,7 @@ namespace DradeRa.Community
 {
     public sealed partial class HavenOccasionsReview : MonoBehaviour
     {
-        IEnumerator LagoonReefReview()
+        IEnumerator ReviewLagoonveilReefs()
         {
             GameObject root = GameObject.Find("Lagoon reef habitats");
             Require(root != null, "actual streamed island contains reef habitats");

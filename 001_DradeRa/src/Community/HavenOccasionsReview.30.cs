@@ -21,7 +21,7 @@ namespace DradeRa.Community
         /// learner's bit in it must be clear. With lessonOnly the run ends once the lesson is
         /// earned, before any capture or travel.
         /// </summary>
-        IEnumerator BamboohushV23VerticalSlice(int priorLessons, HavenFriend learner, bool lessonOnly)
+        IEnumerator RunBamboohushVoyage(HavenFriend learner, bool lessonOnly, int priorLessons)
         {
             var load = SceneManager.LoadSceneAsync("CartoonDargonVerySmall");
             yield return load;

@@ -15,7 +15,7 @@ namespace DradeRa.Community
 {
     public sealed partial class HavenOccasionsReview : MonoBehaviour
     {
-        IEnumerator Start()
+        IEnumerator RunCloudfernViews()
         {
             Scene island = SceneManager.GetActiveScene();
             if (island.name != "CartoonDargonVerySmall")

@@ -13,7 +13,7 @@ namespace DradeRa.Community
 {
     public sealed partial class HavenOccasionsReview : MonoBehaviour
     {
-        private IEnumerator Run()
+        private IEnumerator RunCloudfernWelcome()
         {
             // A realtime wait elapses even when the game clock is paused.
             yield return new WaitForSecondsRealtime(3f);

@@ -18,7 +18,7 @@ namespace DradeRa.Community
         /// Flags are checked in this fixed order and the first match wins, so a run given several
         /// flags runs only the earliest one. With no flag, the full cave voyage below runs.
         /// </summary>
-        private IEnumerator RunLagoonveilReview()
+        private IEnumerator RunLagoonveilCave()
         {
             string[] args = System.Environment.GetCommandLineArgs();
             if (args.Contains("-lagoonveilHavenVoyageOnly"))

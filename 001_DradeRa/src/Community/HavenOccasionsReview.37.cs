@@ -71,7 +71,7 @@ namespace DradeRa.Community
             // PrepareConversationFriend is handed the player transform, so the player is put back
             // on the exact offshore point afterwards.
             Move(voyagePlayer, offshore);
-            bool loadGlimmer = Environment.GetCommandLineArgs().Any(a =>
+            bool loadGlimmer = System.Environment.GetCommandLineArgs().Any(a =>
                 a == "-lagoonveilFirstEightMissionsOnly" ||
                 a == "-lagoonveilAllTenMissionsOnly" ||
                 a == "-lagoonveilLandingPartyOnly");
@@ -165,7 +165,7 @@ namespace DradeRa.Community
                 // The result is typed as object, so the == checks below compare reference
                 // identity: the journal must keep the very same route instance.
                 var priorRoute = typeof(LagoonveilExpedition).GetField("route", Private).GetValue(expedition);
-                if (Environment.GetCommandLineArgs().Contains("-lagoonveilSaveContextOnly"))
+                if (System.Environment.GetCommandLineArgs().Contains("-lagoonveilSaveContextOnly"))
                 {
                     yield return VerifyLagoonveilSaveContext(haven, expedition, tide, priorRoute);
                     // Save-context mode ends the whole walk after its verification.

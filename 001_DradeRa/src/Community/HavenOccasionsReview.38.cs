@@ -31,7 +31,7 @@ namespace DradeRa.Community
                     // MoveNext calls fall to default and return false.
                     case 0:
                         hdu = -1;
-                        hdx = new HavenOccasionsReview.pu();
+                        hdx = new HavenOccasionsReview.CommunityFriendJournal();
                         // The shore-only scope starts with no receipts, so the eight-receipt
                         // precondition and the company dismissal apply only to the full run.
                         if (!shoreOnly)
@@ -83,7 +83,7 @@ namespace DradeRa.Community
                         // negative offsets go left.
                         Vector3 side = Vector3.Cross(Vector3.up, hea);
                         hdw.voyageFriends = new[] { HavenFriend.Tide, HavenFriend.Violet }
-                            .Select(hdx.foy).ToArray();
+                            .Select(hdx.RecoveryOf).ToArray();
                         for (int index = 0; index < hdw.voyageFriends.Length; index++)
                         {
                             DragonetteRecoveryController companion = hdw.voyageFriends[index];
@@ -170,12 +170,12 @@ namespace DradeRa.Community
                         // After the route, the player steps 2.5 m back from the start point, away
                         // from the first shore turn.
                         hdv = hdw.TravelBamboohushLeg(new[] { hdz - hea * 2.5f },
-                            "nook landward standing clearance", .25f, hdx.foz);
+                            "nook landward standing clearance", .25f, hdx.HideJournalAfterNinthMission);
                         hdu = 6;
                         return true;
                     case 6:
                         hdu = -1;
-                        hdv = hdw.RegroupBamboohushVoyage(hdx.foz);
+                        hdv = hdw.RegroupBamboohushVoyage(hdx.HideJournalAfterNinthMission);
                         hdu = 7;
                         return true;
                     case 7:
@@ -285,7 +285,7 @@ namespace DradeRa.Community
                 // end throws.
                 shorePath = shorePath.Append(route.points[^1]).ToArray();
                 hdv = hdw.TravelBamboohushLeg(shorePath, "nook authored supported guidance",
-                    .3f, hdx.foz);
+                    .3f, hdx.HideJournalAfterNinthMission);
                 hdu = 5;
                 return true;
             }
@@ -297,7 +297,7 @@ namespace DradeRa.Community
                 if (hdx.expedition.State.CompletedCount < 9
                     && Time.realtimeSinceStartup < heb)
                 {
-                    hdx.foz();
+                    hdx.HideJournalAfterNinthMission();
                     hdw.TickBamboohushVoyage(hdw.voyagePlayer.position, 0f, 0f);
                     hdv = hdw.MountainPhysicsFrame();
                     hdu = 8;
@@ -333,7 +333,7 @@ namespace DradeRa.Community
             private int state;
             private object current;
             public HavenOccasionsReview hef;
-            private HavenOccasionsReview.pw scope;
+            private HavenOccasionsReview.LiveMissionFlow scope;
             private LagoonveilSites sites;
             private float deadline;
             private LagoonveilSites.Route route;
@@ -349,8 +349,8 @@ namespace DradeRa.Community
                         return false;
                     case 0:
                         state = -1;
-                        scope = new HavenOccasionsReview.pw();
-                        scope.fpb = hef;
+                        scope = new HavenOccasionsReview.LiveMissionFlow();
+                        scope.review = hef;
                         scope.owner = LagoonveilExpedition.Active;
                         scope.timeline = UnityEngine.Object.FindFirstObjectByType<MissionTimelineController>();
                         sites = Resources.Load<LagoonveilSites>("LagoonveilSites");
@@ -358,7 +358,7 @@ namespace DradeRa.Community
                         hef.Require(scope.owner.State.CompletedCount == 6
                                     && hef.voyageFriends.Length == 2,
                             "travellers' reading continues with Tide and Glimmer after six earned experiences");
-                        current = scope.fpd(6);
+                        current = scope.AcceptLiveMission(6);
                         state = 1;
                         return true;
                     case 1:
@@ -382,7 +382,7 @@ namespace DradeRa.Community
                             "the actual dry party begins the supported return loop");
                         // Travel starts at the second route point.
                         current = hef.TravelBamboohushLeg(route.points.Skip(1).ToArray(),
-                            "Lagoonveil shared return loop", .4f, scope.fpc);
+                            "Lagoonveil shared return loop", .4f, scope.HideJournalAfterSixthMission);
                         state = 4;
                         return true;
                     case 4:
@@ -395,12 +395,12 @@ namespace DradeRa.Community
                         current = hef.TravelBamboohushLeg(new[]
                         {
                             route.points[^1] + direction * 2f
-                        }, "Lagoonveil return landing clearance", .25f, scope.fpc);
+                        }, "Lagoonveil return landing clearance", .25f, scope.HideJournalAfterSixthMission);
                         state = 5;
                         return true;
                     case 5:
                         state = -1;
-                        current = hef.RegroupBamboohushVoyage(scope.fpc);
+                        current = hef.RegroupBamboohushVoyage(scope.HideJournalAfterSixthMission);
                         state = 6;
                         return true;
                     case 6:
@@ -430,7 +430,7 @@ namespace DradeRa.Community
                 // After the reading, both friends must be following the player again.
                 hef.Require(hef.voyageFriends.All(f => f.IsFollowingPlayer),
                     "shared reading returns both friends to ordinary following");
-                current = scope.fpd(7);
+                current = scope.AcceptLiveMission(7);
                 state = 3;
                 return true;
             }
@@ -440,7 +440,7 @@ namespace DradeRa.Community
                 if (scope.owner.State.CompletedCount < 8
                     && Time.realtimeSinceStartup < deadline)
                 {
-                    scope.fpc();
+                    scope.HideJournalAfterSixthMission();
                     hef.TickBamboohushVoyage(hef.voyagePlayer.position, 0f, 0f);
                     current = hef.MountainPhysicsFrame();
                     state = 7;

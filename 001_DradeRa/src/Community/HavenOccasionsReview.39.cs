@@ -14,7 +14,7 @@ namespace DradeRa.Community
 {
     public sealed partial class HavenOccasionsReview : MonoBehaviour
     {
-        IEnumerator ReviewMountainMarker()
+        IEnumerator RunMountainMarker()
         {
             yield return SceneManager.LoadSceneAsync("CartoonDargonVerySmall");
             // Real-time waits keep running even when a modal has set timeScale to 0.

@@ -11,7 +11,7 @@ namespace DradeRa.Community
     /// <summary>Isolated probe of the settled volcano-relationship account.</summary>
     public sealed partial class HavenOccasionsReview : MonoBehaviour
     {
-        private IEnumerator Scenario()
+        private IEnumerator RunVolcanoKeepsake()
         {
             // The load is single-mode, so the previous scene and its controllers are replaced.
             // Waits use real time because the time scale may be zero at this point.
@@ -322,9 +322,9 @@ namespace DradeRa.Community
         /// Drives the player through the points in order. Each point gets up to 300 seconds of
         /// scaled time to come within arrivalDistance on the horizontal plane.
         /// </summary>
-        private IEnumerator VoyageTo(
-            string phase,
+        private IEnumerator TravelBamboohushLeg(
             Vector3[] points,
+            string phase,
             float arrivalDistance,
             System.Action beforeTick = null)
         {

@@ -52,7 +52,7 @@ namespace DradeRa.Community
             }
             // The headwater views and the swim check run only when this command-line flag is
             // present.
-            if (Environment.GetCommandLineArgs().Contains("-bamboohushHeadwaterViews"))
+            if (System.Environment.GetCommandLineArgs().Contains("-bamboohushHeadwaterViews"))
             {
                 var flowPoses = new[]
                 {

@@ -31,7 +31,6 @@ namespace DradeRa.Community {
         private string[] mountainActorNames;
         private string mountainRelocation;
         private float mountainNextWalkingTrace;
-        private string output;
         private static string reviewSaveScope;
         private const string BamboohushFlag = "-bamboohushOnly";
         private DradeRa.Water.MarineAbsorptionRegion marineReviewRegion;

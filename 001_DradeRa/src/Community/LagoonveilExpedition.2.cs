@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using DradeRa.IslandExpeditions.Contracts;
 using DradeRa.Missions;
 using DradeRa.UI;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using DradeRa.Objectives;
 using UnityEngine;
 namespace DradeRa.Community
 {

@@ -15,7 +15,6 @@ namespace FishAlive
         [SerializeField, Min(0.1f)] private float wanderRadius = 1.2f;
 
         private Avoidance avoidance;
-        private MotionBendTracking bend;
         private bool hardLimits;
         private Vector3 limitMin;
         private Vector3 limitMax;
@@ -34,7 +33,6 @@ namespace FishAlive
         private void Awake()
         {
             avoidance = new Avoidance(bodyRadius, transform) { drawDebug = false };
-            bend = new MotionBendTracking();
             // Without an assigned target the fish follows the school's meander target beside it.
             if (target == null && transform.parent != null)
             {
@@ -57,25 +55,13 @@ namespace FishAlive
             if (hardLimits) goal = Clamp(goal);
             Vector3 desired = goal - transform.position;
             if (desired.sqrMagnitude < 0.0001f) desired = transform.forward;
-            if (avoidance.IsObstacleAhead(speed))
-            {
-                var (clear, way, _) = avoidance.FindAWay(speed);
-                avoidance.Avoiding = clear;
-                desired = way;
-            }
-            else
-            {
-                avoidance.Avoiding = false;
-            }
+            // With no clear way found, FindAWay turns the fish straight back.
+            if (avoidance.IsObstacleAhead(speed)) desired = avoidance.FindAWay(speed).Item2;
 
             Quaternion look = Quaternion.LookRotation(desired.normalized, Vector3.up);
             transform.rotation = Quaternion.Slerp(transform.rotation, look, Mathf.Clamp01(turnSpeed * dt));
-            Vector3 previous = transform.position;
-            Vector3 next = previous + transform.forward * (speed * dt);
-            if (hardLimits) next = Clamp(next);
-            transform.position = next;
-            Vector3 step = next - previous;
-            bend.Add(step.sqrMagnitude > 0f ? step.normalized : transform.forward, step.magnitude);
+            Vector3 next = transform.position + transform.forward * (speed * dt);
+            transform.position = hardLimits ? Clamp(next) : next;
         }
 
         private Vector3 Clamp(Vector3 point)

@@ -594,6 +594,7 @@ namespace DradeRa.Missions
         {
             if (instance == null || !instance.presentationReady || !IsFreshFirstMissionPending()) return;
             instance.StopAllCoroutines();
+            instance.firstMissionOfferAvailableAt = Time.unscaledTime;
             instance.OfferPendingMission();
         }
 

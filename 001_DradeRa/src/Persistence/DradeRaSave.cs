@@ -13,7 +13,7 @@ using UnityEngine;
 /// </summary>
 public static class DradeRaSave
 {
-    public const int SlotCount = 5;
+    const int SlotCount = 5;
     const string ActiveSlotKey = "DradeRa.SaveSlots.Active";
     const string SlotPrefix = "DradeRa.SaveSlotV2.";
     const string ContractPrefix = "DradeRa.ContractTest.";
@@ -41,14 +41,12 @@ public static class DradeRaSave
     /// <summary>What the menu shows for one slot.</summary>
     public sealed class SaveSlotInfo
     {
-        public int Index { get; }
         public string Name { get; }
         public bool Exists { get; }
         public int ResidentCount { get; }
 
-        public SaveSlotInfo(int index, string name, bool exists, int residentCount)
+        public SaveSlotInfo(string name, bool exists, int residentCount)
         {
-            Index = index;
             Name = name;
             Exists = exists;
             ResidentCount = residentCount;
@@ -123,7 +121,7 @@ public static class DradeRaSave
         int residents = 0;
         for (int i = 0; i < ResidentSlots; i++)
             if (SyncedPlayerPrefs.GetInt(SlotKey(slot, "Dragonette.Resident." + i), 0) == 1) residents++;
-        return new SaveSlotInfo(slot, name, exists, residents);
+        return new SaveSlotInfo(name, exists, residents);
     }
 
     /// <summary>The active slot (or the running contract test's scope) holds progress.</summary>
@@ -178,7 +176,7 @@ public static class DradeRaSave
 
     // ---------------------------------------------------------------- known progress
 
-    static IEnumerable<string> KnownIntKeys()
+    static IEnumerable<string> KnownKeys()
     {
         yield return "Fish.Raw";
         yield return "Fish.Cooked";
@@ -214,20 +212,6 @@ public static class DradeRaSave
         yield return "CabinCat.Stage";
         yield return "MoonlightRecovery.Stage";
         yield return "Mission.FirstFlight.WindRing";
-        for (int i = 0; i <= ResidentSlots; i++)
-        {
-            yield return "Dragonette.Hatched." + i;
-            yield return "Dragonette.Resident." + i;
-            yield return "Dragonette.ArrivalFeedCount." + i;
-            yield return "Dragonette.GrowthFeedCount." + i;
-            yield return "Dragonette.Hatchling." + i;
-            yield return "Dragonette.Stage." + i;
-            yield return "Dragonette.PendingWelcome." + i;
-        }
-    }
-
-    static IEnumerable<string> KnownOtherKeys()
-    {
         yield return "Fish.RawSpecies";
         yield return "Fish.CookedSpecies";
         yield return "Hearth.BoostUntilGameHour";
@@ -243,7 +227,18 @@ public static class DradeRaSave
         yield return "Community.CommunalCamp";
         yield return "Community.IslandTravel";
         yield return "HalloweenEvening.V1";
+        yield return "Halloween.V1";
         yield return "Slot.HasProgress";
+        for (int i = 0; i <= ResidentSlots; i++)
+        {
+            yield return "Dragonette.Hatched." + i;
+            yield return "Dragonette.Resident." + i;
+            yield return "Dragonette.ArrivalFeedCount." + i;
+            yield return "Dragonette.GrowthFeedCount." + i;
+            yield return "Dragonette.Hatchling." + i;
+            yield return "Dragonette.Stage." + i;
+            yield return "Dragonette.PendingWelcome." + i;
+        }
     }
 
     /// <summary>
@@ -252,7 +247,7 @@ public static class DradeRaSave
     /// </summary>
     public static void ClearKnownProgress()
     {
-        foreach (string name in KnownIntKeys().Concat(KnownOtherKeys()))
+        foreach (string name in KnownKeys())
             SyncedPlayerPrefs.DeleteKey(Key(name));
         foreach (string missionId in KnownMissionIds())
         {

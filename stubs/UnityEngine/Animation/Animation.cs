@@ -38,9 +38,7 @@ namespace UnityEngine
         private readonly List<AnimationState> states = new List<AnimationState>();
         private AnimationClip clip_;
 
-        public bool playAutomatically = true;
         public WrapMode wrapMode;
-        public bool animatePhysics;
         public AnimationCullingType cullingType;
         public Bounds localBounds;
 
@@ -52,7 +50,6 @@ namespace UnityEngine
         }
 
         public AnimationState this[string name] => GetState(name);
-        public int GetClipCount() => states.Count;
 
         private AnimationState GetState(string name) => states.Find(s => s.name == name);
 
@@ -92,8 +89,6 @@ namespace UnityEngine
         }
 
         public void AddClip(AnimationClip clip, string newName, int firstFrame, int lastFrame) => AddClip(clip, newName);
-        public void RemoveClip(string clipName) { states.RemoveAll(s => s.name == clipName); }
-        public void RemoveClip(AnimationClip clip) { states.RemoveAll(s => s.clip == clip); }
         public AnimationClip GetClip(string name) => GetState(name)?.clip;
 
         public bool Play() => clip_ != null && Play(clip_.name);
@@ -123,9 +118,6 @@ namespace UnityEngine
 
         public void Stop() { foreach (AnimationState state in states) state.playing = false; }
         public void Stop(string name) { AnimationState state = GetState(name); if (state != null) state.playing = false; }
-        public void Rewind() { foreach (AnimationState state in states) state.startTime = Time.time; }
-        public void Rewind(string name) { AnimationState state = GetState(name); if (state != null) state.startTime = Time.time; }
-        public void Sample() { }
 
         public IEnumerator GetEnumerator() => states.GetEnumerator();
     }

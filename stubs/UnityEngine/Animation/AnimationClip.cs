@@ -8,7 +8,6 @@ namespace UnityEngine
 
     public partial class Motion : Object
     {
-        public virtual float averageDuration => 0f;
         public bool isLooping => IsLooping;
         protected virtual bool IsLooping => false;
     }
@@ -17,7 +16,6 @@ namespace UnityEngine
     {
         private float length_;
 
-        public float frameRate = 60f;
         public WrapMode wrapMode;
         public bool legacy;
         public bool loopTime;
@@ -26,21 +24,16 @@ namespace UnityEngine
         public AnimationClip() { }
 
         public float length { get => length_; set => length_ = Mathf.Max(0f, value); }
-        public override float averageDuration => length_;
         protected override bool IsLooping => loopTime || wrapMode == WrapMode.Loop || wrapMode == WrapMode.PingPong;
-        public bool empty => length_ <= 0f;
-        public bool humanMotion => false;
 
         // No curves are kept here, so sampling leaves the object's pose as it is.
         public void SampleAnimation(GameObject go, float time) { }
-        public void EnsureQuaternionContinuity() { }
     }
 
     public partial class RuntimeAnimatorController : Object
     {
         internal readonly List<AnimationClip> clips = new List<AnimationClip>();
         internal readonly List<AnimatorControllerParameter> parameterList = new List<AnimatorControllerParameter>();
-        internal int layerCount = 1;
 
         public virtual AnimationClip[] animationClips => clips.ToArray();
         internal virtual IEnumerable<AnimatorControllerParameter> Parameters => parameterList;
@@ -57,10 +50,8 @@ namespace UnityEngine
         public RuntimeAnimatorController runtimeAnimatorController
         {
             get => baseController;
-            set { baseController = value; overrides.Clear(); layerCount = value != null ? value.layerCount : 1; }
+            set { baseController = value; overrides.Clear(); }
         }
-
-        public int overridesCount => BaseClips.Count;
 
         private List<AnimationClip> BaseClips => baseController != null ? new List<AnimationClip>(baseController.animationClips) : new List<AnimationClip>();
 

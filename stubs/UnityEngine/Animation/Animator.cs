@@ -29,14 +29,11 @@ namespace UnityEngine
         public float speed { get; internal set; }
         public float speedMultiplier { get; internal set; }
         public bool loop { get; internal set; }
-        public int tagHash => Animator.StringToHash(tag ?? string.Empty);
 
         // A name matches the state's own name or its "Layer.State" path.
         public bool IsName(string name) =>
             !string.IsNullOrEmpty(stateName) && (name == stateName || name.EndsWith("." + stateName, System.StringComparison.Ordinal)
                 || Animator.StringToHash(name) == fullPathHash || Animator.StringToHash(name) == shortNameHash);
-
-        public bool IsTag(string tag) => this.tag == tag;
     }
 
     public struct AnimatorTransitionInfo
@@ -44,7 +41,6 @@ namespace UnityEngine
         public float normalizedTime { get; internal set; }
         public float duration { get; internal set; }
         public int nameHash { get; internal set; }
-        public bool anyState => false;
     }
 
     public struct AnimatorClipInfo
@@ -70,28 +66,13 @@ namespace UnityEngine
         private readonly Dictionary<int, int> ints = new Dictionary<int, int>();
         private readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
         private readonly Dictionary<int, LayerState> layers = new Dictionary<int, LayerState>();
-        private readonly Dictionary<int, float> layerWeights = new Dictionary<int, float>();
         private RuntimeAnimatorController controller;
 
         public float speed = 1f;
         public bool applyRootMotion;
-        public AnimatorCullingMode cullingMode;
-        public Avatar avatar;
-        public bool keepAnimatorStateOnDisable;
-        public bool writeDefaultValuesOnDisable;
-        public bool fireEvents = true;
-        public bool logWarnings = true;
-        public bool stabilizeFeet;
-        public Vector3 deltaPosition => Vector3.zero;
         public Quaternion deltaRotation => Quaternion.identity;
-        public Vector3 velocity => Vector3.zero;
-        public Vector3 angularVelocity => Vector3.zero;
-        public bool hasRootMotion => false;
-        public bool isHuman => avatar != null && avatar.isHuman;
+        public AnimatorCullingMode cullingMode;
         public bool isInitialized => controller != null;
-        public bool hasBoundPlayables => controller != null;
-        public float humanScale => 1f;
-        public int layerCount => Mathf.Max(1, controller != null ? controller.layerCount : 1);
 
         public RuntimeAnimatorController runtimeAnimatorController
         {
@@ -105,20 +86,31 @@ namespace UnityEngine
             }
         }
 
-        // The stable id for a name: a 32-bit FNV-1a hash of its characters.
+        private static readonly Dictionary<int, string> hashedNames = new Dictionary<int, string>();
+
+        // The stable id for a name: a 32-bit FNV-1a hash of its characters. Names are remembered so that
+        // setting a parameter by id declares it under its name, as setting it by name does.
         public static int StringToHash(string name)
         {
             unchecked
             {
                 uint hash = 2166136261u;
                 foreach (char c in name ?? string.Empty) { hash ^= c; hash *= 16777619u; }
+                lock (hashedNames) hashedNames[(int)hash] = name ?? string.Empty;
                 return (int)hash;
             }
         }
 
+        private bool Has(int id, AnimatorControllerParameterType type)
+        {
+            if (declared.ContainsKey(id)) return true;
+            string name;
+            lock (hashedNames) if (!hashedNames.TryGetValue(id, out name)) return false;
+            Declare(name, type);
+            return true;
+        }
+
         public AnimatorControllerParameter[] parameters => new List<AnimatorControllerParameter>(declared.Values).ToArray();
-        public int parameterCount => declared.Count;
-        public AnimatorControllerParameter GetParameter(int index) => parameters[index];
 
         private void Declare(string name, AnimatorControllerParameterType type, AnimatorControllerParameter source = null)
         {
@@ -130,11 +122,9 @@ namespace UnityEngine
             bools[id] = source?.defaultBool ?? false;
         }
 
-        private bool Has(int id) => declared.ContainsKey(id);
-
         public void SetFloat(string name, float value) { Declare(name, AnimatorControllerParameterType.Float); floats[StringToHash(name)] = value; }
         public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(name, Damp(GetFloat(name), value, dampTime, deltaTime));
-        public void SetFloat(int id, float value) { if (Has(id)) floats[id] = value; }
+        public void SetFloat(int id, float value) { if (Has(id, AnimatorControllerParameterType.Float)) floats[id] = value; }
         public void SetFloat(int id, float value, float dampTime, float deltaTime) => SetFloat(id, Damp(GetFloat(id), value, dampTime, deltaTime));
         public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => floats.TryGetValue(id, out float value) ? value : 0f;
@@ -143,22 +133,17 @@ namespace UnityEngine
             dampTime <= 0f ? target : Mathf.Lerp(current, target, Mathf.Clamp01(deltaTime / dampTime));
 
         public void SetInteger(string name, int value) { Declare(name, AnimatorControllerParameterType.Int); ints[StringToHash(name)] = value; }
-        public void SetInteger(int id, int value) { if (Has(id)) ints[id] = value; }
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => ints.TryGetValue(id, out int value) ? value : 0;
+        public void SetInteger(int id, int value) { if (Has(id, AnimatorControllerParameterType.Int)) ints[id] = value; }
 
         public void SetBool(string name, bool value) { Declare(name, AnimatorControllerParameterType.Bool); bools[StringToHash(name)] = value; }
-        public void SetBool(int id, bool value) { if (Has(id)) bools[id] = value; }
+        public void SetBool(int id, bool value) { if (Has(id, AnimatorControllerParameterType.Bool)) bools[id] = value; }
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => bools.TryGetValue(id, out bool value) && value;
 
         public void SetTrigger(string name) { Declare(name, AnimatorControllerParameterType.Trigger); bools[StringToHash(name)] = true; }
-        public void SetTrigger(int id) { if (Has(id)) bools[id] = true; }
+        public void SetTrigger(int id) { if (Has(id, AnimatorControllerParameterType.Trigger)) bools[id] = true; }
         public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
-        public void ResetTrigger(int id) { if (Has(id)) bools[id] = false; }
-
-        public bool IsParameterControlledByCurve(string name) => false;
-        public bool IsParameterControlledByCurve(int id) => false;
+        public void ResetTrigger(int id) { if (declared.ContainsKey(id)) bools[id] = false; }
 
         private float Now => Time.time;
 
@@ -198,8 +183,6 @@ namespace UnityEngine
         public void Play(int stateNameHash) => Play(stateNameHash, -1, float.NegativeInfinity);
         public void Play(int stateNameHash, int layer) => Play(stateNameHash, layer, float.NegativeInfinity);
         public void Play(int stateNameHash, int layer, float normalizedTime) => Enter(null, stateNameHash, layer, normalizedTime, 0f);
-        public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = float.NegativeInfinity) =>
-            Enter(Short(stateName), StringToHash(Short(stateName)), layer, float.IsNegativeInfinity(fixedTime) ? fixedTime : fixedTime / StateLength(Short(stateName)), 0f);
 
         public void CrossFade(string stateName, float normalizedTransitionDuration) => CrossFade(stateName, normalizedTransitionDuration, -1, float.NegativeInfinity);
         public void CrossFade(string stateName, float normalizedTransitionDuration, int layer) => CrossFade(stateName, normalizedTransitionDuration, layer, float.NegativeInfinity);
@@ -262,12 +245,7 @@ namespace UnityEngine
             return clip == null ? new AnimatorClipInfo[0] : new[] { new AnimatorClipInfo { clip = clip, weight = 1f } };
         }
 
-        public AnimatorClipInfo[] GetNextAnimatorClipInfo(int layerIndex) => new AnimatorClipInfo[0];
-
-        public string GetLayerName(int layerIndex) => layerIndex == 0 ? "Base Layer" : "Layer " + layerIndex;
-        public int GetLayerIndex(string layerName) => layerName == "Base Layer" ? 0 : -1;
-        public float GetLayerWeight(int layerIndex) => layerWeights.TryGetValue(layerIndex, out float weight) ? weight : layerIndex == 0 ? 1f : 0f;
-        public void SetLayerWeight(int layerIndex, float weight) { layerWeights[layerIndex] = weight; }
+        private static string GetLayerName(int layerIndex) => layerIndex == 0 ? "Base Layer" : "Layer " + layerIndex;
 
         // Advances every layer's state by dt, as a manual update does.
         public void Update(float deltaTime)
@@ -285,15 +263,5 @@ namespace UnityEngine
                 bools[pair.Key] = pair.Value.defaultBool;
             }
         }
-
-        public void WriteDefaultValues() { }
-        public void StopPlayback() { }
-        public void StartPlayback() { }
-    }
-
-    public sealed partial class Avatar : Object
-    {
-        public bool isHuman { get; internal set; }
-        public bool isValid => true;
     }
 }

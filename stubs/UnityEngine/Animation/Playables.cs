@@ -34,7 +34,6 @@ namespace UnityEngine.Playables
         public static PlayableGraph Create(string name) => new PlayableGraph { data = new GraphData { name = name } };
 
         public bool IsValid() => data != null && !data.destroyed;
-        public bool IsPlaying() => IsValid() && data.playing;
         public bool IsDone()
         {
             if (!IsValid()) return true;
@@ -42,14 +41,10 @@ namespace UnityEngine.Playables
             return true;
         }
 
-        public string GetEditorName() => data?.name;
         public void Play() { if (IsValid()) data.playing = true; }
         public void Stop() { if (IsValid()) data.playing = false; }
         public void Destroy() { if (data != null) { data.destroyed = true; data.playables.Clear(); data.outputs.Clear(); } }
         public void SetTimeUpdateMode(DirectorUpdateMode value) { if (IsValid()) data.updateMode = value; }
-        public DirectorUpdateMode GetTimeUpdateMode() => IsValid() ? data.updateMode : DirectorUpdateMode.GameTime;
-        public int GetPlayableCount() => IsValid() ? data.playables.Count : 0;
-        public int GetOutputCount() => IsValid() ? data.outputs.Count : 0;
 
         // Advances each playing playable's local time by the step times its speed.
         public void Evaluate() => Evaluate(0f);
@@ -88,20 +83,11 @@ namespace UnityEngine.Animations
         }
 
         public bool IsValid() => data != null && data.graph != null && !data.graph.destroyed;
-        public AnimationClip GetAnimationClip() => clip;
-        public bool GetApplyFootIK() => footIK;
         public void SetApplyFootIK(bool value) { footIK = value; }
-        public bool GetApplyPlayableIK() => playableIK;
         public void SetApplyPlayableIK(bool value) { playableIK = value; }
 
         public void SetTime(double value) { if (data != null) { data.time = value; data.done = value >= data.duration; } }
-        public double GetTime() => data?.time ?? 0d;
-        public void SetSpeed(double value) { if (data != null) data.speed = value; }
-        public double GetSpeed() => data?.speed ?? 0d;
         public void SetDone(bool value) { if (data != null) data.done = value; }
-        public bool IsDone() => data?.done ?? true;
-        public void SetDuration(double value) { if (data != null) data.duration = value; }
-        public double GetDuration() => data?.duration ?? 0d;
         public void Play() { if (data != null) data.playing = true; }
         public void Pause() { if (data != null) data.playing = false; }
         public void Destroy() { data?.graph?.playables.Remove(data); data = null; }
@@ -120,11 +106,6 @@ namespace UnityEngine.Animations
             return output;
         }
 
-        public bool IsOutputValid() => valid;
-        public Animator GetTarget() => target;
-        public void SetTarget(Animator value) { target = value; }
         public void SetSourcePlayable(AnimationClipPlayable value) { source = value; }
-        public AnimationClipPlayable GetSourcePlayable() => source;
-        public void SetWeight(float value) { }
     }
 }

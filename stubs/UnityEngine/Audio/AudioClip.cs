@@ -15,9 +15,6 @@ namespace UnityEngine
         public int frequency { get; private set; } = 44100;
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool preloadAudioData => true;
-        public bool loadInBackground => false;
-        public bool ambisonic => false;
 
         private AudioClip() { }
 
@@ -52,8 +49,5 @@ namespace UnityEngine
             for (int i = 0; i < values.Length; i++) values[i] = data[(start + i) % data.Length];
             return true;
         }
-
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
     }
 }

@@ -33,12 +33,6 @@ namespace UnityEngine
         public int priority = 128;
         public float dopplerLevel = 1f;
         public float spread;
-        public float panStereo;
-        public float reverbZoneMix = 1f;
-        public bool spatialize;
-        public bool bypassEffects, bypassListenerEffects, bypassReverbZones;
-        public bool ignoreListenerPause;
-        public bool ignoreListenerVolume;
         public UnityEngine.Audio.AudioMixerGroup outputAudioMixerGroup;
 
         // Seconds of the clip played so far at the current audio time (before wrapping).
@@ -84,8 +78,6 @@ namespace UnityEngine
         }
 
         public void Play() => PlayScheduled(AudioSettings.dspTime);
-        public void Play(ulong delay) => PlayDelayed(delay / 44100f);
-        public void PlayDelayed(float delay) => PlayScheduled(AudioSettings.dspTime + Mathf.Max(0f, delay));
 
         public void PlayScheduled(double time)
         {
@@ -95,12 +87,7 @@ namespace UnityEngine
             startDsp = time;
         }
 
-        public void SetScheduledStartTime(double time) { startDsp = time; }
-        public void SetScheduledEndTime(double time) { }
-
         // One-shots mix in without changing the source's own clip or play state.
-        public void PlayOneShot(AudioClip clip) { }
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
 
         public void Stop() { started = false; paused = false; offset = 0d; }
         public void Stop(bool stopOneShots) => Stop();
@@ -119,11 +106,7 @@ namespace UnityEngine
             startDsp += AudioSettings.dspTime - pausedAt;
         }
 
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
-
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) { curves[type] = curve; }
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => curves.TryGetValue(type, out AnimationCurve curve) ? curve : null;
 
         // Nothing is heard, so the output and spectrum are silence.
         public void GetOutputData(float[] samples, int channel) => System.Array.Clear(samples, 0, samples.Length);
@@ -142,7 +125,5 @@ namespace UnityEngine
     public sealed partial class AudioLowPassFilter : Behaviour
     {
         public float cutoffFrequency = 5000f;
-        public float lowpassResonanceQ = 1f;
-        public AnimationCurve customCutoffCurve;
     }
 }

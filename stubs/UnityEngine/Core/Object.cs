@@ -15,6 +15,18 @@ namespace UnityEngine
         DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61,
     }
 
+    public readonly struct EntityId : IEquatable<EntityId>
+    {
+        readonly int id;
+        internal EntityId(int id) { this.id = id; }
+        public bool Equals(EntityId other) => id == other.id;
+        public override bool Equals(object obj) => obj is EntityId e && e.id == id;
+        public override int GetHashCode() => id;
+        public override string ToString() => id.ToString();
+        public static bool operator ==(EntityId a, EntityId b) => a.id == b.id;
+        public static bool operator !=(EntityId a, EntityId b) => a.id != b.id;
+    }
+
     public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
     public enum FindObjectsInactive { Exclude = 0, Include = 1 }
 
@@ -40,6 +52,7 @@ namespace UnityEngine
 
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => m_id;
+        public EntityId GetEntityId() => new EntityId(m_id);
         public override int GetHashCode() => m_id;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !this;
         public override string ToString() => m_destroyed ? "null" : $"{name} ({GetType().FullName})";

@@ -12,7 +12,7 @@ namespace UnityEngine
         internal override Bounds ComputeBounds() =>
             sharedMesh != null ? WorldBounds(sharedMesh.bounds.center, sharedMesh.bounds.extents) : base.ComputeBounds();
 
-        // The nearest triangle hit, both faces (the game's queries turn back-face hits on).
+        // The nearest triangle hit; a triangle seen from behind counts only while Physics.queriesHitBackfaces is on.
         internal override bool RaycastShape(Ray ray, out float distance, out Vector3 normal)
         {
             distance = float.PositiveInfinity;
@@ -26,11 +26,13 @@ namespace UnityEngine
                 Vector3 a = m.MultiplyPoint3x4(vertices[triangles[i]]);
                 Vector3 b = m.MultiplyPoint3x4(vertices[triangles[i + 1]]);
                 Vector3 c = m.MultiplyPoint3x4(vertices[triangles[i + 2]]);
+                Vector3 face = Vector3.Cross(b - a, c - a);
+                bool back = Vector3.Dot(face, ray.direction) > 0f;
+                if (back && !Physics.queriesHitBackfaces) continue;
                 if (RayTriangle(ray, a, b, c, out float t) && t < distance)
                 {
                     distance = t;
-                    normal = Vector3.Cross(b - a, c - a);
-                    if (Vector3.Dot(normal, ray.direction) > 0f) normal = -normal;
+                    normal = back ? -face : face;
                 }
             }
             return !float.IsInfinity(distance);

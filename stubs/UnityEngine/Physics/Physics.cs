@@ -1,6 +1,8 @@
-// Stand-in for the engine: Physics, written from the game's calls. The world holds no physics scene, so every
-// query finds no hit: casts return false or empty arrays and overlaps find nothing.
+// Stand-in for the engine: Physics, written from the game's calls. There is no physics simulation: rays and
+// line casts test the enabled colliders of active objects with each collider's own shape math (an empty scene
+// has none, so they find nothing); the other casts and overlaps find nothing.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -11,6 +13,9 @@ namespace UnityEngine
         public const int IgnoreRaycastLayer = 1 << 2;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
         public const int AllLayers = -1;
+        const float Far = float.PositiveInfinity;
+        const int Default = DefaultRaycastLayers;
+        const QueryTriggerInteraction Global = QueryTriggerInteraction.UseGlobal;
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitBackfaces { get; set; }
@@ -24,50 +29,56 @@ namespace UnityEngine
         public static void SyncTransforms() { }
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction query)
         {
-            hitInfo = default;
-            return false;
-        }
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default;
-            return false;
-        }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<RaycastHit>();
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<RaycastHit>();
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
-
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default;
-            return false;
+            var hits = new List<RaycastHit>();
+            if (direction.sqrMagnitude <= 0f) return hits;
+            var ray = new Ray(origin, direction);
+            bool triggers = query != QueryTriggerInteraction.Ignore; // the global setting hits triggers, as Unity's default does
+            foreach (var collider in Object.FindObjectsByType<Collider>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
+            {
+                if (!collider.enabled || (collider.isTrigger && !triggers) || (layerMask & (1 << collider.gameObject.layer)) == 0) continue;
+                if (collider.Raycast(ray, out var hit, maxDistance)) hits.Add(hit);
+            }
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits;
         }
 
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global) => Raycast(origin, direction, out _, maxDistance, layerMask, query);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global)
+        {
+            var hits = Cast(origin, direction, maxDistance, layerMask, query);
+            hitInfo = hits.Count > 0 ? hits[0] : default;
+            return hits.Count > 0;
+        }
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global) => Cast(origin, direction, maxDistance, layerMask, query).ToArray();
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global) => Cast(ray.origin, ray.direction, maxDistance, layerMask, query).ToArray();
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global)
+        {
+            var hits = Cast(origin, direction, maxDistance, layerMask, query);
+            int count = Math.Min(hits.Count, results.Length);
+            hits.CopyTo(0, results, 0, count);
+            return count;
+        }
+
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = Default, QueryTriggerInteraction query = Global) => Linecast(start, end, out _, layerMask, query);
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = Default, QueryTriggerInteraction query = Global) => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, query);
+
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global)
         {
             hitInfo = default;
             return false;
         }
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default;
-            return false;
-        }
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<RaycastHit>();
-        public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global) => Array.Empty<RaycastHit>();
+        public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global) => 0;
 
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<Collider>();
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<Collider>();
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = Default, QueryTriggerInteraction query = Global) => false;
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = Default, QueryTriggerInteraction query = Global) => false;
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction query = Global) => Array.Empty<Collider>();
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction query = Global) => 0;
+        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction query = Global) => Array.Empty<Collider>();
 
-        // Needs a physics scene to resolve two shapes against each other; there is none, so no overlap is reported.
+        // Resolving two shapes against each other needs the physics scene there is none of, so no overlap is reported.
         public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
         {
             direction = Vector3.zero;

@@ -20,14 +20,7 @@ namespace UnityEngine
         public Rect rect = new Rect(0f, 0f, 1f, 1f);
         public RenderTexture targetTexture;
         public bool allowMSAA = true;
-        public bool allowHDR = true;
-        public bool useOcclusionCulling = true;
-        public float[] layerCullDistances = new float[32];
-        public bool layerCullSpherical;
-        public int targetDisplay;
         private float aspect_ = -1f;
-
-        public static Camera current { get; internal set; }
 
         public static Camera main
         {
@@ -55,8 +48,6 @@ namespace UnityEngine
             }
         }
 
-        public static int allCamerasCount => allCameras.Length;
-
         public int pixelWidth => Mathf.Max(1, Mathf.RoundToInt(TargetWidth * rect.width));
         public int pixelHeight => Mathf.Max(1, Mathf.RoundToInt(TargetHeight * rect.height));
         public Rect pixelRect => new Rect(TargetWidth * rect.x, TargetHeight * rect.y, pixelWidth, pixelHeight);
@@ -78,7 +69,7 @@ namespace UnityEngine
             fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane;
             clearFlags = other.clearFlags; backgroundColor = other.backgroundColor; cullingMask = other.cullingMask;
             depth = other.depth; orthographic = other.orthographic; orthographicSize = other.orthographicSize;
-            rect = other.rect; targetTexture = other.targetTexture; allowMSAA = other.allowMSAA; allowHDR = other.allowHDR;
+            rect = other.rect; targetTexture = other.targetTexture; allowMSAA = other.allowMSAA;
             aspect_ = other.aspect_;
             transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
         }
@@ -117,26 +108,7 @@ namespace UnityEngine
             return new Vector3(pixels.x + position.x * pixels.width, pixels.y + position.y * pixels.height, position.z);
         }
 
-        public Vector3 ScreenToViewportPoint(Vector3 position)
-        {
-            Rect pixels = pixelRect;
-            return new Vector3((position.x - pixels.x) / pixels.width, (position.y - pixels.y) / pixels.height, position.z);
-        }
-
         public Vector3 WorldToScreenPoint(Vector3 position) => ViewportToScreenPoint(WorldToViewportPoint(position));
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
-
-        public Ray ViewportPointToRay(Vector3 position)
-        {
-            Vector3 near = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
-            if (orthographic) return new Ray(near, transform.rotation * Vector3.forward);
-            Vector3 far = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane + 1f));
-            return new Ray(near, (far - near).normalized);
-        }
-
-        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
-        public Ray ScreenPointToRay(Vector2 position) => ScreenPointToRay(new Vector3(position.x, position.y, 0f));
-
     }
 
     public static class GeometryUtility

@@ -11,20 +11,8 @@ namespace UnityEngine
         public Color color = Color.white;
         public float intensity = 1f;
         public float range = 10f;
-        public float spotAngle = 30f;
-        public float innerSpotAngle = 21.8f;
         public LightShadows shadows;
-        public float shadowStrength = 1f;
-        public float shadowBias = 0.05f;
-        public float shadowNormalBias = 0.4f;
-        public float shadowNearPlane = 0.2f;
         public LightRenderMode renderMode;
         public int cullingMask = -1;
-        public float bounceIntensity = 1f;
-        public float colorTemperature = 6570f;
-        public bool useColorTemperature;
-        public int renderingLayerMask = 1;
-        public Texture cookie;
-        public float cookieSize = 10f;
     }
 }

@@ -46,10 +46,6 @@ namespace UnityEngine
             set => renderQueue_ = value;
         }
 
-        public int passCount => 1;
-        public bool enableInstancing;
-        public bool doubleSidedGI;
-
         public string[] shaderKeywords
         {
             get { var list = new List<string>(keywords); list.Sort(System.StringComparer.Ordinal); return list.ToArray(); }
@@ -57,13 +53,9 @@ namespace UnityEngine
         }
 
         private string MainColorName => !colors.ContainsKey("_Color") && (colors.ContainsKey("_BaseColor") || IsPipelineShader) ? "_BaseColor" : "_Color";
-        private string MainTextureName => !textures.ContainsKey("_MainTex") && (textures.ContainsKey("_BaseMap") || IsPipelineShader) ? "_BaseMap" : "_MainTex";
         private bool IsPipelineShader => shader_ != null && shader_.name.StartsWith("Universal Render Pipeline", System.StringComparison.Ordinal);
 
         public Color color { get => GetColor(MainColorName); set => SetColor(MainColorName, value); }
-        public Texture mainTexture { get => GetTexture(MainTextureName); set => SetTexture(MainTextureName, value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset(MainTextureName); set => SetTextureOffset(MainTextureName, value); }
-        public Vector2 mainTextureScale { get => GetTextureScale(MainTextureName); set => SetTextureScale(MainTextureName, value); }
 
         private void Known(string property) { shader_?.Learn(property); }
 
@@ -71,11 +63,6 @@ namespace UnityEngine
             floats.ContainsKey(property) || ints.ContainsKey(property) || colors.ContainsKey(property) || vectors.ContainsKey(property)
             || textures.ContainsKey(property) || (shader_ != null && shader_.Knows(property));
         public bool HasProperty(int nameID) => HasProperty(Shader.NameOf(nameID));
-        public bool HasFloat(string property) => HasProperty(property);
-        public bool HasColor(string property) => HasProperty(property);
-        public bool HasTexture(string property) => HasProperty(property);
-        public bool HasVector(string property) => HasProperty(property);
-        public bool HasInt(string property) => HasProperty(property);
 
         public void SetFloat(string property, float value) { floats[property] = value; Known(property); }
         public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
@@ -84,12 +71,8 @@ namespace UnityEngine
 
         public void SetInt(string property, int value) { ints[property] = value; floats[property] = value; Known(property); }
         public void SetInt(int nameID, int value) => SetInt(Shader.NameOf(nameID), value);
-        public void SetInteger(string property, int value) => SetInt(property, value);
-        public void SetInteger(int nameID, int value) => SetInt(nameID, value);
         public int GetInt(string property) => ints.TryGetValue(property, out int v) ? v : (int)GetFloat(property);
         public int GetInt(int nameID) => GetInt(Shader.NameOf(nameID));
-        public int GetInteger(string property) => GetInt(property);
-        public int GetInteger(int nameID) => GetInt(nameID);
 
         public void SetColor(string property, Color value) { colors[property] = value; vectors[property] = new Vector4(value.r, value.g, value.b, value.a); Known(property); }
         public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
@@ -114,7 +97,6 @@ namespace UnityEngine
         public void SetTextureScale(int nameID, Vector2 value) => SetTextureScale(Shader.NameOf(nameID), value);
         public Vector2 GetTextureScale(string property) => scales.TryGetValue(property, out Vector2 v) ? v : Vector2.one;
         public Vector2 GetTextureScale(int nameID) => GetTextureScale(Shader.NameOf(nameID));
-        public string[] GetTexturePropertyNames() => new List<string>(textures.Keys).ToArray();
 
         public void EnableKeyword(string keyword) { keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
@@ -159,8 +141,6 @@ namespace UnityEngine
         public MaterialPropertyBlock() { }
         internal MaterialPropertyBlock(MaterialPropertyBlock source) { CopyFrom(source); }
 
-        public bool isEmpty => floats.Count == 0 && vectors.Count == 0 && textures.Count == 0 && vectorArrays.Count == 0 && floatArrays.Count == 0;
-
         public void Clear()
         {
             floats.Clear(); vectors.Clear(); textures.Clear(); vectorArrays.Clear(); floatArrays.Clear();
@@ -200,11 +180,5 @@ namespace UnityEngine
         public void SetTexture(int nameID, Texture value) => SetTexture(Shader.NameOf(nameID), value);
         public Texture GetTexture(string property) => textures.TryGetValue(property, out Texture t) ? t : null;
         public Texture GetTexture(int nameID) => GetTexture(Shader.NameOf(nameID));
-
-        public void SetVectorArray(string property, Vector4[] values) { vectorArrays[property] = (Vector4[])values.Clone(); }
-        public void SetVectorArray(int nameID, Vector4[] values) => SetVectorArray(Shader.NameOf(nameID), values);
-        public void SetVectorArray(string property, List<Vector4> values) => SetVectorArray(property, values.ToArray());
-        public void SetFloatArray(string property, float[] values) { floatArrays[property] = (float[])values.Clone(); }
-        public void SetFloatArray(int nameID, float[] values) => SetFloatArray(Shader.NameOf(nameID), values);
     }
 }

@@ -18,7 +18,7 @@ namespace UnityEngine
         private Vector3[] vertices_ = new Vector3[0];
         private Vector3[] normals_ = new Vector3[0];
         private Vector4[] tangents_ = new Vector4[0];
-        private Vector2[] uv_ = new Vector2[0], uv2_ = new Vector2[0], uv3_ = new Vector2[0], uv4_ = new Vector2[0];
+        private Vector2[] uv_ = new Vector2[0];
         private Color[] colors_ = new Color[0];
         private List<int[]> subMeshes = new List<int[]> { new int[0] };
         private List<MeshTopology> topologies = new List<MeshTopology> { MeshTopology.Triangles };
@@ -30,7 +30,6 @@ namespace UnityEngine
         public IndexFormat indexFormat = IndexFormat.UInt16;
         public bool isReadable => true;
         public int vertexCount => vertices_.Length;
-        public int blendShapeCount => blendShapeNames.Count;
 
         public Mesh() { }
 
@@ -43,9 +42,6 @@ namespace UnityEngine
         public Vector3[] normals { get => (Vector3[])normals_.Clone(); set => normals_ = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
         public Vector4[] tangents { get => (Vector4[])tangents_.Clone(); set => tangents_ = value != null ? (Vector4[])value.Clone() : new Vector4[0]; }
         public Vector2[] uv { get => (Vector2[])uv_.Clone(); set => uv_ = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
-        public Vector2[] uv2 { get => (Vector2[])uv2_.Clone(); set => uv2_ = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
-        public Vector2[] uv3 { get => (Vector2[])uv3_.Clone(); set => uv3_ = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
-        public Vector2[] uv4 { get => (Vector2[])uv4_.Clone(); set => uv4_ = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
         public Color[] colors { get => (Color[])colors_.Clone(); set => colors_ = value != null ? (Color[])value.Clone() : new Color[0]; }
         public BoneWeight[] boneWeights { get => (BoneWeight[])boneWeights_.Clone(); set => boneWeights_ = value != null ? (BoneWeight[])value.Clone() : new BoneWeight[0]; }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])bindposes_.Clone(); set => bindposes_ = value != null ? (Matrix4x4[])value.Clone() : new Matrix4x4[0]; }
@@ -83,44 +79,17 @@ namespace UnityEngine
         public void Clear(bool keepVertexLayout)
         {
             vertices_ = new Vector3[0]; normals_ = new Vector3[0]; tangents_ = new Vector4[0];
-            uv_ = new Vector2[0]; uv2_ = new Vector2[0]; uv3_ = new Vector2[0]; uv4_ = new Vector2[0];
+            uv_ = new Vector2[0];
             colors_ = new Color[0]; boneWeights_ = new BoneWeight[0];
             subMeshes = new List<int[]> { new int[0] };
             topologies = new List<MeshTopology> { MeshTopology.Triangles };
             bounds = new Bounds(Vector3.zero, Vector3.zero);
         }
 
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
-
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices?.ToArray();
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
-        public void SetColors(Color[] inColors) => colors = inColors;
-        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents?.ToArray();
-
-        public void SetUVs(int channel, List<Vector2> uvs) => SetUVs(channel, uvs?.ToArray());
-
-        public void SetUVs(int channel, Vector2[] uvs)
-        {
-            switch (channel)
-            {
-                case 0: uv = uvs; break;
-                case 1: uv2 = uvs; break;
-                case 2: uv3 = uvs; break;
-                default: uv4 = uvs; break;
-            }
-        }
-
-        public void GetVertices(List<Vector3> list) { list.Clear(); list.AddRange(vertices_); }
-        public void GetNormals(List<Vector3> list) { list.Clear(); list.AddRange(normals_); }
 
         public int[] GetTriangles(int submesh) => (int[])subMeshes[submesh].Clone();
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
-        public MeshTopology GetTopology(int submesh) => topologies[submesh];
 
         public void SetTriangles(int[] inTriangles, int submesh) => SetIndices(inTriangles, MeshTopology.Triangles, submesh);
         public void SetTriangles(List<int> inTriangles, int submesh) => SetIndices(inTriangles?.ToArray(), MeshTopology.Triangles, submesh);
@@ -193,42 +162,19 @@ namespace UnityEngine
         }
 
         public int GetBlendShapeIndex(string blendShapeName) => blendShapeNames.IndexOf(blendShapeName);
-        public string GetBlendShapeName(int shapeIndex) => blendShapeNames[shapeIndex];
         public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
         {
             if (!blendShapeNames.Contains(shapeName)) blendShapeNames = new List<string>(blendShapeNames) { shapeName };
         }
-        public void ClearBlendShapes() { blendShapeNames = new List<string>(); }
-
-        public bool HasVertexAttribute(VertexAttribute attribute) => attribute switch
-        {
-            VertexAttribute.Position => vertices_.Length > 0,
-            VertexAttribute.Normal => normals_.Length > 0,
-            VertexAttribute.Tangent => tangents_.Length > 0,
-            VertexAttribute.Color => colors_.Length > 0,
-            VertexAttribute.TexCoord0 => uv_.Length > 0,
-            VertexAttribute.TexCoord1 => uv2_.Length > 0,
-            VertexAttribute.TexCoord2 => uv3_.Length > 0,
-            VertexAttribute.TexCoord3 => uv4_.Length > 0,
-            VertexAttribute.BlendWeight or VertexAttribute.BlendIndices => boneWeights_.Length > 0,
-            _ => false,
-        };
 
         public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attribute) =>
             attribute == VertexAttribute.Color ? VertexAttributeFormat.UNorm8 : VertexAttributeFormat.Float32;
-
-        public int GetVertexAttributeDimension(VertexAttribute attribute) => attribute switch
-        {
-            VertexAttribute.Tangent or VertexAttribute.Color or VertexAttribute.BlendWeight or VertexAttribute.BlendIndices => 4,
-            VertexAttribute.TexCoord0 or VertexAttribute.TexCoord1 or VertexAttribute.TexCoord2 or VertexAttribute.TexCoord3 => 2,
-            _ => 3,
-        };
 
         internal void CopyFrom(Mesh source)
         {
             vertices_ = (Vector3[])source.vertices_.Clone(); normals_ = (Vector3[])source.normals_.Clone();
             tangents_ = (Vector4[])source.tangents_.Clone(); colors_ = (Color[])source.colors_.Clone();
-            uv_ = (Vector2[])source.uv_.Clone(); uv2_ = (Vector2[])source.uv2_.Clone(); uv3_ = (Vector2[])source.uv3_.Clone(); uv4_ = (Vector2[])source.uv4_.Clone();
+            uv_ = (Vector2[])source.uv_.Clone();
             boneWeights_ = (BoneWeight[])source.boneWeights_.Clone(); bindposes_ = (Matrix4x4[])source.bindposes_.Clone();
             subMeshes = source.subMeshes.ConvertAll(indices => (int[])indices.Clone());
             topologies = new List<MeshTopology>(source.topologies);

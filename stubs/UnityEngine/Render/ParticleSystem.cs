@@ -37,12 +37,7 @@ namespace UnityEngine
         internal readonly Dictionary<string, object> moduleValues = new Dictionary<string, object>();
 
         public bool isPlaying => playing && !paused;
-        public bool isEmitting => playing && emitting && !paused;
-        public bool isStopped => !playing && !paused;
-        public bool isPaused => paused;
         public float time;
-        public uint randomSeed;
-        public bool useAutoRandomSeed = true;
 
         public int particleCount { get { Expire(); return live.Count; } }
 
@@ -106,7 +101,6 @@ namespace UnityEngine
 
         private void ClearSelf() { live.Clear(); born.Clear(); }
 
-        public bool IsAlive() => IsAlive(true);
         public bool IsAlive(bool withChildren)
         {
             foreach (ParticleSystem system in Family(withChildren))
@@ -115,10 +109,6 @@ namespace UnityEngine
             }
             return false;
         }
-
-        public void Simulate(float t) { time += t; }
-        public void Simulate(float t, bool withChildren) => Simulate(t);
-        public void Simulate(float t, bool withChildren, bool restart) { if (restart) ClearSelf(); Simulate(t); }
 
         // Emits from the system's origin with the main module's start values (the middle of each range).
         public void Emit(int count)
@@ -194,9 +184,6 @@ namespace UnityEngine
             return Mathf.Max(0, count);
         }
 
-        public void SetParticles(Particle[] particles) => SetParticles(particles, particles.Length, 0);
-        public void SetParticles(Particle[] particles, int size) => SetParticles(particles, size, 0);
-
         public void SetParticles(Particle[] particles, int size, int offset)
         {
             ClearSelf();
@@ -220,7 +207,6 @@ namespace UnityEngine
             public float startSize;
             public Color32 startColor;
             public float rotation;
-            public uint randomSeed;
         }
 
         public struct EmitParams
@@ -236,7 +222,6 @@ namespace UnityEngine
             public float startSize { get => startSize_; set { startSize_ = value; startSizeSet = true; } }
             public Color32 startColor { get => startColor_; set { startColor_ = value; startColorSet = true; } }
             public float rotation { get; set; }
-            public bool applyShapeToPosition { get; set; }
         }
 
         public struct Burst
@@ -331,18 +316,11 @@ namespace UnityEngine
             public bool loop { get => s.loop; set => s.loop = value; }
             public bool playOnAwake { get => s.playOnAwake; set => s.playOnAwake = value; }
             public MinMaxCurve startLifetime { get => s.startLifetime; set => s.startLifetime = value; }
-            public float startLifetimeMultiplier { get => s.startLifetime.constantMax; set => s.startLifetime = value; }
             public MinMaxCurve startSpeed { get => s.startSpeed; set => s.startSpeed = value; }
-            public float startSpeedMultiplier { get => s.startSpeed.constantMax; set => s.startSpeed = value; }
             public MinMaxCurve startSize { get => s.startSize; set => s.startSize = value; }
-            public float startSizeMultiplier { get => s.startSize.constantMax; set => s.startSize = value; }
-            public MinMaxCurve startRotation { get => s.startRotation; set => s.startRotation = value; }
-            public MinMaxCurve startDelay { get => s.startDelay; set => s.startDelay = value; }
             public MinMaxGradient startColor { get => s.startColor; set => s.startColor = value; }
             public MinMaxCurve gravityModifier { get => s.gravityModifier; set => s.gravityModifier = value; }
-            public float gravityModifierMultiplier { get => s.gravityModifier.constantMax; set => s.gravityModifier = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => s.simulationSpace; set => s.simulationSpace = value; }
-            public float simulationSpeed { get => s.simulationSpeed; set => s.simulationSpeed = value; }
             public ParticleSystemCullingMode cullingMode { get => s.cullingMode; set => s.cullingMode = value; }
             public int maxParticles { get => s.maxParticles; set => s.maxParticles = Mathf.Max(0, value); }
         }
@@ -355,11 +333,8 @@ namespace UnityEngine
             public bool enabled { get => s.emissionEnabled; set => s.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => s.rateOverTime; set => s.rateOverTime = value; }
             public float rateOverTimeMultiplier { get => s.rateOverTime.constantMax; set { MinMaxCurve c = s.rateOverTime; c.constantMax = value; if (c.mode == ParticleSystemCurveMode.Constant) c.constantMin = value; s.rateOverTime = c; } }
-            public MinMaxCurve rateOverDistance { get => s.rateOverDistance; set => s.rateOverDistance = value; }
-            public int burstCount => s.bursts.Length;
             public void SetBursts(Burst[] bursts) => s.bursts = bursts != null ? (Burst[])bursts.Clone() : new Burst[0];
             public void SetBursts(Burst[] bursts, int size) { s.bursts = new Burst[size]; System.Array.Copy(bursts, s.bursts, size); }
-            public int GetBursts(Burst[] bursts) { int n = Mathf.Min(bursts.Length, s.bursts.Length); System.Array.Copy(s.bursts, bursts, n); return n; }
         }
 
         public struct ShapeModule
@@ -373,7 +348,6 @@ namespace UnityEngine
             public float radiusThickness { get => s.radiusThickness; set => s.radiusThickness = value; }
             public float arc { get => s.arc; set => s.arc = value; }
             public float angle { get => s.angle; set => s.angle = value; }
-            public Vector3 scale { get => s.shapeScale; set => s.shapeScale = value; }
             public Vector3 position { get => s.shapePosition; set => s.shapePosition = value; }
         }
 
@@ -392,7 +366,6 @@ namespace UnityEngine
             public MinMaxCurve y { get => s.Get("velocity.y", new MinMaxCurve(0f)); set => s.Set("velocity.y", value); }
             public MinMaxCurve z { get => s.Get("velocity.z", new MinMaxCurve(0f)); set => s.Set("velocity.z", value); }
             public MinMaxCurve radial { get => s.Get("velocity.radial", new MinMaxCurve(0f)); set => s.Set("velocity.radial", value); }
-            public MinMaxCurve speedModifier { get => s.Get("velocity.speed", new MinMaxCurve(1f)); set => s.Set("velocity.speed", value); }
         }
 
         public struct SizeOverLifetimeModule
@@ -402,7 +375,6 @@ namespace UnityEngine
 
             public bool enabled { get => s.Get("size.enabled", false); set => s.Set("size.enabled", value); }
             public MinMaxCurve size { get => s.Get("size.size", new MinMaxCurve(1f)); set => s.Set("size.size", value); }
-            public float sizeMultiplier { get => size.constantMax; set => size = value; }
         }
 
         public struct RotationOverLifetimeModule
@@ -430,10 +402,6 @@ namespace UnityEngine
         public ParticleSystemRenderSpace alignment;
         public float velocityScale;
         public float lengthScale = 2f;
-        public float cameraVelocityScale;
         public float maxParticleSize = 0.5f;
-        public float minParticleSize;
-        public Mesh mesh;
-        public Material trailMaterial;
     }
 }

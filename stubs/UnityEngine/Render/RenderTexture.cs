@@ -18,10 +18,8 @@ namespace UnityEngine
 
         public int depth;
         public RenderTextureFormat format;
-        public int antiAliasing = 1;
         public bool useMipMap;
         public bool autoGenerateMips = true;
-        public bool enableRandomWrite;
         public bool sRGB;
 
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
@@ -38,8 +36,6 @@ namespace UnityEngine
 
         public bool Create() { created = true; return true; }
         public void Release() { created = false; }
-        public bool IsCreated() => created;
-        public void DiscardContents() { }
 
         public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default);
@@ -80,9 +76,6 @@ namespace UnityEngine
 
         public static void Blit(Texture source, RenderTexture dest, Material material) => Blit(source, dest);
         public static void Blit(Texture source, RenderTexture dest, Material material, int pass) => Blit(source, dest);
-        public static void CopyTexture(Texture source, Texture dest) { }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
         public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices) { }
         public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count) { }
         public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count, MaterialPropertyBlock properties) { }
@@ -96,7 +89,6 @@ namespace UnityEngine
             UnityEngine.Rendering.ShadowCastingMode castShadows, bool receiveShadows, int layer, Camera camera) { }
         public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count, MaterialPropertyBlock properties,
             UnityEngine.Rendering.ShadowCastingMode castShadows, bool receiveShadows, int layer, Camera camera, UnityEngine.Rendering.LightProbeUsage lightProbeUsage) { }
-        public static void DrawTexture(Rect screenRect, Texture texture) { }
     }
 
     public static class GL
@@ -108,9 +100,5 @@ namespace UnityEngine
         }
 
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth) => Clear(clearDepth, clearColor, backgroundColor);
-        public static void PushMatrix() { }
-        public static void PopMatrix() { }
-        public static void LoadOrtho() { }
-        public static void Flush() { }
     }
 }

@@ -17,16 +17,8 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public bool receiveShadows = true;
         public int sortingOrder;
-        public int sortingLayerID;
-        public string sortingLayerName = "Default";
-        public uint renderingLayerMask = 1;
-        public LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes;
-        public bool allowOcclusionWhenDynamic = true;
-        public bool staticShadowCaster;
-        public int lightmapIndex = -1;
 
         public bool isVisible => false;
-        public bool isPartOfStaticBatch => false;
 
         public Material sharedMaterial
         {
@@ -77,11 +69,6 @@ namespace UnityEngine
             return copy;
         }
 
-        public void GetSharedMaterials(List<Material> list) { list.Clear(); list.AddRange(shared); }
-        public void GetMaterials(List<Material> list) { list.Clear(); list.AddRange(materials); }
-
-        public bool HasPropertyBlock() => block != null && !block.isEmpty;
-
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
             block = properties == null ? null : new MaterialPropertyBlock(properties);
@@ -118,8 +105,6 @@ namespace UnityEngine
             set => localBoundsOverride = value;
         }
 
-        public void ResetLocalBounds() { localBoundsOverride = null; }
-
         // The world box around the local box's eight corners.
         public Bounds bounds
         {
@@ -142,7 +127,6 @@ namespace UnityEngine
 
     public partial class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams;
     }
 
     public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
@@ -153,10 +137,8 @@ namespace UnityEngine
 
         public Mesh sharedMesh;
         public Transform[] bones = new Transform[0];
-        public Transform rootBone;
         public bool updateWhenOffscreen;
         public SkinQuality quality = SkinQuality.Auto;
-        public bool skinnedMotionVectors = true;
 
         protected override Bounds MeshLocalBounds => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
 

@@ -9,25 +9,10 @@ namespace UnityEngine
 
     public static class QualitySettings
     {
-        private static int level = 2;
-
-        public static string[] names { get; } = { "Very Low", "Low", "Medium", "High", "Very High", "Ultra" };
         public static SkinWeights skinWeights = SkinWeights.FourBones;
-        public static float shadowDistance = 150f;
-        public static int shadowCascades = 4;
-        public static float lodBias = 1f;
-        public static int maximumLODLevel;
-        public static int antiAliasing;
         public static int vSyncCount = 1;
-        public static int pixelLightCount = 4;
         public static int globalTextureMipmapLimit;
-        public static bool realtimeReflectionProbes = true;
-        public static bool softParticles;
         public static RenderPipelineAsset renderPipeline;
-
-        public static int GetQualityLevel() => level;
-        public static void SetQualityLevel(int index) => SetQualityLevel(index, true);
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges) { level = Mathf.Clamp(index, 0, names.Length - 1); }
     }
 
     public static class RenderSettings
@@ -39,7 +24,6 @@ namespace UnityEngine
         public static float fogStartDistance;
         public static float fogEndDistance = 300f;
         public static AmbientMode ambientMode = AmbientMode.Skybox;
-        public static Color ambientLight = new Color(0.212f, 0.227f, 0.259f, 1f);
         public static Color ambientSkyColor = new Color(0.212f, 0.227f, 0.259f, 1f);
         public static Color ambientEquatorColor = new Color(0.114f, 0.125f, 0.133f, 1f);
         public static Color ambientGroundColor = new Color(0.047f, 0.043f, 0.035f, 1f);
@@ -47,8 +31,6 @@ namespace UnityEngine
         public static Material skybox;
         public static Light sun;
         public static float reflectionIntensity = 1f;
-        public static int reflectionBounces = 1;
-        public static Color subtractiveShadowColor = new Color(0.42f, 0.478f, 0.627f, 1f);
     }
 
     public static class DynamicGI
@@ -70,6 +52,5 @@ namespace UnityEngine.Rendering
     public static class GraphicsSettings
     {
         public static RenderPipelineAsset defaultRenderPipeline;
-        public static RenderPipelineAsset currentRenderPipeline => QualitySettings.renderPipeline != null ? QualitySettings.renderPipeline : defaultRenderPipeline;
     }
 }

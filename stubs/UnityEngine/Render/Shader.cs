@@ -14,8 +14,6 @@ namespace UnityEngine
         private static readonly Dictionary<string, Vector4> globalVectors = new Dictionary<string, Vector4>();
         private static readonly Dictionary<string, Texture> globalTextures = new Dictionary<string, Texture>();
         private static readonly Dictionary<string, Vector4[]> globalVectorArrays = new Dictionary<string, Vector4[]>();
-        private static readonly Dictionary<string, float[]> globalFloatArrays = new Dictionary<string, float[]>();
-        private static readonly HashSet<string> globalKeywords = new HashSet<string>();
 
         // The common surface properties every shader here answers to, and those set on its materials.
         private static readonly string[] CommonProperties =
@@ -29,9 +27,6 @@ namespace UnityEngine
         private Shader(string shaderName) { name = shaderName; }
 
         public bool isSupported => true;
-        public int renderQueue => 2000;
-        public int maximumLOD = -1;
-        public static int globalMaximumLOD = int.MaxValue;
 
         internal bool Knows(string property) => known.Contains(property);
         internal void Learn(string property) { known.Add(property); }
@@ -66,22 +61,12 @@ namespace UnityEngine
         public static void SetGlobalFloat(int nameID, float value) => SetGlobalFloat(NameOf(nameID), value);
         public static float GetGlobalFloat(string propertyName) => globalFloats.TryGetValue(propertyName, out float v) ? v : 0f;
         public static float GetGlobalFloat(int nameID) => GetGlobalFloat(NameOf(nameID));
-        public static void SetGlobalInt(string propertyName, int value) => SetGlobalFloat(propertyName, value);
-        public static void SetGlobalInt(int nameID, int value) => SetGlobalFloat(nameID, value);
-        public static int GetGlobalInt(string propertyName) => (int)GetGlobalFloat(propertyName);
 
         public static void SetGlobalVector(string propertyName, Vector4 value) { globalVectors[propertyName] = value; }
         public static void SetGlobalVector(int nameID, Vector4 value) => SetGlobalVector(NameOf(nameID), value);
-        public static Vector4 GetGlobalVector(string propertyName) => globalVectors.TryGetValue(propertyName, out Vector4 v) ? v : Vector4.zero;
-        public static Vector4 GetGlobalVector(int nameID) => GetGlobalVector(NameOf(nameID));
-        public static void SetGlobalColor(string propertyName, Color value) => SetGlobalVector(propertyName, new Vector4(value.r, value.g, value.b, value.a));
-        public static void SetGlobalColor(int nameID, Color value) => SetGlobalColor(NameOf(nameID), value);
-        public static Color GetGlobalColor(string propertyName) { Vector4 v = GetGlobalVector(propertyName); return new Color(v.x, v.y, v.z, v.w); }
 
         public static void SetGlobalTexture(string propertyName, Texture value) { globalTextures[propertyName] = value; }
         public static void SetGlobalTexture(int nameID, Texture value) => SetGlobalTexture(NameOf(nameID), value);
-        public static Texture GetGlobalTexture(string propertyName) => globalTextures.TryGetValue(propertyName, out Texture t) ? t : null;
-        public static Texture GetGlobalTexture(int nameID) => GetGlobalTexture(NameOf(nameID));
 
         public static void SetGlobalVectorArray(string propertyName, Vector4[] values) { globalVectorArrays[propertyName] = (Vector4[])values.Clone(); }
         public static void SetGlobalVectorArray(int nameID, Vector4[] values) => SetGlobalVectorArray(NameOf(nameID), values);
@@ -89,25 +74,10 @@ namespace UnityEngine
         public static void SetGlobalVectorArray(int nameID, List<Vector4> values) => SetGlobalVectorArray(NameOf(nameID), values.ToArray());
         public static Vector4[] GetGlobalVectorArray(string propertyName) => globalVectorArrays.TryGetValue(propertyName, out Vector4[] v) ? (Vector4[])v.Clone() : null;
         public static Vector4[] GetGlobalVectorArray(int nameID) => GetGlobalVectorArray(NameOf(nameID));
-        public static void SetGlobalFloatArray(string propertyName, float[] values) { globalFloatArrays[propertyName] = (float[])values.Clone(); }
-        public static void SetGlobalFloatArray(int nameID, float[] values) => SetGlobalFloatArray(NameOf(nameID), values);
-        public static float[] GetGlobalFloatArray(string propertyName) => globalFloatArrays.TryGetValue(propertyName, out float[] v) ? (float[])v.Clone() : null;
-
-        public static void EnableKeyword(string keyword) { globalKeywords.Add(keyword); }
-        public static void DisableKeyword(string keyword) { globalKeywords.Remove(keyword); }
-        public static bool IsKeywordEnabled(string keyword) => globalKeywords.Contains(keyword);
-        public static void WarmupAllShaders() { }
     }
 
     public sealed partial class ShaderVariantCollection : Object
     {
-        private readonly HashSet<Shader> shaders = new HashSet<Shader>();
-
-        public bool isWarmedUp { get; private set; }
-        public int shaderCount => shaders.Count;
-        public int variantCount => shaders.Count;
-
-        public void WarmUp() { isWarmedUp = true; }
-        public void Clear() { shaders.Clear(); isWarmedUp = false; }
+        public void WarmUp() { }
     }
 }

@@ -9,18 +9,7 @@ namespace UnityEngine
         private TerrainData terrainData_;
 
         public bool drawHeightmap = true;
-        public bool drawTreesAndFoliage = true;
-        public bool drawInstanced;
-        public float treeDistance = 5000f;
-        public float treeBillboardDistance = 50f;
-        public float detailObjectDistance = 80f;
-        public float detailObjectDensity = 1f;
         public float heightmapPixelError = 5f;
-        public float basemapDistance = 1000f;
-        public Material materialTemplate;
-        public UnityEngine.Rendering.ShadowCastingMode shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.TwoSided;
-        public bool allowAutoConnect = true;
-        public int groupingID;
 
         public TerrainData terrainData
         {
@@ -42,17 +31,6 @@ namespace UnityEngine
             }
         }
 
-        public static Terrain activeTerrain
-        {
-            get
-            {
-                Terrain[] terrains = activeTerrains;
-                return terrains.Length > 0 ? terrains[0] : null;
-            }
-        }
-
-        public Vector3 GetPosition() => transform.position;
-
         // Height of the ground under a world point, relative to the terrain's own height.
         public float SampleHeight(Vector3 worldPosition)
         {
@@ -63,7 +41,6 @@ namespace UnityEngine
         }
 
         public void Flush() { }
-        public void SetNeighbors(Terrain left, Terrain top, Terrain right, Terrain bottom) { }
     }
 
     public sealed partial class TerrainData : Object
@@ -78,9 +55,6 @@ namespace UnityEngine
 
         public Vector3 size = new Vector3(1000f, 600f, 1000f);
         public TreePrototype[] treePrototypes = new TreePrototype[0];
-        public float wavingGrassStrength = 0.5f, wavingGrassAmount = 0.5f, wavingGrassSpeed = 0.5f;
-        public Color wavingGrassTint = new Color(0.7f, 0.6f, 0.5f, 1f);
-        public int baseMapResolution = 1024;
         public int detailResolution { get; private set; } = 1024;
         public int detailResolutionPerPatch { get; private set; } = 8;
 
@@ -105,7 +79,6 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 heightmapScale => new Vector3(size.x / (heightmapResolution_ - 1), size.y, size.z / (heightmapResolution_ - 1));
         public int holesResolution => heightmapResolution_ - 1;
 
         // The local box around the heightmap: the full width and depth, from the lowest to the highest sample.
@@ -120,9 +93,6 @@ namespace UnityEngine
                 return new Bounds((min + max) * 0.5f, max - min);
             }
         }
-
-        public float GetHeight(int x, int y) =>
-            heights[Mathf.Clamp(y, 0, heightmapResolution_ - 1), Mathf.Clamp(x, 0, heightmapResolution_ - 1)] * size.y;
 
         public float[,] GetHeights(int xBase, int yBase, int width, int height)
         {
@@ -139,9 +109,6 @@ namespace UnityEngine
                 for (int x = 0; x < values.GetLength(1); x++)
                     heights[yBase + y, xBase + x] = Mathf.Clamp01(values[y, x]);
         }
-
-        public void SetHeightsDelayLOD(int xBase, int yBase, float[,] values) => SetHeights(xBase, yBase, values);
-        public void SyncHeightmap() { }
 
         // x and y are 0..1 across the terrain; heights between samples are blended bilinearly.
         public float GetInterpolatedHeight(float x, float y)
@@ -164,7 +131,6 @@ namespace UnityEngine
         }
 
         // Slope in degrees at a 0..1 point.
-        public float GetSteepness(float x, float y) => Vector3.Angle(GetInterpolatedNormal(x, y), Vector3.up);
 
         // Holes: true where there is ground, false where a hole is cut.
         public bool[,] GetHoles(int xBase, int yBase, int width, int height)
@@ -174,13 +140,6 @@ namespace UnityEngine
                 for (int x = 0; x < width; x++)
                     result[y, x] = holes[yBase + y, xBase + x];
             return result;
-        }
-
-        public void SetHoles(int xBase, int yBase, bool[,] values)
-        {
-            for (int y = 0; y < values.GetLength(0); y++)
-                for (int x = 0; x < values.GetLength(1); x++)
-                    holes[yBase + y, xBase + x] = values[y, x];
         }
 
         public bool IsHole(int x, int y) => !holes[Mathf.Clamp(y, 0, holesResolution - 1), Mathf.Clamp(x, 0, holesResolution - 1)];
@@ -198,7 +157,6 @@ namespace UnityEngine
         public int alphamapWidth => alphamapResolution_;
         public int alphamapHeight => alphamapResolution_;
         public int alphamapLayers => alphamaps.GetLength(2);
-        public int alphamapTextureCount => (alphamapLayers + 3) / 4;
 
         public TerrainLayer[] terrainLayers
         {
@@ -228,14 +186,6 @@ namespace UnityEngine
             return result;
         }
 
-        public void SetAlphamaps(int x, int y, float[,,] map)
-        {
-            for (int row = 0; row < map.GetLength(0); row++)
-                for (int column = 0; column < map.GetLength(1); column++)
-                    for (int l = 0; l < Mathf.Min(alphamapLayers, map.GetLength(2)); l++)
-                        alphamaps[y + row, x + column, l] = map[row, column, l];
-        }
-
         public TreeInstance[] treeInstances
         {
             get => (TreeInstance[])treeInstances_.Clone();
@@ -243,9 +193,6 @@ namespace UnityEngine
         }
 
         public int treeInstanceCount => treeInstances_.Length;
-        public TreeInstance GetTreeInstance(int index) => treeInstances_[index];
-        public void SetTreeInstance(int index, TreeInstance instance) { treeInstances_[index] = instance; }
-        public void RefreshPrototypes() { }
 
         public void SetDetailResolution(int detailResolution, int resolutionPerPatch)
         {
@@ -257,18 +204,8 @@ namespace UnityEngine
     public sealed partial class TerrainLayer : Object
     {
         public Texture2D diffuseTexture;
-        public Texture2D normalMapTexture;
-        public Texture2D maskMapTexture;
-        public Vector2 tileSize = new Vector2(15f, 15f);
-        public Vector2 tileOffset;
-        public Color specular;
-        public float metallic;
-        public float smoothness;
-        public float normalScale = 1f;
         public Vector4 diffuseRemapMin = Vector4.zero;
         public Vector4 diffuseRemapMax = Vector4.one;
-        public Vector4 maskMapRemapMin = Vector4.zero;
-        public Vector4 maskMapRemapMax = Vector4.one;
     }
 
     public partial struct TreeInstance
@@ -285,55 +222,21 @@ namespace UnityEngine
     public sealed class TreePrototype
     {
         public GameObject prefab;
-        public float bendFactor;
     }
 
     public partial struct LOD
     {
         public float screenRelativeTransitionHeight;
-        public float fadeTransitionWidth;
         public Renderer[] renderers;
-
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-        {
-            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-            this.renderers = renderers;
-            fadeTransitionWidth = 0f;
-        }
     }
 
     public partial class LODGroup : Component
     {
-        private LOD[] lods = new LOD[0];
+        private int forcedLOD = -1;
 
         public bool enabled = true;
         public float size = 1f;
-        public Vector3 localReferencePoint;
-        public bool animateCrossFading;
-        public int forcedLOD { get; private set; } = -1;
-        public int lodCount => lods.Length;
 
-        public LOD[] GetLODs() => (LOD[])lods.Clone();
-        public void SetLODs(LOD[] value) { lods = value != null ? (LOD[])value.Clone() : new LOD[0]; }
         public void ForceLOD(int index) { forcedLOD = index; }
-
-        // The size is the largest extent of the renderers' world bounds, in this object's space.
-        public void RecalculateBounds()
-        {
-            bool found = false;
-            var total = new Bounds();
-            foreach (LOD lod in lods)
-            {
-                if (lod.renderers == null) continue;
-                foreach (Renderer renderer in lod.renderers)
-                {
-                    if (renderer == null) continue;
-                    if (!found) { total = renderer.bounds; found = true; } else total.Encapsulate(renderer.bounds);
-                }
-            }
-            if (!found) return;
-            localReferencePoint = transform.InverseTransformPoint(total.center);
-            size = Mathf.Max(total.size.x, Mathf.Max(total.size.y, total.size.z));
-        }
     }
 }

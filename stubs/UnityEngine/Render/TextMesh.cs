@@ -10,13 +10,9 @@ namespace UnityEngine
         public string text = string.Empty;
         public Color color = Color.white;
         public int fontSize;
-        public FontStyle fontStyle;
         public TextAnchor anchor;
         public TextAlignment alignment;
         public float characterSize = 1f;
-        public float lineSpacing = 1f;
-        public float offsetZ;
-        public float tabSize = 4f;
         public bool richText = true;
         public Font font;
     }
@@ -25,11 +21,9 @@ namespace UnityEngine
     {
         public Material material;
         public int fontSize;
-        public string[] fontNames = new string[0];
-        public bool dynamic => true;
 
         public Font() { }
-        public Font(string name) { this.name = name; fontNames = new[] { name }; }
+        public Font(string name) { this.name = name; }
 
         // No system fonts are read here: the list is empty, and a font made from a name keeps that name.
         public static string[] GetOSInstalledFontNames() => new string[0];
@@ -39,42 +33,9 @@ namespace UnityEngine
 
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) =>
             CreateDynamicFontFromOSFont(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "Arial", size);
-
-        public bool HasCharacter(char c) => true;
     }
 
-    public partial class LineRenderer : Renderer
-    {
-        private Vector3[] points = new Vector3[2];
+    public partial class LineRenderer : Renderer { }
 
-        public float startWidth = 1f, endWidth = 1f, widthMultiplier = 1f;
-        public Color startColor = Color.white, endColor = Color.white;
-        public bool useWorldSpace = true;
-        public bool loop;
-        public int numCornerVertices, numCapVertices;
-
-        public int positionCount
-        {
-            get => points.Length;
-            set => System.Array.Resize(ref points, Mathf.Max(0, value));
-        }
-
-        public void SetPosition(int index, Vector3 position) { points[index] = position; }
-        public Vector3 GetPosition(int index) => points[index];
-        public void SetPositions(Vector3[] positions) { points = (Vector3[])positions.Clone(); }
-        public int GetPositions(Vector3[] positions) { int n = Mathf.Min(positions.Length, points.Length); System.Array.Copy(points, positions, n); return n; }
-    }
-
-    public partial class TrailRenderer : Renderer
-    {
-        public float time = 5f;
-        public float startWidth = 1f, endWidth = 1f, widthMultiplier = 1f;
-        public Color startColor = Color.white, endColor = Color.white;
-        public float minVertexDistance = 0.1f;
-        public bool emitting = true;
-        public bool autodestruct;
-        public int positionCount => 0;
-
-        public void Clear() { }
-    }
+    public partial class TrailRenderer : Renderer { }
 }

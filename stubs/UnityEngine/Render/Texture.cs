@@ -18,18 +18,15 @@ namespace UnityEngine
         public virtual int height { get => height_; set => height_ = value; }
         public FilterMode filterMode = FilterMode.Bilinear;
         public TextureWrapMode wrapMode = TextureWrapMode.Repeat;
-        public int anisoLevel = 1;
-        public float mipMapBias;
         public virtual int mipmapCount => 1;
         public virtual bool isReadable => false;
-        public Vector2 texelSize => new Vector2(1f / Mathf.Max(1, width), 1f / Mathf.Max(1, height));
     }
 
     public sealed partial class Texture2D : Texture
     {
         private Color[] pixels;
         private readonly bool mipChain;
-        private static Texture2D white, black, gray;
+        private static Texture2D white, black;
 
         public TextureFormat format { get; private set; }
 
@@ -64,7 +61,6 @@ namespace UnityEngine
 
         public static Texture2D whiteTexture => white != null ? white : white = Solid("UnityWhite", new Color(1f, 1f, 1f, 1f));
         public static Texture2D blackTexture => black != null ? black : black = Solid("UnityBlack", new Color(0f, 0f, 0f, 1f));
-        public static Texture2D grayTexture => gray != null ? gray : gray = Solid("UnityGrey", new Color(0.5f, 0.5f, 0.5f, 1f));
 
         private static Texture2D Solid(string textureName, Color color)
         {
@@ -110,23 +106,6 @@ namespace UnityEngine
             for (int row = 0; row < blockHeight; row++)
                 for (int column = 0; column < blockWidth; column++)
                     SetPixel(x + column, y + row, colors[row * blockWidth + column]);
-        }
-
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            var result = new Color[blockWidth * blockHeight];
-            for (int row = 0; row < blockHeight; row++)
-                for (int column = 0; column < blockWidth; column++)
-                    result[row * blockWidth + column] = pixels[Mathf.Clamp(y + row, 0, height_ - 1) * width_ + Mathf.Clamp(x + column, 0, width_ - 1)];
-            return result;
-        }
-
-        public void SetPixels32(Color32[] colors)
-        {
-            if (colors == null || colors.Length < pixels.Length) throw new ArgumentException("Array size must be at least width*height");
-            for (int i = 0; i < pixels.Length; i++) pixels[i] = Stored(new Color(colors[i].r / 255f, colors[i].g / 255f, colors[i].b / 255f, colors[i].a / 255f));
         }
 
         public Color32[] GetPixels32()
@@ -186,9 +165,6 @@ namespace UnityEngine
             }
             return Png.Encode(width_, height_, alpha ? (byte)6 : (byte)2, raw);
         }
-
-        public byte[] EncodeToJPG() => EncodeToPNG();
-        public byte[] EncodeToJPG(int quality) => EncodeToPNG();
 
         // Reads an 8-bit, non-interlaced PNG (grey, grey+alpha, RGB or RGBA) into this texture.
         internal bool LoadPng(byte[] data)

@@ -13,7 +13,6 @@ namespace UnityEngine.Rendering
         public bool isGlobal = true;
         public float priority;
         public float weight = 1f;
-        public float blendDistance;
         public VolumeProfile sharedProfile;
 
         // As the engine does, reading profile gives this volume its own copy of the shared profile once.
@@ -30,14 +29,12 @@ namespace UnityEngine.Rendering
             set => profile_ = value;
         }
 
-        public bool HasInstantiatedProfile() => profile_ != null;
         internal VolumeProfile EffectiveProfile => profile_ != null ? profile_ : sharedProfile;
     }
 
     public partial class VolumeProfile : ScriptableObject
     {
         public List<VolumeComponent> components = new List<VolumeComponent>();
-        public bool isDirty = true;
 
         public VolumeProfile() { }
 
@@ -81,7 +78,6 @@ namespace UnityEngine.Rendering
             var component = (VolumeComponent)CreateInstance(type);
             component.SetAllOverridesTo(overrides);
             components.Add(component);
-            isDirty = true;
             return component;
         }
 
@@ -189,8 +185,6 @@ namespace UnityEngine.Rendering
 
         public VolumeStack stack { get; set; } = new VolumeStack();
 
-        public VolumeStack CreateStack() => new VolumeStack();
-
         // Resets the stack to defaults, then blends in each enabled volume on the mask's layers, lowest priority
         // first, by its weight; only parameters marked overridden on active components count.
         public void Update(Transform trigger, LayerMask layerMask) => Update(stack, trigger, layerMask);
@@ -242,7 +236,6 @@ namespace UnityEngine.Rendering
     public abstract class RenderPipeline
     {
         public static void SubmitRenderRequest<RequestData>(Camera camera, RequestData data) { }
-        public static bool SupportsRenderRequest<RequestData>(Camera camera, RequestData data) => true;
     }
 }
 
@@ -261,13 +254,6 @@ namespace UnityEngine.Rendering.Universal
     {
         public bool renderPostProcessing;
         public LayerMask volumeLayerMask = 1;
-        public Transform volumeTrigger;
-        public bool renderShadows = true;
-        public bool requiresDepthTexture;
-        public bool requiresColorTexture;
-        public bool stopNaN;
-        public bool dithering;
-        public List<Camera> cameraStack { get; } = new List<Camera>();
     }
 
     public static class CameraExtensions
@@ -283,13 +269,6 @@ namespace UnityEngine.Rendering.Universal
     public partial class UniversalRenderPipelineAsset : RenderPipelineAsset
     {
         public float renderScale = 1f;
-        public float shadowDistance = 50f;
-        public int msaaSampleCount = 1;
-        public int shadowCascadeCount = 1;
-        public bool supportsHDR = true;
-        public bool supportsCameraDepthTexture;
-        public bool supportsCameraOpaqueTexture;
-        public int maxAdditionalLightsCount = 4;
     }
 
     public sealed class UniversalRenderPipeline : RenderPipeline

@@ -7,10 +7,6 @@ namespace UnityEngine
     {
         public RenderMode renderMode;
         public int sortingOrder;
-        public Camera worldCamera;
-        public float planeDistance = 100f;
-        public float scaleFactor = 1f;
-        public bool overrideSorting;
     }
 
     public sealed partial class CanvasGroup : Behaviour
@@ -19,7 +15,5 @@ namespace UnityEngine
 
         public float alpha { get => alpha_; set => alpha_ = Mathf.Clamp01(value); }
         public bool interactable = true;
-        public bool blocksRaycasts = true;
-        public bool ignoreParentGroups;
     }
 }

@@ -12,10 +12,6 @@ namespace UnityEngine
         public EventType type;
         public Vector2 mousePosition;
         public Vector2 delta;
-        public KeyCode keyCode;
-        public char character;
-        public int button;
-        public int clickCount;
 
         public static Event current
         {
@@ -31,10 +27,6 @@ namespace UnityEngine
             }
             set => current_ = value ?? new Event { type = EventType.Repaint };
         }
-
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
-        public EventType rawType => type;
 
         public void Use() { type = EventType.Used; }
     }

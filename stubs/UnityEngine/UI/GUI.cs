@@ -10,13 +10,9 @@ namespace UnityEngine
         private static GUISkin currentSkin;
 
         public static Color color = Color.white;
-        public static Color backgroundColor = Color.white;
-        public static Color contentColor = Color.white;
         public static bool enabled = true;
-        public static bool changed;
         public static int depth;
         public static Matrix4x4 matrix = Matrix4x4.identity;
-        public static string tooltip = string.Empty;
 
         public static GUISkin skin
         {
@@ -45,31 +41,13 @@ namespace UnityEngine
         public static bool Button(Rect position, GUIContent content) => false;
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => false;
 
-        public static bool RepeatButton(Rect position, string text) => false;
-        public static bool RepeatButton(Rect position, string text, GUIStyle style) => false;
-        public static bool RepeatButton(Rect position, GUIContent content, GUIStyle style) => false;
-
         public static bool Toggle(Rect position, bool value, string text) => value;
         public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => value;
         public static bool Toggle(Rect position, bool value, GUIContent content) => value;
         public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style) => value;
 
-        public static string TextField(Rect position, string text) => text;
-        public static string TextField(Rect position, string text, int maxLength) => text;
-        public static string TextField(Rect position, string text, GUIStyle style) => text;
-        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => text;
-        public static string TextArea(Rect position, string text) => text;
-        public static string TextArea(Rect position, string text, GUIStyle style) => text;
-        public static string PasswordField(Rect position, string password, char maskChar) => password;
-
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => value;
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb) => value;
-        public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue) => value;
-        public static float HorizontalScrollbar(Rect position, float value, float size, float leftValue, float rightValue) => value;
-        public static float VerticalScrollbar(Rect position, float value, float size, float topValue, float bottomValue) => value;
-
-        public static int Toolbar(Rect position, int selected, string[] texts) => selected;
-        public static int SelectionGrid(Rect position, int selected, string[] texts, int xCount) => selected;
 
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
@@ -79,45 +57,22 @@ namespace UnityEngine
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
 
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => clientRect;
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) => clientRect;
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content) => clientRect;
-        public static void DragWindow() { }
-        public static void DragWindow(Rect position) { }
-
         public static void BeginGroup(Rect position) { }
         public static void BeginGroup(Rect position, GUIStyle style) { }
         public static void BeginGroup(Rect position, string text, GUIStyle style) { }
         public static void EndGroup() { }
-        public static void BeginClip(Rect position) { }
-        public static void EndClip() { }
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) => scrollPosition;
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical) => scrollPosition;
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar) => scrollPosition;
         public static void EndScrollView() { }
         public static void EndScrollView(bool handleScrollWheel) { }
-        public static void ScrollTo(Rect position) { }
-
-        public static void FocusControl(string name) { GUIUtility.focusedControlName = name ?? string.Empty; }
-        public static void SetNextControlName(string name) { }
-        public static string GetNameOfFocusedControl() => GUIUtility.focusedControlName;
-        public static void FocusWindow(int windowID) { }
-        public static void BringWindowToFront(int windowID) { }
-        public static void UnfocusWindow() { }
-
-        public delegate void WindowFunction(int id);
     }
 
     public static class GUIUtility
     {
         private static int nextControlId;
         private static int controlIdFrame = -1;
-        internal static string focusedControlName = string.Empty;
-
-        public static int hotControl;
-        public static int keyboardControl;
-        public static string systemCopyBuffer = string.Empty;
 
         // Ids are handed out in call order and start again each frame, as they do per GUI pass.
         public static int GetControlID(FocusType focus)
@@ -130,37 +85,11 @@ namespace UnityEngine
             return ++nextControlId;
         }
 
-        public static int GetControlID(int hint, FocusType focus) => GetControlID(focus);
-        public static int GetControlID(FocusType focus, Rect position) => GetControlID(focus);
-
         public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
         {
             Matrix4x4 about = Matrix4x4.TRS(new Vector3(pivotPoint.x, pivotPoint.y, 0f), Quaternion.Euler(0f, 0f, angle), Vector3.one);
             Matrix4x4 back = Matrix4x4.TRS(new Vector3(-pivotPoint.x, -pivotPoint.y, 0f), Quaternion.identity, Vector3.one);
             GUI.matrix = about * back * GUI.matrix;
         }
-
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivotPoint)
-        {
-            Matrix4x4 about = Matrix4x4.TRS(new Vector3(pivotPoint.x, pivotPoint.y, 0f), Quaternion.identity, new Vector3(scale.x, scale.y, 1f));
-            Matrix4x4 back = Matrix4x4.TRS(new Vector3(-pivotPoint.x, -pivotPoint.y, 0f), Quaternion.identity, Vector3.one);
-            GUI.matrix = about * back * GUI.matrix;
-        }
-
-        public static Vector2 GUIToScreenPoint(Vector2 guiPoint)
-        {
-            Vector3 p = GUI.matrix.MultiplyPoint3x4(new Vector3(guiPoint.x, guiPoint.y, 0f));
-            return new Vector2(p.x, p.y);
-        }
-
-        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint)
-        {
-            Vector3 p = GUI.matrix.inverse.MultiplyPoint3x4(new Vector3(screenPoint.x, screenPoint.y, 0f));
-            return new Vector2(p.x, p.y);
-        }
-
-        public static void ExitGUI() => throw new ExitGUIException();
     }
-
-    public sealed class ExitGUIException : System.Exception { }
 }

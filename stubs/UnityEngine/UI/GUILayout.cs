@@ -13,11 +13,6 @@ namespace UnityEngine
     {
         public static GUILayoutOption Width(float width) => new GUILayoutOption("Width", width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption("Height", height);
-        public static GUILayoutOption MinWidth(float minWidth) => new GUILayoutOption("MinWidth", minWidth);
-        public static GUILayoutOption MaxWidth(float maxWidth) => new GUILayoutOption("MaxWidth", maxWidth);
-        public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption("MinHeight", minHeight);
-        public static GUILayoutOption MaxHeight(float maxHeight) => new GUILayoutOption("MaxHeight", maxHeight);
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("ExpandWidth", expand);
         public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption("ExpandHeight", expand);
 
         public static void Label(string text, params GUILayoutOption[] options) { }
@@ -25,16 +20,12 @@ namespace UnityEngine
         public static void Label(Texture image, params GUILayoutOption[] options) { }
         public static void Label(GUIContent content, params GUILayoutOption[] options) { }
         public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { }
-        public static void Box(string text, params GUILayoutOption[] options) { }
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static void Box(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { }
 
         public static bool Button(string text, params GUILayoutOption[] options) => false;
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => false;
         public static bool Button(Texture image, params GUILayoutOption[] options) => false;
         public static bool Button(GUIContent content, params GUILayoutOption[] options) => false;
         public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => false;
-        public static bool RepeatButton(string text, params GUILayoutOption[] options) => false;
 
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => value;
@@ -43,14 +34,8 @@ namespace UnityEngine
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => text;
         public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => text;
         public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => text;
-        public static string TextArea(string text, params GUILayoutOption[] options) => text;
-        public static string TextArea(string text, GUIStyle style, params GUILayoutOption[] options) => text;
-        public static string PasswordField(string password, char maskChar, params GUILayoutOption[] options) => password;
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
         public static float HorizontalSlider(float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb, params GUILayoutOption[] options) => value;
-        public static float VerticalSlider(float value, float topValue, float bottomValue, params GUILayoutOption[] options) => value;
-        public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => selected;
-        public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) => selected;
 
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }
@@ -59,10 +44,6 @@ namespace UnityEngine
         public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
         public static void BeginHorizontal(string text, GUIStyle style, params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
 
         public static void BeginArea(Rect screenRect) { }
         public static void BeginArea(Rect screenRect, GUIStyle style) { }
@@ -77,8 +58,5 @@ namespace UnityEngine
         public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, params GUILayoutOption[] options) => scrollPosition;
         public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, GUIStyle background, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
-
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options) => screenRect;
     }
-
 }

@@ -7,9 +7,8 @@ namespace UnityEngine
     {
         public Color textColor = new Color(0f, 0f, 0f, 1f);
         public Texture2D background;
-        public Texture2D[] scaledBackgrounds;
 
-        internal GUIStyleState Copy() => new GUIStyleState { textColor = textColor, background = background, scaledBackgrounds = scaledBackgrounds };
+        internal GUIStyleState Copy() => new GUIStyleState { textColor = textColor, background = background };
     }
 
     public sealed partial class GUIStyle
@@ -25,8 +24,6 @@ namespace UnityEngine
         public Vector2 contentOffset;
         public float fixedWidth;
         public float fixedHeight;
-        public bool stretchWidth = true;
-        public bool stretchHeight;
         public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState(), active = new GUIStyleState(), focused = new GUIStyleState();
         public GUIStyleState onNormal = new GUIStyleState(), onHover = new GUIStyleState(), onActive = new GUIStyleState(), onFocused = new GUIStyleState();
         public RectOffset padding = new RectOffset(), margin = new RectOffset(), border = new RectOffset(), overflow = new RectOffset();
@@ -39,7 +36,7 @@ namespace UnityEngine
             name = other.name; font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle;
             alignment = other.alignment; wordWrap = other.wordWrap; richText = other.richText; clipping = other.clipping;
             contentOffset = other.contentOffset;
-            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
+            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
             normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
             onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
             padding = other.padding.Copy(); margin = other.margin.Copy(); border = other.border.Copy(); overflow = other.overflow.Copy();
@@ -54,16 +51,11 @@ namespace UnityEngine
         // A plain estimate: each character is about half the font size wide, each line about 1.15 font sizes high.
         public Vector2 CalcSize(GUIContent content)
         {
-            string text = content?.text ?? string.Empty;
+            string[] lines = (content?.text ?? string.Empty).Split('\n');
             float widest = 0f;
-            int lines = 1;
-            foreach (string line in text.Split('\n'))
-            {
-                widest = Mathf.Max(widest, line.Length * EffectiveFontSize * 0.5f);
-            }
-            lines = text.Split('\n').Length;
+            foreach (string line in lines) widest = Mathf.Max(widest, line.Length * EffectiveFontSize * 0.5f);
             float width = fixedWidth > 0f ? fixedWidth : widest + padding.horizontal;
-            float height = fixedHeight > 0f ? fixedHeight : lines * lineHeight + padding.vertical;
+            float height = fixedHeight > 0f ? fixedHeight : lines.Length * lineHeight + padding.vertical;
             return new Vector2(width, height);
         }
 
@@ -80,14 +72,6 @@ namespace UnityEngine
             }
             return lines * lineHeight + padding.vertical;
         }
-
-        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth)
-        {
-            maxWidth = CalcSize(content).x;
-            minWidth = wordWrap ? Mathf.Min(maxWidth, EffectiveFontSize * 0.5f + padding.horizontal) : maxWidth;
-        }
-
-        public static implicit operator GUIStyle(string styleName) => GUI.skin.GetStyle(styleName);
     }
 
     public class RectOffset
@@ -134,31 +118,7 @@ namespace UnityEngine
         public GUIStyle button = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
         public GUIStyle toggle = new GUIStyle { name = "toggle" };
         public GUIStyle textField = new GUIStyle { name = "textfield" };
-        public GUIStyle textArea = new GUIStyle { name = "textarea", wordWrap = true };
-        public GUIStyle window = new GUIStyle { name = "window" };
         public GUIStyle horizontalSlider = new GUIStyle { name = "horizontalslider" };
         public GUIStyle horizontalSliderThumb = new GUIStyle { name = "horizontalsliderthumb" };
-        public GUIStyle verticalSlider = new GUIStyle { name = "verticalslider" };
-        public GUIStyle verticalSliderThumb = new GUIStyle { name = "verticalsliderthumb" };
-        public GUIStyle horizontalScrollbar = new GUIStyle { name = "horizontalscrollbar" };
-        public GUIStyle verticalScrollbar = new GUIStyle { name = "verticalscrollbar" };
-        public GUIStyle scrollView = new GUIStyle { name = "scrollview" };
-        public GUIStyle[] customStyles = new GUIStyle[0];
-
-        public GUIStyle GetStyle(string styleName) => FindStyle(styleName) ?? new GUIStyle { name = styleName ?? string.Empty };
-
-        public GUIStyle FindStyle(string styleName)
-        {
-            if (string.IsNullOrEmpty(styleName)) return null;
-            foreach (GUIStyle style in new[] { box, label, button, toggle, textField, textArea, window, horizontalSlider, horizontalSliderThumb, verticalSlider, verticalSliderThumb, horizontalScrollbar, verticalScrollbar, scrollView })
-            {
-                if (string.Equals(style.name, styleName, System.StringComparison.OrdinalIgnoreCase)) return style;
-            }
-            foreach (GUIStyle style in customStyles)
-            {
-                if (style != null && style.name == styleName) return style;
-            }
-            return null;
-        }
     }
 }

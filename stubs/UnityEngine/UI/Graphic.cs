@@ -4,7 +4,6 @@ namespace UnityEngine.UI
     public partial class Graphic : UnityEngine.EventSystems.UIBehaviour
     {
         public Color color = Color.white;
-        public bool raycastTarget = true;
         public Material material;
     }
 
@@ -17,7 +16,5 @@ namespace UnityEngine.UI
         public int fontSize = 14;
         public FontStyle fontStyle;
         public TextAnchor alignment;
-        public bool supportRichText = true;
-        public float lineSpacing = 1f;
     }
 }

@@ -30,8 +30,6 @@ namespace UnityEngine.UI
         private readonly List<Action<T>> listeners = new List<Action<T>>();
 
         public void AddListener(Action<T> call) { if (call != null) listeners.Add(call); }
-        public void RemoveListener(Action<T> call) { listeners.Remove(call); }
-        public void RemoveAllListeners() { listeners.Clear(); }
         public void Invoke(T value) { foreach (Action<T> call in listeners.ToArray()) call(value); }
     }
 
@@ -43,7 +41,6 @@ namespace UnityEngine.UI
 
         public float minValue;
         public float maxValue = 1f;
-        public bool wholeNumbers;
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
 
         public float value
@@ -52,7 +49,6 @@ namespace UnityEngine.UI
             set
             {
                 float next = Mathf.Clamp(value, minValue, maxValue);
-                if (wholeNumbers) next = Mathf.Round(next);
                 if (next == value_) return;
                 value_ = next;
                 onValueChanged.Invoke(next);
@@ -64,8 +60,6 @@ namespace UnityEngine.UI
             get => Mathf.Approximately(minValue, maxValue) ? 0f : Mathf.InverseLerp(minValue, maxValue, value);
             set => this.value = Mathf.Lerp(minValue, maxValue, value);
         }
-
-        public void SetValueWithoutNotify(float input) { value_ = Mathf.Clamp(input, minValue, maxValue); }
     }
 
     public partial class InputField : Selectable
@@ -75,8 +69,6 @@ namespace UnityEngine.UI
 
         private string text_ = string.Empty;
 
-        public int characterLimit;
-        public Text textComponent;
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public bool isFocused => false;
@@ -87,15 +79,10 @@ namespace UnityEngine.UI
             set
             {
                 string next = value ?? string.Empty;
-                if (characterLimit > 0 && next.Length > characterLimit) next = next.Substring(0, characterLimit);
                 if (next == text_) return;
                 text_ = next;
                 onValueChanged.Invoke(next);
             }
         }
-
-        public void SetTextWithoutNotify(string input) { text_ = input ?? string.Empty; }
-        public void ActivateInputField() { }
-        public void DeactivateInputField() { }
     }
 }

@@ -18,6 +18,9 @@ namespace DradeRa.Tests.Persistence
             global::Player.Program.Boot();
             BrandedLoadingScreen menu = UnityEngine.Object.FindFirstObjectByType<BrandedLoadingScreen>();
             Assert.True(SaveEnvironment.StepUntil(() => !FantasyAccountSync.Busy, 30));
+            // The start registers the Nimbus layout before the splash screen; the raw reader finds no device here.
+            Assert.Contains(nameof(DradeRa.ControllerInput.NimbusOriginalMacGamepad), UnityEngine.InputSystem.InputSystem.ListLayouts());
+            Assert.Equal("No controller controls are available.", FantasyControllerRawReader.PollAndDescribe());
 
             DradeRaControls.ControllerEnabled = false;
             DradeRaControls.InvertControllerLookY = true;

@@ -15,9 +15,10 @@ namespace DradeRa.Tests.Persistence
     {
         public static string Folder { get; private set; }
 
-        /// <summary>An empty save in a new folder, with the engine reset.</summary>
+        /// <summary>An empty save in a new folder (the previous one is deleted), with the engine reset.</summary>
         public static string Fresh()
         {
+            if (Folder != null && Directory.Exists(Folder)) Directory.Delete(Folder, true);
             Folder = Path.Combine(Path.GetTempPath(), "dradera-persist-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
             System.Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", Folder);

@@ -55,10 +55,11 @@ namespace DradeRa.Tests.World
         }
 
         [Fact]
-        public void TheSameDayWithAnotherSeasonLengthIsAnotherDate()
+        public void DatesAreEqualWhenTheirDayAndDerivedYearSeasonAndDayAgree()
         {
-            Assert.NotEqual(new HavenDate(11, 12), new HavenDate(11, 30));
-            Assert.Equal(new HavenDate(11, 12), HavenCalendarDefinition.DefaultDate(11));
+            // Day 11 is Spring 12 with 12- or 30-day seasons, but Autumn 2 with 5-day seasons.
+            Assert.Equal(new HavenDate(11, 12), new HavenDate(11, 30));
+            Assert.NotEqual(new HavenDate(11, 12), new HavenDate(11, 5));
         }
 
         [Fact]

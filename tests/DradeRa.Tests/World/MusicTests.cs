@@ -53,5 +53,33 @@ namespace DradeRa.Tests.World
             Assert.Same(first, AdaptiveMusicController.Active);
             Assert.True(second == null);
         }
+
+        [Fact]
+        public void VolumesAreHeldBetweenZeroAndOneAndMutingKeepsTheMusicVolume()
+        {
+            int changes = 0;
+            System.Action count = () => changes++;
+            FantasyAudioSettings.Changed += count;
+            try
+            {
+                FantasyAudioSettings.MusicVolume = 1.5f;
+                FantasyAudioSettings.AmbienceVolume = -1f;
+                Assert.Equal((1f, 0f), (FantasyAudioSettings.MusicVolume, FantasyAudioSettings.AmbienceVolume));
+                FantasyAudioSettings.MusicMuted = true;
+                Assert.Equal((0f, 1f), (FantasyAudioSettings.EffectiveMusicVolume, FantasyAudioSettings.MusicVolume));
+                // An unchanged music value raises nothing.
+                int before = changes;
+                FantasyAudioSettings.MusicVolume = 1f;
+                FantasyAudioSettings.MusicMuted = true;
+                Assert.Equal(before, changes);
+            }
+            finally
+            {
+                FantasyAudioSettings.Changed -= count;
+                FantasyAudioSettings.MusicMuted = false;
+                FantasyAudioSettings.MusicVolume = 0.7f;
+                FantasyAudioSettings.AmbienceVolume = 0.65f;
+            }
+        }
     }
 }

@@ -14,7 +14,7 @@ namespace DradeRa.Tests.World
         {
             string folder = Path.Combine(Path.GetTempPath(), "dradera-world-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", folder);
+            System.Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", folder);
             PlayerLoopRunner.Reset();
             DradeRaSave.BeginIsolatedContractTest("World-" + Guid.NewGuid().ToString("N"));
         }

@@ -41,7 +41,7 @@ namespace UnityEngine.InputSystem
         {
             var control = new T { name = childName, layout = childLayout, displayName = childDisplayName ?? childName, m_Parent = this };
             m_Children.Add(control);
-            control.AttachTo(m_Device ?? this as InputDevice);
+            control.AttachTo(m_Device);
             return control;
         }
 

@@ -9,6 +9,8 @@ namespace UnityEngine.InputSystem
 {
     public partial class InputDevice : InputControl
     {
+        public InputDevice() { m_Device = this; }
+
         public InputDeviceDescription description { get; internal set; }
         public bool wasUpdatedThisFrame => false;
 

@@ -1,0 +1,11 @@
+namespace DradeRa.Community
+{
+    public sealed partial class HavenOccasionsReview
+    {
+        /// <summary>The route progress that a route cancellation check watches.</summary>
+        private struct of
+        {
+            public LagoonveilRouteProgress monitored;
+        }
+    }
+}

@@ -1,0 +1,121 @@
+using DradeRa.Creatures.Dragonettes;
+using DradeRa.Missions;
+using DradeRa.Persistence;
+using UnityEngine;
+using Xunit;
+
+namespace DradeRa.Tests.Missions
+{
+    [Collection("Engine")]
+    public class MissionTimelineTests : MissionsEngine
+    {
+        MissionTimelineController StartTimeline()
+        {
+            LoadGameplayScene(scene =>
+            {
+                Player(Vector3.zero);
+                new GameObject("Gale").AddComponent<DragonetteRecoveryController>().ConfigureProgressionGate(0, GaleRecoveryRequirement.None);
+            });
+            RunBootstrap(typeof(MissionTimelineController), "Bootstrap");
+            var timeline = Object.FindFirstObjectByType<MissionTimelineController>();
+            PlayerLoopRunner.Step(2);
+            return timeline;
+        }
+
+        [Fact]
+        public void FirstMissionIsOfferedAcceptedCompletedByItsSaveRecordAndTheNextIsOffered()
+        {
+            var timeline = StartTimeline();
+            // A fresh save looks around first; lighting the cold hearth ends the wait.
+            Assert.Equal(MissionPanelMode.Hidden, timeline.Mode);
+            var hearth = new GameObject("Cold hearth").AddComponent<DragonFireTarget>();
+            hearth.Configure(-1, null, "Cold hearth", null, true);
+            Assert.True(hearth.ReceiveDragonFire());
+            Assert.Equal(MissionPanelMode.Briefing, timeline.Mode);
+            Assert.Equal("gale-find", timeline.CurrentMission.MissionId);
+
+            Call(timeline, "PrimaryAction");
+            Assert.True(MissionTimelineController.IsAccepted("gale-find"));
+            Assert.True(MissionTimelineController.IsTracked("gale-find"));
+            PlayerLoopRunner.Step(5);
+            Assert.False(MissionTimelineController.IsComplete("gale-find"));
+
+            SyncedPlayerPrefs.SetInt(DradeRaSave.DragonetteResidentKeyPrefix + 0, 1);
+            Assert.True(StepUntil(() => timeline.Mode == MissionPanelMode.Complete));
+            Assert.True(MissionTimelineController.IsComplete("gale-find"));
+
+            Call(timeline, "PrimaryAction");
+            Assert.Equal(MissionPanelMode.Briefing, timeline.Mode);
+            Assert.Equal("midnight-nest", timeline.CurrentMission.MissionId);
+        }
+
+        [Fact]
+        public void EveryCampaignMissionHasADefinitionChainedInCampaignOrder()
+        {
+            var timeline = StartTimeline();
+            var byId = new System.Collections.Generic.Dictionary<string, MissionDefinition>();
+            foreach (var mission in timeline.Missions) byId[mission.MissionId] = mission;
+            Assert.Equal(76, byId.Count);
+            string id = "gale-find";
+            int steps = 0;
+            while (!string.IsNullOrEmpty(id)) { id = byId[id].NextMissionId; steps++; }
+            Assert.Equal(76, steps);
+        }
+
+        [Fact]
+        public void WithoutTheHearthTheFirstOfferWaitsNinetySecondsOfLookingAround()
+        {
+            var timeline = StartTimeline();
+            PlayerLoopRunner.Step(60 * 89);
+            Assert.Equal(MissionPanelMode.Hidden, timeline.Mode);
+            Assert.True(StepUntil(() => timeline.Mode == MissionPanelMode.Briefing, 120));
+            Assert.Equal("gale-find", timeline.CurrentMission.MissionId);
+        }
+
+        [Theory]
+        [InlineData("gale-find", false, "unaccepted")]
+        [InlineData("midnight-nest", true, "out of order")]
+        [InlineData("no-such-mission", true, "unknown")]
+        public void CompletionIsRefusedUntilItsGatesPass(string missionId, bool accept, string gate)
+        {
+            var timeline = StartTimeline();
+            if (accept) SyncedPlayerPrefs.SetInt(DradeRaSave.Key("DradeRa.Mission.Accepted." + missionId), 1);
+            SyncedPlayerPrefs.SetInt(DradeRaSave.DragonetteResidentKeyPrefix + 0, 1);
+            Assert.False(timeline.CompleteMission(missionId), gate);
+            Assert.False(MissionTimelineController.IsComplete(missionId));
+        }
+
+        [Fact]
+        public void AcceptedMissionWithUnmetObjectivesStaysOpen()
+        {
+            var timeline = StartTimeline();
+            SyncedPlayerPrefs.SetInt(DradeRaSave.Key("DradeRa.Mission.Accepted.gale-find"), 1);
+            Assert.False(timeline.CompleteMission("gale-find"));
+            SyncedPlayerPrefs.SetInt(DradeRaSave.DragonetteResidentKeyPrefix + 0, 1);
+            Assert.True(timeline.CompleteMission("gale-find"));
+            Assert.False(timeline.CompleteMission("gale-find"));
+        }
+
+        [Fact]
+        public void OffersSkipLockedAcceptedAndCompletedMissions()
+        {
+            var timeline = StartTimeline();
+            Assert.False(timeline.OfferMission("midnight-nest"));
+            SyncedPlayerPrefs.SetInt(DradeRaSave.Key("DradeRa.Mission.Accepted.gale-find"), 1);
+            Assert.False(timeline.OfferMission("gale-find"));
+            Assert.Equal(MissionPanelMode.Hidden, timeline.Mode);
+        }
+
+        [Fact]
+        public void AnOpenPanelPausesTimeAndClosingRestoresIt()
+        {
+            var timeline = StartTimeline();
+            Assert.True(timeline.OfferMission("gale-find"));
+            Assert.Equal(0f, Time.timeScale);
+            Assert.True(MissionTimelineController.BlocksContextInput);
+            Call(timeline, "DeferMission");
+            Assert.Equal(1f, Time.timeScale);
+            Assert.False(MissionTimelineController.IsAccepted("gale-find"));
+        }
+    }
+}
