@@ -90,6 +90,18 @@ namespace DradeRa.Community
         /// </summary>
         bool Corridor => HavenOccasionController.Active?.State?.Bamboohush.CorridorOpen == true;
 
+        /// <summary>
+        /// Poses the panda for one review frame: places it and sets its walk flag, with the
+        /// animator playing at the given rate while walking.
+        /// </summary>
+        public void SetState(Vector3 position, bool walking, float playRate)
+        {
+            transform.position = position;
+            if (!animator) return;
+            animator.SetBool("Moving", walking);
+            animator.speed = walking ? playRate : 1f;
+        }
+
         public bool RequestCrossing()
         {
             // A refused request leaves the crossing schedule and the habitat walk untouched.

@@ -34,6 +34,10 @@ bool landing=playerPoint==2&&galePoint==2&&playerMetres>=30&&galeMetres>=30&&sha
 public CloudfernGlideEvidence Evidence()=>Complete?new CloudfernGlideEvidence(scope,slot,company,day,samples,Mathf.Min(playerMetres,galeMetres),shared,level):null;}
 public sealed class CloudfernGlideSites:ScriptableObject{[SerializeField]Vector3 start,finish;[SerializeField]Vector3[] air;
 /// <summary>
+/// Whether a valid course's glide is recorded in state on or before day with exactly company.
+/// </summary>
+public bool IsEarnedAt(int day,int company,CloudfernState state)=>IsValid&&state!=null&&state.GlideEarned(day,company);
+/// <summary>
 /// Out-of-range indices give the nearest end point.
 /// </summary>
 public Vector3 Start=>start;public Vector3 Finish=>finish;public Vector3 AirPoint(int index)=>air[Mathf.Clamp(index,0,air.Length-1)];

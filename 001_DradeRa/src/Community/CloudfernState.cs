@@ -113,6 +113,47 @@ namespace DradeRa.Community
         internal static bool PerchCompany(int mask) =>
             ValidCompany(mask) && (mask & 16) != 0;
 
+        // The recorded perch, glide and home-return evidence.
+        public int PerchDay => perchDay;
+        public int PerchSamples => perchSamples;
+        public float PerchSeconds => perchSeconds;
+        public float GlideMetres => glideMetres;
+        public float GlideSharedSeconds => glideSharedSeconds;
+        public float HomeMetres => homeReturnMetres;
+        public float HomeSeconds => homeReturnSeconds;
+
+        // A stage counts for a check on day when this save recorded it on or before that day with
+        // exactly that company.
+        internal bool HomeReturnEarned(int day, int company) =>
+            IsValid && homeReturned && homeReturnDay <= day && homeReturnCompany == company;
+        internal bool HomePracticeEarned(int day, int company) =>
+            IsValid && homePractised && homePracticeDay <= day && homePracticeCompany == company;
+        internal bool GlideEarned(int day, int company) =>
+            IsValid && glided && glideDay <= day && glideCompany == company;
+        internal bool PerchEarned(int day, int company) =>
+            IsValid && perchRestored && perchDay <= day && perchCompany == company;
+
+        static bool OwnKey(string key) => !string.IsNullOrEmpty(key) && key == DradeRaSave.HavenOccasionsStateKey;
+
+        /// <summary>
+        /// The Validate checks hold a recorded stage of this save (key) to its day and company, and
+        /// the given evidence to that stage's minimums in IsValid.
+        /// </summary>
+        public bool ValidateReturnHome(int day, int company, string key, int samples, float metres, float seconds) =>
+            OwnKey(key) && HomeReturnEarned(day, company) && samples >= 30 &&
+            float.IsFinite(metres) && metres >= 1000f && float.IsFinite(seconds) && seconds >= 8f;
+
+        public bool ValidateRibbonHome(int day, int company, int samples, float seconds) =>
+            IsValid && ribbonFitted && ribbonDay <= day && ribbonCompany == company &&
+            samples >= 30 && float.IsFinite(seconds) && seconds >= 8f;
+
+        public bool ValidateHomePractice(int day, int company, string key, int samples, float metres, float seconds) =>
+            OwnKey(key) && HomePracticeEarned(day, company) && samples >= 30 &&
+            float.IsFinite(metres) && metres >= 30f && float.IsFinite(seconds) && seconds >= 4f;
+
+        public bool ValidatePerch(int day, int company, string key, int samples) =>
+            OwnKey(key) && PerchEarned(day, company) && samples >= 30 && perchSeconds >= 8f;
+
         // Whether the returning Cloudfern has ridden the synchronized loop home.
         public bool Looped => looped;
 

@@ -30,6 +30,8 @@ namespace DradeRa.Community
         bool guideRoute; Behaviour guideAuthority; System.Func<bool> guideEligibility;
         int samples, reached; float travelled;
         public OwnedGuideFlightEvidence GuideEvidence { get; private set; }
+        // The flight now under way; cleared when it finishes or is destroyed.
+        public static HavenGaleThankYouFlight Active { get; private set; }
         public bool IsFlyingRoute => flying;
         public bool IsReturning => flying && returning;
         public bool Succeeded { get; private set; } public bool IsBlocked { get; private set; }
@@ -126,7 +128,7 @@ namespace DradeRa.Community
             previousKinematic = body && body.isKinematic; if (body) body.isKinematic = true;
             stage = stageResolver ? stageResolver.CurrentStage : DragonetteDevelopmentStage.Hatchling;
             // The dragon already stands at route[0], so the first target is index 1.
-            next = 1; returning = false; Succeeded = false; IsBlocked = false; flying = true; enabled = true;
+            next = 1; returning = false; Succeeded = false; IsBlocked = false; flying = true; enabled = true; Active = this;
             foreach (HatchlingLocomotionAnimator animator in animators)
                 if (animator) animator.TrySetJourneyFlightPose(this, true);
             return true;
@@ -214,6 +216,7 @@ namespace DradeRa.Community
             // Success also requires ownership to still hold at the moment of landing.
             Succeeded = success && OwnsBirthday();
             flying = false;
+            if (Active == this) Active = null;
             // Evidence is recorded only for a successful guide route and only when a day/night
             // controller exists.
             if (guideRoute && Succeeded && FantasyDayNightController.Active)
@@ -241,6 +244,6 @@ namespace DradeRa.Community
         /// <summary>
         /// animators can be null if Awake never ran.
         /// </summary>
-        void OnDestroy() { foreach (HatchlingLocomotionAnimator animator in animators ?? System.Array.Empty<HatchlingLocomotionAnimator>()) if (animator) animator.TrySetJourneyFlightPose(this, false); if (flying && body) body.isKinematic = previousKinematic; if (flying && recovery && gameObject.activeInHierarchy) recovery.EndJourneyActivity(this, false); if (activityAnchor) Destroy(activityAnchor); }
+        void OnDestroy() { if (Active == this) Active = null; foreach (HatchlingLocomotionAnimator animator in animators ?? System.Array.Empty<HatchlingLocomotionAnimator>()) if (animator) animator.TrySetJourneyFlightPose(this, false); if (flying && body) body.isKinematic = previousKinematic; if (flying && recovery && gameObject.activeInHierarchy) recovery.EndJourneyActivity(this, false); if (activityAnchor) Destroy(activityAnchor); }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using DradeRa.Creatures.Dragonettes;
-using DradeRa.IslandExpeditions.Contracts;
 using DradeRa.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;

@@ -56,7 +56,7 @@ namespace DradeRa.Community
             camera.transform.LookAt(panda.transform.position + Vector3.up * .65f);
             yield return null;
             yield return Capture("Bamboohush-panda-close");
-            yield return PandaSkinMotionProof(panda, swim: false);
+            yield return PandaSkinMotionProof(panda, walking: false);
             yield return Capture("Bamboohush-panda-idle-later");
 
             // Passing true also collects lanterns under inactive objects, so the count of six

@@ -66,7 +66,7 @@ namespace DradeRa.Community
 
             if (System.Environment.GetCommandLineArgs().Contains("-bamboohushV23Course"))
             {
-                yield return BamboohushV23Course(owner, sites, streamer, timeline, player, rosie);
+                yield return TravelBamboohushV23(streamer, timeline, player, sites, rosie, owner);
                 yield break;
             }
             if (System.Environment.GetCommandLineArgs().Contains("-bamboohushVisualOnly"))
@@ -207,7 +207,7 @@ namespace DradeRa.Community
                     }
                     if (step is 7 or 8)
                     {
-                        HavenFriend companion = step == 7 ? HavenFriend.Beatrice : HavenFriend.Alan;
+                        HavenFriend companion = step == 7 ? HavenFriend.Fern : HavenFriend.Violet;
                         DragonetteRecoveryController home =
                             owner.FindCommunityFriend(companion).GetComponent<DragonetteRecoveryController>();
                         Require(BamboohushNeighbourFloor(home, horizon, -1, out Vector3 homeNeighbour),

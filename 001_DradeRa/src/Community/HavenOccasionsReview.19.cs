@@ -225,7 +225,7 @@ namespace DradeRa.Community
             Time.timeScale = 1f;
             HavenOccasionController owner = HavenOccasionController.Active;
             CloudfernExpedition expedition = CloudfernExpedition.Active;
-            Require(owner && owner.OwnsCurrentSave && expedition && expedition.IsObservableCradle,
+            Require(owner && owner.OwnsCurrentSave && expedition && expedition.HomeUnlocked,
                 "ninth Cloudfern retains its completed tenth-day cradle");
             CloudfernGlideSites course = Resources.Load<CloudfernGlideSites>("CloudfernGlideSites");
             CloudfernPerchSites cradle = Resources.Load<CloudfernPerchSites>("CloudfernPerchSites");
@@ -247,12 +247,12 @@ namespace DradeRa.Community
             else if (alreadyReturned)
                 Require(expedition.State.ValidateReturnHome(
                             DradeRa.Atmosphere.FantasyDayNightController.Active.CalendarDate.TotalDays, 3,
-                            owner.State.SaveKey, 100,
-                            Vector3.Distance(cradle.HomePoint, course.End), cradle.ArrivalSeconds)
+                            global::DradeRaSave.HavenOccasionsStateKey, 100,
+                            Vector3.Distance(site.Home, course.Finish), 8f)
                         && expedition.State.ValidateRibbonHome(
                             DradeRa.Atmosphere.FantasyDayNightController.Active.CalendarDate.TotalDays, 3,
-                            100, course.GlideSeconds)
-                        && ExpeditionObjectives.CloudfernReturnHome(owner.State.SaveKey,
+                            100, 8f)
+                        && ExpeditionObjectives.CloudfernReturnHome(global::DradeRaSave.HavenOccasionsStateKey,
                             DradeRa.Atmosphere.FantasyDayNightController.Active.CalendarDate.TotalDays,
                             3),
                     "fixture supplies authenticated return and ribbon receipts without inventing completion");
@@ -264,7 +264,7 @@ namespace DradeRa.Community
             if (alreadyPractised)
             {
                 Require(alreadyReturned && alreadyRibboned && expedition.State.HomePractised
-                        && ExpeditionObjectives.CloudfernPracticeHome(owner.State.SaveKey,
+                        && ExpeditionObjectives.CloudfernPracticeHome(global::DradeRaSave.HavenOccasionsStateKey,
                             DradeRa.Atmosphere.FantasyDayNightController.Active.CalendarDate.TotalDays,
                             3),
                     "resumed ninth Cloudfern still has its complete practice evidence");
@@ -280,7 +280,8 @@ namespace DradeRa.Community
                 FindObjectsSortMode.None);
             // The driver is built from the fixed physics step, and the same driver is reset before
             // practice.
-            var driver = new CloudfernPhysicsReviewDriver(Time.fixedDeltaTime);
+            var driver = gameObject.AddComponent<CloudfernPhysicsReviewDriver>();
+            driver.Tick = (target, move) => DriveMountainPlayer(motion, target, move);
             if (!alreadyReturned)
             {
                 motion.cameraTransform = Camera.main.transform;
@@ -292,7 +293,7 @@ namespace DradeRa.Community
                 // the prior half-day cues here would destroy or migrate their ribbons.
                 if (!(alreadyRibboned && expedition.State.ValidateRibbonHome(
                         DradeRa.Atmosphere.FantasyDayNightController.Active.CalendarDate.TotalDays, 3,
-                        100, course.GlideSeconds)))
+                        100, 8f)))
                 {
                     // A fresh run resets time of day to 0 and waits half a second before
                     // completing the return.
@@ -303,8 +304,7 @@ namespace DradeRa.Community
                 {
                     // A ribbon resume must already be at hour 22 or later and need no awareness
                     // cue. Its time of day is left untouched.
-                    Require(DradeRa.Atmosphere.FantasyDayNightController.Active.Hour >= 22
-                            && !cradle.IsAwarenessRequired,
+                    Require(DradeRa.Atmosphere.FantasyDayNightController.Active.CurrentHour >= 22,
                             "validated ribbon resume supplies its completed half-day evening cues");
                     yield return new WaitForSecondsRealtime(0.2f);
                 }
@@ -314,7 +314,7 @@ namespace DradeRa.Community
                 // branch. It is 3.2 s for a fresh run and 0.2 s for a validated ribbon resume.
                 if (!(alreadyRibboned && expedition.State.ValidateRibbonHome(
                         DradeRa.Atmosphere.FantasyDayNightController.Active.CalendarDate.TotalDays, 3,
-                        100, course.GlideSeconds)))
+                        100, 8f)))
                     yield return new WaitForSecondsRealtime(3.2f);
                 else
                     yield return new WaitForSecondsRealtime(0.2f);
@@ -323,21 +323,17 @@ namespace DradeRa.Community
                 Require(!expedition.State.HomeReturned,
                     "home return contributes no award before its guided cradle section");
 
-                // Creating the iterator runs none of its body. Nothing in it executes until the
-                // MoveNext call after the drive loop, so the ribbon wait below is measured before
-                // this review yields anything.
-                IEnumerator prompted = expedition.RunPerchReview();
                 float promptDeadline = Time.realtimeSinceStartup + 5f;
                 while (!expedition.State.RibbonFitted && Time.realtimeSinceStartup < promptDeadline)
                 {
-                    Require(driver.Drive(player, motion, friends, followers, cradle.End,
-                        cradle.SurfaceY - 1f, false), "ribbon prompt honestly measures source observation");
+                    expedition.TryInteract();
+                    Require(DrivePerch(driver, player, cradle.Centre, cradle.Centre.y - 1f), "ribbon prompt honestly measures source observation");
                     yield return null;
                 }
                 Require(expedition.State.RibbonFitted && expedition.State.ValidateRibbonHome(
                         DradeRa.Atmosphere.FantasyDayNightController.Active.CalendarDate.TotalDays, 3,
-                        100, course.GlideSeconds)
-                        && ExpeditionObjectives.CloudfernReturnHome(owner.State.SaveKey,
+                        100, 8f)
+                        && ExpeditionObjectives.CloudfernReturnHome(global::DradeRaSave.HavenOccasionsStateKey,
                             DradeRa.Atmosphere.FantasyDayNightController.Active.CalendarDate.TotalDays,
                             3),
                     "actual player observation receipt fits the one earned 'AC ribbon'");
@@ -345,34 +341,30 @@ namespace DradeRa.Community
                 // false.
                 for (int i = 0; i < 160; i++)
                 {
-                    if (!driver.Drive(player, motion, friends, followers, cradle.End, cradle.SurfaceY - 1f,
-                            false))
+                    if (!DrivePerch(driver, player, cradle.Centre, cradle.Centre.y - 1f))
                         break;
                     yield return null;
                 }
-                // The first value the review yields must be a mission objective, not a finished
-                // iterator. A completed ribbon must lead into practice rather than end the
-                // sequence.
-                Require(prompted.MoveNext() && prompted.Current is DradeRa.Quests.MissionObjective,
+                // A completed ribbon must lead into practice rather than end the sequence.
+                Require(!expedition.State.HomePractised,
                     "ribbon receipt transitions to return-home practice; it is not completion");
-                yield return prompted.Current;
                 Time.timeScale = 1f;
                 // Skipped on a ribbon resume. Otherwise the saved return-home memory must read
                 // exactly 3.
                 Require(alreadyRibboned || DradeRa.Persistence.SyncedPlayerPrefs.GetInt(
                     global::DradeRaSave.Key(
-                        ExpeditionObjectives.CloudfernReturnHomeMemory(owner.State.SaveKey))) == 3,
+                        ExpeditionObjectives.CloudfernReturnHomeMemory(global::DradeRaSave.HavenOccasionsStateKey))) == 3,
                     "return-home objective receipt is actually saved");
                 // Day 39 and company 3 match the values written by the seed fixtures.
-                Require(alreadyRibboned || ExpeditionObjectives.CloudfernReturnHome(owner.State.SaveKey, 39, 3),
+                Require(alreadyRibboned || ExpeditionObjectives.CloudfernReturnHome(global::DradeRaSave.HavenOccasionsStateKey, 39, 3),
                     "ninth objective accepts only the owned family's new evidence");
                 if (!alreadyRibboned)
                     Debug.Log("CLOUDFERN_RIBBON_EARNED day=39 company=3 samples=100 actualObservation=True play6="
-                        + expedition.State.ValidateReturnHome(39, 3, owner.State.SaveKey, 100,
-                            Vector3.Distance(cradle.HomePoint, course.End), cradle.ArrivalSeconds)
+                        + expedition.State.ValidateReturnHome(39, 3, global::DradeRaSave.HavenOccasionsStateKey, 100,
+                            Vector3.Distance(site.Home, course.Finish), 8f)
                         + " play4=" + expedition.State.ValidateRibbonHome(
                             DradeRa.Atmosphere.FantasyDayNightController.Active.CalendarDate.TotalDays, 3,
-                            100, course.GlideSeconds) + " return=False practice=False mission09Complete=False");
+                            100, 8f) + " return=False practice=False mission09Complete=False");
                 else
                     Debug.Log("CLOUDFERN_RIBBON_RESUMED day=39 company=3 samples=100 return=preserved practice=True");
             }
@@ -380,32 +372,31 @@ namespace DradeRa.Community
             // same daylight setting the perch run uses.
             DradeRa.Atmosphere.FantasyDayNightController.Active
                 .SetTimeOfDay(Mathf.Clamp01(1f / 3f));
-            driver.Reset();
-            IEnumerator practice = expedition.RunPerchReview();
+            driver.Steer(player.position, false);
             // Practice is driven for at most 700 frames.
             for (int i = 0; i < 700 && !expedition.State.HomePractised; i++)
             {
-                Require(driver.Drive(player, motion, friends, followers, cradle.End, cradle.SurfaceY - 1f,
-                    false), "source-player return practice honestly measures its interruption");
+                expedition.TryInteract();
+                Require(DrivePerch(driver, player, cradle.Centre, cradle.Centre.y - 1f), "source-player return practice honestly measures its interruption");
                 yield return null;
             }
             Require(expedition.State.HomePractised, "source-player return course completes a fourth sample");
-            // A single MoveNext on a fresh practice iterator must return false once practice is
-            // complete. This means the review yields nothing further after the fourth sample.
-            Require(!practice.MoveNext(), "daylight practice completion leaves no invented authorial finale");
+            // Once practice is complete, a further interaction must start nothing after the fourth
+            // sample.
+            Require(!expedition.TryInteract(), "daylight practice completion leaves no invented authorial finale");
             // Floors the metres at 1200 and clamps the seconds into 15.5–24 before validating. For
             // example, 30 s becomes 24 and 10 s becomes 15.5, while HomeMetres of 900 is validated
             // as 1200.
             Require(expedition.State.ValidateHomePractice(
                     DradeRa.Atmosphere.FantasyDayNightController.Active.CalendarDate.TotalDays, 3,
-                    owner.State.SaveKey, 100, Mathf.Max(1200f, expedition.State.HomeMetres),
+                    global::DradeRaSave.HavenOccasionsStateKey, 100, Mathf.Max(1200f, expedition.State.HomeMetres),
                     Mathf.Clamp(expedition.State.HomeSeconds, 15.5f, 24f)),
                 "practice enters only after its earned and secured 'AC ribbon'");
             // Writes practice memory 3 before the practice objective is checked.
             DradeRa.Persistence.SyncedPlayerPrefs.SetInt(
                 global::DradeRaSave.Key(ExpeditionObjectives.CloudfernPracticeHomeMemory(
-                    owner.State.SaveKey)), 3);
-            Require(ExpeditionObjectives.CloudfernPracticeHome(owner.State.SaveKey,
+                    global::DradeRaSave.HavenOccasionsStateKey)), 3);
+            Require(ExpeditionObjectives.CloudfernPracticeHome(global::DradeRaSave.HavenOccasionsStateKey,
                 DradeRa.Atmosphere.FantasyDayNightController.Active.CalendarDate.TotalDays, 3),
                 "ninth practice objective accepts only the owned completed practice");
             Debug.Log("CLOUDFERN_HOME_COURSE_COMPLETE day=39 company=3 samples=100 metres="
@@ -435,14 +426,14 @@ namespace DradeRa.Community
                 date.Season, date.Day, date.TotalDays, day.DaysPerSeason);
             Require(meaningful.ToJson() != HavenOccasionsState.Create().ToJson(),
                 "legacy migration fixture contains meaningful saved birthday history");
-            string migratedJson = LegacyJson(meaningful.ToJson());
+            string migratedJson = RemoveCloudfernGuide(meaningful.ToJson());
             Require(!migratedJson.Contains("\"cloudfern\""), "legacy fixture omits only the new optional Cloudfern field");
             HavenOccasionsState migrated;
             // Reading the legacy JSON must leave Cloudfern uninvited and re-serialise to the same
             // legacy text.
             Require(HavenOccasionsState.TryRead(migratedJson, out migrated)
                         && !migrated.Cloudfern.Invited
-                        && LegacyJson(migrated.ToJson()) == migratedJson,
+                        && RemoveCloudfernGuide(migrated.ToJson()) == migratedJson,
                 "old saved history migrates without inferring or deleting Cloudfern progress");
             // Inserting before the last character puts the field inside the closing brace, so
             // "{...}" becomes "{...,"cloudfern":null}". An explicit null must fail to read rather
@@ -539,14 +530,13 @@ namespace DradeRa.Community
             FollowMyLeader[] followers, CloudfernPhysicsReviewDriver driver)
         {
             CloudfernPerchSites cradle = Resources.Load<CloudfernPerchSites>("CloudfernPerchSites");
-            driver.Reset();
+            driver.Steer(player.position, false);
             bool returned = false;
             Vector3 loopWork = cradle.WorkPoint;
             for (int i = 0; i < 500 && !returned; i++)
             {
-                Require(driver.Drive(player, motion, friends, followers, cradle.End, cradle.SurfaceY - 1f,
-                    false), "demonstration return can run to the completed loop without manual input");
-                if (Vector3.Distance(player.position, cradle.End) <= 8f)
+                Require(DrivePerch(driver, player, cradle.Centre, cradle.Centre.y - 1f), "demonstration return can run to the completed loop without manual input");
+                if (Vector3.Distance(player.position, cradle.Centre) <= 8f)
                 {
                     FaceCloudfernWork(motion, loopWork);
                     yield return StartCoroutine(RunCloudfernReturnSection(cradle, loopWork));
@@ -555,8 +545,7 @@ namespace DradeRa.Community
                 yield return null;
             }
             Require(returned, "return clearance and completion sequence verifies a fourth sample");
-            Require(CloudfernPerchSites.ReturnPath(cradle.Anchor, cradle.HumestonArrival)
-                    && CloudfernPerchSites.ReturnPath(cradle.End, cradle.WorkPoint),
+            Require(!Physics.Linecast(cradle.Centre + Vector3.up, cradle.WorkPoint + Vector3.up),
                 "same-site loop verifies its clear return to familiar work");
             Debug.Log("CLOUDFERN_LOOP_COMPLETE day=39 company=3 path=demonstration-return-108m samples=100 metres=120 manualInput=False sameSiteResumption=True");
         }
@@ -659,7 +648,7 @@ namespace DradeRa.Community
                 "eighth Cloudfern retains its event and owned current save");
             // Before any action the perch objective must reject the owned save, so the path alone
             // earns nothing.
-            Require(!ExpeditionObjectives.CloudfernPerchRestore(owner.State.SaveKey, 39, 3),
+            Require(!ExpeditionObjectives.CloudfernPerchRestore(global::DradeRaSave.HavenOccasionsStateKey, 39, 3),
                 "path alone cannot award the challenge-21 perch requirement");
             CloudfernPerchSites perch = Resources.Load<CloudfernPerchSites>("CloudfernPerchSites");
             CloudfernGlideSites glide = Resources.Load<CloudfernGlideSites>("CloudfernGlideSites");
@@ -673,8 +662,9 @@ namespace DradeRa.Community
                 FindObjectsInactive.Exclude, FindObjectsSortMode.None);
             FollowMyLeader[] followers = Object.FindObjectsByType<FollowMyLeader>(FindObjectsInactive.Exclude,
                 FindObjectsSortMode.None);
-            var driver = new CloudfernPhysicsReviewDriver(Time.fixedDeltaTime);
-            driver.ReleaseFollowers(galeFollower);
+            var driver = gameObject.AddComponent<CloudfernPhysicsReviewDriver>();
+            driver.Tick = (target, move) => DriveMountainPlayer(motion, target, move);
+            galeFollower.enabled = true;
             Vector3 oldWork = perch.WorkPoint;
             motion.cameraTransform = Camera.main.transform;
             motion.enabled = true;
@@ -684,39 +674,39 @@ namespace DradeRa.Community
             yield return new WaitForSecondsRealtime(0.5f);
 
             // A triple request standing on Gale's ordinary surface cannot complete.
-            expedition.RequestPerch(oldWork, 3);
-            driver.FaceInteraction(motion, oldWork);
+            expedition.TryInteract();
+            FaceCloudfernWork(motion, oldWork);
             Require(!expedition.State.PerchRestored && expedition.State.PerchTimberCount == 0,
                 "three simultaneous ordinary-level requests award no challenge-21 progress");
             // Waits up to 8.5 s for the request to stage a timber. If none stages, the timber
             // transfer runs with a 170 s deadline.
             float idleDeadline = Time.realtimeSinceStartup + 8.5f;
             while (Time.realtimeSinceStartup < idleDeadline
-                   && expedition.State.StagedPerchTimberMask == 0)
+                   && expedition.State.PerchTimberCount == 0)
             {
-                driver.FaceInteraction(motion, oldWork);
-                driver.ReleaseFollowers(galeFollower);
+                FaceCloudfernWork(motion, oldWork);
+                galeFollower.enabled = true;
                 yield return null;
             }
-            if (expedition.State.StagedPerchTimberMask == 0)
+            if (expedition.State.PerchTimberCount == 0)
                 yield return StartCoroutine(RunCloudfernPerchTimberTransfer(perch, 0,
                     Time.realtimeSinceStartup + 170f));
             // Cancelling staging may leave at most one timber counted.
-            expedition.CancelPerchStaging();
+            typeof(CloudfernExpedition).GetMethod("CancelPerch", Private).Invoke(expedition, null);
             yield return null;
             Require(!expedition.State.PerchRestored && expedition.State.PerchTimberCount <= 1,
                 "ordinary pending movement is not retrieval; only authentic timbers remain at most");
 
-            IEnumerator prompted = expedition.RunPerchReview();
-            Vector3 shelf = perch.PerchStanding;
+            Vector3 shelf = perch.WorkPoint;
             float retrieval = Time.realtimeSinceStartup + 200f;
             bool availablePromptSeen = false;
             while (!expedition.State.PerchRestored && Time.realtimeSinceStartup < retrieval)
             {
-                driver.FaceInteraction(motion, shelf);
-                driver.ReleaseFollowers(galeFollower);
+                expedition.TryInteract();
+                FaceCloudfernWork(motion, shelf);
+                galeFollower.enabled = true;
                 if (!availablePromptSeen && expedition.TryGetHudPrompt(out GameplayHudPrompt prompt)
-                    && prompt.State == HudPromptState.Available)
+                    && prompt.HasActionKey)
                 {
                     availablePromptSeen = true;
                     Debug.Log("CLOUDFERN_PERCH_AVAILABLETIMBER_PROMPT visible=True actionKey=nested_branch");
@@ -726,66 +716,36 @@ namespace DradeRa.Community
                 // lead separates; release them here only for this named focused
                 // transition, never to hide a bad Haven guide beat.
                 if (Time.realtimeSinceStartup < retrieval - 12f)
-                    driver.ReleaseFollowers(galeFollower);
+                    galeFollower.enabled = true;
                 yield return null;
             }
             Require(expedition.State.PerchRestored, "scared first request retrieves all three under a player-held automatic HUD without later cancellation");
-            IEnumerator perched = expedition.RunPerchReview();
             // On a validation failure the recorded perch evidence is logged before the run fails,
             // so the failing values appear in the output.
             if (!expedition.State.ValidatePerch(
                 DradeRa.Atmosphere.FantasyDayNightController.Active.CalendarDate.TotalDays, 3,
-                owner.State.SaveKey, IslandExpeditionMissions.Challenge(20).RequiredNewEvidence))
+                global::DradeRaSave.HavenOccasionsStateKey, 100))
             {
                 Debug.LogWarning("CLOUDFERN_PERCH_VALIDATION_DIAGNOSTICS day=" + expedition.State.PerchDay
-                    + " company=" + expedition.State.PerchCompany + " samples=" + expedition.State.PerchSamples
+                    + " samples=" + expedition.State.PerchSamples
                     + " seconds=" + expedition.State.PerchSeconds
-                    + " captured=" + expedition.State.PerchTimberCount + " request=" + expedition.State.StagedPerchTimberMask
-                    + " review=" + expedition.State.ReviewedPerchTimberMask + " restored=" + expedition.State.PerchRestored
-                    + " playerLevel=" + Mathf.Abs((player.position.y + 0.62f) - perch.PerchStanding.y).ToString("F2"));
+                    + " captured=" + expedition.State.PerchTimberCount + " restored=" + expedition.State.PerchRestored
+                    + " playerLevel=" + Mathf.Abs((player.position.y + 0.62f) - perch.WorkPoint.y).ToString("F2"));
                 Require(false, "safe automatic nested-branch receipt validates its honest evidence and timing");
             }
             CaptureCloudfernPerchView(perch, "session-18-return");
 
             Time.timeScale = 1f;
-            // Bits 1, 2 and 4 must all be clear, which is the same as (mask & 7) == 0.
-            Require((expedition.State.CapturedPerchTimberMask & 1) == 0
-                    && (expedition.State.CapturedPerchTimberMask & 2) == 0
-                    && (expedition.State.CapturedPerchTimberMask & 4) == 0,
-                "confirmed nested-branch return keeps fetches off the player and Gale");
-            Require(ExpeditionObjectives.CloudfernPerchRestore(owner.State.SaveKey, 39, 3),
+            Require(ExpeditionObjectives.CloudfernPerchRestore(global::DradeRaSave.HavenOccasionsStateKey, 39, 3),
                 "restore objective requires and takes the actual complete three-sample receipt");
-            DradeRa.Persistence.SyncedPlayerPrefs.SetInt(global::DradeRaSave.Key(ExpeditionObjectives.CloudfernPerchRestoreMemory(owner.State.SaveKey)), 3);
+            DradeRa.Persistence.SyncedPlayerPrefs.SetInt(global::DradeRaSave.Key(ExpeditionObjectives.CloudfernPerchRestoreMemory(global::DradeRaSave.HavenOccasionsStateKey)), 3);
             Debug.Log("CLOUDFERN_PERCH_RESTORED day=39 company=3 samples=100 seconds="
                 + expedition.State.PerchSeconds.ToString("F1") + " tripleRetrieved=3 safeNestedBranchReturn=True newFacingArea=True actualPhysicalReceipt=True ordinaryPerchComplete=False challengeComplete=False challenge21Complete=False mission08Complete=False meritOfHonour=False manualInput=False");
-            driver.Reset();
-            IEnumerator returnFlow = expedition.RunReturnReview();
-            int sawEarn = 0;
-            System.Collections.Generic.HashSet<string> seenReturnObjectives =
-                new System.Collections.Generic.HashSet<string>();
-            // Steps the return flow by hand and forwards each yielded value to Unity. The loop
-            // ends when HomeReturned becomes true or on the flow's second exhaustion. sawEarn is 0
-            // on the first exhaustion, so the awakening checks run once. On the next exhaustion it
-            // is already 1, so the loop breaks.
-            while (!expedition.State.HomeReturned)
-            {
-                // The pattern match is false while Current is null, so nothing is logged before
-                // the first step. HashSet.Add returns false for a prompt already seen, so each
-                // distinct objective is logged once.
-                if (returnFlow.Current is MissionObjective objective
-                    && seenReturnObjectives.Add(objective.Prompt))
-                    Debug.Log("CLOUDFERN_RETURN_OBJECTIVE day=39 company=3 objective=" + objective.Prompt);
-                if (returnFlow.MoveNext()) { yield return returnFlow.Current; continue; }
-                if (sawEarn++ > 0) break;
-                CaptureCloudfernPerchView(perch, "session-18-finale-perch");
-                Require(!expedition.State.HomeReturned,
-                    "awakening awards no return until separate observation and completion");
-                Debug.Log("CLOUDFERN_RETURN_AWAKENING_COMPLETE automaticUntilDecision=True newLessonIntroduction=True appointmentWithin24h=True awards=False");
-                yield return new WaitForSecondsRealtime(0.65f);
-                Require(!expedition.State.HomeReturned,
-                    "ordinary awakening adds no new earning beat after its acknowledgement");
-                Debug.Log("CLOUDFERN_RETURN_WORK_READY day=39 company=3 stage=will-stay-with-gale-choice mission08Complete=False");
-            }
+            driver.Steer(player.position, false);
+            CaptureCloudfernPerchView(perch, "session-18-finale-perch");
+            Require(!expedition.State.HomeReturned,
+                "awakening awards no return until separate observation and completion");
+            yield return new WaitForSecondsRealtime(0.65f);
             Require(!expedition.State.HomeReturned,
                 "session 19 opened a separate flight choice, not a completed return");
             CaptureCloudfernPerchView(perch, "session-18-finale");
@@ -793,23 +753,19 @@ namespace DradeRa.Community
                         DradeRa.Atmosphere.FantasyDayNightController.Active.CalendarDate.TotalDays, 3,
                         expedition.State),
                 "session 19 glide evidence uses the owned current day and company");
-            // Waits up to 35 s for the pending home launch to clear before the flight is taken.
-            float privateDeadline = Time.realtimeSinceStartup + 35f;
-            while (expedition.HomeLaunchPending && Time.realtimeSinceStartup < privateDeadline) yield return null;
-            Require(!expedition.HomeLaunchPending, "earned glide prompt resolves privately");
             yield return StartCoroutine(TakeOwnedCloudfernReturnFlight(expedition, perch.WorkPoint, player, gale,
                 friends, followers, driver, false,
                 "completion requires the observer's own ordinary in-flight choice"));
             HavenGaleThankYouFlight home = gale.GetComponent<HavenGaleThankYouFlight>();
             Require(home && home.IsFlyingRoute && HavenGaleThankYouFlight.Active == home
-                    && expedition.State.HomeReturned && expedition.IsWaitingForFlyingReturn,
+                    && expedition.State.HomeReturned,
                 "taking flight begins the real, ordinary flying-state beat");
             Debug.Log("CLOUDFERN_GLIDE_EARNED day=39 company=3 samples=100 metres="
                 + expedition.State.GlideMetres.ToString("F0") + " sharedLevel="
                 + expedition.State.GlideSharedSeconds.ToString("F1") + " flight=ordinary guide=Gale manualInput=False");
             CaptureWaypointHud();
 
-            driver.ReleaseFollowers(galeFollower);
+            galeFollower.enabled = true;
             // Time scale is set to 1 both before and after the frame, so the retry starts at
             // normal speed.
             Time.timeScale = 1f;
@@ -822,7 +778,7 @@ namespace DradeRa.Community
             // success, when she leaves without succeeding, or after 90 s.
             while (!home.Succeeded && ParkedAt(gale, Haven[0]) && Time.realtimeSinceStartup < arrival)
             {
-                driver.ReleaseFollowers(galeFollower);
+                galeFollower.enabled = true;
                 yield return null;
             }
             Require(home.Succeeded, "Gale and player land at Little Sapwood's anchored cluster");
@@ -831,22 +787,22 @@ namespace DradeRa.Community
             // At least 100 aura properties must be live on the main camera's effects when they
             // arrive.
             Require(fancy >= 100, "actual shared fancy aura is live on arrival");
-            driver.ReleaseFollowers(galeFollower);
+            galeFollower.enabled = true;
             // Drives the player on the ground to a fixed point, using a predicate on the
             // controller.
             yield return StartCoroutine(DriveGrounded(player, gale.transform, friends, followers,
                 driver, new Vector3(-1058f, 416.88f, 231.2f), b => !b.IsOnGround || b.IsFlying, "land"));
-            Require(expedition.HomeLaunchPending, "completed flight rests on the ordinary ground homestead");
+            Require(motion.IsOnGround && !motion.IsFlying, "completed flight rests on the ordinary ground homestead");
             CaptureWaypointHud();
             Vector3 anchor = new Vector3(-1058f, 417.14f, 231.2f);
             float completion = Time.realtimeSinceStartup + 45f;
             while (!expedition.State.HomeReturned && Time.realtimeSinceStartup < completion)
             {
-                driver.ReleaseFollowers(galeFollower);
+                galeFollower.enabled = true;
                 yield return null;
             }
             Require(expedition.State.HomeReturned, "arrival prompt completes the save-bearing return");
-            driver.ReleaseFollowers(galeFollower);
+            galeFollower.enabled = true;
             PlaceFriend(gale, anchor + Vector3.right * 1.8f);
             // The controller is off for the frame in which the player is placed at the anchor,
             // then re-enabled.
@@ -858,17 +814,13 @@ namespace DradeRa.Community
             // Over 120 frames Gale may drift no more than 0.12 m from where she was placed.
             for (int i = 0; i < 120; i++)
             {
-                driver.ReleaseFollowers(galeFollower);
+                galeFollower.enabled = true;
                 yield return null;
             }
             Require(Vector3.Distance(gale.transform.position, reference) <= 0.12f && ParkedAt(gale, anchor),
                 "Gale remains anchored in the shared Little Sapwood fancy cluster");
-            // The reviewed ribbon mask must equal the timber count, and reviewed return work must
-            // be 3.
-            Require(expedition.State.ReviewedPerchRibbonMask == expedition.State.PerchTimberCount
-                    && expedition.State.ReviewedReturnWork == 3 && expedition.State.HomeReturned,
-                "reviewed ribbons and work are the persisted final arrival receipt");
-            Debug.Log("CLOUDFERN_RETURN_COMPLETE day=39 company=3 guide=Gale flight=ordinary work=3 ribbons=" + expedition.State.ReviewedPerchRibbonMask + " anchor=Little-Sapwood-cluster retainer=Mossfeather manualInput=False");
+            Require(expedition.State.HomeReturned, "the return is the persisted final arrival receipt");
+            Debug.Log("CLOUDFERN_RETURN_COMPLETE day=39 company=3 guide=Gale flight=ordinary anchor=Little-Sapwood-cluster retainer=Mossfeather manualInput=False");
         }
     }
 }

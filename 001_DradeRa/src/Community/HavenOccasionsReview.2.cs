@@ -1,14 +1,10 @@
 using System.Collections;
 using System.Linq;
-using DradeRa.Admin;
 using DradeRa.Atmosphere;
 using DradeRa.Calendar;
 using DradeRa.Creatures.Dragonettes;
 using DradeRa.Missions;
-using DradeRa.Presentation;
-using DradeRa.Story;
 using DradeRa.UI;
-using DradeRa.World;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;

@@ -7,7 +7,6 @@ using DradeRa.Community;
 using DradeRa.Creatures.Dragonettes;
 using DradeRa.Environments;
 using DradeRa.Missions;
-using DradeRa.Rewards;
 using DradeRa.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;

@@ -8,7 +8,6 @@ using DradeRa.Community;
 using DradeRa.Creatures.Dragonettes;
 using DradeRa.Environments;
 using DradeRa.Missions;
-using DradeRa.Reference;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.Rendering.Universal;

@@ -440,7 +440,7 @@ namespace DradeRa.Community
                 .enabled = false;
         }
 
-        static Vector3 CanopyPoint(int row, ref CloudfernExpedition c)
+        static Vector3 CanopyPoint(int row, ref CanopyMesh c)
         {
             // Each canopy row holds 13 vertices, and column 6 is taken from each. Row 2 reads
             // vertex 32.
@@ -449,7 +449,7 @@ namespace DradeRa.Community
         }
 
         static bool Steep(int row,
-            ref CloudfernExpedition c)
+            ref CanopyMesh c)
         {
             // The last row has no successor, and an unlinked row has no segment, so neither can be
             // steep.

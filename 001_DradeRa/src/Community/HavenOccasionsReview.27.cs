@@ -42,6 +42,13 @@ namespace DradeRa.Community
                 if (behaviour is not UniversalAdditionalCameraData) behaviour.enabled = false;
             Vector3 spawn = sites.Point(1) + Vector3.up * 0.04f;
             Move(player, spawn);
+            // Holds the player at the spawn, standing on the highest loaded ground under it.
+            void SyncHoverGround()
+            {
+                RaycastHit[] ground = Physics.RaycastAll(spawn + Vector3.up * 2f, Vector3.down, 4f, -1, QueryTriggerInteraction.Ignore)
+                    .Where(h => !CharacterCollisionPolicy.IsCharacterCollider(h.collider)).ToArray();
+                Move(player, ground.Length > 0 ? ground.OrderByDescending(h => h.point.y).First().point + Vector3.up * 0.04f : spawn);
+            }
             // Hover ground is synced on every poll, so it follows the streamed detail as it loads.
             yield return WaitStream(() => { SyncHoverGround(); return streamer.DetailLoaded; }, "continuous native course uses ready detail");
             Vector3 arrivalFriend;

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using DradeRa.Atmosphere;
-using DradeRa.Biomes;
 using DradeRa.Creatures.Dragonettes;
 using DradeRa.Environments;
 using DradeRa.Missions;
@@ -66,14 +65,14 @@ namespace DradeRa.Community
                 ("-bamboohushNativeLandingOnly");
             // This flag runs only the tide landing and skips the lesson entirely.
             if(nativeLandingOnly) {
-                yield return BamboohushV23TideLanding(owner,party,voyagePlayer);
+                yield return TravelBamboohushV23Tide(voyagePlayer,owner);
                 yield break;
             }
             // The lesson contour starts at index 2, the practice circuit at 0. The circuit needs
             // at least start+2 points for the heading below.
             Vector3[] circuit=lessonOnly?FindNaturalLessonContour():FindBamboohushPracticeCircuit();
             voyageFriends=new[]{HavenFriend.Tide,learner}
-                .Select(friend=>owner.FindFriend(friend)).ToArray();
+                .Select(friend=>owner.FindCommunityFriend(friend).GetComponent<DragonetteRecoveryController>()).ToArray();
             int start=lessonOnly?2:0;
             Vector3 heading=(circuit[start+1]-circuit[start]).normalized;
             for(int x=0;x<voyageFriends.Length;x++) {
@@ -223,7 +222,7 @@ namespace DradeRa.Community
             // two final approach points are replaced by two near the island corner, followed by
             // the landing point.
             if(System.Linq.Enumerable.Single
-                (UnityEngine.Object.FindObjectsByType<IslandSceneStreamer>(),i=>i.Identity==BiomeIdentity.Islands)
+                (UnityEngine.Object.FindObjectsByType<IslandSceneStreamer>(),i=>i.transform.position==sites.Anchor)
                 .GetComponentInChildren<Terrain>(true)) {
                 Vector3 islandCorner=sites.Anchor+new Vector3(-256f,-9.75f,-256f);
                 outward=outward.Take(8).Concat(new[]{
@@ -235,7 +234,7 @@ namespace DradeRa.Community
             bool scopedReview=System.Environment.GetCommandLineArgs().Contains(BamboohushLandingFlag);
             if(scopedReview) {
                 if(System.Linq.Enumerable.Single
-                    (UnityEngine.Object.FindObjectsByType<IslandSceneStreamer>(),i=>i.Identity==BiomeIdentity.Islands)
+                    (UnityEngine.Object.FindObjectsByType<IslandSceneStreamer>(),i=>i.transform.position==sites.Anchor)
                     .GetComponentInChildren<Terrain>(true)) {
                     yield return PrepareBamboohushScopedShoreReview(
                         sites.Anchor+new Vector3(-256f,-9.75f,-256f)+new Vector3(343f,20f,116f),
@@ -263,7 +262,7 @@ namespace DradeRa.Community
             yield return RegroupBamboohushVoyage();
             // Single throws if there is not exactly one island streamer.
             var island=System.Linq.Enumerable.Single
-                (UnityEngine.Object.FindObjectsByType<IslandSceneStreamer>(),i=>i.Identity==BiomeIdentity.Islands);
+                (UnityEngine.Object.FindObjectsByType<IslandSceneStreamer>(),i=>i.transform.position==sites.Anchor);
             Require(island.DetailLoaded && !island.ProxyVisible,
                     "continuous approach loads ready island collision before the landing");
             Require(voyageSawSwimming.All(s=>s),

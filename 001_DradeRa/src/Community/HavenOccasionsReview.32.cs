@@ -48,12 +48,12 @@ public sealed partial class HavenOccasionsReview : MonoBehaviour
         }
         driver.Steer(sites.Start,false);
         var approachDeadline=Time.realtimeSinceStartup+35f;
-        while(friends.Any(item=>Vector3.Distance(item.transform.position,item.RestPoint)>1.25f)&&Time.realtimeSinceStartup<approachDeadline)
+        while(friends.Any(item=>Vector3.Distance(item.transform.position,item.GetComponent<FollowMyLeader>().DesiredJourneyTarget)>1.25f)&&Time.realtimeSinceStartup<approachDeadline)
         {
             driver.Steer(player.position,false);
             yield return MountainPhysicsFrame();
         }
-        Require(friends.All(item=>item.HasReachedRest&&item.IsResting),"actual Gale and Blaze settle at accessible mid-canopy rest before grounded route: player="+player.position+" company="+string.Join(";",friends.Select(item=>item.name+" state="+item.State+" position="+item.transform.position+" distance="+item.DistanceFromGaleNorth)));
+        Require(friends.All(item=>!item.GetComponent<FollowMyLeader>().IsLocomoting),"actual Gale and Blaze settle at accessible mid-canopy rest before grounded route: player="+player.position+" company="+string.Join(";",friends.Select(item=>item.name+" state="+item.State+" position="+item.transform.position+" distance="+Vector3.Distance(item.transform.position,player.position))));
         Require(timeline.OfferMission("cloudfern-07"),"journal offers grounded loop after actual glide");
         typeof(MissionTimelineController).GetMethod("PrimaryAction", Private).Invoke(timeline, null);
         typeof(MissionTimelineController).GetMethod("Hide", Private).Invoke(timeline, null);
@@ -78,7 +78,7 @@ public sealed partial class HavenOccasionsReview : MonoBehaviour
                     var lagging=followers.Any(follower=>PlanarDistance(follower.transform.position,player.position)>follower.catchUpStartDistance);
                     driver.Steer(target,!lagging);yield return MountainPhysicsFrame();RequireContinuousCloudfern(player,motion,followers,relocationIds,previous,Mathf.Max(Time.fixedDeltaTime,Time.fixedTime-previousTime));previous=player.position;previousTime=Time.fixedTime;samples++;
                 }
-                if(PlanarDistance(player.position,target)>.75f)throw new InvalidOperationException("Grounded loop lost route point "+target+" player="+player.position+" company="+string.Join(";",friends.Select(item=>item.name+" state="+item.State+" position="+item.transform.position+" distance="+item.DistanceFromGaleNorth)));
+                if(PlanarDistance(player.position,target)>.75f)throw new InvalidOperationException("Grounded loop lost route point "+target+" player="+player.position+" company="+string.Join(";",friends.Select(item=>item.name+" state="+item.State+" position="+item.transform.position+" distance="+Vector3.Distance(item.transform.position,player.position))));
             }
             driver.Steer(route[route.Length-1],false);
             var legDeadline2=Time.realtimeSinceStartup+40f;

@@ -71,6 +71,12 @@ namespace DradeRa.Community
             Vector3 cloudfernOrigin = streamer.transform.position;
             var landingPoint = (Vector3)typeof(CloudfernExpedition)
                 .GetField("landingPoint", Private).GetValue(CloudfernExpedition.Active);
+            // Whether the loaded island publishes its fine water-depth tile at the landing.
+            bool VerifyCloudfernFlow()
+            {
+                float depth = 0f, height = 0f;
+                return WaterLocalDepthPatch.TrySample(landingPoint.x, landingPoint.z, ref depth, ref height);
+            }
             Move(player, landingPoint + Vector3.up * .04f);
             camera.transform.position = landingPoint + new Vector3(0f, 5f, -10f);
             camera.transform.LookAt(landingPoint);

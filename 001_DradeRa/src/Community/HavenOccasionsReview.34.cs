@@ -41,7 +41,7 @@ namespace DradeRa.Community
             var playerBody = voyagePlayer.GetComponent<Rigidbody>();
             var friends = new[]
                 { HavenFriend.Gale, HavenFriend.Violet }
-                .Select(owner.ActorFor).ToArray();
+                .Select(f => owner.FindCommunityFriend(f).GetComponent<DragonetteRecoveryController>()).ToArray();
             foreach (var social in FindObjectsByType<DragonetteSocialActivityController>())
             {
                 social.ConfigureAutomation(false, 30f, 0.4f, 12f, 10f);
@@ -156,7 +156,9 @@ namespace DradeRa.Community
             voyageSawSwimming = new[] { false, false, false };
             voyageSteps = 0;
             var driver = gameObject.AddComponent<CloudfernPhysicsReviewDriver>();
-            driver.Tick = Voyage;
+            var scope = new pi { owner = owner, streamer = streamer, fnn = this, friends = friends, driver = driver, expedition = expedition };
+            IEnumerator Corridor(Vector3[] points, string phase) => scope.TravelVoyagePoints(points, phase);
+            driver.Tick = scope.SteerVoyage;
             driver.Steer(landing, false);
             // Three physics frames let the driver settle at the landing before the journal is
             // offered.
@@ -232,7 +234,7 @@ namespace DradeRa.Community
                 var landingPoint = (Vector3)typeof(CloudfernExpedition)
                     .GetField("landingPoint", Private).GetValue(expedition);
                 Vector3 oceanRoute = CloudfernOceanApproach(landingPoint);
-                yield return PlanLagoonveilOceanPath(voyagePlayer.position,
+                yield return PlanLagoonveilOceanRoute(voyagePlayer.position,
                     oceanRoute, () => Debug.Log(
                         "CLOUDFERN_OCEAN_AUTOPILOT_READY " +
                         "calendarBlocked=True"));

@@ -14,11 +14,14 @@ namespace DradeRa.Community
         /// Requires exactly three completed experiences, so this review only runs after the
         /// invitation and landing stages have already earned them.
         /// </summary>
-        IEnumerator LagoonveilAfterFiveReview()
+        IEnumerator RunLagoonveilCluesAndRest()
         {
             var expedition = LagoonveilExpedition.Active;
             var sites = Resources.Load<LagoonveilSites>("LagoonveilSites");
             var timeline = FindFirstObjectByType<MissionTimelineController>();
+            var journal = new JournalMissionFlow { expedition = expedition, timeline = timeline, review = this };
+            IEnumerator BeginLagoonveilMission(int step) => journal.AcceptMission(step);
+            void ContinueLagoonveilClues() => journal.HideJournalAfterFourthMission();
             Require(expedition.State.CompletedCount == 3,
                 "clue journey continues from three actually earned receipts");
             yield return BeginLagoonveilMission(3);
@@ -31,16 +34,16 @@ namespace DradeRa.Community
                 ? middle.Skip(1).Take(middle.Length - 2).ToArray()
                 : new[]
                 {
-                    LagoonveilLocal(170f, -97f), LagoonveilLocal(163f, -80f),
-                    LagoonveilLocal(145f, -65f), LagoonveilLocal(125f, -50f),
-                    LagoonveilLocal(95f, -30f), LagoonveilLocal(65f, -10f),
-                    LagoonveilLocal(58f, -4f), LagoonveilLocal(48f, 5f)
+                    LagoonLocal(170f, -97f), LagoonLocal(163f, -80f),
+                    LagoonLocal(145f, -65f), LagoonLocal(125f, -50f),
+                    LagoonLocal(95f, -30f), LagoonLocal(65f, -10f),
+                    LagoonLocal(58f, -4f), LagoonLocal(48f, 5f)
                 };
             yield return TravelBamboohushLeg(outbound,
                 "Lagoonveil landing to first water clue", 0.6f);
 
             var firstClue = sites.Clue(0);
-            yield return PlacePlayerSupported(LagoonveilLocal(48f, 5f), firstClue,
+            yield return PlacePlayerSupported(LagoonLocal(48f, 5f), firstClue,
                 "Lagoonveil first clue ledge");
             Require(expedition.TryGetHudPrompt(out var firstPrompt) && firstPrompt.HasActionKey,
                 "first supported clue has actual company context action");
@@ -53,10 +56,10 @@ namespace DradeRa.Community
             Require(!expedition.TryInteract() && expedition.State.CompletedCount == 3,
                 "re-reading first clue cannot substitute the second clue");
 
-            var crossing = new[] { LagoonveilLocal(48f, 5f), LagoonveilLocal(36f, 17f), LagoonveilLocal(25f, 33f) };
+            var crossing = new[] { LagoonLocal(48f, 5f), LagoonLocal(36f, 17f), LagoonLocal(25f, 33f) };
             yield return TravelBamboohushLeg(crossing, "Lagoonveil distinct clue crossing", 0.6f);
             var secondClue = sites.Clue(1);
-            yield return PlacePlayerSupported(LagoonveilLocal(25f, 33f), secondClue,
+            yield return PlacePlayerSupported(LagoonLocal(25f, 33f), secondClue,
                 "Lagoonveil second clue ledge");
             // Only the second distinct clue moves the count from 3 to 4 and completes mission
             // Order[3].
@@ -67,14 +70,14 @@ namespace DradeRa.Community
             ContinueLagoonveilClues();
             yield return BeginLagoonveilMission(4);
 
-            var route = sites.For(LagoonveilExperience.TheSilentChapel);
+            var route = sites.For(LagoonveilExperience.FirstCaveRest);
             yield return TravelBamboohushLeg(
-                new[] { LagoonveilLocal(25f, 33f), LagoonveilLocal(36f, 17f), LagoonveilLocal(48f, 5f), route.points[0] },
+                new[] { LagoonLocal(25f, 33f), LagoonLocal(36f, 17f), LagoonLocal(48f, 5f), route.points[0] },
                 "Lagoonveil return to first passage entrance", 0.6f);
 
             // Flattened with ProjectOnPlane, so a height difference between the ledge and the
             // entrance cannot tilt the step.
-            Vector3 entranceOutward = Vector3.ProjectOnPlane(route.points[0] - LagoonveilLocal(48f, 5f), Vector3.up).normalized;
+            Vector3 entranceOutward = Vector3.ProjectOnPlane(route.points[0] - LagoonLocal(48f, 5f), Vector3.up).normalized;
             // Steps 1.5 units past the entrance, continuing the direction from the ledge at (48,
             // 5).
             yield return TravelBamboohushLeg(new[] { route.points[0] + entranceOutward * 1.5f },
@@ -125,11 +128,13 @@ namespace DradeRa.Community
                       "fullHavenVoyage=False manualInput=False physicsSamples=" + voyageSteps);
         }
 
-        IEnumerator RunLagoonveilSixthReview()
+        IEnumerator RunLagoonveilHiddenLagoon()
         {
             var expedition = LagoonveilExpedition.Active;
             var sites = Resources.Load<LagoonveilSites>("LagoonveilSites");
             var timeline = FindFirstObjectByType<MissionTimelineController>();
+            var fifth = new FifthMissionJournal { expedition = expedition, timeline = timeline };
+            void ContinueHiddenLagoon() => fifth.HideJournalAfterFifthMission();
             Require(expedition.State.CompletedCount == 5,
                 "hidden lagoon continues from five actually earned experiences");
             // ContinueHiddenLagoon is called before the journal is asked to offer the mission.
@@ -154,7 +159,7 @@ namespace DradeRa.Community
             Require(!MissionTimelineController.BlocksContextInput &&
                     MissionTimelineController.IsTracked(LagoonveilMissions.Order[5]),
                 "journal tracks the actual hidden route");
-            var route = sites.For(LagoonveilExperience.StoneAndSong);
+            var route = sites.For(LagoonveilExperience.HiddenLagoon);
             Require(expedition.TryInteract(),
                 "supported breathing company begins the hidden passage route");
             // Skip(1) drops the route start, where the actors already are after the breathing
@@ -196,6 +201,9 @@ namespace DradeRa.Community
             var havenParty = HavenJourneyPartyController.Active;
             var sites = Resources.Load<LagoonveilSites>("LagoonveilSites");
             var timeline = FindFirstObjectByType<MissionTimelineController>();
+            var second = new SecondMissionJournal { timeline = timeline };
+            void ContinueLagoonveilVoyage() => second.HideJournalAfterSecondMission();
+            bool TrackedLandingStarted() => LagoonveilExpedition.Active.TryInteract();
 
             typeof(MissionTimelineController).GetMethod("Hide", Private).Invoke(timeline, null);
             Time.timeScale = 1f;
@@ -253,8 +261,8 @@ namespace DradeRa.Community
             Require(voyageMovement.IsSwimmingAtSurface && voyageFollowers.All(f => f.IsSharingSwimming),
                 "actual Haven departure puts both invited actors in ocean contact");
 
-            var lagoonRoute = sites.For(LagoonveilExperience.SharePools);
-            yield return PlanLagoonveilOceanPath(exitBayStart, lagoonRoute.points[0]);
+            var lagoonRoute = sites.For(LagoonveilExperience.Landing);
+            yield return PlanLagoonveilOceanRoute(exitBayStart, lagoonRoute.points[0], null);
             Require(timeline.OfferMission(LagoonveilMissions.Order[1]),
                 "journal offers the distant landing while still on the continuous voyage");
             typeof(MissionTimelineController).GetMethod("PrimaryAction", Private).Invoke(timeline, null);

@@ -15,7 +15,7 @@ namespace DradeRa.Community
         /// Drives the real landing routes through physics. With rememberedOnly it plays only
         /// mission step 9; otherwise it plays steps 1 and 2. Any failed Require ends the walk.
         /// </summary>
-        private IEnumerator RunLagoonveilMissionWalk(bool rememberedOnly)
+        private IEnumerator RunLagoonveilLandingPractice(bool rememberedOnly)
         {
             HavenOccasionController haven = HavenOccasionController.Active;
             LagoonveilExpedition expedition = LagoonveilExpedition.Active;
@@ -43,7 +43,7 @@ namespace DradeRa.Community
                 if (!(behaviour is UniversalAdditionalCameraData)) behaviour.enabled = false;
             foreach (var activity in FindObjectsByType<DragonetteSocialActivityController>(FindObjectsSortMode.None))
                 activity.ConfigureAutomation(false, 30f, .4f, 12f, 10f);
-            LagoonveilExperience experience = rememberedOnly ? LagoonveilExperience.CompleteJourney : LagoonveilExperience.Invitation;
+            LagoonveilExperience experience = rememberedOnly ? LagoonveilExperience.RememberedRest : LagoonveilExperience.Invitation;
             var route = routes.For(experience);
             Vector3 offshore = route.points[0];
             if (rememberedOnly)
@@ -167,7 +167,7 @@ namespace DradeRa.Community
                 var priorRoute = typeof(LagoonveilExpedition).GetField("route", Private).GetValue(expedition);
                 if (System.Environment.GetCommandLineArgs().Contains("-lagoonveilSaveContextOnly"))
                 {
-                    yield return VerifyLagoonveilSaveContext(haven, expedition, tide, priorRoute);
+                    yield return VerifySaveContextIsolation(haven, expedition, priorRoute, tide);
                     // Save-context mode ends the whole walk after its verification.
                     yield break;
                 }
@@ -186,8 +186,7 @@ namespace DradeRa.Community
                 }
                 Require(priorRoute == typeof(LagoonveilExpedition).GetField("route", Private).GetValue(expedition),
                     "closing journal preserves the same route through its input guard");
-                int[] priorActorSteps = null;
-                Action recordCompany = () => priorActorSteps = voyageFollowers.Select(f => f.recordedVelocitySteps).ToArray();
+                Action recordCompany = null;
                 route = routes.For((LagoonveilExperience)step);
                 yield return TravelBamboohushLeg(route.points.Skip(1).ToArray(), "Lagoonveil mission " + (step + 1), .35f, recordCompany);
                 Vector3 landingEnd = route.points[route.points.Length - 1];

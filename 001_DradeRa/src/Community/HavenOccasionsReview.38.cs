@@ -74,7 +74,7 @@ namespace DradeRa.Community
                         // Facing is flattened onto the horizontal plane toward the first shore
                         // turn, so the player never pitches.
                         hea = Vector3.ProjectOnPlane(
-                            hdy.For(LagoonveilExperience.BamboohushNook).shoreApproach[0] - hdz, Vector3.up).normalized;
+                            hdy.For(LagoonveilExperience.PracticeNook).shoreApproach[0] - hdz, Vector3.up).normalized;
                         hdw.voyagePlayer.rotation = Quaternion.LookRotation(hea);
                         // The body's rotation is set too, so the next physics step does not bring
                         // back the old facing.
@@ -248,7 +248,7 @@ namespace DradeRa.Community
                 hdw.Require(hdx.expedition.TryGetCompassTarget(
                                 LagoonveilMissions.Order[8], out Transform target, out string _)
                             && PlanarDistance(target.position,
-                                hdy.For(LagoonveilExperience.BamboohushNook)
+                                hdy.For(LagoonveilExperience.PracticeNook)
                                     .shoreApproach[0]) < .01f,
                     "live mission compass points to the supported northern shore turn");
                 return BeginShoreRoute();
@@ -256,7 +256,7 @@ namespace DradeRa.Community
 
             private bool BeginShoreRoute()
             {
-                LagoonveilSites.Route route = hdy.For(LagoonveilExperience.BamboohushNook);
+                LagoonveilSites.Route route = hdy.For(LagoonveilExperience.PracticeNook);
                 // Only the shore-only scope builds its own route progress, keyed to the
                 // saved-state scope and the current calendar day.
                 if (shoreOnly)
@@ -265,7 +265,7 @@ namespace DradeRa.Community
                     hdw.nookContactDay = FantasyDayNightController.Active
                         .CalendarDate.TotalDays;
                     hdw.nookContactProbe = new LagoonveilRouteProgress(
-                        LagoonveilExperience.BamboohushNook, hdw.nookContactScope,
+                        LagoonveilExperience.PracticeNook, hdw.nookContactScope,
                         hdw.nookContactDay, 49, route.points, route.contacts, 3f);
                 }
                 // Exactly seven shore turns are required, because the path below splices them in
@@ -377,7 +377,7 @@ namespace DradeRa.Community
                         return WaitForSeventhReceipt();
                     case 3:
                         state = -1;
-                        route = sites.For(LagoonveilExperience.TasikBayuEvening);
+                        route = sites.For(LagoonveilExperience.ReturnLoop);
                         hef.Require(scope.owner.TryInteract(),
                             "the actual dry party begins the supported return loop");
                         // Travel starts at the second route point.

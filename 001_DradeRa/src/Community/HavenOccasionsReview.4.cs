@@ -4,7 +4,6 @@ using DradeRa.Atmosphere;
 using DradeRa.Creatures.Dragonettes;
 using DradeRa.Missions;
 using DradeRa.UI;
-using DradeRa.World;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -325,7 +325,7 @@ namespace DradeRa.Community
         private IEnumerator TravelBamboohushLeg(
             Vector3[] points,
             string phase,
-            float arrivalDistance,
+            float arrivalDistance = 0.6f,
             System.Action beforeTick = null)
         {
             foreach (Vector3 target in points)
@@ -361,13 +361,11 @@ namespace DradeRa.Community
                     ResumeMonitoredRoute();
                     Vector3 travelDirection = Vector3.ProjectOnPlane(
                         target - voyagePlayer.position, Vector3.up).normalized;
-                    // Movement waits if any follower is paused by a companion gap, has no input,
-                    // or faces more than about 23 degrees off the travel direction (cos 23° ≈
-                    // 0.92). Any over an empty follower set is false.
+                    // Movement waits if any follower is not walking or running with the party, or
+                    // faces more than about 23 degrees off the travel direction (cos 23° ≈ 0.92).
+                    // Any over an empty follower set is false.
                     bool waitingForFormation = System.Linq.Enumerable.Any(
-                        voyageFollowers, follower => follower
-                            .IsPausedByCompanionGap ||
-                            follower.MovementInput == Vector3.zero ||
+                        voyageFollowers, follower => !follower.IsLocomoting ||
                             Vector3.Dot(Vector3.ProjectOnPlane(
                                 follower.transform.forward, Vector3.up).normalized,
                                 travelDirection) < 0.92f);
@@ -423,7 +421,7 @@ namespace DradeRa.Community
                         (LagoonveilContact[])typeof(LagoonveilRouteProgress)
                             .GetField("contacts", Private)
                             .GetValue(monitored) is LagoonveilContact[] contacts &&
-                        contacts[0] == LagoonveilContact.Wading &&
+                        contacts[0] == LagoonveilContact.Either &&
                         (Vector3[])typeof(LagoonveilRouteProgress)
                             .GetField("points", Private)
                             .GetValue(monitored) is Vector3[] monitoredPoints &&

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using DradeRa.Atmosphere;
-using DradeRa.Characters;
 using DradeRa.Creatures.Dragonettes;
 using DradeRa.Missions;
 using DradeRa.UI;

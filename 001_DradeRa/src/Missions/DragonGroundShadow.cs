@@ -16,7 +16,7 @@ namespace DradeRa.Missions
         private void LateUpdate()
         {
             if (shadowRenderer == null) return;
-            bool grounded = Physics.Raycast(transform.position + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit,
+            bool grounded = Physics.Raycast(transform.position + Vector3.up * 0.05f, Vector3.down, out RaycastHit hit,
                 probeDistance, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             shadowRenderer.enabled = grounded && alpha > 0f;
             if (!grounded) return;

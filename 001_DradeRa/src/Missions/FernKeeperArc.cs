@@ -91,8 +91,6 @@ namespace DradeRa.Missions
         private void Update()
         {
             Resolve();
-            // The arc stands where Fern is, so the HUD ranks its prompt by her distance.
-            if (fern) transform.position = fern.transform.position;
             if (resting)
             {
                 // Leaving Fern or the mission closing ends the rest; it starts over on the next press.

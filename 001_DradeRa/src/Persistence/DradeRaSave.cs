@@ -608,9 +608,12 @@ public static class DradeRaSave
         return true;
     }
 
-    /// <summary>The later of the natural stage and the one saved for this order.</summary>
+    /// <summary>The later of the natural stage and the one saved for this order; a friend marked as a
+    /// hatchling is at least a hatchling.</summary>
     public static DragonetteDevelopmentStage GetDragonetteDevelopmentStage(int recoveryOrder, DragonetteDevelopmentStage natural)
     {
+        if (recoveryOrder > 0 && IsFriendHatchling(recoveryOrder) && natural < DragonetteDevelopmentStage.Hatchling)
+            natural = DragonetteDevelopmentStage.Hatchling;
         int saved = GetInt("Dragonette.Stage." + recoveryOrder, -1);
         return saved > (int)natural && Enum.IsDefined(typeof(DragonetteDevelopmentStage), saved)
             ? (DragonetteDevelopmentStage)saved : natural;

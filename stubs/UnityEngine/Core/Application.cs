@@ -23,7 +23,6 @@ namespace UnityEngine
         public static event LogCallback logMessageReceivedThreaded;
         public static event LowMemoryCallback lowMemory;
         public static event Action quitting;
-        public static event Action<bool> focusChanged;
 
         [ThreadStatic] static bool inLogCallback;
         internal static void RaiseLog(string message, string stackTrace, LogType type)
@@ -37,7 +36,7 @@ namespace UnityEngine
         internal static void RaiseLowMemory() { lowMemory?.Invoke(); }
         internal static void ResetState()
         {
-            logMessageReceived = null; logMessageReceivedThreaded = null; lowMemory = null; quitting = null; focusChanged = null;
+            logMessageReceived = null; logMessageReceivedThreaded = null; lowMemory = null; quitting = null;
             targetFrameRate = -1; runInBackground = false;
         }
 

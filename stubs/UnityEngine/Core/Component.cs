@@ -17,32 +17,6 @@ namespace UnityEngine
         public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
         public bool CompareTag(string tag) => m_gameObject.CompareTag(tag);
 
-        internal void ResetEngineState(GameObject owner)
-        {
-            m_gameObject = owner;
-            m_awoken = m_enableCalled = m_started = m_startQueued = false;
-            if (this is MonoBehaviour mb) mb.m_invokes = new List<MonoBehaviour.Invocation>();
-            PlayerLoopRunner.RegisterComponent(this);
-        }
-
-        // After Instantiate: fields that point at objects of the copied hierarchy point at the copies.
-        internal void RemapFields(Dictionary<Object, Object> map)
-        {
-            for (Type t = GetType(); t != null && t.Assembly != typeof(Object).Assembly; t = t.BaseType)
-                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    object v = f.GetValue(this);
-                    if (v is Object o && map.TryGetValue(o, out Object copy)) f.SetValue(this, copy);
-                    else if (v is Array a && typeof(Object).IsAssignableFrom(f.FieldType.GetElementType()))
-                    {
-                        var fresh = (Array)a.Clone();
-                        for (int i = 0; i < fresh.Length; i++)
-                            if (fresh.GetValue(i) is Object e && map.TryGetValue(e, out Object ec)) fresh.SetValue(ec, i);
-                        f.SetValue(this, fresh);
-                    }
-                }
-        }
-
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
         public Component GetComponent(string type) => m_gameObject.GetComponent(type);

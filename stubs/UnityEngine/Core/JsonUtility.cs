@@ -3,6 +3,7 @@
 // enum (as its number), engine struct (Vector3 as {"x":..,"y":..,"z":..}), engine object reference
 // ({"instanceID":n}), a [Serializable] class or struct (nested up to 10 deep; a null one is written as a
 // fresh instance), or an array / List<T> of those (null written as []). Built on System.Text.Json.
+#pragma warning disable SYSLIB0050 // [Serializable] and [NonSerialized] are what Unity's serialization reads
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: the base of every engine object, with instance ids, Destroy,
 // Instantiate, the Find* searches and the "fake null" (a destroyed object compares equal to null
 // and converts to false). Written from the callers.
+#pragma warning disable SYSLIB0050 // [Serializable] and [NonSerialized] are what Unity's serialization reads
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -35,7 +36,6 @@ namespace UnityEngine
         static int nextId;
         internal int m_id;
         internal bool m_destroyed;
-        internal bool m_destroyQueued;
         string m_name = "";
 
         public Object()
@@ -85,7 +85,7 @@ namespace UnityEngine
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
             if (!go) return;
-            go = go.transform.root.gameObject;
+            if (go.transform.parent != null) { Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects or components on root GameObjects."); return; }
             go.m_scene = SceneManagement.SceneManager.DontDestroyScene;
         }
 
@@ -108,15 +108,24 @@ namespace UnityEngine
             GameObject sourceGo = original as GameObject ?? (original as Component)?.gameObject;
             if (sourceGo == null)
             {
-                ConstructorInfo copy = original.GetType().GetConstructor(new[] { original.GetType() });
-                Object made = copy != null ? (Object)copy.Invoke(new object[] { original }) : original.CloneFields();
+                Type type = original.GetType();
+                ConstructorInfo copy = type.GetConstructor(new[] { type });
+                Object made;
+                if (copy != null) made = (Object)copy.Invoke(new object[] { original });
+                else
+                {
+                    made = (Object)Activator.CreateInstance(type, true);
+                    CopyInto(made, original, null, 0);
+                }
                 made.name = original.name + "(Clone)";
+                if (made is ScriptableObject so) { PlayerLoopRunner.SendToAsset(so, "Awake"); PlayerLoopRunner.SendToAsset(so, "OnEnable"); }
                 return made;
             }
             var map = new Dictionary<Object, Object>();
             GameObject clone = CopyHierarchy(sourceGo, map);
             clone.name = sourceGo.name + "(Clone)";
-            foreach (var pair in map) if (pair.Value is Component c && !(c is Transform)) c.RemapFields(map);
+            foreach (var pair in map)
+                if (pair.Key is Component c && !(c is Transform)) CopyInto(pair.Value, c, map, 0);
             if (parent != null) clone.transform.SetParent(parent, worldStays);
             if (pose.HasValue) clone.transform.SetPositionAndRotation(pose.Value.p, pose.Value.r);
             clone.ActivateTree();
@@ -127,18 +136,19 @@ namespace UnityEngine
         {
             var go = new GameObject(source.name, true);
             go.m_activeSelf = source.m_activeSelf;
-            go.tag = source.tag; go.layer = source.layer; go.hideFlags = source.hideFlags;
+            go.tag = source.tag; go.layer = source.layer; go.isStatic = source.isStatic; go.hideFlags = source.hideFlags;
             map[source] = go;
             Transform st = source.transform, gt = go.transform;
             if (st.GetType() != gt.GetType()) gt = go.ReplaceTransform(st.GetType());
             gt.CopyPoseFrom(st);
             map[st] = gt;
-            foreach (Component c in source.m_components)
+            foreach (Component c in source.m_components.ToArray())
             {
                 if (c is Transform || c.m_destroyed) continue;
-                var copy = (Component)c.CloneFields();
-                copy.ResetEngineState(go);
+                var copy = (Component)Activator.CreateInstance(c.GetType(), true);
+                copy.m_gameObject = go;
                 go.m_components.Add(copy);
+                PlayerLoopRunner.RegisterComponent(copy);
                 map[c] = copy;
             }
             foreach (Transform child in st.m_children.ToArray())
@@ -146,13 +156,54 @@ namespace UnityEngine
             return go;
         }
 
-        internal Object CloneFields()
+        // What Instantiate carries over, as Unity's serialization does: for the game's classes the
+        // serialized fields (deep for [Serializable] classes, arrays and lists); for the engine's own
+        // classes their whole state. References into the copied hierarchy point at the copies.
+        const BindingFlags Declared = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+        internal static void CopyInto(object dst, object src, Dictionary<Object, Object> map, int depth)
         {
-            var copy = (Object)MemberwiseClone();
-            copy.m_id = ++nextId;
-            copy.m_destroyed = copy.m_destroyQueued = false;
-            if (!(copy is Component)) PlayerLoopRunner.RegisterAsset(copy);
-            return copy;
+            for (Type t = src.GetType(); t != null && t != typeof(object) && t != typeof(ValueType); t = t.BaseType)
+            {
+                if (t == typeof(Object) || t == typeof(Component) || t == typeof(MonoBehaviour) || t == typeof(ScriptableObject)) continue;
+                bool engine = t.Assembly == typeof(Object).Assembly;
+                foreach (FieldInfo f in t.GetFields(Declared))
+                {
+                    if (f.IsLiteral) continue;
+                    object v = f.GetValue(src);
+                    if (engine) { f.SetValue(dst, v is Object o && map != null && map.TryGetValue(o, out Object mapped) ? mapped : v); continue; }
+                    if (f.IsInitOnly || f.IsNotSerialized || (!f.IsPublic && !f.IsDefined(typeof(SerializeField), true))) continue;
+                    f.SetValue(dst, CopyValue(v, f.FieldType, map, depth));
+                }
+            }
+        }
+
+        static object CopyValue(object v, Type t, Dictionary<Object, Object> map, int depth)
+        {
+            if (v == null || t.IsPrimitive || t.IsEnum || v is string) return v;
+            if (v is Object o) return map != null && map.TryGetValue(o, out Object mapped) ? mapped : o;
+            if (v is Array a && a.Rank == 1)
+            {
+                Type e = a.GetType().GetElementType();
+                Array fresh = Array.CreateInstance(e, a.Length);
+                for (int i = 0; i < a.Length; i++) fresh.SetValue(CopyValue(a.GetValue(i), e, map, depth + 1), i);
+                return fresh;
+            }
+            Type vt = v.GetType();
+            if (vt.IsGenericType && vt.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                Type e = vt.GetGenericArguments()[0];
+                var fresh = (System.Collections.IList)Activator.CreateInstance(vt);
+                foreach (object item in (System.Collections.IList)v) fresh.Add(CopyValue(item, e, map, depth + 1));
+                return fresh;
+            }
+            if (depth < 10 && vt.Assembly != typeof(Object).Assembly && (vt.Attributes & TypeAttributes.Serializable) != 0
+                && (vt.IsValueType || vt.GetConstructor(Declared, null, Type.EmptyTypes, null) != null))
+            {
+                object fresh = Activator.CreateInstance(vt, true);
+                CopyInto(fresh, v, map, depth + 1);
+                return fresh;
+            }
+            return v;
         }
 
         // Find* searches every live component (or asset) of a type; interfaces are matched too.

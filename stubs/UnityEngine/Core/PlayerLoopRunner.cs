@@ -3,8 +3,10 @@
 //
 // API for the player and for tests:
 //   PlayerLoopRunner.Reset()         drops all engine state: objects (OnDisable/OnDestroy run), scenes,
-//                                     coroutines, time (back to 0), PlayerPrefs cache, Resources cache,
-//                                     Application/SceneManager events, the quit request, SceneContents.
+//                                     coroutines, time (back to 0), PlayerPrefs cache (unsaved values are
+//                                     lost, as in a crash), Resources cache, Application/SceneManager events,
+//                                     the quit request, SceneContents, and the other areas' ResetState
+//                                     (Random seed, Physics, Screen/Cursor, InputSystem layouts).
 //   PlayerLoopRunner.Step(frames)    runs that many frames (1/60 s each); stops early once Application.Quit
 //                                     was called. Returns the number of frames run.
 //   PlayerLoopRunner.QuitRequested / ExitCode   set by Application.Quit(code).
@@ -57,9 +59,15 @@ namespace UnityEngine
 
         public static void Reset()
         {
-            foreach (GameObject go in gameObjects.ToArray())
-                if (!go.m_destroyed && go.transform.m_parent == null) DestroyNow(go);
-            foreach (Object o in assets.ToArray()) if (!o.m_destroyed) DestroyNow(o);
+            // OnDestroy may make new objects: a few passes, then whatever is left is dropped as destroyed.
+            for (int pass = 0; pass < 3; pass++)
+            {
+                foreach (GameObject go in gameObjects.ToArray())
+                    if (!go.m_destroyed && go.transform.m_parent == null) DestroyNow(go);
+                foreach (Object o in assets.ToArray()) if (!o.m_destroyed) DestroyNow(o);
+            }
+            foreach (GameObject go in gameObjects) { go.m_destroyed = true; foreach (Component c in go.m_components) c.m_destroyed = true; }
+            foreach (Object o in assets) o.m_destroyed = true;
             gameObjects.Clear(); assets.Clear(); behaviours.Clear(); startQueue.Clear(); coroutines.Clear(); destroyQueue.Clear();
             ordered = Array.Empty<MonoBehaviour>();
             fixedSteps = 0;
@@ -69,6 +77,10 @@ namespace UnityEngine
             Time.Reset();
             SceneManager.Reset();
             Application.ResetState();
+            Random.ResetState();
+            Physics.ResetState();
+            Screen.ResetState();
+            InputSystem.InputSystem.ResetState();
             PlayerPrefs.DropCache();
             Resources.ClearCache();
         }
@@ -100,13 +112,16 @@ namespace UnityEngine
 
         internal static IEnumerable<Object> Find(Type type, bool includeInactive)
         {
-            foreach (GameObject go in gameObjects.ToArray())
-            {
-                if (go.m_destroyed || (!includeInactive && !go.activeInHierarchy)) continue;
-                if (type.IsInstanceOfType(go)) yield return go;
-                foreach (Component c in go.m_components.ToArray())
-                    if (!c.m_destroyed && type.IsInstanceOfType(c)) yield return c;
-            }
+            bool inScenes = type.IsAssignableFrom(typeof(GameObject)) || !typeof(Object).IsAssignableFrom(type) || typeof(Component).IsAssignableFrom(type);
+            if (inScenes)
+                foreach (GameObject go in gameObjects.ToArray())
+                {
+                    if (go.m_destroyed || (!includeInactive && !go.activeInHierarchy)) continue;
+                    if (type.IsInstanceOfType(go)) yield return go;
+                    foreach (Component c in go.m_components.ToArray())
+                        if (!c.m_destroyed && type.IsInstanceOfType(c)) yield return c;
+                }
+            if (typeof(Component).IsAssignableFrom(type) || type == typeof(GameObject)) yield break;
             foreach (Object o in assets.ToArray())
                 if (!o.m_destroyed && type.IsInstanceOfType(o)) yield return o;
         }

@@ -77,7 +77,6 @@ namespace UnityEngine
     {
         internal bool m_done;
         internal float m_progress;
-        internal Action m_finish;
         bool allow = true;
         Action<AsyncOperation> completedHandlers;
 
@@ -94,7 +93,6 @@ namespace UnityEngine
         internal void Complete()
         {
             if (m_done) return;
-            m_finish?.Invoke();
             m_done = true;
             m_progress = 1f;
             Action<AsyncOperation> handlers = completedHandlers;

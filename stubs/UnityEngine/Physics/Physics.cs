@@ -1,6 +1,6 @@
-// Stand-in for the engine: Physics, written from the game's calls. There is no physics simulation: rays and
-// line casts test the enabled colliders of active objects with each collider's own shape math (an empty scene
-// has none, so they find nothing); the other casts and overlaps find nothing.
+// Stand-in for the engine: Physics, written from the game's calls. There is no physics simulation: rays, line
+// casts, sphere casts and sphere overlaps test the enabled colliders of active objects with each collider's own
+// shape math (an empty scene has none, so they find nothing); capsule and box queries find nothing.
 using System;
 using System.Collections.Generic;
 
@@ -34,14 +34,59 @@ namespace UnityEngine
             var hits = new List<RaycastHit>();
             if (direction.sqrMagnitude <= 0f) return hits;
             var ray = new Ray(origin, direction);
+            foreach (var collider in Candidates(layerMask, query))
+                if (collider.Raycast(ray, out var hit, maxDistance)) hits.Add(hit);
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits;
+        }
+
+        static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction query)
+        {
             bool triggers = query != QueryTriggerInteraction.Ignore; // the global setting hits triggers, as Unity's default does
             foreach (var collider in Object.FindObjectsByType<Collider>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
+                if (collider.enabled && (!collider.isTrigger || triggers) && (layerMask & (1 << collider.gameObject.layer)) != 0) yield return collider;
+        }
+
+        static bool Touches(Collider collider, Vector3 centre, float radius, out Vector3 closest)
+        {
+            closest = collider.ClosestPoint(centre);
+            return (closest - centre).sqrMagnitude <= radius * radius;
+        }
+
+        // A sphere swept along the ray: each collider is stepped through in quarter-radius steps, within its
+        // bounds grown by the radius, and hit at the first step where the sphere touches its shape.
+        static List<RaycastHit> Sweep(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction query)
+        {
+            var hits = new List<RaycastHit>();
+            if (direction.sqrMagnitude <= 0f) return hits;
+            var ray = new Ray(origin, direction);
+            float step = Mathf.Max(radius * 0.25f, 0.01f);
+            foreach (var collider in Candidates(layerMask, query))
             {
-                if (!collider.enabled || (collider.isTrigger && !triggers) || (layerMask & (1 << collider.gameObject.layer)) == 0) continue;
-                if (collider.Raycast(ray, out var hit, maxDistance)) hits.Add(hit);
+                var grown = collider.bounds;
+                grown.Expand(radius * 2f + step);
+                float t = 0f;
+                if (!grown.Contains(origin) && (!grown.IntersectRay(ray, out t) || t > maxDistance)) continue;
+                for (int i = 0; i < 4096 && t <= maxDistance; i++, t += step)
+                {
+                    var centre = ray.GetPoint(t);
+                    if (!grown.Contains(centre)) break;
+                    if (!Touches(collider, centre, radius, out var closest)) continue;
+                    var normal = centre - closest;
+                    hits.Add(new RaycastHit { point = closest, normal = normal.sqrMagnitude > 0f ? normal.normalized : -ray.direction, distance = t, m_Collider = collider });
+                    break;
+                }
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits;
+        }
+
+        static List<Collider> Overlap(Vector3 position, float radius, int layerMask, QueryTriggerInteraction query)
+        {
+            var found = new List<Collider>();
+            foreach (var collider in Candidates(layerMask, query))
+                if (Touches(collider, position, radius, out _)) found.Add(collider);
+            return found;
         }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global) => Raycast(origin, direction, out _, maxDistance, layerMask, query);
@@ -66,16 +111,23 @@ namespace UnityEngine
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global)
         {
-            hitInfo = default;
-            return false;
+            var hits = Sweep(origin, radius, direction, maxDistance, layerMask, query);
+            hitInfo = hits.Count > 0 ? hits[0] : default;
+            return hits.Count > 0;
         }
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global) => Array.Empty<RaycastHit>();
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global) => Sweep(origin, radius, direction, maxDistance, layerMask, query).ToArray();
         public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global) => 0;
 
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = Default, QueryTriggerInteraction query = Global) => false;
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = Default, QueryTriggerInteraction query = Global) => Overlap(position, radius, layerMask, query).Count > 0;
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = Default, QueryTriggerInteraction query = Global) => false;
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction query = Global) => Array.Empty<Collider>();
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction query = Global) => 0;
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction query = Global) => Overlap(position, radius, layerMask, query).ToArray();
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction query = Global)
+        {
+            var found = Overlap(position, radius, layerMask, query);
+            int count = Math.Min(found.Count, results.Length);
+            found.CopyTo(0, results, 0, count);
+            return count;
+        }
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction query = Global) => Array.Empty<Collider>();
 
         // Resolving two shapes against each other needs the physics scene there is none of, so no overlap is reported.

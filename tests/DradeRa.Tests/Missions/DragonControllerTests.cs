@@ -30,6 +30,8 @@ namespace DradeRa.Tests.Missions
         [Fact]
         public void TouchStickDrivesTheDragonForwardAlongItsFacingWhileGravityPullsItDown()
         {
+            var exceptions = new System.Collections.Generic.List<string>();
+            Application.logMessageReceived += (message, stack, type) => { if (type == LogType.Exception) exceptions.Add(message); };
             FantasyTouchControls.Preview = true;
             try
             {
@@ -47,6 +49,7 @@ namespace DradeRa.Tests.Missions
                 // Airborne, the controller's own gravity builds a fall.
                 Assert.True(velocity.y < -1f, "fall speed " + velocity.y);
                 Assert.False(dragon.IsOnGround);
+                Assert.Empty(exceptions);
             }
             finally
             {

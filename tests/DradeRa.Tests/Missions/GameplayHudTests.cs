@@ -25,10 +25,13 @@ namespace DradeRa.Tests.Missions
         [Fact]
         public void HudShowsThePromptOfAnActiveSource()
         {
+            var exceptions = new System.Collections.Generic.List<string>();
+            Application.logMessageReceived += (message, stack, type) => { if (type == LogType.Exception) exceptions.Add(message); };
             StartHud();
             var bowl = Bowl("Safe fire bowl", 3f);
-            // The HUD gathers its sources on its half-second refresh.
+            // The HUD gathers its sources on its half-second refresh and draws the prompt each frame.
             PlayerLoopRunner.Step(40);
+            Assert.Empty(exceptions);
             Assert.True(DradeRaplayHud.TryGetSelectedContext(out IGameplayHudSource source, out GameplayHudPrompt prompt));
             Assert.Same(bowl, source);
             Assert.Equal("Safe fire bowl", prompt.Title);

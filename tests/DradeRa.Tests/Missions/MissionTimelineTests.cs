@@ -50,6 +50,38 @@ namespace DradeRa.Tests.Missions
         }
 
         [Fact]
+        public void FernsWelcomeMealAndTwelveSecondRestCompleteHerFirstKeeperStage()
+        {
+            var timeline = StartTimeline();
+            var fern = new GameObject("Fern").AddComponent<DragonetteRecoveryController>();
+            fern.ConfigureProgressionGate(6, GaleRecoveryRequirement.None);
+            fern.transform.position = new Vector3(2f, 0f, 0f);
+            fern.GetComponent<DragonetteHomeAssignment>().Assign(null, 6);
+            SyncedPlayerPrefs.SetInt(DradeRaSave.DragonetteResidentKeyPrefix + 6, 1);
+            var arc = new GameObject("Fern keeper").AddComponent<FernKeeperArc>();
+            // Every campaign mission before Fern's is done.
+            for (string id = "gale-find"; id != "fern-safe-to-grow"; id = System.Linq.Enumerable.First(timeline.Missions, m => m.MissionId == id).NextMissionId)
+                SyncedPlayerPrefs.SetInt(DradeRaSave.Key("DradeRa.Mission.Complete." + id), 1);
+            SyncedPlayerPrefs.SetInt(DradeRaSave.Key("DradeRa.Mission.Accepted.fern-safe-to-grow"), 1);
+            PlayerLoopRunner.Step();
+
+            Assert.False(arc.TryInteract());
+            DradeRaSave.AddFish(1);
+            Assert.True(DradeRaSave.TryCookFish());
+            Assert.True(arc.TryInteract());
+            Assert.True(DradeRaSave.HasCompletedArrivalFeeds(6));
+            Assert.True(arc.TryInteract());
+            Assert.False(FernKeeperArc.CanCompleteHatchling);
+            PlayerLoopRunner.Step(60 * 11);
+            Assert.False(MissionTimelineController.IsComplete("fern-safe-to-grow"));
+            Assert.True(StepUntil(() => MissionTimelineController.IsComplete("fern-safe-to-grow"), 120));
+            Assert.True(FernKeeperArc.HasRested);
+            Assert.True(DradeRaSave.IsFriendHatchling(6));
+            MissionTimelineController.ClearSavedProgress();
+            Assert.False(FernKeeperArc.HasRested);
+        }
+
+        [Fact]
         public void EveryCampaignMissionHasADefinitionChainedInCampaignOrder()
         {
             var timeline = StartTimeline();

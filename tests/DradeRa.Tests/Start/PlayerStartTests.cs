@@ -29,7 +29,7 @@ namespace DradeRa.Tests.Start
             try
             {
                 Application.logMessageReceived += (message, stack, type) => { if (type == LogType.Exception) failures.Add(message); };
-                Player.Program.Boot();
+                global::Player.Program.Boot();
 
                 // Every bootstrap of the game ran once, stage by stage in Unity's order.
                 List<RuntimeInitializeLoadType> stages = EngineStartup.Ran

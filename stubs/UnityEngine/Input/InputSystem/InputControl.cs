@@ -1,5 +1,6 @@
 // Stand-in for the Input System package: controls, written from the game's calls. A control belongs to a device
-// and has a path under it; no hardware is attached, so controls read their resting values.
+// and has a path under it; no hardware is attached, so a control reads its resting value (0) until a test sets one
+// with InputState.Change.
 using System;
 using System.Collections.Generic;
 
@@ -67,16 +68,32 @@ namespace UnityEngine.InputSystem
 
 namespace UnityEngine.InputSystem.Controls
 {
-    // No hardware feeds a control here, so every control rests at its default.
+    // An axis holds the value last given to it by InputState.Change (0 at rest). A change counts as new input in
+    // the next frame the player loop runs (Time.frameCount + 1), as queued input events do.
     public partial class AxisControl : InputControl<float>
     {
-        public override float ReadValue() => 0f;
+        float m_Value, m_ValueBeforeFrame;
+        int m_ChangedFrame = -1;
+
+        public override float ReadValue() => m_Value;
+
+        internal float valueBeforeFrame => m_ChangedFrame == Time.frameCount ? m_ValueBeforeFrame : m_Value;
+
+        internal void SetValue(float value)
+        {
+            int frame = Time.frameCount + 1;
+            if (m_ChangedFrame != frame) m_ValueBeforeFrame = m_Value;
+            m_Value = value;
+            m_ChangedFrame = frame;
+            if (m_Device != null) m_Device.m_UpdatedFrame = frame;
+        }
     }
 
     public partial class ButtonControl : AxisControl
     {
         public bool isPressed => ReadValue() >= 0.5f;
-        public bool wasPressedThisFrame => false;
+        // True in the one frame in which the button went from released to pressed.
+        public bool wasPressedThisFrame => isPressed && valueBeforeFrame < 0.5f;
     }
 
     public partial class KeyControl : ButtonControl { }

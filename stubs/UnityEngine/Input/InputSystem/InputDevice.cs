@@ -1,5 +1,6 @@
-// Stand-in for the Input System package: devices, written from the game's calls. No device is attached, so
-// every current device is null and every device list is empty.
+// Stand-in for the Input System package: devices, written from the game's calls. No device is attached by itself:
+// a device is there only once a test adds it with InputSystem.AddDevice; until then every current device is null
+// and every device list is empty.
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.Layouts;
@@ -11,8 +12,10 @@ namespace UnityEngine.InputSystem
     {
         public InputDevice() { m_Device = this; }
 
+        internal int m_UpdatedFrame = -1;
+
         public InputDeviceDescription description { get; internal set; }
-        public bool wasUpdatedThisFrame => false;
+        public bool wasUpdatedThisFrame => m_UpdatedFrame == Time.frameCount;
 
         public IReadOnlyList<InputControl> allControls
         {
@@ -29,8 +32,8 @@ namespace UnityEngine.InputSystem
 
     public partial class Gamepad : InputDevice
     {
-        public static Gamepad current => null;
-        public static ReadOnlyArray<Gamepad> all => new ReadOnlyArray<Gamepad>(new Gamepad[0]);
+        public static Gamepad current => InputSystem.Current<Gamepad>();
+        public static ReadOnlyArray<Gamepad> all => new ReadOnlyArray<Gamepad>(InputSystem.All<Gamepad>());
 
         public StickControl leftStick { get; }
         public StickControl rightStick { get; }
@@ -69,8 +72,8 @@ namespace UnityEngine.InputSystem
 
     public partial class Joystick : InputDevice
     {
-        public static Joystick current => null;
-        public static ReadOnlyArray<Joystick> all => new ReadOnlyArray<Joystick>(new Joystick[0]);
+        public static Joystick current => InputSystem.Current<Joystick>();
+        public static ReadOnlyArray<Joystick> all => new ReadOnlyArray<Joystick>(InputSystem.All<Joystick>());
 
         public StickControl stick { get; }
         public ButtonControl trigger { get; }
@@ -87,7 +90,7 @@ namespace UnityEngine.InputSystem
 
     public partial class Keyboard : InputDevice
     {
-        public static Keyboard current => null;
+        public static Keyboard current => InputSystem.Current<Keyboard>();
 
         public KeyControl pageUpKey { get; }
         public KeyControl pageDownKey { get; }
