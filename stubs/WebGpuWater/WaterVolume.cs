@@ -25,7 +25,6 @@ namespace AbstractOcclusion.WebGpuWater
         {
             public Color color = new Color(0.06f, 0.28f, 0.34f, 1f);
             public float density = 0.065f;
-            public float startDistance;
         }
 
         [Serializable]

@@ -20,7 +20,7 @@ namespace DradeRa.Community
 
         /// <summary>
         /// The party must be version 1 with a non-null list of at most three companions. None may
-        /// be Unknown or undefined, and none may repeat.
+        /// be Midnight or undefined, and none may repeat.
         /// </summary>
         private bool Valid() => this.version == 1 && this.companions != null && this.companions.Count <= MaxCompanions && this.companions.All((HavenFriend friend) => friend != HavenFriend.Midnight && Enum.IsDefined(typeof(HavenFriend), friend)) && this.companions.Distinct().Count() == this.companions.Count;
         /// <summary>
@@ -34,7 +34,7 @@ namespace DradeRa.Community
         public string ToJson() { if (!this.Valid()) throw new InvalidOperationException("Invalid journey party; preserve the saved record."); return JsonUtility.ToJson(this); }
         public bool Contains(HavenFriend friend) => this.companions.Contains(friend);
         /// <summary>
-        /// Returns false without changing anything for Unknown, undefined, duplicate friends or a
+        /// Returns false without changing anything for Midnight, undefined, duplicate friends or a
         /// full party.
         /// </summary>
         public bool TryInvite(HavenFriend friend) { if (friend == HavenFriend.Midnight || !Enum.IsDefined(typeof(HavenFriend), friend) || this.companions.Count >= MaxCompanions || this.companions.Contains(friend)) return false; this.companions.Add(friend); return true; }

@@ -444,11 +444,7 @@ namespace DradeRa.Community
                     }
                 },
                 stoppingDistance: 0.65f,
-                timeoutSeconds: 45f,
-                stuckSeconds: 7f,
-                minimumProgressDistance: 0.15f,
-                returnHomeAfterArrival: false,
-                priority: 92);
+                timeoutSeconds: 45f);
             if (resident.TryBeginTemporaryAssignment(assignment, out int token))
             {
                 guest.AssignmentToken = token;
@@ -497,9 +493,9 @@ namespace DradeRa.Community
                 if (!FamilyGuestSettled(guest))
                 {
                     everyoneSettled = false;
-                    // Moving back runs at speed scale 1.4, while settling needs 1.2 horizontally and
-                    // 0.4 vertically. The sit pose stays off while walking.
-                    guest.Resident.MoveWithinResidentActivity(this, guest.Seat.position, speedScale: 1.4f);
+                    // Settling needs 1.2 horizontally and 0.4 vertically. The sit pose stays off
+                    // while walking.
+                    guest.Resident.MoveWithinResidentActivity(this, guest.Seat.position);
                     foreach (HatchlingLocomotionAnimator animator in guest.Animators)
                     {
                         if ((bool)(UnityEngine.Object)animator)

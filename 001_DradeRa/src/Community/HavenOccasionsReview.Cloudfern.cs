@@ -203,15 +203,7 @@ namespace DradeRa.Community
             yield return RunCloudfernInvitation();
             var owner = HavenOccasionController.Active;
             var expedition = CloudfernExpedition.Active;
-            var timeline = FindFirstObjectByType<MissionTimelineController>();
-            typeof(MissionTimelineController).GetMethod("Hide", Private).Invoke(timeline, null);
-            Time.timeScale = 1f;
-            voyagePlayer = GameObject.FindGameObjectWithTag("Player").transform;
-            voyageMovement = voyagePlayer.GetComponent<WowDragonController>();
-            voyageMovement.enabled = false;
-            voyageMovement.cameraTransform = null;
-            foreach (var behaviour in Camera.main.GetComponents<MonoBehaviour>())
-                if (!(behaviour is UniversalAdditionalCameraData)) behaviour.enabled = false;
+            TakeVoyageControl();
             var gale = owner.FindCommunityFriend(HavenFriend.Gale).GetComponent<DragonetteRecoveryController>();
             Require(gale.TrySelectFromHud(), "Gale joins the Cloudfern voyage through the ordinary invitation");
             voyageFriends = new[] { gale };

@@ -85,17 +85,9 @@ namespace DradeRa.Community
                 ? sites.For(LagoonveilExperience.HiddenLagoon).points.Skip(1).ToArray()
                 : sites.ClueApproachPoints(secondClue ? 1 : 0);
             Require(approach.Length >= 2, "Lagoonveil " + bank + " has an authored water approach");
-            var timeline = FindFirstObjectByType<MissionTimelineController>();
-            typeof(MissionTimelineController).GetMethod("Hide", Private).Invoke(timeline, null);
-            Time.timeScale = 1f;
-            voyagePlayer = GameObject.FindGameObjectWithTag("Player").transform;
-            voyageMovement = voyagePlayer.GetComponent<WowDragonController>();
-            voyageMovement.enabled = false;
-            voyageMovement.cameraTransform = null;
+            TakeVoyageControl();
             var body = voyagePlayer.GetComponent<Rigidbody>();
             body.isKinematic = true;
-            foreach (var behaviour in Camera.main.GetComponents<MonoBehaviour>())
-                if (!(behaviour is UniversalAdditionalCameraData)) behaviour.enabled = false;
             Vector3 start = approach[0];
             Move(voyagePlayer, start);
             var streamer = FindObjectsByType<DradeRa.Environments.IslandSceneStreamer>(FindObjectsSortMode.None)
@@ -158,6 +150,23 @@ namespace DradeRa.Community
             Require(expedition.State.CompletedCount == receipts, "bank diagnostic awards no mission experience");
             Debug.Log("LAGOONVEIL_BANK_DIAGNOSTIC_PASS party=" + party + " hidden=" + hidden + " secondClue=" + secondClue +
                       " controlledOffshoreSetup=True continuousSwimDryRegroupExit=True physicsSamples=" + voyageSteps);
+        }
+
+        /// <summary>
+        /// Hides the journal at normal time and hands the player and camera to the scripted legs:
+        /// the player controller and every camera behaviour except the URP camera data are off.
+        /// </summary>
+        void TakeVoyageControl()
+        {
+            var timeline = FindFirstObjectByType<MissionTimelineController>();
+            typeof(MissionTimelineController).GetMethod("Hide", Private).Invoke(timeline, null);
+            Time.timeScale = 1f;
+            voyagePlayer = GameObject.FindGameObjectWithTag("Player").transform;
+            voyageMovement = voyagePlayer.GetComponent<WowDragonController>();
+            voyageMovement.enabled = false;
+            voyageMovement.cameraTransform = null;
+            foreach (var behaviour in Camera.main.GetComponents<MonoBehaviour>())
+                if (!(behaviour is UniversalAdditionalCameraData)) behaviour.enabled = false;
         }
 
         /// <summary>Ground and aerial views of the loaded bank around the first clue.</summary>

@@ -100,9 +100,5 @@ namespace UnityEngine
             }
         }
 
-        public void ApplyOverrides(IList<KeyValuePair<AnimationClip, AnimationClip>> overrides)
-        {
-            foreach (KeyValuePair<AnimationClip, AnimationClip> pair in overrides) this[pair.Key] = pair.Value;
-        }
     }
 }

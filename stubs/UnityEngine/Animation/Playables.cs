@@ -34,12 +34,6 @@ namespace UnityEngine.Playables
         public static PlayableGraph Create(string name) => new PlayableGraph { data = new GraphData { name = name } };
 
         public bool IsValid() => data != null && !data.destroyed;
-        public bool IsDone()
-        {
-            if (!IsValid()) return true;
-            foreach (PlayableData playable in data.playables) if (!playable.done) return false;
-            return true;
-        }
 
         public void Play() { if (IsValid()) data.playing = true; }
         public void Stop() { if (IsValid()) data.playing = false; }

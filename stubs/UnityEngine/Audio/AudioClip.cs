@@ -33,21 +33,5 @@ namespace UnityEngine
             };
         }
 
-        // Offsets count sample frames; the data is interleaved by channel and wraps at the end of the clip.
-        public bool SetData(float[] values, int offsetSamples)
-        {
-            if (values == null || data.Length == 0) return false;
-            int start = (offsetSamples % samples) * channels;
-            for (int i = 0; i < values.Length; i++) data[(start + i) % data.Length] = values[i];
-            return true;
-        }
-
-        public bool GetData(float[] values, int offsetSamples)
-        {
-            if (values == null || data.Length == 0) return false;
-            int start = (offsetSamples % samples) * channels;
-            for (int i = 0; i < values.Length; i++) values[i] = data[(start + i) % data.Length];
-            return true;
-        }
     }
 }

@@ -99,13 +99,6 @@ namespace UnityEngine
             pausedAt = AudioSettings.dspTime;
         }
 
-        public void UnPause()
-        {
-            if (!paused) return;
-            paused = false;
-            startDsp += AudioSettings.dspTime - pausedAt;
-        }
-
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) { curves[type] = curve; }
 
         // Nothing is heard, so the output and spectrum are silence.

@@ -44,21 +44,14 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static bool isFocused => true;
         public static bool isMobilePlatform => false;
-        public static bool isConsolePlatform => false;
         public static bool isBatchMode => Array.IndexOf(Environment.GetCommandLineArgs(), "-batchmode") >= 0;
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
         public static string version => "1.0";
-        public static string unityVersion => "6000.0";
         public static string productName => "DradeRa";
         public static string companyName => "DefaultCompany";
-        public static string identifier => "com.DefaultCompany.DradeRa";
         public static string dataPath => AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string temporaryCachePath => Path.Combine(Path.GetTempPath(), companyName, productName);
         public static string persistentDataPath
         {
             get
@@ -83,14 +76,9 @@ namespace UnityEngine
     public static class SystemInfo
     {
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
-        public static int processorCount => Environment.ProcessorCount;
         public static bool supportsInstancing => true;
         public static string graphicsDeviceName => "Null Device";
-        public static int graphicsMemorySize => 0;
         public static string deviceModel => "PC";
-        public static string deviceName => Environment.MachineName;
-        public static string deviceUniqueIdentifier => "00000000000000000000000000000000";
-        public static string operatingSystem => Environment.OSVersion.ToString();
         public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
     }
 }

@@ -67,10 +67,6 @@ namespace UnityEngine
         internal sealed class Invocation { public string method; public float at; public float repeat; }
         internal List<Invocation> m_invokes = new();
 
-        public bool useGUILayout { get; set; } = true;
-        public bool runInEditMode { get; set; }
-        public static void print(object message) => Debug.Log(message);
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");

@@ -12,7 +12,6 @@ namespace UnityEngine
     {
         static readonly object gate = new();
         public static bool isDebugBuild => false;
-        public static bool developerConsoleVisible { get; set; }
 
         internal static void Write(LogType type, string message, string stackTrace)
         {
@@ -31,10 +30,8 @@ namespace UnityEngine
         public static void LogFormat(Object context, string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, Text(message), "");
         public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, Text(message), Environment.StackTrace);
         public static void LogError(object message, Object context) => LogError(message);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
         public static void LogException(Exception exception) => Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "");
         public static void LogException(Exception exception, Object context) => LogException(exception);
         public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", Environment.StackTrace); }
@@ -55,9 +52,6 @@ namespace UnityEngine
         public static void DrawLine(Vector3 from, Vector3 to) { }
         public static void DrawRay(Vector3 from, Vector3 direction) { }
         public static void DrawWireSphere(Vector3 center, float radius) { }
-        public static void DrawSphere(Vector3 center, float radius) { }
-        public static void DrawWireCube(Vector3 center, Vector3 size) { }
-        public static void DrawCube(Vector3 center, Vector3 size) { }
     }
 
     public static class ScreenCapture
@@ -85,20 +79,8 @@ namespace UnityEngine.Profiling
         public static bool enabled { get; set; }
         public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false);
         public static long GetTotalReservedMemoryLong() => GC.GetGCMemoryInfo().TotalCommittedBytes;
-        public static long GetTotalUnusedReservedMemoryLong() => Math.Max(0, GetTotalReservedMemoryLong() - GetTotalAllocatedMemoryLong());
-        public static long GetMonoHeapSizeLong() => GC.GetGCMemoryInfo().HeapSizeBytes;
-        public static long GetMonoUsedSizeLong() => GC.GetTotalMemory(false);
         public static long GetRuntimeMemorySizeLong(Object o) => 0;
         public static void BeginSample(string name) { }
         public static void BeginSample(string name, Object targetObject) { }
-        public static void EndSample() { }
-    }
-}
-
-namespace UnityEngine.TestTools
-{
-    public static partial class LogAssert
-    {
-        public static bool ignoreFailingMessages { get; set; }
     }
 }

@@ -14,7 +14,6 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         internal abstract void Clear();
-        public void RemoveAllListeners() => Clear();
     }
 
     [Serializable]
@@ -22,8 +21,6 @@ namespace UnityEngine.Events
     {
         internal readonly List<TAction> listeners = new();
         public void AddListener(TAction call) { if (call != null) listeners.Add(call); }
-        public void RemoveListener(TAction call) { int i = listeners.LastIndexOf(call); if (i >= 0) listeners.RemoveAt(i); }
-        public int GetPersistentEventCount() => 0;
         internal override void Clear() => listeners.Clear();
         internal TAction[] Snapshot() => listeners.ToArray();
     }

@@ -80,9 +80,6 @@ namespace UnityEngine.Networking
             get { if (!done && task != null && Time.frameCount > sentFrame) WaitForResponse(); return done; }
             private set => done = value;
         }
-        public float downloadProgress => isDone ? 1f : 0f;
-        public float uploadProgress => isDone ? 1f : 0f;
-        public ulong downloadedBytes => (ulong)(downloadHandler?.data?.Length ?? 0);
 
         public UnityWebRequest() { }
         public UnityWebRequest(string url) { this.url = url; }
@@ -96,17 +93,8 @@ namespace UnityEngine.Networking
         public static UnityWebRequest Delete(string uri) => new(uri, kHttpVerbDELETE);
         public static UnityWebRequest Put(string uri, string bodyData) => Put(uri, Encoding.UTF8.GetBytes(bodyData ?? ""));
         public static UnityWebRequest Put(string uri, byte[] bodyData) => new(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData));
-        public static UnityWebRequest Post(string uri, string postData, string contentType)
-        {
-            var r = new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData ?? "")));
-            r.SetRequestHeader("Content-Type", contentType);
-            return r;
-        }
 
         public void SetRequestHeader(string name, string value) => requestHeaders[name] = value;
-        public string GetRequestHeader(string name) => requestHeaders.TryGetValue(name, out string v) ? v : null;
-        public string GetResponseHeader(string name) => responseHeaders != null && responseHeaders.TryGetValue(name, out string v) ? v : null;
-        public Dictionary<string, string> GetResponseHeaders() => responseHeaders;
 
         // UNITY_WEBREQUEST_REDIRECT: requests for a named host go to its local address.
         internal static string Redirected(string url)

@@ -50,7 +50,6 @@ namespace UnityEngine
         public static void SetString(string key, string value) => Set(key, value ?? "");
         public static bool HasKey(string key) { lock (gate) return Values().ContainsKey(key); }
         public static void DeleteKey(string key) { lock (gate) Values().Remove(key); }
-        public static void DeleteAll() { lock (gate) Values().Clear(); }
 
         public static void Save()
         {

@@ -20,7 +20,6 @@ namespace UnityEngine
         internal TextAsset(byte[] bytes) { data = bytes; }
         public string text => Encoding.UTF8.GetString(data);
         public byte[] bytes => data;
-        public long dataSize => data.Length;
         public override string ToString() => text;
     }
 
@@ -93,7 +92,6 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => PlayerLoopRunner.Find(typeof(T), true).Cast<T>().ToArray();
         public static Object[] FindObjectsOfTypeAll(Type type) => PlayerLoopRunner.Find(type, true).ToArray();
-        public static void UnloadAsset(Object assetToUnload) { }
         public static AsyncOperation UnloadUnusedAssets()
         {
             var op = new AsyncOperation();

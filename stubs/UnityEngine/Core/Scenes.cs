@@ -23,9 +23,7 @@ namespace UnityEngine.SceneManagement
         public string path => Data?.path;
         public int buildIndex => Data?.buildIndex ?? -1;
         public bool isLoaded => Data?.loaded ?? false;
-        public bool isDirty => false;
         public bool IsValid() => Data != null && !Data.gone;
-        public int rootCount => Roots().Count();
 
         IEnumerable<GameObject> Roots()
         {
@@ -65,7 +63,6 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene, Scene> activeSceneChanged;
 
         public static int sceneCount => loaded.Count;
-        public static int loadedSceneCount => loaded.Count;
         public static int sceneCountInBuildSettings => buildScenes.Length;
 
         internal static Data DataOf(int handle) => scenes.TryGetValue(handle, out Data d) ? d : null;
@@ -120,7 +117,6 @@ namespace UnityEngine.SceneManagement
             Data d = loaded.FirstOrDefault(s => s.name == name || s.path == name);
             return d != null ? new Scene(d.handle) : default;
         }
-        public static Scene GetSceneByPath(string scenePath) => GetSceneByName(scenePath);
         public static Scene GetSceneByBuildIndex(int buildIndex)
         {
             Data d = loaded.FirstOrDefault(s => s.buildIndex == buildIndex && buildIndex >= 0);
@@ -260,6 +256,5 @@ namespace UnityEngine.SceneManagement
     public static class SceneUtility
     {
         public static string GetScenePathByBuildIndex(int buildIndex) => SceneManager.BuildScenePath(buildIndex);
-        public static int GetBuildIndexByScenePath(string scenePath) => SceneManager.BuildIndexOf(scenePath);
     }
 }

@@ -13,19 +13,14 @@ namespace UnityEngine
         public static float time => s_inFixed ? (float)s_fixedTime : (float)s_time;
         public static double timeAsDouble => s_inFixed ? s_fixedTime : s_time;
         public static float deltaTime => s_inFixed ? fixedDeltaTime : s_delta;
-        public static float smoothDeltaTime => s_delta;
         public static float unscaledTime => (float)s_unscaled;
         public static double unscaledTimeAsDouble => s_unscaled;
         public static float unscaledDeltaTime => s_unscaledDelta;
         public static float realtimeSinceStartup => (float)s_unscaled;
         public static double realtimeSinceStartupAsDouble => s_unscaled;
         public static float fixedTime => (float)s_fixedTime;
-        public static double fixedTimeAsDouble => s_fixedTime;
-        public static float fixedUnscaledTime => (float)s_fixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
-        public static float maximumParticleDeltaTime { get; set; } = 0.03f;
         public static bool inFixedTimeStep => s_inFixed;
         public static int frameCount { get; internal set; }
         public static float timeSinceLevelLoad => (float)(s_time - s_levelLoad);

@@ -75,17 +75,12 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
-        public int GetSiblingIndex() => m_parent != null ? m_parent.m_children.IndexOf(this) : 0;
         public void SetSiblingIndex(int index)
         {
             if (m_parent == null) return;
             m_parent.m_children.Remove(this);
             m_parent.m_children.Insert(System.Math.Clamp(index, 0, m_parent.m_children.Count), this);
         }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void DetachChildren() { foreach (Transform c in m_children.ToArray()) c.SetParent(null, true); }
 
         public Vector3 localPosition { get => m_localPosition; set { m_localPosition = value; hasChanged = true; } }
         public Quaternion localRotation { get => m_localRotation; set { m_localRotation = value; hasChanged = true; } }
@@ -117,9 +112,6 @@ namespace UnityEngine
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
-        public void GetLocalPositionAndRotation(out Vector3 localPosition, out Quaternion localRotation) { localPosition = m_localPosition; localRotation = m_localRotation; }
 
         static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         static Vector3 Unscale(Vector3 a, Vector3 b) => new Vector3(Div(a.x, b.x), Div(a.y, b.y), Div(a.z, b.z));
@@ -184,12 +176,6 @@ namespace UnityEngine
         {
             if (relativeTo == Space.Self) axis = TransformDirection(axis);
             rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
         }
 
         public void Translate(Vector3 translation) => Translate(translation, Space.Self);

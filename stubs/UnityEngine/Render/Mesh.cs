@@ -17,7 +17,6 @@ namespace UnityEngine
     {
         private Vector3[] vertices_ = new Vector3[0];
         private Vector3[] normals_ = new Vector3[0];
-        private Vector4[] tangents_ = new Vector4[0];
         private Vector2[] uv_ = new Vector2[0];
         private Color[] colors_ = new Color[0];
         private List<int[]> subMeshes = new List<int[]> { new int[0] };
@@ -40,7 +39,6 @@ namespace UnityEngine
         }
 
         public Vector3[] normals { get => (Vector3[])normals_.Clone(); set => normals_ = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
-        public Vector4[] tangents { get => (Vector4[])tangents_.Clone(); set => tangents_ = value != null ? (Vector4[])value.Clone() : new Vector4[0]; }
         public Vector2[] uv { get => (Vector2[])uv_.Clone(); set => uv_ = value != null ? (Vector2[])value.Clone() : new Vector2[0]; }
         public Color[] colors { get => (Color[])colors_.Clone(); set => colors_ = value != null ? (Color[])value.Clone() : new Color[0]; }
         public BoneWeight[] boneWeights { get => (BoneWeight[])boneWeights_.Clone(); set => boneWeights_ = value != null ? (BoneWeight[])value.Clone() : new BoneWeight[0]; }
@@ -78,7 +76,7 @@ namespace UnityEngine
 
         public void Clear(bool keepVertexLayout)
         {
-            vertices_ = new Vector3[0]; normals_ = new Vector3[0]; tangents_ = new Vector4[0];
+            vertices_ = new Vector3[0]; normals_ = new Vector3[0];
             uv_ = new Vector2[0];
             colors_ = new Color[0]; boneWeights_ = new BoneWeight[0];
             subMeshes = new List<int[]> { new int[0] };
@@ -88,8 +86,6 @@ namespace UnityEngine
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices?.ToArray();
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-
-        public int[] GetTriangles(int submesh) => (int[])subMeshes[submesh].Clone();
 
         public void SetTriangles(int[] inTriangles, int submesh) => SetIndices(inTriangles, MeshTopology.Triangles, submesh);
         public void SetTriangles(List<int> inTriangles, int submesh) => SetIndices(inTriangles?.ToArray(), MeshTopology.Triangles, submesh);
@@ -136,36 +132,7 @@ namespace UnityEngine
             normals_ = sums;
         }
 
-        // Tangents along each triangle's u direction, when there are uvs.
-        public void RecalculateTangents()
-        {
-            var result = new Vector4[vertices_.Length];
-            if (uv_.Length == vertices_.Length)
-            {
-                int[] t = triangles;
-                for (int i = 0; i + 2 < t.Length; i += 3)
-                {
-                    Vector3 e1 = vertices_[t[i + 1]] - vertices_[t[i]], e2 = vertices_[t[i + 2]] - vertices_[t[i]];
-                    Vector2 d1 = uv_[t[i + 1]] - uv_[t[i]], d2 = uv_[t[i + 2]] - uv_[t[i]];
-                    float det = d1.x * d2.y - d2.x * d1.y;
-                    if (Mathf.Approximately(det, 0f)) continue;
-                    Vector3 tangent = (e1 * d2.y - e2 * d1.y) / det;
-                    for (int k = 0; k < 3; k++) result[t[i + k]] += new Vector4(tangent.x, tangent.y, tangent.z, 0f);
-                }
-            }
-            for (int i = 0; i < result.Length; i++)
-            {
-                Vector3 tangent = new Vector3(result[i].x, result[i].y, result[i].z).normalized;
-                result[i] = new Vector4(tangent.x, tangent.y, tangent.z, 1f);
-            }
-            tangents_ = result;
-        }
-
         public int GetBlendShapeIndex(string blendShapeName) => blendShapeNames.IndexOf(blendShapeName);
-        public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
-        {
-            if (!blendShapeNames.Contains(shapeName)) blendShapeNames = new List<string>(blendShapeNames) { shapeName };
-        }
 
         public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attribute) =>
             attribute == VertexAttribute.Color ? VertexAttributeFormat.UNorm8 : VertexAttributeFormat.Float32;
@@ -173,7 +140,7 @@ namespace UnityEngine
         internal void CopyFrom(Mesh source)
         {
             vertices_ = (Vector3[])source.vertices_.Clone(); normals_ = (Vector3[])source.normals_.Clone();
-            tangents_ = (Vector4[])source.tangents_.Clone(); colors_ = (Color[])source.colors_.Clone();
+            colors_ = (Color[])source.colors_.Clone();
             uv_ = (Vector2[])source.uv_.Clone();
             boneWeights_ = (BoneWeight[])source.boneWeights_.Clone(); bindposes_ = (Matrix4x4[])source.bindposes_.Clone();
             subMeshes = source.subMeshes.ConvertAll(indices => (int[])indices.Clone());

@@ -101,15 +101,6 @@ namespace UnityEngine
 
         private void ClearSelf() { live.Clear(); born.Clear(); }
 
-        public bool IsAlive(bool withChildren)
-        {
-            foreach (ParticleSystem system in Family(withChildren))
-            {
-                if (system.playing || system.particleCount > 0) return true;
-            }
-            return false;
-        }
-
         // Emits from the system's origin with the main module's start values (the middle of each range).
         public void Emit(int count)
         {
@@ -182,20 +173,6 @@ namespace UnityEngine
                 particles[i] = particle;
             }
             return Mathf.Max(0, count);
-        }
-
-        public void SetParticles(Particle[] particles, int size, int offset)
-        {
-            ClearSelf();
-            float now = Time.time;
-            for (int i = 0; i < size && i < particles.Length; i++)
-            {
-                if (particles[i].remainingLifetime <= 0f) continue;
-                Particle particle = particles[i];
-                particle.startLifetime = particle.remainingLifetime;
-                live.Add(particle);
-                born.Add(now);
-            }
         }
 
         public struct Particle

@@ -103,13 +103,6 @@ namespace UnityEngine
             return result;
         }
 
-        public void SetHeights(int xBase, int yBase, float[,] values)
-        {
-            for (int y = 0; y < values.GetLength(0); y++)
-                for (int x = 0; x < values.GetLength(1); x++)
-                    heights[yBase + y, xBase + x] = Mathf.Clamp01(values[y, x]);
-        }
-
         // x and y are 0..1 across the terrain; heights between samples are blended bilinearly.
         public float GetInterpolatedHeight(float x, float y)
         {
@@ -194,11 +187,6 @@ namespace UnityEngine
 
         public int treeInstanceCount => treeInstances_.Length;
 
-        public void SetDetailResolution(int detailResolution, int resolutionPerPatch)
-        {
-            this.detailResolution = detailResolution;
-            detailResolutionPerPatch = resolutionPerPatch;
-        }
     }
 
     public sealed partial class TerrainLayer : Object

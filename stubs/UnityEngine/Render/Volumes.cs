@@ -246,7 +246,6 @@ namespace UnityEngine.Rendering.Universal
         public FloatParameter postExposure = new FloatParameter(0f);
         public ClampedFloatParameter contrast = new ClampedFloatParameter(0f, -100f, 100f);
         public ColorParameter colorFilter = new ColorParameter(Color.white, true, false, true);
-        public ClampedFloatParameter hueShift = new ClampedFloatParameter(0f, -180f, 180f);
         public ClampedFloatParameter saturation = new ClampedFloatParameter(0f, -100f, 100f);
     }
 

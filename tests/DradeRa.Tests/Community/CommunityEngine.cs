@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
+using DradeRa.Tests.Start;
 using UnityEngine;
 
 namespace DradeRa.Tests.Community
@@ -9,17 +9,12 @@ namespace DradeRa.Tests.Community
     /// Each test starts from a reset engine, a temp persistent-data folder and an isolated save
     /// scope, and collects the exceptions the player loop logs.
     /// </summary>
-    public abstract class CommunityEngine : IDisposable
+    public abstract class CommunityEngine : PartEngine
     {
         protected readonly List<string> Exceptions = new List<string>();
 
-        protected CommunityEngine()
+        protected CommunityEngine() : base("Community")
         {
-            string folder = Path.Combine(Path.GetTempPath(), "dradera-community-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            System.Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", folder);
-            PlayerLoopRunner.Reset();
-            DradeRaSave.BeginIsolatedContractTest("Community-" + Guid.NewGuid().ToString("N"));
             Application.logMessageReceived += Collect;
         }
 
@@ -36,11 +31,10 @@ namespace DradeRa.Tests.Community
             Application.logMessageReceived += Collect;
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             Application.logMessageReceived -= Collect;
-            PlayerLoopRunner.Reset();
-            DradeRaSave.EndIsolatedContractTest();
+            base.Dispose();
         }
     }
 }

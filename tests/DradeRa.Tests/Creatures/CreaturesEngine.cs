@@ -1,29 +1,16 @@
 using System;
-using System.IO;
+using DradeRa.Tests.Start;
 using UnityEngine;
 
 namespace DradeRa.Tests.Creatures
 {
     /// <summary>
-    /// Each test starts from a reset engine and a save of its own (a temp persistent-data folder
-    /// and an isolated save scope), and steps frames until what it waits for holds.
+    /// A reset engine and a save of its own for each Creatures test, which steps frames until what
+    /// it waits for holds.
     /// </summary>
-    public abstract class CreaturesEngine : IDisposable
+    public abstract class CreaturesEngine : PartEngine
     {
-        protected CreaturesEngine()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "dradera-creatures-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            System.Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", folder);
-            PlayerLoopRunner.Reset();
-            DradeRaSave.BeginIsolatedContractTest("Creatures-" + Guid.NewGuid().ToString("N"));
-        }
-
-        public void Dispose()
-        {
-            PlayerLoopRunner.Reset();
-            DradeRaSave.EndIsolatedContractTest();
-        }
+        protected CreaturesEngine() : base("Creatures") { }
 
         /// <summary>Runs frames until the condition holds; false when the budget runs out first.</summary>
         protected static bool StepUntil(Func<bool> condition, int frames)

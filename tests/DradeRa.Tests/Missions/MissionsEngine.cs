@@ -1,6 +1,6 @@
 using System;
-using System.IO;
 using System.Reflection;
+using DradeRa.Tests.Start;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -10,23 +10,19 @@ namespace DradeRa.Tests.Missions
     /// Each test starts from a reset engine, a temp persistent-data folder and an isolated save
     /// scope. The gameplay scene is empty here, so a test puts in it what it needs.
     /// </summary>
-    public abstract class MissionsEngine : IDisposable
+    public abstract class MissionsEngine : PartEngine
     {
         protected const string GameplayScene = "CartoonDargonVerySmall";
 
-        protected MissionsEngine()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "dradera-missions-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            System.Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", folder);
-            PlayerLoopRunner.Reset();
-            DradeRaSave.BeginIsolatedContractTest("Missions-" + Guid.NewGuid().ToString("N"));
-        }
+        protected MissionsEngine() : base("Missions") { }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            PlayerLoopRunner.Reset();
-            DradeRaSave.EndIsolatedContractTest();
+            base.Dispose();
+            // A closed mission panel blocks context input until a game time that the engine reset
+            // does not clear; the next test's clock starts again at zero.
+            typeof(DradeRa.Missions.MissionTimelineController).GetField("contextInputBlockedUntil",
+                BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, 0f);
         }
 
         /// <summary>Loads the gameplay scene holding what <paramref name="build"/> puts in it.</summary>

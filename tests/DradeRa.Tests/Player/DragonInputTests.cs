@@ -54,8 +54,6 @@ namespace DradeRa.Tests.PlayerDragon
             var controller = dragon.AddComponent<WowDragonController>();
             Gamepad pad = InputSystem.AddDevice<Gamepad>();
             PlayerLoopRunner.Step(2);
-            // A mission panel closed in an earlier test blocks mode input for half a second of game time.
-            for (int i = 0; i < 120 && DradeRa.Missions.MissionTimelineController.BlocksContextInput; i++) PlayerLoopRunner.Step();
 
             InputState.Change(pad.buttonNorth, 1f);
             PlayerLoopRunner.Step(2);

@@ -1,41 +1,13 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using Xunit;
 
 namespace DradeRa.Tests.Reviews
 {
-    /// <summary>
-    /// The journey party review reads its flags from the command line, so each test starts the
-    /// player in a process of its own with the flags, as a review run does.
-    /// </summary>
+    /// <summary>The journey party review, started by its flag in a player process of its own.</summary>
     [Collection("Engine")]
-    public class JourneyPartyReviewTests : IDisposable
+    public class JourneyPartyReviewTests : PlayerProcess
     {
-        readonly string folder = Path.Combine(Path.GetTempPath(), "dradera-reviews-" + Guid.NewGuid().ToString("N"));
-
-        (int exitCode, string log) RunPlayer(params string[] arguments)
-        {
-            var start = new ProcessStartInfo(System.Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-            {
-                WorkingDirectory = folder,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
-            foreach (string argument in arguments) start.ArgumentList.Add(argument);
-            start.Environment["UNITY_PERSISTENT_DATA_PATH"] = Path.Combine(folder, "data");
-            using Process player = Process.Start(start);
-            var error = player.StandardError.ReadToEndAsync();
-            string log = player.StandardOutput.ReadToEnd();
-            Assert.True(player.WaitForExit(120000), "the player ends by itself");
-            return (player.ExitCode, log + error.Result);
-        }
-
-        public JourneyPartyReviewTests() => Directory.CreateDirectory(folder);
-
-        public void Dispose() => Directory.Delete(folder, true);
-
         [Fact]
         public void FlagStartsTheReviewFromThePlayerStartAndItWritesItsFailureReport()
         {
