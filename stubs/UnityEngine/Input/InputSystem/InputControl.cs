@@ -112,14 +112,15 @@ namespace UnityEngine.InputSystem.Controls
         public override Vector2 ReadValue() => new Vector2(x.ReadValue(), y.ReadValue());
     }
 
-    public partial class StickControl : Vector2Control
+    // The four direction buttons that sticks and d-pads share.
+    public abstract class DirectionalControl : Vector2Control
     {
-        public ButtonControl up { get; private set; }
-        public ButtonControl down { get; private set; }
-        public ButtonControl left { get; private set; }
-        public ButtonControl right { get; private set; }
+        public ButtonControl up { get; }
+        public ButtonControl down { get; }
+        public ButtonControl left { get; }
+        public ButtonControl right { get; }
 
-        public StickControl()
+        protected DirectionalControl()
         {
             up = AddChild<ButtonControl>("up", "Button", "Up");
             down = AddChild<ButtonControl>("down", "Button", "Down");
@@ -128,20 +129,10 @@ namespace UnityEngine.InputSystem.Controls
         }
     }
 
-    public partial class DpadControl : Vector2Control
-    {
-        public ButtonControl up { get; private set; }
-        public ButtonControl down { get; private set; }
-        public ButtonControl left { get; private set; }
-        public ButtonControl right { get; private set; }
+    public class StickControl : DirectionalControl { }
 
-        public DpadControl()
-        {
-            up = AddChild<ButtonControl>("up", "Button", "Up");
-            down = AddChild<ButtonControl>("down", "Button", "Down");
-            left = AddChild<ButtonControl>("left", "Button", "Left");
-            right = AddChild<ButtonControl>("right", "Button", "Right");
-        }
+    public partial class DpadControl : DirectionalControl
+    {
 
         public override Vector2 ReadValue() =>
             new Vector2(right.ReadValue() - left.ReadValue(), up.ReadValue() - down.ReadValue());
