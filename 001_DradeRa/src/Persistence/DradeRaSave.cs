@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DradeRa.Atmosphere;
 using DradeRa.Community;
 using DradeRa.Creatures.Dragonettes;
 using DradeRa.Persistence;
@@ -107,7 +108,7 @@ public static class DradeRaSave
     public static void RenameSlot(int slot, string name)
     {
         CheckSlot(slot);
-        SyncedPlayerPrefs.SetString(SlotKey(slot, "Slot.Name"), CleanName(slot, name));
+        SyncedPlayerPrefs.SetString(SlotKey(slot, "DisplayName"), CleanName(slot, name));
         SyncedPlayerPrefs.Save();
     }
 
@@ -116,7 +117,7 @@ public static class DradeRaSave
     public static SaveSlotInfo GetSlotInfo(int slot)
     {
         CheckSlot(slot);
-        string name = CleanName(slot, SyncedPlayerPrefs.GetString(SlotKey(slot, "Slot.Name"), string.Empty));
+        string name = CleanName(slot, SyncedPlayerPrefs.GetString(SlotKey(slot, "DisplayName"), string.Empty));
         bool exists = SyncedPlayerPrefs.GetInt(SlotKey(slot, "Slot.HasProgress"), 0) == 1;
         int residents = 0;
         for (int i = 0; i < ResidentSlots; i++)
@@ -158,7 +159,7 @@ public static class DradeRaSave
                 && !entry.key.StartsWith(prefix + "Controller.", StringComparison.Ordinal))
                 SyncedPlayerPrefs.DeleteKey(entry.key);
         ClearKnownProgress();
-        SyncedPlayerPrefs.SetString(SlotKey(slot, "Slot.Name"), CleanName(slot, name));
+        SyncedPlayerPrefs.SetString(SlotKey(slot, "DisplayName"), CleanName(slot, name));
         MarkProgress();
     }
 
@@ -184,16 +185,16 @@ public static class DradeRaSave
         yield return "Progress.AllDragonettesCelebrated";
         yield return "Progress.RosieGlimmerStormMealTable";
         yield return "Progress.CommunitySwimming";
-        yield return "Gale.FeedCount";
-        yield return "Gale.HatchlingFeedCount";
-        yield return "Gale.Grown";
-        yield return "Gale.Young";
-        yield return "Gale.Juvenile";
-        yield return "Gale.NestMaterials";
-        yield return "Gale.NestDelivered";
-        yield return "Gale.FishingLessonStarted";
-        yield return "Gale.FishingLessonCatches";
-        yield return "Gale.FishingMealServed";
+        yield return "Dragonette.Gale.FeedCount";
+        yield return "Dragonette.Gale.HatchlingFeedCount";
+        yield return "Dragonette.Gale.Grown";
+        yield return "Dragonette.Gale.Young";
+        yield return "Dragonette.Gale.Juvenile";
+        yield return "Dragonette.Gale.NestMaterialMask";
+        yield return "Dragonette.Gale.NestDelivered";
+        yield return "Dragonette.Gale.FishingLessonStarted";
+        yield return "Dragonette.Gale.FishingLessonCatchCount";
+        yield return "Dragonette.Gale.FishingMealServedMask";
         yield return "Hearth.ColdHearthLit";
         yield return "Hearth.Collected";
         yield return "Hearth.Delivered";
@@ -204,9 +205,11 @@ public static class DradeRaSave
         yield return "HavenDomestic.WoodCarried";
         yield return "HavenDomestic.WoodRackBuilt";
         yield return "HavenDomestic.WoodHarvestTaught";
-        yield return "HavenDomestic.WoodCollectedWithViolet";
-        yield return "HavenDomestic.GroundWoodProgress";
-        yield return "HavenDomestic.FillWoodProgress";
+        yield return "HavenDomestic.WoodCollectedWithVioletCount";
+        yield return "HavenDomestic.TeachMissionVioletBaseline";
+        yield return "HavenDomestic.GroundMissionStartDelivered";
+        yield return "HavenDomestic.FillMissionStartDelivered";
+        yield return "HavenDomestic.FillMissionStartingCredit";
         yield return "HavenDomestic.LastDay";
         yield return "HavenDomestic.LastMealDay";
         yield return "CabinCat.Stage";
@@ -286,9 +289,9 @@ public static class DradeRaSave
     public static string HearthDeliveredMaskKey => Key("Hearth.Delivered");
     public static string HearthObservationMaskKey => Key("Hearth.Observations");
     public static string HearthCarriedItemKey => Key("Hearth.CarriedItem");
-    public static string GaleGrownKey => Key("Gale.Grown");
-    public static string GaleYoungKey => Key("Gale.Young");
-    public static string GaleNestDeliveredKey => Key("Gale.NestDelivered");
+    public static string GaleGrownKey => Key("Dragonette.Gale.Grown");
+    public static string GaleYoungKey => Key("Dragonette.Gale.Young");
+    public static string GaleNestDeliveredKey => Key("Dragonette.Gale.NestDelivered");
     public static string DragonetteHatchedKeyPrefix => Key("Dragonette.Hatched.");
     public static string DragonetteResidentKeyPrefix => Key("Dragonette.Resident.");
     public static string HavenGroundWoodKey => Key("HavenDomestic.GroundWood");
@@ -457,19 +460,19 @@ public static class DradeRaSave
 
     // ---------------------------------------------------------------- Gale
 
-    public static int GaleFeedCount => GetInt("Gale.FeedCount");
-    public static int GaleHatchlingFeedCount => GetInt("Gale.HatchlingFeedCount");
-    public static bool IsGaleHatchling => GetFlag("Gale.Grown");
-    public static bool IsGaleYoung => GetFlag("Gale.Young");
-    public static bool IsGaleJuvenile => GetFlag("Gale.Juvenile");
+    public static int GaleFeedCount => GetInt("Dragonette.Gale.FeedCount");
+    public static int GaleHatchlingFeedCount => GetInt("Dragonette.Gale.HatchlingFeedCount");
+    public static bool IsGaleHatchling => GetFlag("Dragonette.Gale.Grown");
+    public static bool IsGaleYoung => GetFlag("Dragonette.Gale.Young");
+    public static bool IsGaleJuvenile => GetFlag("Dragonette.Gale.Juvenile");
 
     /// <summary>One cooked fish; the fifth feed makes Gale a hatchling.</summary>
     public static bool TryFeedGale()
     {
         if (IsGaleHatchling || !TryConsumeCookedFish()) return false;
         int feeds = GaleFeedCount + 1;
-        SetInt("Gale.FeedCount", feeds);
-        if (feeds >= GaleFeedsToHatchling) SetInt("Gale.Grown", 1);
+        SetInt("Dragonette.Gale.FeedCount", feeds);
+        if (feeds >= GaleFeedsToHatchling) SetInt("Dragonette.Gale.Grown", 1);
         Commit();
         return true;
     }
@@ -479,39 +482,39 @@ public static class DradeRaSave
     {
         if (!IsGaleHatchling || !TryConsumeCookedFish()) return false;
         int feeds = GaleHatchlingFeedCount + 1;
-        SetInt("Gale.HatchlingFeedCount", feeds);
-        if (feeds >= GaleHatchlingFeedsToYoung) SetInt("Gale.Young", 1);
+        SetInt("Dragonette.Gale.HatchlingFeedCount", feeds);
+        if (feeds >= GaleHatchlingFeedsToYoung) SetInt("Dragonette.Gale.Young", 1);
         Commit();
         return true;
     }
 
     public static void MarkGaleJuvenile()
     {
-        SetInt("Gale.Young", 1);
-        SetFlag("Gale.Juvenile");
+        SetInt("Dragonette.Gale.Young", 1);
+        SetFlag("Dragonette.Gale.Juvenile");
     }
 
     /// <summary>Five nest materials, indices 0 to 4, as bits.</summary>
     public static bool IsGaleNestMaterialCollected(int material) =>
-        material >= 0 && material < GaleNestMaterials && (GetInt("Gale.NestMaterials") & (1 << material)) != 0;
+        material >= 0 && material < GaleNestMaterials && (GetInt("Dragonette.Gale.NestMaterialMask") & (1 << material)) != 0;
 
-    public static int GaleNestMaterialCount => Bits(GetInt("Gale.NestMaterials") & ((1 << GaleNestMaterials) - 1));
+    public static int GaleNestMaterialCount => Bits(GetInt("Dragonette.Gale.NestMaterialMask") & ((1 << GaleNestMaterials) - 1));
 
     public static bool TryCollectGaleNestMaterial(int material)
     {
         if (material < 0 || material >= GaleNestMaterials || IsGaleNestDelivered || IsGaleNestMaterialCollected(material)) return false;
-        SetInt("Gale.NestMaterials", GetInt("Gale.NestMaterials") | (1 << material));
+        SetInt("Dragonette.Gale.NestMaterialMask", GetInt("Dragonette.Gale.NestMaterialMask") | (1 << material));
         Commit();
         return true;
     }
 
-    public static bool IsGaleNestDelivered => GetFlag("Gale.NestDelivered");
+    public static bool IsGaleNestDelivered => GetFlag("Dragonette.Gale.NestDelivered");
 
     /// <summary>Once, and only with all five materials gathered.</summary>
     public static bool TryDeliverGaleNestMaterials()
     {
         if (IsGaleNestDelivered || GaleNestMaterialCount < GaleNestMaterials) return false;
-        SetFlag("Gale.NestDelivered");
+        SetFlag("Dragonette.Gale.NestDelivered");
         return true;
     }
 
@@ -519,13 +522,13 @@ public static class DradeRaSave
     public static void EnsureMidnightNestForLegacyProgress()
     {
         if (IsGaleNestDelivered) return;
-        SetInt("Gale.NestMaterials", (1 << GaleNestMaterials) - 1);
-        SetFlag("Gale.NestDelivered");
+        SetInt("Dragonette.Gale.NestMaterialMask", (1 << GaleNestMaterials) - 1);
+        SetFlag("Dragonette.Gale.NestDelivered");
     }
 
-    public static bool IsGaleFishingLessonStarted => GetFlag("Gale.FishingLessonStarted");
-    public static int GaleFishingLessonCatchCount => GetInt("Gale.FishingLessonCatches");
-    public static int GaleFishingMealServedMask => GetInt("Gale.FishingMealServed");
+    public static bool IsGaleFishingLessonStarted => GetFlag("Dragonette.Gale.FishingLessonStarted");
+    public static int GaleFishingLessonCatchCount => GetInt("Dragonette.Gale.FishingLessonCatchCount");
+    public static int GaleFishingMealServedMask => GetInt("Dragonette.Gale.FishingMealServedMask");
     public static int GaleFishingMealServedCount => Bits(GaleFishingMealServedMask & ((1 << GaleFishingMealGuests) - 1));
 
     /// <summary>
@@ -534,9 +537,9 @@ public static class DradeRaSave
     /// </summary>
     public static void BeginGaleFishingLesson(int basketActivityId)
     {
-        SetInt("Gale.FishingLessonStarted", 1);
-        SetInt("Gale.FishingLessonCatches", 0);
-        SetInt("Gale.FishingMealServed", 0);
+        SetInt("Dragonette.Gale.FishingLessonStarted", 1);
+        SetInt("Dragonette.Gale.FishingLessonCatchCount", 0);
+        SetInt("Dragonette.Gale.FishingMealServedMask", 0);
         ClearCanonicalActivity(basketActivityId);
         Commit();
     }
@@ -545,7 +548,7 @@ public static class DradeRaSave
     public static bool RecordGaleFishingLessonCatch()
     {
         if (!IsGaleFishingLessonStarted || GaleFishingLessonCatchCount >= GaleFishingLessonCatches) return false;
-        SetInt("Gale.FishingLessonCatches", GaleFishingLessonCatchCount + 1);
+        SetInt("Dragonette.Gale.FishingLessonCatchCount", GaleFishingLessonCatchCount + 1);
         Commit();
         return true;
     }
@@ -569,7 +572,7 @@ public static class DradeRaSave
     public static bool MarkGaleFishingMealGuestAte(int recoveryOrder)
     {
         if (!CanServeGaleFishingMealGuest(recoveryOrder)) return false;
-        SetInt("Gale.FishingMealServed", GaleFishingMealServedMask | (1 << recoveryOrder));
+        SetInt("Dragonette.Gale.FishingMealServedMask", GaleFishingMealServedMask | (1 << recoveryOrder));
         Commit();
         return true;
     }
@@ -706,28 +709,35 @@ public static class DradeRaSave
     public static bool IsHavenWoodCarried => GetFlag("HavenDomestic.WoodCarried");
     public static bool IsHavenWoodRackBuilt => GetFlag("HavenDomestic.WoodRackBuilt");
     public static bool IsWoodHarvestTaught => GetFlag("HavenDomestic.WoodHarvestTaught");
-    public static bool HasFreshWoodCollectionWithViolet => GetFlag("HavenDomestic.WoodCollectedWithViolet");
-    public static int GroundWoodMissionProgress => GetInt("HavenDomestic.GroundWoodProgress");
-    public static int FillWoodMissionProgress => GetInt("HavenDomestic.FillWoodProgress");
+    static int WoodCollectedWithViolet => GetInt("HavenDomestic.WoodCollectedWithVioletCount");
+
+    /// <summary>A bundle collected with Violet since the teach mission was accepted.</summary>
+    public static bool HasFreshWoodCollectionWithViolet => WoodCollectedWithViolet > GetInt("HavenDomestic.TeachMissionVioletBaseline");
+
+    /// <summary>Bundles stacked since the mission was accepted; the fill mission adds the stock it started with.</summary>
+    public static int GroundWoodMissionProgress => HavenWoodDelivered - GetInt("HavenDomestic.GroundMissionStartDelivered");
+    public static int FillWoodMissionProgress =>
+        GetInt("HavenDomestic.FillMissionStartingCredit") + HavenWoodDelivered - GetInt("HavenDomestic.FillMissionStartDelivered");
     public static int LastDomesticDay => GetInt("HavenDomestic.LastDay", -1);
     public static int LastHavenMealDay => GetInt("HavenDomestic.LastMealDay", -1);
 
     public static void BuildHavenWoodRack() => SetFlag("HavenDomestic.WoodRackBuilt");
     public static void TeachWoodHarvest() => SetFlag("HavenDomestic.WoodHarvestTaught");
-    public static void MarkWoodCollectedWithViolet() => SetFlag("HavenDomestic.WoodCollectedWithViolet");
+    public static void MarkWoodCollectedWithViolet() { SetInt("HavenDomestic.WoodCollectedWithVioletCount", WoodCollectedWithViolet + 1); Commit(); }
 
     public static void RecordDomesticDay(int day) { SetInt("HavenDomestic.LastDay", day); Commit(); }
     public static void RecordDailyMeal(int day) { SetInt("HavenDomestic.LastMealDay", day); Commit(); }
 
-    static bool IsMissionOpen(string missionId) =>
-        SyncedPlayerPrefs.GetInt(Key("Mission.Accepted." + missionId), 0) == 1
-        && SyncedPlayerPrefs.GetInt(Key("Mission.Complete." + missionId), 0) != 1;
-
-    /// <summary>Accepting a wood mission starts its own stacking count from zero.</summary>
+    /// <summary>Accepting a Haven wood mission records where its counts start.</summary>
     public static void BeginHavenDomesticMission(string missionId)
     {
-        if (missionId == "haven-ground-wood-pile") SetInt("HavenDomestic.GroundWoodProgress", 0);
-        else if (missionId == "haven-fill-wood-rack") SetInt("HavenDomestic.FillWoodProgress", 0);
+        if (missionId == "haven-ground-wood-pile") SetInt("HavenDomestic.GroundMissionStartDelivered", HavenWoodDelivered);
+        else if (missionId == "haven-fill-wood-rack")
+        {
+            SetInt("HavenDomestic.FillMissionStartDelivered", HavenWoodDelivered);
+            SetInt("HavenDomestic.FillMissionStartingCredit", HavenWoodStock);
+        }
+        else if (missionId == "haven-teach-wood-harvest") SetInt("HavenDomestic.TeachMissionVioletBaseline", WoodCollectedWithViolet);
         else return;
         Commit();
     }
@@ -770,15 +780,13 @@ public static class DradeRaSave
         return Carry();
     }
 
-    /// <summary>Stacks the carried bundle; the open wood mission counts it.</summary>
+    /// <summary>Stacks the carried bundle.</summary>
     public static bool TryDeliverHavenWood()
     {
         if (!IsHavenWoodCarried || HavenWoodStock >= HavenWoodCapacity) return false;
         SetInt("HavenDomestic.WoodCarried", 0);
         SetInt("HavenDomestic.WoodStock", HavenWoodStock + 1);
         SetInt("HavenDomestic.WoodDelivered", HavenWoodDelivered + 1);
-        if (IsMissionOpen("haven-ground-wood-pile")) SetInt("HavenDomestic.GroundWoodProgress", GroundWoodMissionProgress + 1);
-        if (IsMissionOpen("haven-fill-wood-rack")) SetInt("HavenDomestic.FillWoodProgress", FillWoodMissionProgress + 1);
         Commit();
         return true;
     }
@@ -931,15 +939,20 @@ public static class DradeRaSave
 
     // ---------------------------------------------------------------- world clock
 
-    /// <summary>The time of day (0..1) and the whole days played; flush writes the prefs file now.</summary>
+    /// <summary>
+    /// The time of day (0..1) and the whole days played, with the running clock's weather for that
+    /// moment; flush writes the prefs file now.
+    /// </summary>
     public static void SaveWorldClock(float normalizedTime, int elapsedDays, bool flush)
     {
         normalizedTime = Mathf.Repeat(normalizedTime, 1f);
+        elapsedDays = Math.Max(0, elapsedDays);
         SyncedPlayerPrefs.SetString(WorldTimeKey, JsonUtility.ToJson(new WorldClockRecord
         {
             normalizedTime = normalizedTime,
-            elapsedDays = Math.Max(0, elapsedDays)
+            elapsedDays = elapsedDays
         }));
+        if (FantasyDayNightController.Active) FantasyDayNightController.Active.CaptureWeatherForClockSave(normalizedTime, elapsedDays);
         if (flush) Commit();
     }
 

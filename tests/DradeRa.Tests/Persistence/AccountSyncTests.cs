@@ -66,7 +66,7 @@ namespace DradeRa.Tests.Persistence
                 owner.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", mac.token);
                 string first = "{\"baseRevision\":0,\"package\":{\"version\":1,\"entries\":[" +
                     "{\"key\":\"DradeRa.SaveSlots.Active\",\"type\":\"int\",\"intValue\":0}," +
-                    "{\"key\":\"DradeRa.SaveSlotV2.0.Slot.Name\",\"type\":\"string\",\"stringValue\":\"Mac\"}]}}";
+                    "{\"key\":\"DradeRa.SaveSlotV2.0.DisplayName\",\"type\":\"string\",\"stringValue\":\"Mac\"}]}}";
                 Assert.Equal(HttpStatusCode.OK, owner.PutAsync("/v1/save", new StringContent(first, Encoding.UTF8, "application/json")).Result.StatusCode);
 
                 SaveEnvironment.Fresh();

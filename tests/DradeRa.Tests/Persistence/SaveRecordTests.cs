@@ -128,6 +128,20 @@ namespace DradeRa.Tests.Persistence
         }
 
         [Fact]
+        public void GaleProgressUnderTheNamesTheMissionAuditWritesIsWhatTheSaveReadsAndWrites()
+        {
+            SyncedPlayerPrefs.SetInt(DradeRaSave.Key("DradeRa.Dragonette.Gale.NestMaterialMask"), 0b10110);
+            SyncedPlayerPrefs.SetInt(DradeRaSave.Key("DradeRa.Dragonette.Gale.FishingLessonStarted"), 1);
+            SyncedPlayerPrefs.SetInt(DradeRaSave.Key("DradeRa.Dragonette.Gale.FishingLessonCatchCount"), 2);
+            Assert.Equal(3, DradeRaSave.GaleNestMaterialCount);
+            Assert.True(DradeRaSave.TryCollectGaleNestMaterial(0));
+            Assert.Equal(0b10111, SyncedPlayerPrefs.GetInt(DradeRaSave.Key("DradeRa.Dragonette.Gale.NestMaterialMask")));
+            Assert.True(DradeRaSave.RecordGaleFishingLessonCatch());
+            Assert.Equal(3, SyncedPlayerPrefs.GetInt(DradeRaSave.Key("DradeRa.Dragonette.Gale.FishingLessonCatchCount")));
+            Assert.False(DradeRaSave.RecordGaleFishingLessonCatch());
+        }
+
+        [Fact]
         public void HearthMaterialsAreCarriedOneAtATimeAndCountedPerStage()
         {
             Assert.True(DradeRaSave.TryCollectHearthMaterial(4));

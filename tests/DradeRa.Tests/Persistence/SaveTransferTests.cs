@@ -99,14 +99,14 @@ namespace DradeRa.Tests.Persistence
             SaveEnvironment.Fresh();
             DradeRaSave.StartNewGame(0, "Local");
             DradeRaSave.AddFish(4);
-            Package incoming = Valid(new Entry { key = "DradeRa.SaveSlotV2.1.Slot.Name", type = "string", stringValue = "Cloud" });
+            Package incoming = Valid(new Entry { key = "DradeRa.SaveSlotV2.1.DisplayName", type = "string", stringValue = "Cloud" });
 
             SyncedPlayerPrefs.ReplaceFromCloud(incoming);
 
             Assert.Equal(1, DradeRaSave.ActiveSlotIndex);
             Assert.Equal("Cloud", DradeRaSave.ActiveSlotName);
             Assert.False(DradeRaSave.GetSlotInfo(0).Exists);
-            Assert.Equal(new[] { "DradeRa.SaveSlotV2.1.Slot.Name", "DradeRa.SaveSlots.Active" }, SyncedPlayerPrefs.Capture().entries.Select(e => e.key));
+            Assert.Equal(new[] { "DradeRa.SaveSlotV2.1.DisplayName", "DradeRa.SaveSlots.Active" }, SyncedPlayerPrefs.Capture().entries.Select(e => e.key));
             string backup = Directory.GetFiles(Path.Combine(SaveEnvironment.Folder, "CloudSaveBackups", "unlinked")).Single();
             Assert.Contains(JsonUtility.FromJson<Package>(File.ReadAllText(backup)).entries, e => e.key == "DradeRa.SaveSlotV2.0.Fish.Raw" && e.intValue == 4);
             Assert.False(File.Exists(Path.Combine(SaveEnvironment.Folder, "pending-save-replacement.json")));

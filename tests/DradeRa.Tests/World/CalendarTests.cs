@@ -1,6 +1,8 @@
 using DradeRa.Atmosphere;
 using DradeRa.Calendar;
+using DradeRa.Weather;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace DradeRa.Tests.World
@@ -30,6 +32,23 @@ namespace DradeRa.Tests.World
             Assert.Equal(1, newDays);
             Assert.True(DradeRaSave.TryLoadWorldClock(out _, out int savedDays));
             Assert.Equal(1, savedDays);
+        }
+
+        [Fact]
+        public void AClockSavedAtASceneChangeReloadsWithTheWeatherSeedAndMomentItWasSavedWith()
+        {
+            var clock = new GameObject("Clock").AddComponent<FantasyDayNightController>();
+            clock.AdvanceCalendarDays(4);
+            clock.SetTimeOfDay(12f);
+            int seed = clock.GetComponent<HavenWeatherController>().State.seed;
+            SceneManager.LoadScene("CartoonDargonVerySmall");
+            PlayerLoopRunner.Step(1);
+
+            var saved = JsonUtility.FromJson<HavenWeatherState>(DradeRaSave.LoadHavenWeatherState());
+            var reloaded = new GameObject("Clock").AddComponent<FantasyDayNightController>();
+            Assert.Equal(4, reloaded.ElapsedGameDays);
+            Assert.Equal((seed, 18), (saved?.seed, saved?.interval));
+            Assert.Equal(seed, reloaded.GetComponent<HavenWeatherController>().State.seed);
         }
 
         [Theory]
