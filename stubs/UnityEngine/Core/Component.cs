@@ -113,6 +113,7 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type type)
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            JsonUtility.FillDefaults(so);
             so.name = "";
             PlayerLoopRunner.SendToAsset(so, "Awake");
             PlayerLoopRunner.SendToAsset(so, "OnEnable");

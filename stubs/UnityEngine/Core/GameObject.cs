@@ -91,6 +91,7 @@ namespace UnityEngine
             foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
                 if (r.m_Type0 != null && GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
             var c = (Component)Activator.CreateInstance(componentType, true);
+            JsonUtility.FillDefaults(c);
             c.m_gameObject = this;
             m_components.Add(c);
             PlayerLoopRunner.RegisterComponent(c);

@@ -3,6 +3,7 @@
 // enum (as its number), engine struct (Vector3 as {"x":..,"y":..,"z":..}), engine object reference
 // ({"instanceID":n}), a [Serializable] class or struct (nested up to 10 deep; a null one is written as a
 // fresh instance), or an array / List<T> of those (null written as []). Built on System.Text.Json.
+// FillDefaults gives the objects the engine makes the same non-null strings, arrays, lists and classes.
 #pragma warning disable SYSLIB0050 // [Serializable] and [NonSerialized] are what Unity's serialization reads
 using System;
 using System.Collections;
@@ -101,6 +102,34 @@ namespace UnityEngine
                 return fieldCache[type] = fields.ToArray();
             }
         }
+
+        // What Unity's serializer leaves on an object it makes (AddComponent, CreateInstance, Instantiate, a
+        // loaded asset): serialized strings "", arrays and lists empty, [Serializable] class values made, and
+        // the same inside those values and their elements; a value the class's initializer set is kept.
+        internal static void FillDefaults(object target) => FillFields(target, 0);
+        static void FillFields(object target, int depth)
+        {
+            foreach (FieldInfo f in Fields(target.GetType())) f.SetValue(target, Filled(f.GetValue(target), f.FieldType, depth));
+        }
+        static object Filled(object v, Type t, int depth)
+        {
+            if (t == typeof(string)) return v ?? "";
+            if (depth >= MaxDepth) return v;
+            if (IsCollection(t))
+            {
+                Type e = ElementOf(t);
+                if (v == null) return t.IsArray ? Array.CreateInstance(e, 0) : Activator.CreateInstance(t);
+                var items = (IList)v;
+                if (!Kept(e)) for (int i = 0; i < items.Count; i++) items[i] = Filled(items[i], e, depth + 1);
+                return v;
+            }
+            if (Kept(t)) return v;
+            v ??= New(t);
+            FillFields(v, depth + 1);
+            return v;
+        }
+
+        static bool Kept(Type t) => t.IsPrimitive || t.IsEnum || typeof(Object).IsAssignableFrom(t) || IsEngineType(t);
 
         static object New(Type t)
         {

@@ -117,6 +117,7 @@ namespace UnityEngine
                     made = (Object)Activator.CreateInstance(type, true);
                     CopyInto(made, original, null, 0);
                 }
+                JsonUtility.FillDefaults(made);
                 made.name = original.name + "(Clone)";
                 if (made is ScriptableObject so) { PlayerLoopRunner.SendToAsset(so, "Awake"); PlayerLoopRunner.SendToAsset(so, "OnEnable"); }
                 return made;
@@ -125,7 +126,7 @@ namespace UnityEngine
             GameObject clone = CopyHierarchy(sourceGo, map);
             clone.name = sourceGo.name + "(Clone)";
             foreach (var pair in map)
-                if (pair.Key is Component c && !(c is Transform)) CopyInto(pair.Value, c, map, 0);
+                if (pair.Key is Component c && !(c is Transform)) { CopyInto(pair.Value, c, map, 0); JsonUtility.FillDefaults(pair.Value); }
             if (parent != null) clone.transform.SetParent(parent, worldStays);
             if (pose.HasValue) clone.transform.SetPositionAndRotation(pose.Value.p, pose.Value.r);
             clone.ActivateTree();

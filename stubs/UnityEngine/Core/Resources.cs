@@ -1,9 +1,9 @@
 // Stand-in for the Unity engine: Resources and TextAsset. Assets come from the folder `Resources` beside
 // the game's assembly (AppContext.BaseDirectory/Resources) when a data file is there: .txt/.json/.bytes
-// (and any other file) load as TextAsset; a ScriptableObject type is made with CreateInstance and filled
-// from a .json file with JsonUtility.FromJsonOverwrite. Any other asset is missing: null, or empty for
-// LoadAll, as Unity answers for a missing asset. A loaded asset is kept and given again until
-// PlayerLoopRunner.Reset.
+// (and any other file) load as TextAsset; a ScriptableObject type is made with CreateInstance, filled
+// from a .json file with JsonUtility.FromJsonOverwrite and given its serializer defaults. Any other asset
+// is missing: null, or empty for LoadAll, as Unity answers for a missing asset. A loaded asset is kept and
+// given again until PlayerLoopRunner.Reset.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,6 +40,7 @@ namespace UnityEngine
             {
                 ScriptableObject so = ScriptableObject.CreateInstance(type);
                 JsonUtility.FromJsonOverwrite(File.ReadAllText(file), so);
+                JsonUtility.FillDefaults(so);
                 made = so;
             }
             else if (type.IsAssignableFrom(typeof(TextAsset)))

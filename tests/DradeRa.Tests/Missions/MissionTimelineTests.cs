@@ -43,6 +43,11 @@ namespace DradeRa.Tests.Missions
             SyncedPlayerPrefs.SetInt(DradeRaSave.DragonetteResidentKeyPrefix + 0, 1);
             Assert.True(StepUntil(() => timeline.Mode == MissionPanelMode.Complete));
             Assert.True(MissionTimelineController.IsComplete("gale-find"));
+            // The completion panel draws its frames without an exception.
+            var errors = new System.Collections.Generic.List<string>();
+            Application.logMessageReceived += (message, _, type) => { if (type == LogType.Exception) errors.Add(message); };
+            PlayerLoopRunner.Step(3);
+            Assert.Empty(errors);
 
             Call(timeline, "PrimaryAction");
             Assert.Equal(MissionPanelMode.Briefing, timeline.Mode);
