@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine: JsonUtility. Serializes what Unity serializes: public fields and
 // [SerializeField] fields (not static, readonly or [NonSerialized]) whose type is a primitive, string,
 // enum (as its number), engine struct (Vector3 as {"x":..,"y":..,"z":..}), engine object reference
-// ({"instanceID":n}), a [Serializable] class or struct (nested up to 10 deep; a null one is written as a
+// ({"instanceID":n}; read also from a Resources path string, as data files under Resources name their
+// assets), a [Serializable] class or struct (nested up to 10 deep; a null one is written as a
 // fresh instance), or an array / List<T> of those (null written as []). Built on System.Text.Json.
 // FillDefaults gives the objects the engine makes the same non-null strings, arrays, lists and classes.
 #pragma warning disable SYSLIB0050 // [Serializable] and [NonSerialized] are what Unity's serialization reads
@@ -257,6 +258,7 @@ namespace UnityEngine
                 }
                 if (typeof(Object).IsAssignableFrom(t))
                 {
+                    if (e.ValueKind == JsonValueKind.String) { result = Resources.Load(e.GetString(), t); return true; }
                     if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty("instanceID", out JsonElement id)) return false;
                     int wanted = id.GetInt32();
                     result = wanted == 0 ? null : PlayerLoopRunner.Find(t, true).FirstOrDefault(o => o.GetInstanceID() == wanted);

@@ -3,7 +3,8 @@
 // (and any other file) load as TextAsset; a ScriptableObject type is made with CreateInstance, filled
 // from a .json file with JsonUtility.FromJsonOverwrite and given its serializer defaults. Any other asset
 // is missing: null, or empty for LoadAll, as Unity answers for a missing asset. A loaded asset is kept and
-// given again until PlayerLoopRunner.Reset.
+// given again until PlayerLoopRunner.Reset. Missing art is a blank placeholder: any file asked for as an
+// AudioClip, Material or Texture loads as a silent one-second clip, a plain material or a blank texture.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -45,6 +46,12 @@ namespace UnityEngine
             }
             else if (type.IsAssignableFrom(typeof(TextAsset)))
                 made = new TextAsset(File.ReadAllBytes(file));
+            else if (type == typeof(AudioClip))
+                made = AudioClip.Create(name, 44100, 1, 44100, false);
+            else if (type == typeof(Material))
+                made = new Material(Shader.Find("Universal Render Pipeline/Lit"));
+            else if (type == typeof(Texture) || type == typeof(Texture2D))
+                made = new Texture2D(1, 1);
             if (made == null) return null;
             made.name = name;
             cache[key] = made;

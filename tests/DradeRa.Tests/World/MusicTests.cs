@@ -8,8 +8,10 @@ namespace DradeRa.Tests.World
     public class MusicTests : WorldEngine
     {
         [Fact]
-        public void TheStartInstallsMusicAndSeaAmbienceAndTheMusicFollowsAZoneRequest()
+        public void TheStartInstallsMusicAndSeaAmbienceAndTheMusicFollowsAZoneRequestAndTheVolumeSetting()
         {
+            var warnings = new System.Collections.Generic.List<string>();
+            Application.logMessageReceived += (message, _, type) => { if (type == LogType.Warning) warnings.Add(message); };
             global::Player.Program.Boot();
             PlayerLoopRunner.Step(2);
             AdaptiveMusicController music = AdaptiveMusicController.Active;
@@ -26,6 +28,15 @@ namespace DradeRa.Tests.World
             // A disabled zone gives its request back.
             zone.enabled = false;
             Assert.Equal(FantasyMusicState.Exploration, music.CurrentState);
+
+            // The shipped profiles leave neither silent; after the crossfade the playing stem follows
+            // the music volume (stem 1 x profile master .8 x user volume).
+            Assert.DoesNotContain(warnings, w => w.Contains("silent"));
+            Assert.True(SeaAmbienceController.Active.enabled);
+            PlayerLoopRunner.Step(60 * 5);
+            FantasyAudioSettings.MusicVolume = .25f;
+            AudioSource stem = System.Linq.Enumerable.Single(music.GetComponents<AudioSource>(), source => source.isPlaying);
+            Assert.Equal(.2f, stem.volume, 4);
         }
 
         [Fact]

@@ -40,6 +40,26 @@ namespace DradeRa.Tests.World
             Assert.Equal(14, weather.State.interval);
         }
 
+        [Fact]
+        public void OnARainyQuarterRainFallsAndItsSoundPlaysAroundTheCamera()
+        {
+            var camera = new GameObject("Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+            camera.transform.position = new Vector3(-381f, 12f, -75f);
+            var clock = new GameObject("Clock").AddComponent<FantasyDayNightController>();
+            clock.Configure(ScriptableObject.CreateInstance<FantasyDayNightProfile>(), null, null, null);
+            var weather = clock.GetComponent<HavenWeatherController>();
+            for (int quarter = 1; weather.RainAmount < .3f && quarter < 400; quarter++)
+            {
+                if (quarter % 4 == 0) clock.AdvanceCalendarDays(1);
+                clock.SetTimeOfDay(quarter % 4 * 6f + 3f);
+                PlayerLoopRunner.Step(1);
+            }
+            PlayerLoopRunner.Step(60);
+            Assert.True(clock.GetComponent<HavenLocalRain>().LiveParticles > 0);
+            AudioSource sound = clock.GetComponent<HavenWeatherAudio>().RainSource;
+            Assert.True(sound.isPlaying && sound.volume > 0f);
+        }
+
         [Theory]
         [InlineData(1)]
         [InlineData(271828)]
