@@ -1,4 +1,7 @@
 using System;
+using System.Linq;
+using DradeRa.Creatures.Dragonettes;
+using DradeRa.Persistence;
 using DradeRa.Tests.Start;
 using UnityEngine;
 
@@ -21,6 +24,26 @@ namespace DradeRa.Tests.Creatures
                 PlayerLoopRunner.Step(1);
             }
             return condition();
+        }
+
+        /// <summary>Saved residents come back resting in their niches (2 m apart) of one home, the player far off.</summary>
+        protected static DragonetteRecoveryController[] MakeResidents(params string[] names)
+        {
+            new GameObject("Player") { tag = "Player" }.transform.position = new Vector3(60f, 0f, 60f);
+            var home = new GameObject("Domicile").AddComponent<DragonetteDomicile>();
+            var niches = names.Select((_, i) => new GameObject("Niche " + i).transform).ToArray();
+            for (int i = 0; i < niches.Length; i++) { niches[i].SetParent(home.transform, false); niches[i].position = new Vector3(2f * i, 0f, 0f); }
+            home.Configure(niches[0], niches);
+            var residents = names.Select((name, i) =>
+            {
+                var recovery = new GameObject(name).AddComponent<DragonetteRecoveryController>();
+                recovery.GetComponent<DragonetteHomeAssignment>().Assign(home, i);
+                recovery.gameObject.AddComponent<DragonetteStageResolver>();
+                SyncedPlayerPrefs.SetInt(DradeRaSave.DragonetteResidentKeyPrefix + i, 1);
+                return recovery;
+            }).ToArray();
+            PlayerLoopRunner.Step(1);
+            return residents;
         }
     }
 }

@@ -57,17 +57,8 @@ namespace DradeRa.Tests.Creatures
         /// <summary>A saved resident comes back in its niche, resting.</summary>
         private static DragonetteRecoveryController MakeResident(out Transform niche)
         {
-            new GameObject("Player") { tag = "Player" }.transform.position = new Vector3(60f, 0f, 60f);
-            var home = new GameObject("Domicile").AddComponent<DragonetteDomicile>();
-            niche = new GameObject("Niche 01").transform;
-            niche.SetParent(home.transform, false);
-            home.Configure(niche, new[] { niche });
-            var dragonette = new GameObject("Rosie");
-            var recovery = dragonette.AddComponent<DragonetteRecoveryController>();
-            dragonette.GetComponent<DragonetteHomeAssignment>().Assign(home, 0);
-            dragonette.AddComponent<DragonetteStageResolver>();
-            SyncedPlayerPrefs.SetInt(DradeRaSave.DragonetteResidentKeyPrefix + 0, 1);
-            PlayerLoopRunner.Step(1);
+            var recovery = MakeResidents("Rosie")[0];
+            niche = recovery.Assignment.Niche;
             Assert.Equal(DragonetteRecoveryState.ResidentResting, recovery.State);
             return recovery;
         }

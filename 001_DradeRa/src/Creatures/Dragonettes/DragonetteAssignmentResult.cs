@@ -5,8 +5,8 @@ namespace DradeRa.Creatures.Dragonettes
     {
         /// <summary>Reached the assigned destination.</summary>
         Arrived,
-        /// <summary>The owner finished the assignment after arrival.</summary>
-        Completed,
+        /// <summary>The owners' name for the same arrival.</summary>
+        Completed = Arrived,
         Cancelled,
         /// <summary>A newer assignment replaced this one.</summary>
         Superseded,
