@@ -31,7 +31,7 @@ namespace DradeRa.Testing
         /// Later checks expect exactly six discoveries from this list, and seven once the cave is
         /// added. Changing the list means changing those counts too.
         /// </summary>
-        static readonly RememberedDestination[] Live = { RememberedDestination.Haven, RememberedDestination.Birchrest, RememberedDestination.Neverfell, RememberedDestination.Skyfinger, RememberedDestination.Breezestead, RememberedDestination.Trollskin };
+        static readonly RememberedDestination[] Live = { RememberedDestination.Birchrest, RememberedDestination.Pinewatch, RememberedDestination.Emberreach, RememberedDestination.Bamboohush, RememberedDestination.Lagoonveil, RememberedDestination.Cloudfern };
         string output;
         bool VisualReview => System.Environment.GetCommandLineArgs().Contains("-islandCrystalVisualReview");
 
@@ -198,7 +198,7 @@ namespace DradeRa.Testing
             Check(service, "crystal service attached without changing authoritative scene serialization");
             Check(DradeRaSave.IslandTravelMemoryKey.StartsWith("DradeRa.ContractTest.", StringComparison.Ordinal), "review save writes isolated");
             Check(Live.All(service.IsAvailable), "all six live islands have travel anchors");
-            Check(!service.IsAvailable(RememberedDestination.Stormcrest) && !service.IsAvailable(RememberedDestination.Embervale) && !service.IsAvailable(RememberedDestination.Voidmire) && !service.IsAvailable(RememberedDestination.Solstice), "unbuilt islands cannot be selected for travel");
+            Check(!service.IsAvailable(RememberedDestination.Moonbloom) && !service.IsAvailable(RememberedDestination.Rootwater) && !service.IsAvailable(RememberedDestination.Emberfruit) && !service.IsAvailable(RememberedDestination.Pearlhollow), "unbuilt islands cannot be selected for travel");
             // A cave-only save is seeded with all six islands, so this check applies only to a
             // fresh save.
             if (!CaveOnly) Check(Live.All(id => !service.Has(id)), "new save does not invent a visited island");
@@ -305,7 +305,7 @@ namespace DradeRa.Testing
                 Check(!SceneManager.GetSceneByName("Bamboohush").isLoaded, "cancellation fixture begins with island detail unloaded");
                 Vector3 sourceBeforeLoad = motion.transform.position;
                 Check(service.Interact(), "open selector for cancellation proof");
-                service.Travel(RememberedDestination.Skyfinger);
+                service.Travel(RememberedDestination.Bamboohush);
                 Check(service.Busy && !service.IsCommittingParty, "loading leaves player at source before commit");
                 service.RequestCancel();
                 yield return WaitForTravel(service);
@@ -345,13 +345,13 @@ namespace DradeRa.Testing
             List<Transform> entrances = Field<List<Transform>>(service, "caveEntranceMarkers");
             Check(entrances.Count > 0, "real cave entrance has a small crystal");
             yield return Settle(motion, entrances[0].position);
-            Check(service.AtCaveEntrance && service.Interact() && service.Has(RememberedDestination.Caldera), "physical cave entrance discovery registers one common destination");
-            service.Travel(RememberedDestination.Caldera);
+            Check(service.AtCaveEntrance && service.Interact() && service.Has(RememberedDestination.CrystalCave), "physical cave entrance discovery registers one common destination");
+            service.Travel(RememberedDestination.CrystalCave);
             yield return WaitForTravel(service);
             Check(SceneManager.GetSceneByName("CrystalCave").isLoaded && motion.IsOnGround, "common crystal travel reaches the cave dry threshold");
             Check(SceneManager.GetSceneByName("CrystalCave").GetRootGameObjects().SelectMany(r => r.GetComponentsInChildren<Light>()).Any(light => light.isActiveAndEnabled && light.intensity > 0f), "common cave entry activates authored cave lighting");
             var caveMarks = Field<Dictionary<RememberedDestination, Transform>>(service, "markers");
-            Check(caveMarks.TryGetValue(RememberedDestination.Caldera, out Transform returnCrystal), "cave has a matching return crystal");
+            Check(caveMarks.TryGetValue(RememberedDestination.CrystalCave, out Transform returnCrystal), "cave has a matching return crystal");
             yield return Settle(motion, returnCrystal.position);
             Check(service.Interact(), "cave return crystal opens common selector");
             service.Travel(null);
@@ -360,7 +360,7 @@ namespace DradeRa.Testing
             Check(Camera.main && Camera.main.clearFlags == CameraClearFlags.Skybox && !RenderSettings.fog, "common cave return restores the actual overworld camera and atmosphere");
             Check(service.Interact(), "Haven lists discovered cave in the same selector");
             yield return Capture("selector-seven-destinations");
-            service.Travel(RememberedDestination.Caldera);
+            service.Travel(RememberedDestination.CrystalCave);
             yield return WaitForTravel(service);
             Check(motion.IsOnGround && SceneManager.GetSceneByName("CrystalCave").isLoaded, "Haven revisits the remembered cave through the common mechanism");
             // Seven is the six islands plus Caldera, together with the awakened flag.
@@ -374,7 +374,7 @@ namespace DradeRa.Testing
             if (System.Environment.GetCommandLineArgs().Contains("-islandCrystalManualReview"))
             {
                 if (VisualReview) yield break;
-                Transform caveMark = Field<Dictionary<RememberedDestination, Transform>>(service, "markers")[RememberedDestination.Caldera];
+                Transform caveMark = Field<Dictionary<RememberedDestination, Transform>>(service, "markers")[RememberedDestination.CrystalCave];
                 yield return Settle(motion, caveMark.position);
                 service.Interact();
                 service.Travel(null);
@@ -407,7 +407,7 @@ namespace DradeRa.Testing
         IEnumerator VisualProof(IslandCrystalTravel service)
         {
             var markers = Field<Dictionary<RememberedDestination, Transform>>(service, "markers");
-            reviewFocus = markers[RememberedDestination.Caldera].position;
+            reviewFocus = markers[RememberedDestination.CrystalCave].position;
             reviewCamera = true;
             yield return new WaitForSecondsRealtime(.6f);
             yield return Capture("cave-crystal-closeup");
@@ -420,7 +420,7 @@ namespace DradeRa.Testing
             Check(service.Interact(), "visual Haven selector opens");
             yield return Capture("reference-map-default");
             var hud = UnityEngine.Object.FindObjectsByType<DradeRaplayHud>(FindObjectsSortMode.None).Single();
-            SetField(hud, "selectedCrystalIsland", RememberedDestination.Caldera);
+            SetField(hud, "selectedCrystalIsland", RememberedDestination.CrystalCave);
             // A large scroll value is used to reach the far end of the list.
             SetField(hud, "crystalScroll", new Vector2(0, 10000));
             yield return null;
@@ -430,10 +430,10 @@ namespace DradeRa.Testing
             yield return null;
             yield return Capture("reference-list-cave");
             DradeRaplayHud.CloseCrystalSelector();
-            service.Travel(RememberedDestination.Haven);
+            service.Travel(RememberedDestination.Birchrest);
             yield return WaitForTravel(service);
-            Check(service.NearbyIsland == RememberedDestination.Haven, "visual crystal proof reaches real Birchrest");
-            reviewFocus = markers[RememberedDestination.Haven].position;
+            Check(service.NearbyIsland == RememberedDestination.Birchrest, "visual crystal proof reaches real Birchrest");
+            reviewFocus = markers[RememberedDestination.Birchrest].position;
             reviewCamera = true;
             // Time 12 is used for the day capture and 0 for the night one, then it returns to 12.
             FantasyDayNightController.Active.SetTimeOfDay(12);
