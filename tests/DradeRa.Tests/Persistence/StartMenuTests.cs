@@ -1,6 +1,9 @@
 using System;
 using DradeRa.Creatures.Dragonettes;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
+using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
@@ -71,6 +74,21 @@ namespace DradeRa.Tests.Persistence
             Assert.Equal("Old", DradeRaSave.ActiveSlotName);
             DradeRaSave.SelectSlot(1);
             Assert.Equal(2, DradeRaSave.FishInventory);
+        }
+
+        [Fact]
+        public void NumberKeyThreeThenNStartsANewGameInSlotThree()
+        {
+            SaveEnvironment.Fresh();
+            BrandedLoadingScreen menu = BootMenu();
+            Keyboard keyboard = InputSystem.AddDevice<Keyboard>();
+            PlayerLoopRunner.Step(2); // the account host is busy again in the first frame
+            InputState.Change(keyboard.TryGetChildControl<KeyControl>("3"), 1f);
+            PlayerLoopRunner.Step(1);
+            InputState.Change(keyboard.TryGetChildControl<KeyControl>("n"), 1f);
+            Assert.True(SaveEnvironment.StepUntil(() => SceneManager.GetActiveScene().name == menu.targetSceneName));
+            Assert.Equal(2, DradeRaSave.ActiveSlotIndex);
+            Assert.True(DradeRaSave.GetSlotInfo(2).Exists);
         }
 
         [Theory]

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.LowLevel;
 using Xunit;
 
@@ -20,16 +21,27 @@ namespace DradeRa.Tests.PlayerDragon
 
         public void Dispose() => PlayerLoopRunner.Reset();
 
+        static WowDragonController Dragon(float height)
+        {
+            var dragon = new GameObject("Dragon") { tag = "Player" };
+            dragon.transform.position = new Vector3(0f, height, 0f);
+            dragon.AddComponent<Rigidbody>();
+            dragon.AddComponent<CapsuleCollider>().height = 2f;
+            return dragon.AddComponent<WowDragonController>();
+        }
+
+        static void Ground(float top)
+        {
+            var ground = new GameObject("Ground");
+            ground.transform.position = new Vector3(0f, top - 0.5f, 0f);
+            ground.AddComponent<BoxCollider>().size = new Vector3(100f, 1f, 100f);
+        }
+
         [Fact]
         public void AGamepadStickPushedForwardDrivesTheDragonForward()
         {
-            var dragon = new GameObject("Dragon") { tag = "Player" };
-            dragon.transform.position = new Vector3(0f, 5f, 0f);
-            dragon.AddComponent<Rigidbody>();
-            dragon.AddComponent<CapsuleCollider>().height = 2f;
-            dragon.AddComponent<WowDragonController>();
+            var body = Dragon(5f).GetComponent<Rigidbody>();
             Gamepad pad = InputSystem.AddDevice<Gamepad>();
-            var body = dragon.GetComponent<Rigidbody>();
             PlayerLoopRunner.Step(2);
             Assert.Equal(0f, body.linearVelocity.z);
 
@@ -44,14 +56,8 @@ namespace DradeRa.Tests.PlayerDragon
         public void AFlyingDragonHoldingDescendLandsOnTheGroundBelow()
         {
             // High above the default water line, so the dragon may take off.
-            var ground = new GameObject("Ground");
-            ground.transform.position = new Vector3(0f, 19.5f, 0f);
-            ground.AddComponent<BoxCollider>().size = new Vector3(10f, 1f, 10f);
-            var dragon = new GameObject("Dragon") { tag = "Player" };
-            dragon.transform.position = new Vector3(0f, 21.2f, 0f);
-            dragon.AddComponent<Rigidbody>();
-            dragon.AddComponent<CapsuleCollider>().height = 2f;
-            var controller = dragon.AddComponent<WowDragonController>();
+            Ground(20f);
+            WowDragonController controller = Dragon(21.2f);
             Gamepad pad = InputSystem.AddDevice<Gamepad>();
             PlayerLoopRunner.Step(2);
 
@@ -66,6 +72,24 @@ namespace DradeRa.Tests.PlayerDragon
             PlayerLoopRunner.Step(3);
             Assert.False(controller.IsFlying);
             Assert.True(controller.IsOnGround);
+        }
+
+        [Fact]
+        public void OnAKeyboardWWalksTheDragonForwardAndSpaceJumps()
+        {
+            Ground(0f);
+            WowDragonController controller = Dragon(1.2f);
+            var body = controller.GetComponent<Rigidbody>();
+            Keyboard keyboard = InputSystem.AddDevice<Keyboard>();
+            InputState.Change(keyboard.wKey, 1f);
+            PlayerLoopRunner.Step(60);
+            Assert.True(body.linearVelocity.z > 1f, "forward speed " + body.linearVelocity.z);
+            Assert.True(controller.IsOnGround);
+
+            InputState.Change(keyboard.TryGetChildControl<KeyControl>("space"), 1f);
+            PlayerLoopRunner.Step(1);
+            Assert.False(controller.IsOnGround);
+            Assert.True(body.linearVelocity.y > 1f, "upward speed " + body.linearVelocity.y);
         }
     }
 }

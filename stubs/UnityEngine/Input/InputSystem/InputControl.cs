@@ -78,6 +78,8 @@ namespace UnityEngine.InputSystem.Controls
         public override float ReadValue() => m_Value;
 
         internal float valueBeforeFrame => m_ChangedFrame == Time.frameCount ? m_ValueBeforeFrame : m_Value;
+        // A delta (mouse motion, scroll) counts only in the frame it was given.
+        internal float givenThisFrame => m_ChangedFrame == Time.frameCount ? m_Value : 0f;
 
         internal void SetValue(float value)
         {
@@ -94,6 +96,7 @@ namespace UnityEngine.InputSystem.Controls
         public bool isPressed => ReadValue() >= 0.5f;
         // True in the one frame in which the button went from released to pressed.
         public bool wasPressedThisFrame => isPressed && valueBeforeFrame < 0.5f;
+        internal bool wasReleasedThisFrame => !isPressed && valueBeforeFrame >= 0.5f;
     }
 
     public partial class KeyControl : ButtonControl { }

@@ -12,6 +12,9 @@ namespace UnityEngine.InputSystem
     {
         public InputDevice() { m_Device = this; }
 
+        // A device kind named by its layout ("Gamepad", "Keyboard" ...).
+        internal InputDevice(string kind) : this() { name = layout = displayName = kind; }
+
         internal int m_UpdatedFrame = -1;
 
         public InputDeviceDescription description { get; internal set; }
@@ -49,11 +52,8 @@ namespace UnityEngine.InputSystem
         public ButtonControl selectButton { get; }
         public ButtonControl startButton { get; }
 
-        public Gamepad()
+        public Gamepad() : base("Gamepad")
         {
-            name = "Gamepad";
-            layout = "Gamepad";
-            displayName = "Gamepad";
             dpad = AddChild<DpadControl>("dpad", "Dpad", "D-Pad");
             buttonSouth = AddChild<ButtonControl>("buttonSouth", "Button", "Button South");
             buttonEast = AddChild<ButtonControl>("buttonEast", "Button", "Button East");
@@ -78,38 +78,41 @@ namespace UnityEngine.InputSystem
         public StickControl stick { get; }
         public ButtonControl trigger { get; }
 
-        public Joystick()
+        public Joystick() : base("Joystick")
         {
-            name = "Joystick";
-            layout = "Joystick";
-            displayName = "Joystick";
             trigger = AddChild<ButtonControl>("trigger", "Button", "Trigger");
             stick = AddChild<StickControl>("stick", "Stick", "Stick");
         }
     }
 
+    // A key for each key the game names, by Input System control name ("a", "1", "numpad1", "f1", "space" ...).
     public partial class Keyboard : InputDevice
     {
+        static readonly string[] s_NamedKeys =
+        {
+            "space", "enter", "escape", "tab", "leftShift", "rightShift", "leftAlt", "rightAlt", "leftCtrl",
+            "pageUp", "pageDown", "upArrow", "downArrow", "leftArrow", "rightArrow"
+        };
+
         public static Keyboard current => InputSystem.Current<Keyboard>();
 
-        public KeyControl pageUpKey { get; }
-        public KeyControl pageDownKey { get; }
-        public KeyControl rKey { get; }
-        public KeyControl sKey { get; }
-        public KeyControl uKey { get; }
-        public KeyControl wKey { get; }
+        public KeyControl pageUpKey => TryGetChildControl<KeyControl>("pageUp");
+        public KeyControl pageDownKey => TryGetChildControl<KeyControl>("pageDown");
+        public KeyControl rKey => TryGetChildControl<KeyControl>("r");
+        public KeyControl sKey => TryGetChildControl<KeyControl>("s");
+        public KeyControl uKey => TryGetChildControl<KeyControl>("u");
+        public KeyControl wKey => TryGetChildControl<KeyControl>("w");
 
-        public Keyboard()
+        public Keyboard() : base("Keyboard")
         {
-            name = "Keyboard";
-            layout = "Keyboard";
-            displayName = "Keyboard";
-            pageUpKey = AddChild<KeyControl>("pageUp", "Key", "Page Up");
-            pageDownKey = AddChild<KeyControl>("pageDown", "Key", "Page Down");
-            rKey = AddChild<KeyControl>("r", "Key", "R");
-            sKey = AddChild<KeyControl>("s", "Key", "S");
-            uKey = AddChild<KeyControl>("u", "Key", "U");
-            wKey = AddChild<KeyControl>("w", "Key", "W");
+            foreach (string key in s_NamedKeys) AddChild<KeyControl>(key, "Key");
+            for (char letter = 'a'; letter <= 'z'; letter++) AddChild<KeyControl>(letter.ToString(), "Key", char.ToUpperInvariant(letter).ToString());
+            for (int digit = 0; digit <= 9; digit++)
+            {
+                AddChild<KeyControl>(digit.ToString(), "Key");
+                AddChild<KeyControl>("numpad" + digit, "Key");
+            }
+            for (int f = 1; f <= 12; f++) AddChild<KeyControl>("f" + f, "Key", "F" + f);
         }
     }
 }
