@@ -416,6 +416,7 @@ namespace UnityEngine
                 try
                 {
                     RunMessage(m => m.fixedUpdate);
+                    Physics.Step(Time.fixedDeltaTime);
                     try { FixedStep?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
                     fixedSteps++;
                     ResumeCoroutines(Phase.Fixed);

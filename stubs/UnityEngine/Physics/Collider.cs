@@ -1,5 +1,6 @@
 // Stand-in for the engine: Collider, written from the game's calls. A collider keeps its settings; its bounds,
-// Raycast and ClosestPoint come from its own shape and transform, without any physics scene.
+// Raycast and ClosestPoint come from its own shape and transform. Round shapes (sphere, capsule) also give their
+// core segment and radius, which the physics step and the shape queries measure against.
 using System;
 
 namespace UnityEngine
@@ -39,6 +40,34 @@ namespace UnityEngine
 
         public Vector3 ClosestPoint(Vector3 position) => ClosestPointOnShape(position);
         internal virtual Vector3 ClosestPointOnShape(Vector3 position) => bounds.ClosestPoint(position);
+
+        // A round shape as the segment its surface keeps a radius from; other shapes have none.
+        internal virtual bool Core(out Vector3 a, out Vector3 b, out float radius)
+        {
+            a = b = Vector3.zero;
+            radius = 0f;
+            return false;
+        }
+
+        // For a point inside the shape, the nearest point of its surface (here of its world box).
+        internal virtual Vector3 SurfaceFrom(Vector3 inside)
+        {
+            Bounds box = ComputeBounds();
+            return NearestFace(inside, box.min, box.max);
+        }
+
+        internal static Vector3 NearestFace(Vector3 p, Vector3 min, Vector3 max)
+        {
+            int axis = 0;
+            float best = float.PositiveInfinity, to = 0f;
+            for (int i = 0; i < 3; i++)
+            {
+                if (p[i] - min[i] < best) { best = p[i] - min[i]; axis = i; to = min[i]; }
+                if (max[i] - p[i] < best) { best = max[i] - p[i]; axis = i; to = max[i]; }
+            }
+            p[axis] = to;
+            return p;
+        }
 
         // The world box around points given in the collider's local space.
         internal Bounds WorldBounds(Vector3 localCenter, Vector3 localExtents)

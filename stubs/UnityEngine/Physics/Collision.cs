@@ -1,5 +1,5 @@
-// Stand-in for the engine: Collision and ContactPoint, written from the game's calls. The empty world sends no
-// collision messages; a Collision only carries what it is built with.
+// Stand-in for the engine: Collision and ContactPoint, written from the game's calls. The physics step builds one
+// for each OnCollision message: the other collider and the contact it measured.
 namespace UnityEngine
 {
     public partial struct ContactPoint

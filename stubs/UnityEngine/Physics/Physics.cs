@@ -1,8 +1,9 @@
-// Stand-in for the engine: Physics, written from the game's calls. There is no physics simulation: rays, line
-// casts, sphere casts and sphere overlaps test the enabled colliders of active objects with each collider's own
-// shape math (an empty scene has none, so they find nothing); capsule and box queries find nothing.
+// Stand-in for the engine: Physics, written from the game's calls. Rays, line casts, sphere and capsule casts
+// and overlaps and ComputePenetration test the enabled colliders of active objects with each collider's own shape
+// math (an empty scene has none, so they find nothing). The step run each fixed frame is in PhysicsStep.cs.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -24,10 +25,11 @@ namespace UnityEngine
         {
             gravity = new Vector3(0f, -9.81f, 0f);
             queriesHitBackfaces = false;
+            contacts.Clear();
+            ignored.Clear();
         }
 
         public static void SyncTransforms() { }
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
 
         static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction query)
         {
@@ -47,33 +49,27 @@ namespace UnityEngine
                 if (collider.enabled && (!collider.isTrigger || triggers) && (layerMask & (1 << collider.gameObject.layer)) != 0) yield return collider;
         }
 
-        static bool Touches(Collider collider, Vector3 centre, float radius, out Vector3 closest)
-        {
-            closest = collider.ClosestPoint(centre);
-            return (closest - centre).sqrMagnitude <= radius * radius;
-        }
-
-        // A sphere swept along the ray: each collider is stepped through in quarter-radius steps, within its
-        // bounds grown by the radius, and hit at the first step where the sphere touches its shape.
-        static List<RaycastHit> Sweep(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction query)
+        // A capsule (a sphere when both ends meet) swept along the ray: each collider is stepped through in
+        // quarter-radius steps, within its bounds grown by the capsule, and hit at the first step where they touch.
+        static List<RaycastHit> Sweep(Vector3 point0, Vector3 point1, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction query)
         {
             var hits = new List<RaycastHit>();
             if (direction.sqrMagnitude <= 0f) return hits;
-            var ray = new Ray(origin, direction);
+            Vector3 middle = (point0 + point1) * 0.5f, half = (point1 - point0) * 0.5f;
+            var ray = new Ray(middle, direction);
             float step = Mathf.Max(radius * 0.25f, 0.01f);
             foreach (var collider in Candidates(layerMask, query))
             {
                 var grown = collider.bounds;
-                grown.Expand(radius * 2f + step);
+                grown.Expand((radius + half.magnitude) * 2f + step);
                 float t = 0f;
-                if (!grown.Contains(origin) && (!grown.IntersectRay(ray, out t) || t > maxDistance)) continue;
+                if (!grown.Contains(middle) && (!grown.IntersectRay(ray, out t) || t > maxDistance)) continue;
                 for (int i = 0; i < 4096 && t <= maxDistance; i++, t += step)
                 {
                     var centre = ray.GetPoint(t);
                     if (!grown.Contains(centre)) break;
-                    if (!Touches(collider, centre, radius, out var closest)) continue;
-                    var normal = centre - closest;
-                    hits.Add(new RaycastHit { point = closest, normal = normal.sqrMagnitude > 0f ? normal.normalized : -ray.direction, distance = t, m_Collider = collider });
+                    if (Separation(centre - half, centre + half, radius, collider, out var normal, out var point) > 0f) continue;
+                    hits.Add(new RaycastHit { point = point, normal = normal, distance = t, m_Collider = collider });
                     break;
                 }
             }
@@ -81,13 +77,15 @@ namespace UnityEngine
             return hits;
         }
 
-        static List<Collider> Overlap(Vector3 position, float radius, int layerMask, QueryTriggerInteraction query)
+        static int Fill<T>(List<T> found, T[] results)
         {
-            var found = new List<Collider>();
-            foreach (var collider in Candidates(layerMask, query))
-                if (Touches(collider, position, radius, out _)) found.Add(collider);
-            return found;
+            int count = Math.Min(found.Count, results.Length);
+            found.CopyTo(0, results, 0, count);
+            return count;
         }
+
+        static List<Collider> Overlap(Vector3 point0, Vector3 point1, float radius, int layerMask, QueryTriggerInteraction query) =>
+            Candidates(layerMask, query).Where(collider => Separation(point0, point1, radius, collider, out _, out _) <= 0f).ToList();
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global) => Raycast(origin, direction, out _, maxDistance, layerMask, query);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global)
@@ -98,41 +96,41 @@ namespace UnityEngine
         }
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global) => Cast(origin, direction, maxDistance, layerMask, query).ToArray();
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global) => Cast(ray.origin, ray.direction, maxDistance, layerMask, query).ToArray();
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global)
-        {
-            var hits = Cast(origin, direction, maxDistance, layerMask, query);
-            int count = Math.Min(hits.Count, results.Length);
-            hits.CopyTo(0, results, 0, count);
-            return count;
-        }
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global) => Fill(Cast(origin, direction, maxDistance, layerMask, query), results);
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = Default, QueryTriggerInteraction query = Global) => Linecast(start, end, out _, layerMask, query);
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = Default, QueryTriggerInteraction query = Global) => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, query);
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global)
         {
-            var hits = Sweep(origin, radius, direction, maxDistance, layerMask, query);
+            var hits = Sweep(origin, origin, radius, direction, maxDistance, layerMask, query);
             hitInfo = hits.Count > 0 ? hits[0] : default;
             return hits.Count > 0;
         }
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global) => Sweep(origin, radius, direction, maxDistance, layerMask, query).ToArray();
-        public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global) => 0;
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global) => Sweep(origin, origin, radius, direction, maxDistance, layerMask, query).ToArray();
+        public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global) => Fill(Sweep(point1, point2, radius, direction, maxDistance, layerMask, query), results);
 
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = Default, QueryTriggerInteraction query = Global) => Overlap(position, radius, layerMask, query).Count > 0;
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = Default, QueryTriggerInteraction query = Global) => false;
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction query = Global) => Overlap(position, radius, layerMask, query).ToArray();
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction query = Global)
-        {
-            var found = Overlap(position, radius, layerMask, query);
-            int count = Math.Min(found.Count, results.Length);
-            found.CopyTo(0, results, 0, count);
-            return count;
-        }
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction query = Global) => Array.Empty<Collider>();
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = Default, QueryTriggerInteraction query = Global) => Overlap(position, position, radius, layerMask, query).Count > 0;
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = Default, QueryTriggerInteraction query = Global) => Overlap(start, end, radius, layerMask, query).Count > 0;
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction query = Global) => Overlap(position, position, radius, layerMask, query).ToArray();
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction query = Global) => Fill(Overlap(position, position, radius, layerMask, query), results);
+        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction query = Global) => Overlap(point0, point1, radius, layerMask, query).ToArray();
 
-        // Resolving two shapes against each other needs the physics scene there is none of, so no overlap is reported.
+        // The two colliders measured at the poses given (each keeps its own transform's scale).
         public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
         {
+            Transform a = colliderA.transform, b = colliderB.transform;
+            Vector3 wasA = a.position, wasB = b.position;
+            Quaternion turnA = a.rotation, turnB = b.rotation;
+            a.SetPositionAndRotation(positionA, rotationA);
+            b.SetPositionAndRotation(positionB, rotationB);
+            try { distance = -Separation(colliderA, colliderB, out direction, out _); }
+            finally
+            {
+                b.SetPositionAndRotation(wasB, turnB);
+                a.SetPositionAndRotation(wasA, turnA);
+            }
+            if (distance > 0f) return true;
             direction = Vector3.zero;
             distance = 0f;
             return false;

@@ -1,5 +1,5 @@
-// Stand-in for the engine: Rigidbody, written from the game's calls. No simulation runs: the body keeps its settings
-// and velocities, and its pose is its transform's.
+// Stand-in for the engine: Rigidbody, written from the game's calls. The body keeps its settings and velocities and
+// its pose is its transform's; the physics step (PhysicsStep.cs) moves it by its velocity.
 using System;
 
 namespace UnityEngine

@@ -49,6 +49,12 @@ namespace UnityEngine
             p = new Vector3(Mathf.Clamp(p.x, -e.x, e.x), Mathf.Clamp(p.y, -e.y, e.y), Mathf.Clamp(p.z, -e.z, e.z));
             return transform.TransformPoint(p + center);
         }
+
+        internal override Vector3 SurfaceFrom(Vector3 inside)
+        {
+            Vector3 e = size * 0.5f;
+            return transform.TransformPoint(NearestFace(transform.InverseTransformPoint(inside) - center, -e, e) + center);
+        }
     }
 
     public partial class SphereCollider : Collider
@@ -78,6 +84,13 @@ namespace UnityEngine
             float r = WorldRadius;
             return d.sqrMagnitude <= r * r ? position : c + d.normalized * r;
         }
+
+        internal override bool Core(out Vector3 a, out Vector3 b, out float r)
+        {
+            a = b = WorldCenter;
+            r = WorldRadius;
+            return true;
+        }
     }
 
     public partial class CapsuleCollider : Collider
@@ -88,7 +101,7 @@ namespace UnityEngine
         public int direction { get; set; } = 1;
 
         // The world segment between the two cap centres and the world radius.
-        void Segment(out Vector3 a, out Vector3 b, out float r)
+        internal override bool Core(out Vector3 a, out Vector3 b, out float r)
         {
             Vector3 s = transform.lossyScale;
             float axisScale = Math.Abs(s[direction]);
@@ -100,11 +113,12 @@ namespace UnityEngine
             Vector3 c = transform.TransformPoint(center);
             a = c - worldAxis * half;
             b = c + worldAxis * half;
+            return true;
         }
 
         internal override Bounds ComputeBounds()
         {
-            Segment(out Vector3 a, out Vector3 b, out float r);
+            Core(out Vector3 a, out Vector3 b, out float r);
             Vector3 ext = Vector3.one * r;
             Bounds box = new Bounds(a, ext * 2f);
             box.Encapsulate(new Bounds(b, ext * 2f));
@@ -113,7 +127,7 @@ namespace UnityEngine
 
         internal override bool RaycastShape(Ray ray, out float distance, out Vector3 normal)
         {
-            Segment(out Vector3 a, out Vector3 b, out float r);
+            Core(out Vector3 a, out Vector3 b, out float r);
             distance = float.PositiveInfinity;
             normal = Vector3.zero;
             Vector3 ba = b - a, oa = ray.origin - a, d = ray.direction;
@@ -145,7 +159,7 @@ namespace UnityEngine
 
         internal override Vector3 ClosestPointOnShape(Vector3 position)
         {
-            Segment(out Vector3 a, out Vector3 b, out float r);
+            Core(out Vector3 a, out Vector3 b, out float r);
             Vector3 ab = b - a;
             float t = ab.sqrMagnitude > 0f ? Mathf.Clamp01(Vector3.Dot(position - a, ab) / ab.sqrMagnitude) : 0f;
             Vector3 axisPoint = a + ab * t, d = position - axisPoint;

@@ -41,9 +41,10 @@ namespace DradeRa.Tests.Missions
 
             Jump(admin, "Haven");
             Assert.Equal("At Haven. Resume when ready.", admin.Status);
-            // The capsule's bottom sits 1 below the root, so the root lands 1.12 above the ground top.
+            // The capsule's bottom sits 1 below the root: set down 1.12 above the ground top, the root settles 1 above it.
+            PlayerLoopRunner.Step(30);
             Vector3 landed = admin.transform.position;
-            Assert.Equal(13.12f, landed.y, 3);
+            Assert.Equal(13f, landed.y, 2);
             Assert.Equal(4f, landed.x, 3);
             Assert.Equal(-2f, landed.z, 3);
         }
@@ -57,11 +58,11 @@ namespace DradeRa.Tests.Missions
         [InlineData("Emberreach", "Cool Emberreach landing is unavailable.")]
         public void AJumpWithoutItsLandingSaysWhyAndLeavesThePlayerInPlace(string destination, string status)
         {
-            var start = new Vector3(1f, 30f, 1f);
-            var admin = StartAdmin(start);
+            var admin = StartAdmin(new Vector3(1f, 30f, 1f));
+            Vector3 before = admin.transform.position;
             Jump(admin, destination);
             Assert.Equal(status, admin.Status);
-            Assert.Equal(start, admin.transform.position);
+            Assert.Equal(before, admin.transform.position);
         }
 
         [Fact]

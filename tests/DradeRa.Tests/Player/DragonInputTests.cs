@@ -63,7 +63,7 @@ namespace DradeRa.Tests.PlayerDragon
             Assert.False(controller.IsOnGround);
 
             InputState.Change(pad.buttonSouth, 1f);
-            PlayerLoopRunner.Step(3);
+            PlayerLoopRunner.Step(60);
             Assert.False(controller.IsFlying);
             Assert.True(controller.IsOnGround);
         }
