@@ -170,18 +170,19 @@ namespace UnityEngine
         public static GameObject FindGameObjectWithTag(string tag) => PlayerLoopRunner.LiveGameObjects().FirstOrDefault(g => g.m_tag == tag && g.activeInHierarchy);
         public static GameObject[] FindGameObjectsWithTag(string tag) => PlayerLoopRunner.LiveGameObjects().Where(g => g.m_tag == tag && g.activeInHierarchy).ToArray();
 
-        // A primitive holds a mesh filter, a mesh renderer and a collider of its shape.
+        // A primitive holds a mesh filter with its shape's mesh, a mesh renderer and a collider of its shape.
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>();
+            Mesh mesh = Mesh.Primitive(type);
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
             go.AddComponent<MeshRenderer>();
             switch (type)
             {
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
                 case PrimitiveType.Capsule: case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
                 case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
-                default: go.AddComponent<MeshCollider>(); break;
+                default: go.AddComponent<MeshCollider>().sharedMesh = mesh; break;
             }
             return go;
         }

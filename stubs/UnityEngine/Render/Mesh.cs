@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: meshes, written from the game's calls. A mesh holds its vertex data in arrays;
-// bounds and normals are computed from it.
+// bounds and normals are computed from it. The built-in primitives are made here with the engine's sizes.
 using System.Collections.Generic;
 using UnityEngine.Rendering;
 
@@ -136,6 +136,58 @@ namespace UnityEngine
 
         public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attribute) =>
             attribute == VertexAttribute.Color ? VertexAttributeFormat.UNorm8 : VertexAttributeFormat.Float32;
+
+        // A primitive as a lathe about the y axis: rings of (radius, height) turned in equal segments. A cube, a
+        // plane and a quad are four-segment lathes turned by 45 degrees; a quad then stands in the xy plane.
+        internal static Mesh Primitive(PrimitiveType type)
+        {
+            float corner = Mathf.Sqrt(0.5f);
+            var profile = new List<Vector2>();
+            int segments = 4;
+            switch (type)
+            {
+                case PrimitiveType.Sphere:
+                case PrimitiveType.Capsule:
+                    segments = 16;
+                    for (int i = 0; i <= 8; i++)
+                    {
+                        float a = (i / 8f - 0.5f) * Mathf.PI, r = 0.5f * Mathf.Cos(a), y = 0.5f * Mathf.Sin(a);
+                        if (type == PrimitiveType.Sphere) profile.Add(new Vector2(r, y));
+                        else
+                        {
+                            if (i <= 4) profile.Add(new Vector2(r, y - 0.5f));
+                            if (i >= 4) profile.Add(new Vector2(r, y + 0.5f));
+                        }
+                    }
+                    break;
+                case PrimitiveType.Cylinder:
+                    segments = 16;
+                    profile.AddRange(new[] { new Vector2(0f, -1f), new Vector2(0.5f, -1f), new Vector2(0.5f, 1f), new Vector2(0f, 1f) });
+                    break;
+                case PrimitiveType.Cube:
+                    profile.AddRange(new[] { new Vector2(0f, -0.5f), new Vector2(corner, -0.5f), new Vector2(corner, 0.5f), new Vector2(0f, 0.5f) });
+                    break;
+                default:
+                    profile.AddRange(new[] { new Vector2(type == PrimitiveType.Plane ? 10f * corner : corner, 0f), Vector2.zero });
+                    break;
+            }
+            float turn = segments == 4 ? Mathf.PI / 4f : 0f;
+            var points = new List<Vector3>();
+            var triangles = new List<int>();
+            for (int k = 0; k < profile.Count; k++)
+                for (int s = 0; s < segments; s++)
+                {
+                    float a = turn + s * 2f * Mathf.PI / segments;
+                    Vector3 p = new Vector3(profile[k].x * Mathf.Cos(a), profile[k].y, profile[k].x * Mathf.Sin(a));
+                    points.Add(type == PrimitiveType.Quad ? new Vector3(p.x, p.z, p.y) : p);
+                    if (k == 0) continue;
+                    int below = (k - 1) * segments + s, next = (k - 1) * segments + (s + 1) % segments;
+                    triangles.AddRange(new[] { below, below + segments, next, next, below + segments, next + segments });
+                }
+            var mesh = new Mesh { name = type.ToString(), vertices = points.ToArray(), triangles = triangles.ToArray() };
+            mesh.RecalculateNormals();
+            return mesh;
+        }
 
         internal void CopyFrom(Mesh source)
         {
