@@ -1,5 +1,4 @@
-using System;
-using System.IO;
+using DradeRa.Tests.Start;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
@@ -9,26 +8,9 @@ using Xunit;
 namespace DradeRa.Tests.PlayerDragon
 {
     [Collection("Engine")]
-    public class DragonInputTests : IDisposable
+    public class DragonInputTests : PartEngine
     {
-        public DragonInputTests()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "dradera-input-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            System.Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", folder);
-            PlayerLoopRunner.Reset();
-        }
-
-        public void Dispose() => PlayerLoopRunner.Reset();
-
-        static WowDragonController Dragon(float height)
-        {
-            var dragon = new GameObject("Dragon") { tag = "Player" };
-            dragon.transform.position = new Vector3(0f, height, 0f);
-            dragon.AddComponent<Rigidbody>();
-            dragon.AddComponent<CapsuleCollider>().height = 2f;
-            return dragon.AddComponent<WowDragonController>();
-        }
+        public DragonInputTests() : base("Player") { }
 
         static void Ground(float top)
         {
@@ -40,7 +22,7 @@ namespace DradeRa.Tests.PlayerDragon
         [Fact]
         public void AGamepadStickPushedForwardDrivesTheDragonForward()
         {
-            var body = Dragon(5f).GetComponent<Rigidbody>();
+            var body = ShoreDragon.Dragon(5f).GetComponent<Rigidbody>();
             Gamepad pad = InputSystem.AddDevice<Gamepad>();
             PlayerLoopRunner.Step(2);
             Assert.Equal(0f, body.linearVelocity.z);
@@ -57,7 +39,7 @@ namespace DradeRa.Tests.PlayerDragon
         {
             // High above the default water line, so the dragon may take off.
             Ground(20f);
-            WowDragonController controller = Dragon(21.2f);
+            WowDragonController controller = ShoreDragon.Dragon(21.2f);
             Gamepad pad = InputSystem.AddDevice<Gamepad>();
             PlayerLoopRunner.Step(2);
 
@@ -78,7 +60,7 @@ namespace DradeRa.Tests.PlayerDragon
         public void OnAKeyboardWWalksTheDragonForwardAndSpaceJumps()
         {
             Ground(0f);
-            WowDragonController controller = Dragon(1.2f);
+            WowDragonController controller = ShoreDragon.Dragon(1.2f);
             var body = controller.GetComponent<Rigidbody>();
             Keyboard keyboard = InputSystem.AddDevice<Keyboard>();
             InputState.Change(keyboard.wKey, 1f);
