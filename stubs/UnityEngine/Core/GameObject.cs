@@ -24,15 +24,19 @@ namespace UnityEngine
         {
             foreach (Type t in components) if (!(typeof(Transform).IsAssignableFrom(t) && transform.GetType() == t)) AddComponent(t);
         }
-        internal GameObject(string name, bool _)
+        internal GameObject(string name, bool asset)
         {
             this.name = name;
-            m_scene = SceneManager.SceneForNewObjects();
             m_transform = new Transform();
             m_transform.m_gameObject = this;
             m_components.Add(m_transform);
+            // A loaded prefab is an asset: in no scene, never searched and never sent messages.
+            m_asset = asset;
+            if (asset) return;
+            m_scene = SceneManager.SceneForNewObjects();
             PlayerLoopRunner.RegisterGameObject(this);
         }
+        internal readonly bool m_asset;
 
         public Transform transform => m_transform;
         public GameObject gameObject => this;
@@ -95,7 +99,7 @@ namespace UnityEngine
             c.m_gameObject = this;
             m_components.Add(c);
             PlayerLoopRunner.RegisterComponent(c);
-            if (activeInHierarchy) PlayerLoopRunner.Wake(c);
+            if (activeInHierarchy && !m_asset) PlayerLoopRunner.Wake(c);
             return c;
         }
 

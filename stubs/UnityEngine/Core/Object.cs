@@ -135,7 +135,7 @@ namespace UnityEngine
 
         static GameObject CopyHierarchy(GameObject source, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(source.name, true);
+            var go = new GameObject(source.name, false);
             go.m_activeSelf = source.m_activeSelf;
             go.tag = source.tag; go.layer = source.layer; go.isStatic = source.isStatic; go.hideFlags = source.hideFlags;
             map[source] = go;

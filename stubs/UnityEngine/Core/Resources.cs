@@ -5,11 +5,15 @@
 // is missing: null, or empty for LoadAll, as Unity answers for a missing asset. A loaded asset is kept and
 // given again until PlayerLoopRunner.Reset. Missing art is a blank placeholder: any file asked for as an
 // AudioClip, Material or Texture loads as a silent one-second clip, a plain material or a blank texture.
+// A prefab (a .json file asked for as a GameObject) is a blank placeholder: a tree of named nodes
+// {"name", "components": [engine type names], "position": {x,y,z}, "children": [...]}; a node with a
+// renderer shows a unit cube in a plain material. It is an asset in no scene until Instantiate clones it.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.Json;
 
 namespace UnityEngine
 {
@@ -44,6 +48,8 @@ namespace UnityEngine
                 JsonUtility.FillDefaults(so);
                 made = so;
             }
+            else if (type == typeof(GameObject) && json)
+                made = Prefab(JsonDocument.Parse(File.ReadAllText(file)).RootElement, null);
             else if (type.IsAssignableFrom(typeof(TextAsset)))
                 made = new TextAsset(File.ReadAllBytes(file));
             else if (type == typeof(AudioClip))
@@ -57,6 +63,28 @@ namespace UnityEngine
             cache[key] = made;
             return made;
         }
+
+        static GameObject Prefab(JsonElement node, Transform parent)
+        {
+            var go = new GameObject(node.TryGetProperty("name", out JsonElement n) ? n.GetString() : "GameObject", true);
+            if (parent != null) go.transform.SetParentRaw(parent);
+            if (node.TryGetProperty("position", out JsonElement p))
+                go.transform.localPosition = new Vector3(Axis(p, "x"), Axis(p, "y"), Axis(p, "z"));
+            if (node.TryGetProperty("components", out JsonElement components))
+                foreach (JsonElement c in components.EnumerateArray())
+                {
+                    Type type = typeof(Object).Assembly.GetTypes().FirstOrDefault(t => t.Name == c.GetString() && typeof(Component).IsAssignableFrom(t))
+                        ?? throw new InvalidDataException($"Prefab component '{c.GetString()}' is no engine component.");
+                    Component added = go.GetComponent(type) ?? go.AddComponent(type);
+                    if (!(added is MeshRenderer renderer)) continue;
+                    (go.GetComponent<MeshFilter>() ?? go.AddComponent<MeshFilter>()).sharedMesh = Mesh.Primitive(PrimitiveType.Cube);
+                    renderer.sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit"));
+                }
+            if (node.TryGetProperty("children", out JsonElement children))
+                foreach (JsonElement child in children.EnumerateArray()) Prefab(child, go.transform);
+            return go;
+        }
+        static float Axis(JsonElement v, string name) => v.TryGetProperty(name, out JsonElement a) ? a.GetSingle() : 0f;
 
         static IEnumerable<string> Candidates(string path)
         {
