@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using DradeRa.Community;
 using DradeRa.Persistence;
 using DradeRa.Tests.Start;
@@ -18,43 +16,34 @@ namespace DradeRa.Tests.Community
             memory.Discover(RememberedDestination.Birchrest);
             memory.Awaken();
             SyncedPlayerPrefs.SetString(DradeRaSave.IslandTravelMemoryKey, memory.ToJson());
-            // The art catalog the build ships, naming the scene's return crystal.
-            var crystal = GameObject.CreatePrimitive(PrimitiveType.Capsule);
-            crystal.transform.position = Vector3.down * 500f;
-            string art = Path.Combine(AppContext.BaseDirectory, "Resources", "IslandTravelArt.json");
-            Directory.CreateDirectory(Path.GetDirectoryName(art));
-            File.WriteAllText(art, "{\"returnCrystal\":{\"instanceID\":" + crystal.GetInstanceID() + "}}");
-            try
-            {
-                new GameObject("GreatCrystal_02_a").transform.position = new Vector3(3f, 0f, 0f);
-                // Birchrest: a walkable floor 12 across, a boulder over all of it but its rim.
-                new GameObject("Birchrest").transform.position = new Vector3(100f, 20f, 0f);
-                var floor = GameObject.CreatePrimitive(PrimitiveType.Plane);
-                floor.name = "Walkable Floor";
-                floor.transform.position = new Vector3(100f, 20f, 0f);
-                floor.transform.localScale = new Vector3(1.2f, 1f, 1.2f);
-                var boulder = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                boulder.transform.position = new Vector3(100f, 21.5f, 0f);
-                boulder.transform.localScale = new Vector3(10f, 3f, 10f);
-                var (dragon, _) = ShoreDragon.Place(0f);
-                var travel = dragon.gameObject.AddComponent<IslandCrystalTravel>();
-                PlayerLoopRunner.Step(3);
+            new GameObject("GreatCrystal_02_a").transform.position = new Vector3(3f, 0f, 0f);
+            // Birchrest: a walkable floor 12 across, a boulder over all of it but its rim.
+            new GameObject("Birchrest").transform.position = new Vector3(100f, 20f, 0f);
+            var floor = GameObject.CreatePrimitive(PrimitiveType.Plane);
+            floor.name = "Walkable Floor";
+            floor.transform.position = new Vector3(100f, 20f, 0f);
+            floor.transform.localScale = new Vector3(1.2f, 1f, 1.2f);
+            var boulder = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            boulder.transform.position = new Vector3(100f, 21.5f, 0f);
+            boulder.transform.localScale = new Vector3(10f, 3f, 10f);
+            var (dragon, _) = ShoreDragon.Place(0f);
+            // The travel loads the art the build ships: its return crystal is a blank prefab.
+            var travel = dragon.gameObject.AddComponent<IslandCrystalTravel>();
+            PlayerLoopRunner.Step(3);
 
-                travel.Travel(RememberedDestination.Birchrest);
-                PlayerLoopRunner.Step(2);
-                Assert.Equal("The arrival area is obstructed. Please try again later.", travel.Notice);
-                Assert.True(dragon.transform.position.x < 1f);
+            travel.Travel(RememberedDestination.Birchrest);
+            PlayerLoopRunner.Step(2);
+            Assert.Equal("The arrival area is obstructed. Please try again later.", travel.Notice);
+            Assert.True(dragon.transform.position.x < 1f);
 
-                // With the boulder gone the same landing is clear.
-                UnityEngine.Object.Destroy(boulder);
-                PlayerLoopRunner.Step(2);
-                travel.Travel(RememberedDestination.Birchrest);
-                PlayerLoopRunner.Step(2);
-                Assert.Equal("Welcome back to Birchrest.", travel.Notice);
-                Assert.True(dragon.transform.position.x > 94f);
-                Assert.Empty(Exceptions);
-            }
-            finally { File.Delete(art); }
+            // With the boulder gone the same landing is clear.
+            UnityEngine.Object.Destroy(boulder);
+            PlayerLoopRunner.Step(2);
+            travel.Travel(RememberedDestination.Birchrest);
+            PlayerLoopRunner.Step(2);
+            Assert.Equal("Welcome back to Birchrest.", travel.Notice);
+            Assert.True(dragon.transform.position.x > 94f);
+            Assert.Empty(Exceptions);
         }
     }
 }
