@@ -55,7 +55,7 @@ namespace DradeRa.Tests.Missions
         [InlineData("Bamboohush", "Bamboohush landing is unavailable.")]
         [InlineData("Lagoonveil", "Lagoonveil landing is unavailable.")]
         [InlineData("Cloudfern", "Cloudfern landing is unavailable.")]
-        [InlineData("Emberreach", "Cool Emberreach landing is unavailable.")]
+        [InlineData("Emberreach", "No dry supported landing at Emberreach; player stayed in place.")]
         public void AJumpWithoutItsLandingSaysWhyAndLeavesThePlayerInPlace(string destination, string status)
         {
             var admin = StartAdmin(new Vector3(1f, 30f, 1f));
