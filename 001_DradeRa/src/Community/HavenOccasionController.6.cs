@@ -504,7 +504,7 @@ namespace DradeRa.Community
             meetingPlayer.TryGetComponent<WowDragonController>(out var player) &&
             player.IsOnGround && !player.IsSwimming && !player.IsFlying;
         /// <summary>
-        /// Helper slot 0 is Glimmer and any other slot is Blaze. The helper must be in the party
+        /// Helper slot 0 is Violet and any other slot is Rosie. The helper must be in the party
         /// and within 8 units of the centre on supported ground. It must be following the player
         /// unless reserved, in which case it must be performing the resident activity.
         /// </summary>
@@ -512,7 +512,7 @@ namespace DradeRa.Community
         {
             var resident = restorationHelpers[index];
             var fern = HavenJourneyPartyController.Active;
-            var friend = index == 0 ? HavenFriend.Glimmer : HavenFriend.Blaze;
+            var friend = index == 0 ? HavenFriend.Violet : HavenFriend.Rosie;
             if (!resident || !resident.Identity || !resident.gameObject.activeInHierarchy ||
                 !fern || !fern.OwnsCurrentSave || !fern.State.Contains(friend) ||
                 resident.HasActiveAssignment || resident.IsTreeTraversalActive ||
