@@ -55,7 +55,7 @@ namespace UnityEngine
             else if (type == typeof(AudioClip))
                 made = AudioClip.Create(name, 44100, 1, 44100, false);
             else if (type == typeof(Material))
-                made = new Material(Shader.Find("Universal Render Pipeline/Lit"));
+                made = PlainMaterial();
             else if (type == typeof(Texture) || type == typeof(Texture2D))
                 made = new Texture2D(1, 1);
             if (made == null) return null;
@@ -78,12 +78,13 @@ namespace UnityEngine
                     Component added = go.GetComponent(type) ?? go.AddComponent(type);
                     if (!(added is MeshRenderer renderer)) continue;
                     (go.GetComponent<MeshFilter>() ?? go.AddComponent<MeshFilter>()).sharedMesh = Mesh.Primitive(PrimitiveType.Cube);
-                    renderer.sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit"));
+                    renderer.sharedMaterial = PlainMaterial();
                 }
             if (node.TryGetProperty("children", out JsonElement children))
                 foreach (JsonElement child in children.EnumerateArray()) Prefab(child, go.transform);
             return go;
         }
+        static Material PlainMaterial() => new Material(Shader.Find("Universal Render Pipeline/Lit"));
         static float Axis(JsonElement v, string name) => v.TryGetProperty(name, out JsonElement a) ? a.GetSingle() : 0f;
 
         static IEnumerable<string> Candidates(string path)
