@@ -87,7 +87,7 @@ namespace DradeRa.Community
                 || recovery.IsPerformingResidentActivity || recovery.IsTreeTraversalActive || recovery.HasActiveAssignment
                 || !follower || !follower.allowFlight || follower.IsSharingFlight || follower.IsSharingSwimming
                 || !GetComponent<GaleLearningController>() || !GetComponent<GaleLearningController>().HasLearnedFlight
-                || !stageResolver || stageResolver.CurrentStage < DragonetteDevelopmentStage.Adult
+                || !stageResolver || stageResolver.CurrentStage < DragonetteDevelopmentStage.Adolescent
                 || points == null || points.Length < 6 || points.Length > 10
                 || points.Any(p => !float.IsFinite(p.x) || !float.IsFinite(p.y) || !float.IsFinite(p.z))
                 || Vector3.Distance(points[0], points[points.Length - 1]) > 0.1f

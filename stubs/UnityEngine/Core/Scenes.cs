@@ -50,7 +50,8 @@ namespace UnityEngine.SceneManagement
         internal sealed class Data { public string name, path; public int buildIndex, handle; public bool loaded, gone; }
         sealed class Pending { public bool load; public string name; public LoadSceneMode mode; public Scene scene; public AsyncOperation op; public int frame; }
 
-        static readonly string[] buildScenes = { "LoadingScreen", "CartoonDargonVerySmall", "CrystalCave", "ShippingOcean" };
+        static readonly string[] buildScenes = { "LoadingScreen", "CartoonDargonVerySmall", "CrystalCave", "ShippingOcean",
+            "Cloudfern", "Emberreach", "Bamboohush", "Lagoonveil" };
         const int DontDestroyHandle = 1;
         static readonly Dictionary<int, Data> scenes = new();
         static readonly List<Data> loaded = new();
