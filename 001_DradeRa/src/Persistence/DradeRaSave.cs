@@ -877,26 +877,62 @@ public static class DradeRaSave
     public static string LoadHavenWeatherState() => LoadString(HavenWeatherStateKey);
     public static void SaveHavenWeatherState(string json) => SaveString(HavenWeatherStateKey, json);
 
-    /// <summary>Pays cooked fish and stores the record in one step; nothing changes on a refusal.</summary>
-    static bool TryPayAndSave(string key, string json, int cost)
+    /// <summary>Pays cooked fish and stores the record, and a second one when given, in one step; nothing changes on a refusal.</summary>
+    static bool TryPayAndSave(string key, string json, int cost, string otherKey = null, string otherJson = null)
     {
         if (cost < 0 || CookedFishInventory < cost) return false;
         if (cost > 0 && !TryConsumeCookedFish(cost)) return false;
+        if (otherKey != null) SyncedPlayerPrefs.SetString(otherKey, otherJson);
         SaveString(key, json);
+        return true;
+    }
+
+    /// <summary>
+    /// Stores a camp record with the saved occasions record that remember changed, together or
+    /// neither: an unreadable occasions record or a refused memory refuses the commit.
+    /// </summary>
+    static bool TryCommitCampMemories(string json, int cost, Func<HavenOccasionsState, bool> remember) =>
+        HavenOccasionsState.TryRead(LoadHavenOccasionsState(), out var occasions) && remember(occasions)
+        && TryPayAndSave(HavenCampVisitStateKey, json, cost, HavenOccasionsStateKey, occasions.ToJson());
+
+    /// <summary>A memory only moves forward: an earlier day is refused rather than thrown.</summary>
+    static bool TryRemember(HavenOccasionsState occasions, HavenMemoryKind kind, int day, int company)
+    {
+        if (day < occasions.LastMemoryDay(kind)) return false;
+        occasions.Remember(kind, day, company);
         return true;
     }
 
     public static bool TryCommitCampMeal(string json) =>
         HavenCampVisitState.TryRead(json, out var next) && TryPayAndSave(HavenCampVisitStateKey, json, next.MealCost);
 
+    /// <summary>
+    /// The breakfast is remembered with its day and company, and counts as the dawn breakfast
+    /// tradition once a first tradition is chosen.
+    /// </summary>
     public static bool TryCommitDawnBreakfast(string json) =>
-        HavenCampVisitState.TryRead(json, out var next) && TryPayAndSave(HavenCampVisitStateKey, json, next.LatestBreakfastMealCost);
+        HavenCampVisitState.TryRead(json, out var next) && next.HasDawnBreakfast
+        && TryCommitCampMemories(json, next.LatestBreakfastMealCost, occasions =>
+        {
+            if (!TryRemember(occasions, HavenMemoryKind.DawnBreakfast, next.LatestBreakfastDay, next.LatestBreakfastParty)) return false;
+            occasions.RememberCommunityDawnBreakfast(next.LatestBreakfastDay, next.LatestBreakfastParty);
+            return true;
+        });
 
+    /// <summary>Each story night counts as the story night tradition once a first tradition is chosen.</summary>
     public static bool TryCommitCampfireStory(string json) =>
-        HavenCampVisitState.TryRead(json, out _) && TryPayAndSave(HavenCampVisitStateKey, json, 0);
+        HavenCampVisitState.TryRead(json, out var next)
+        && TryCommitCampMemories(json, 0, occasions => { occasions.RememberCommunityStoryNight(next); return true; });
 
+    /// <summary>
+    /// Only over the saved returning visit: the night away is remembered on the day home with the
+    /// visit's company, the first day kept and the latest rising each night.
+    /// </summary>
     public static bool TryCommitCampHomecoming(string json) =>
-        HavenCampVisitState.TryRead(json, out _) && TryPayAndSave(HavenCampVisitStateKey, json, 0);
+        HavenCampVisitState.TryRead(json, out var next)
+        && HavenCampVisitState.TryRead(LoadHavenCampVisitState(), out var saved) && saved.Stage == HavenCampVisitStage.Returning
+        && next.CompletedVisits == saved.CompletedVisits + 1
+        && TryCommitCampMemories(json, 0, occasions => TryRemember(occasions, HavenMemoryKind.FirstCamp, next.LastCompletedDay, saved.PartyMask));
 
     // The occasion meals are read from the occasions record's JSON: only the fields that price
     // the meal are named here.
