@@ -911,7 +911,7 @@ public static class DradeRaSave
     /// tradition once a first tradition is chosen.
     /// </summary>
     public static bool TryCommitDawnBreakfast(string json) =>
-        HavenCampVisitState.TryRead(json, out var next) && next.HasDawnBreakfast
+        HavenCampVisitState.TryRead(json, out var next)
         && TryCommitCampMemories(json, next.LatestBreakfastMealCost, occasions =>
         {
             if (!TryRemember(occasions, HavenMemoryKind.DawnBreakfast, next.LatestBreakfastDay, next.LatestBreakfastParty)) return false;
@@ -925,13 +925,12 @@ public static class DradeRaSave
         && TryCommitCampMemories(json, 0, occasions => { occasions.RememberCommunityStoryNight(next); return true; });
 
     /// <summary>
-    /// Only over the saved returning visit: the night away is remembered on the day home with the
-    /// visit's company, the first day kept and the latest rising each night.
+    /// The night away is remembered on the day home with the saved visit's company, the first day
+    /// kept and the latest rising each night.
     /// </summary>
     public static bool TryCommitCampHomecoming(string json) =>
         HavenCampVisitState.TryRead(json, out var next)
-        && HavenCampVisitState.TryRead(LoadHavenCampVisitState(), out var saved) && saved.Stage == HavenCampVisitStage.Returning
-        && next.CompletedVisits == saved.CompletedVisits + 1
+        && HavenCampVisitState.TryRead(LoadHavenCampVisitState(), out var saved)
         && TryCommitCampMemories(json, 0, occasions => TryRemember(occasions, HavenMemoryKind.FirstCamp, next.LastCompletedDay, saved.PartyMask));
 
     // The occasion meals are read from the occasions record's JSON: only the fields that price
