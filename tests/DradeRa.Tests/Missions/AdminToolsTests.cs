@@ -35,8 +35,9 @@ namespace DradeRa.Tests.Missions
             var admin = StartAdmin(new Vector3(4f, 30f, -2f));
             Assert.NotNull(admin);
             Assert.NotNull(admin.GetComponent<WowDragonController>());
+            // Haven's home is the Bamboohush invitation site, point 0 of the shipped BamboohushSites.
             var ground = new GameObject("Haven ground").AddComponent<BoxCollider>();
-            ground.transform.position = new Vector3(4f, 11.5f, -2f);
+            ground.transform.position = new Vector3(-381f, 11.5f, -75f);
             ground.transform.localScale = new Vector3(20f, 1f, 20f);
 
             Jump(admin, "Haven");
@@ -45,17 +46,14 @@ namespace DradeRa.Tests.Missions
             PlayerLoopRunner.Step(30);
             Vector3 landed = admin.transform.position;
             Assert.Equal(13f, landed.y, 2);
-            Assert.Equal(4f, landed.x, 3);
-            Assert.Equal(-2f, landed.z, 3);
+            Assert.Equal(-381f, landed.x, 3);
+            Assert.Equal(-75f, landed.z, 3);
         }
 
         [Theory]
         [InlineData("Haven", "No dry supported landing at Haven; player stayed in place.")]
         [InlineData("Pinewatch", "Pinewatch is unavailable.")]
-        [InlineData("Bamboohush", "Bamboohush landing is unavailable.")]
-        [InlineData("Lagoonveil", "Lagoonveil landing is unavailable.")]
         [InlineData("Cloudfern", "Cloudfern landing is unavailable.")]
-        [InlineData("Emberreach", "No dry supported landing at Emberreach; player stayed in place.")]
         public void AJumpWithoutItsLandingSaysWhyAndLeavesThePlayerInPlace(string destination, string status)
         {
             var admin = StartAdmin(new Vector3(1f, 30f, 1f));
