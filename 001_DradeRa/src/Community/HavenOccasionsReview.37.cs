@@ -43,7 +43,7 @@ namespace DradeRa.Community
                 if (!(behaviour is UniversalAdditionalCameraData)) behaviour.enabled = false;
             foreach (var activity in FindObjectsByType<DragonetteSocialActivityController>(FindObjectsSortMode.None))
                 activity.ConfigureAutomation(false, 30f, .4f, 12f, 10f);
-            LagoonveilExperience experience = rememberedOnly ? LagoonveilExperience.RememberedRest : LagoonveilExperience.Invitation;
+            LagoonveilExperience experience = rememberedOnly ? LagoonveilExperience.RememberedRest : LagoonveilExperience.Landing;
             var route = routes.For(experience);
             Vector3 offshore = route.points[0];
             if (rememberedOnly)

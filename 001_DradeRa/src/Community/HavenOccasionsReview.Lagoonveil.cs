@@ -187,13 +187,13 @@ namespace DradeRa.Community
         }
 
         /// <summary>
-        /// Takes the player onto a ledge with continuous movement, turns toward what the ledge
-        /// serves (a clue stone or the ledge's own support) and requires dry footing and a
+        /// Takes the player over a ledge with continuous movement onto what the ledge serves (a
+        /// clue stone or the ledge's own support), turns toward it and requires dry footing and a
         /// regrouped company there.
         /// </summary>
         IEnumerator PlacePlayerSupported(Vector3 ledge, Vector3 support, string label)
         {
-            yield return TravelBamboohushLeg(new[] { ledge }, label, 0.4f);
+            yield return TravelBamboohushLeg(new[] { ledge, support }, label, 0.4f);
             Vector3 facing = Vector3.ProjectOnPlane(support - voyagePlayer.position, Vector3.up);
             if (facing.sqrMagnitude > .001f)
                 typeof(WowDragonController).GetField("yaw", Private)
