@@ -1,5 +1,6 @@
 // Stand-in for the engine: MeshCollider and TerrainCollider, written from the game's calls. A mesh collider
-// raycasts against its shared mesh's triangles, a terrain collider against its terrain data's heights.
+// raycasts against its shared mesh's triangles, a terrain collider against its terrain data's heights, which its
+// shape queries meet too.
 using System;
 
 namespace UnityEngine
@@ -96,6 +97,21 @@ namespace UnityEngine
             }
             return false;
         }
+
+        // A point above the terrain is nearest the surface under it, held to the footprint and at the sides down to
+        // the base, as a box's; a point below the surface is inside, and its way out is up to the surface.
+        internal override Vector3 ClosestPointOnShape(Vector3 position)
+        {
+            if (terrainData == null) return base.ClosestPointOnShape(position);
+            Vector3 origin = transform.position, size = terrainData.size;
+            var p = new Vector3(Mathf.Clamp(position.x, origin.x, origin.x + size.x), position.y,
+                Mathf.Clamp(position.z, origin.z, origin.z + size.z));
+            p.y = Mathf.Clamp(position.y, origin.y, position.y - Above(p));
+            return p;
+        }
+
+        internal override Vector3 SurfaceFrom(Vector3 inside) =>
+            terrainData == null ? base.SurfaceFrom(inside) : inside - Vector3.up * Above(inside);
 
         bool Inside(Vector3 p)
         {
