@@ -41,6 +41,7 @@ namespace DradeRa.Community
             {
                 var occasions = HavenOccasionsState.Create();
                 occasions.Remember(HavenMemoryKind.FirstCamp, 38, 3);
+                occasions.Remember(HavenMemoryKind.DawnBreakfast, 38, 35);
                 // Short-circuits, so the tradition is only chosen after the shared meal records.
                 // Either step failing aborts the bootstrap.
                 if (!occasions.RecordCommunitySharedMeal(39, 3) || !occasions.ChooseCommunityTradition(HavenCommunityTradition.HavenMeal, 39, 3))

@@ -74,6 +74,29 @@ namespace DradeRa.Tests.Community
             Assert.Empty(Exceptions);
         }
 
+        // Job 9: a dawn breakfast for a morning before the one the occasions already remember is
+        // refused by the save's commit: no cooked fish is paid and neither saved record changes.
+        [Fact]
+        public void ABreakfastBeforeTheRememberedOneIsRefusedAndNothingChanges()
+        {
+            const int party = 1 | 1 << (int)HavenFriend.Gale | 1 << (int)HavenFriend.Tide;
+            var camp = HavenCampVisitState.Create();
+            Assert.True(camp.TryInvite(party, 40) && camp.TryArrive() && camp.TryShareMeal() && camp.TryShareEvening()
+                && camp.TryBeginRest(41) && camp.TryWake(41) && camp.TryBeginReturn() && camp.TryFinishAtHome(41));
+            DradeRaSave.SaveHavenCampVisitState(camp.ToJson());
+            var occasions = HavenOccasionsState.Create();
+            occasions.Remember(HavenMemoryKind.DawnBreakfast, 43, party);
+            DradeRaSave.SaveHavenOccasionsState(occasions.ToJson());
+            for (int i = 0; i < 3; i++) DradeRaSave.CompleteCookingFish();
+            string savedCamp = DradeRaSave.LoadHavenCampVisitState(), savedOccasions = DradeRaSave.LoadHavenOccasionsState();
+
+            Assert.True(HavenCampVisitState.TryRead(savedCamp, out var next) && next.TryRememberDawnBreakfast(42, party));
+            Assert.False(DradeRaSave.TryCommitDawnBreakfast(next.ToJson()));
+            Assert.Equal(3, DradeRaSave.CookedFishInventory);
+            Assert.Equal(savedOccasions, DradeRaSave.LoadHavenOccasionsState());
+            Assert.Equal(savedCamp, DradeRaSave.LoadHavenCampVisitState());
+        }
+
         /// <summary>A step the controller stores through the plain setter.</summary>
         static void Save(HavenCampVisitController visit, Func<HavenCampVisitState, bool> step) =>
             Commit(visit, step, json => { DradeRaSave.SaveHavenCampVisitState(json); return true; });
