@@ -103,7 +103,7 @@ namespace UnityEngine
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Far, int layerMask = Default, QueryTriggerInteraction query = Global)
         {
-            var hits = Sweep(origin, origin, radius, direction, maxDistance, layerMask, query);
+            var hits = Sweep(origin, origin, radius, direction, maxDistance, layerMask, query).FindAll(hit => hit.distance > 0f); // leaves out what the sphere overlaps where it starts
             hitInfo = hits.Count > 0 ? hits[0] : default;
             return hits.Count > 0;
         }

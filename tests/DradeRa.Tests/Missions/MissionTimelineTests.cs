@@ -154,5 +154,36 @@ namespace DradeRa.Tests.Missions
             Assert.Equal(1f, Time.timeScale);
             Assert.False(MissionTimelineController.IsAccepted("gale-find"));
         }
+
+        [Fact]
+        public void AtHomeOnTheHavenTerrainTheCatWalksAfterThePlayerAndStopsBesideThem()
+        {
+            GameObject player = null;
+            Transform cat = null;
+            SyncedPlayerPrefs.SetInt(DradeRaSave.Key("DradeRa.CabinCat.Stage"), 3);
+            LoadGameplayScene(scene =>
+            {
+                // The Haven terrain's flat surface stands 11 m up.
+                var haven = new GameObject("Haven terrain");
+                haven.transform.position = new Vector3(-50f, 11f, -50f);
+                var heights = new TerrainData { size = new Vector3(100f, 40f, 100f) };
+                haven.AddComponent<Terrain>().terrainData = heights;
+                haven.AddComponent<TerrainCollider>().terrainData = heights;
+                player = Player(new Vector3(0f, 11f, 3f));
+                // The cat's model holds its capsule and, under it, a skinned body 0.3 m high and 0.5 m long.
+                cat = new GameObject("Sunny").transform;
+                cat.gameObject.AddComponent<CapsuleCollider>();
+                var clips = cat.gameObject.AddComponent<Animation>();
+                var body = new GameObject("Body").AddComponent<SkinnedMeshRenderer>();
+                body.transform.SetParent(cat, false);
+                body.sharedMesh = new Mesh { vertices = new[] { new Vector3(-.1f, .05f, -.25f), new Vector3(.1f, .3f, .25f) } };
+                new GameObject("Cabin cat").AddComponent<CabinCat>().Configure(cat, clips, new Vector3(0f, 11f, 0f), new[] { Vector3.zero, Vector3.forward });
+            });
+
+            Assert.True(StepUntil(() => Vector3.Distance(cat.position, player.transform.position) < 1.85f, 1200));
+            PlayerLoopRunner.Step(100);
+            Assert.Equal(1.8f, Vector3.Distance(cat.position, player.transform.position), 1);
+            Assert.Equal(11f, cat.position.y, 1);
+        }
     }
 }
