@@ -19,9 +19,9 @@
 //                                     loading the first scene (LoadingScreen).
 //
 // A frame: scene loads/unloads asked for earlier, Start, FixedUpdate (as many 0.02 s steps as scaled time
-// allows) with WaitForFixedUpdate coroutines, Update, coroutines, Invoke timers, LateUpdate, OnGUI,
-// WaitForEndOfFrame coroutines, then the objects destroyed in the frame go. Exceptions thrown by game
-// callbacks are logged and the loop goes on.
+// allows) with WaitForFixedUpdate coroutines, Update, NavMeshAgents walking their paths, coroutines, Invoke
+// timers, LateUpdate, OnGUI, WaitForEndOfFrame coroutines, then the objects destroyed in the frame go.
+// Exceptions thrown by game callbacks are logged and the loop goes on.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -425,6 +425,7 @@ namespace UnityEngine
             }
             RunStarts();
             RunMessage(m => m.update);
+            AI.NavMeshAgent.StepAll(Time.deltaTime);
             ResumeCoroutines(Phase.Normal);
             RunInvokes();
             RunMessage(m => m.lateUpdate);

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.Linq;
 using DradeRa.Creatures.Birds;
+using DradeRa.Creatures.Penguins;
 using DradeRa.Creatures.Rabbits;
 using DradeRa.Creatures.Wildlife;
 using UnityEngine;
@@ -15,6 +17,22 @@ namespace DradeRa.Tests.Creatures
             var animator = owner.AddComponent<Animator>();
             animator.runtimeAnimatorController = new RuntimeAnimatorController();
             return animator;
+        }
+
+        /// <summary>A controller whose states are the named clips.</summary>
+        private sealed class States : RuntimeAnimatorController
+        {
+            private readonly AnimationClip[] clips;
+            public States(IEnumerable<string> names) { clips = names.Select(n => new AnimationClip { name = n }).ToArray(); }
+            public override AnimationClip[] animationClips => clips;
+        }
+
+        /// <summary>The ground a scene lays under its wildlife: a solid box whose top is at height 0.</summary>
+        private static void MakeGround()
+        {
+            var ground = new GameObject("Ground").AddComponent<BoxCollider>();
+            ground.size = new Vector3(40f, 1f, 40f);
+            ground.transform.position = new Vector3(0f, -0.5f, 0f);
         }
 
         /// <summary>Job 14: a seagull rests, pecks, hops, flies its loop and lands again; a threat sends it up.</summary>
@@ -56,6 +74,7 @@ namespace DradeRa.Tests.Creatures
         [Fact]
         public void RabbitFleesWhileThreatenedAndCalmsAfterward()
         {
+            MakeGround();
             var profile = ScriptableObject.CreateInstance<RabbitRoamingProfile>();
             var bunny = new GameObject("Rabbit");
             var rabbit = bunny.AddComponent<RabbitRoamer>();
@@ -67,11 +86,60 @@ namespace DradeRa.Tests.Creatures
             threat.transform.position = new Vector3(2f, 0f, 0f);
             PlayerLoopRunner.Step(15);
             Assert.Equal(WildlifeBehaviour.Flee, rabbit.Behaviour);
+            // It hops away from the dragon over the ground.
+            float before = Vector3.Distance(bunny.transform.position, threat.transform.position);
+            PlayerLoopRunner.Step(60 * 3);
+            Assert.True(Vector3.Distance(bunny.transform.position, threat.transform.position) > before + 0.5f);
 
             // Threat decays 0.08 every 0.2 s once the source is gone.
             threat.enabled = false;
             PlayerLoopRunner.Step(60 * 3);
             Assert.NotEqual(WildlifeBehaviour.Flee, rabbit.Behaviour);
+        }
+
+        /// <summary>Job 14: a cave penguin and her baby walk the ground of their home from place to place.</summary>
+        [Fact]
+        public void PenguinAndHerBabyWalkToPlacesInTheirHome()
+        {
+            MakeGround();
+            var profile = ScriptableObject.CreateInstance<PenguinRoamingProfile>();
+            var mother = new GameObject("Penguin").AddComponent<PenguinRoamer>();
+            var baby = new GameObject("Penguin Chick").AddComponent<PenguinRoamer>();
+            baby.transform.position = new Vector3(0.6f, 0f, 0f);
+            mother.Configure(profile, MakeAnimator(mother.gameObject), false, Vector3.zero, 5f, 3, null);
+            baby.Configure(profile, MakeAnimator(baby.gameObject), true, Vector3.zero, 5f, 4, mother);
+
+            Assert.True(StepUntil(() => mother.DestinationsReached >= 2 && baby.DestinationsReached >= 2, 60 * 60),
+                $"{mother.DestinationsReached} {baby.DestinationsReached}");
+            Assert.True(mother.enabled && baby.enabled);
+            Assert.True(Vector3.Distance(baby.transform.position, Vector3.zero) <= 5.2f);
+        }
+
+        /// <summary>Job 14: a squirrel runs from the dragon over the ground to its refuge tree and climbs to the perch.</summary>
+        [Fact]
+        public void SquirrelRunsFromTheDragonToItsRefugeAndClimbsIt()
+        {
+            MakeGround();
+            var body = new GameObject("Squirrel");
+            var animator = body.AddComponent<Animator>();
+            animator.runtimeAnimatorController = new States(System.Enum.GetNames(typeof(WildlifeMotion)));
+            body.AddComponent<WildlifeAnimation>().Configure(animator);
+            var squirrel = body.AddComponent<SquirrelBehaviour>();
+            Transform Point(string name, float x, float y, float z)
+            {
+                var point = new GameObject(name).transform;
+                point.position = new Vector3(x, y, z);
+                return point;
+            }
+            var refuge = new GameObject("Oak").AddComponent<WildlifeRefuge>();
+            var perch = Point("Perch", 6f, 2.6f, 1f);
+            refuge.Configure(Point("Root", 6f, 0f, 0f), new[] { Point("Trunk", 6f, 1.2f, 0f) }, Point("Branch", 6f, 2.5f, 0.4f), perch);
+            PlayerLoopRunner.Step(5);
+
+            new GameObject("Dragon").AddComponent<WildlifeThreat>().transform.position = new Vector3(-2f, 0f, 0f);
+            Assert.True(StepUntil(() => squirrel.Refuge == refuge && squirrel.Motion == WildlifeMotion.GroundRun, 60));
+            Assert.True(StepUntil(() => squirrel.Motion == WildlifeMotion.BranchLook, 60 * 10), squirrel.Motion.ToString());
+            Assert.True(Vector3.Distance(body.transform.position, perch.position) < 0.01f);
         }
 
         [Fact]
