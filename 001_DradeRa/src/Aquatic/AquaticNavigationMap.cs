@@ -53,7 +53,8 @@ namespace DradeRa.Aquatic
                         if (result[other] != 0 || !CanUse(other, mask) || ox != 0 && oy != 0 && (!CanUse(y * width + x + ox, mask) || !CanUse((y + oy) * width + x, mask))) continue;
                         // Moving onto a cell with bit 4 set fails if its ground differs from the
                         // current cell by more than half a cell. With cellSize 3 the limit is 1.5.
-                        if ((access[other] & 4) != 0 && Mathf.Abs(ground[other] - ground[node]) > cellSize * .5f) continue;
+                        // Cells join a region when a step is allowed in either direction.
+                        if ((access[other] & access[node] & 4) != 0 && Mathf.Abs(ground[other] - ground[node]) > cellSize * .5f) continue;
                         result[other] = next; pending.Enqueue(other);
                     }
                 }
@@ -173,7 +174,7 @@ namespace DradeRa.Aquatic
             // Cells in different regions can never connect, so the search is skipped.
             if (component[first] != component[destination]) return false;
             Vector3 destinationPoint = Point(destination);
-            if (PathSegment(start, destinationPoint, mask)) { result.Add(destinationPoint); return true; }
+            if (first == destination || PathSegment(start, destinationPoint, mask)) { result.Add(destinationPoint); return true; }
             var open = new MinHeap(); var cost = new Dictionary<int, float> { [first] = 0 }; var parent = new Dictionary<int, int>(); var closed = new HashSet<int>();
             open.Push(first, 0f);
             // The search is capped at Count pops.

@@ -173,6 +173,27 @@ namespace DradeRa.Tests.Creatures
             }
         }
 
+        /// <summary>Job 14: a turtle on a high beach finds its way down to the water, and a dolphin already in its
+        /// destination cell beside the shore has a path.</summary>
+        [Fact]
+        public void AquaticPathsLeadDownTheBeachAndStayInTheDestinationCell()
+        {
+            var beach = ScriptableObject.CreateInstance<DradeRa.Aquatic.AquaticNavigationMap>();
+            beach.width = 2; beach.height = 1;
+            beach.access = new byte[] { DradeRa.Aquatic.AquaticNavigationMap.TurtleWater, DradeRa.Aquatic.AquaticNavigationMap.TurtleBeach };
+            beach.ground = new[] { 0f, 3f };
+            var path = new List<Vector3>();
+            Assert.True(beach.FindPath(beach.Point(1), 0, 5, path));
+            Assert.Equal(beach.Point(0), path[path.Count - 1]);
+
+            var cove = ScriptableObject.CreateInstance<DradeRa.Aquatic.AquaticNavigationMap>();
+            cove.width = 1; cove.height = 1;
+            cove.access = new[] { DradeRa.Aquatic.AquaticNavigationMap.DolphinWater };
+            cove.ground = new[] { 0f };
+            Assert.True(cove.FindPath(cove.Point(0) + new Vector3(1f, 0f, 0f), 0, DradeRa.Aquatic.AquaticNavigationMap.DolphinWater, path));
+            Assert.Equal(new[] { cove.Point(0) }, path);
+        }
+
         [Theory]
         [InlineData(0.25f, 0f, 0f, 0f, false, WildlifeBehaviour.Flee)]
         [InlineData(0.9f, 1f, 1f, 1f, true, WildlifeBehaviour.Observe)]
