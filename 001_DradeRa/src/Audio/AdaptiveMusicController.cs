@@ -262,8 +262,22 @@ namespace DradeRa.Audio
                 }
             }
 
-            // The first cue goes to bank 0; later cues alternate between the banks.
+            // The first cue goes to bank 0; later cues take the other bank, or during a crossfade
+            // the quieter one, while the louder bank fades out from its current level.
             int incoming = activeBank < 0 ? 0 : 1 - activeBank;
+            if (transitioning && activeBank >= 0)
+            {
+                float blend = Mathf.Clamp01((Time.unscaledTime - transitionStartedAt) / transitionDuration);
+                int louder = blend >= 0.5f ? activeBank : 1 - activeBank;
+                float level = blend >= 0.5f ? blend : 1f - blend;
+                for (int layer = 0; layer < MaximumStemsPerCue; layer++)
+                {
+                    bankTargetVolumes[louder, layer] *= level;
+                }
+
+                incoming = 1 - louder;
+            }
+
             PrepareBank(incoming, cue);
             // All stems share one DSP start time so the layers stay sample-aligned. The lead time
             // gives sources time to start.
