@@ -821,6 +821,7 @@ public sealed class BrandedLoadingScreen : MonoBehaviour
         float sliderWidth = 154f * uiScale;
         float sliderX = panel.x + 153f * uiScale;
         float sliderY = panel.y + 19f * uiScale;
+        int hotBeforeSlider = GUIUtility.hotControl;
         float changedVolume = GUI.HorizontalSlider(
             new Rect(sliderX, sliderY, sliderWidth, 22f * uiScale), volume, 0f, 1f);
         // Assigns only on an actual drag. Saving happens separately on mouse release.
@@ -833,7 +834,9 @@ public sealed class BrandedLoadingScreen : MonoBehaviour
 
         // Persist slider changes once on release so normal dragging does not
         // perform a file write every rendered frame.
-        if (Event.current.type == EventType.MouseUp && panel.Contains(Event.current.mousePosition))
+        if (Event.current.rawType == EventType.MouseUp &&
+            (panel.Contains(Event.current.mousePosition) ||
+             (hotBeforeSlider != 0 && GUIUtility.hotControl == 0)))
             FantasyAudioSettings.Save();
     }
 

@@ -12,6 +12,10 @@ namespace UnityEngine
         public EventType type;
         public Vector2 mousePosition;
         public Vector2 delta;
+        private EventType typeBeforeUse;
+
+        // The type the event arrived with, also after a control has used it.
+        public EventType rawType => type == EventType.Used ? typeBeforeUse : type;
 
         public static Event current
         {
@@ -28,6 +32,6 @@ namespace UnityEngine
             set => current_ = value ?? new Event { type = EventType.Repaint };
         }
 
-        public void Use() { type = EventType.Used; }
+        public void Use() { if (type != EventType.Used) typeBeforeUse = type; type = EventType.Used; }
     }
 }

@@ -74,6 +74,9 @@ namespace UnityEngine
         private static int nextControlId;
         private static int controlIdFrame = -1;
 
+        // The control that holds the mouse; no input arrives, so none does unless a caller sets it.
+        public static int hotControl;
+
         // Ids are handed out in call order and start again each frame, as they do per GUI pass.
         public static int GetControlID(FocusType focus)
         {
