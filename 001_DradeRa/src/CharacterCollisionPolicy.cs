@@ -80,7 +80,7 @@ public sealed class CharacterBodyContact : MonoBehaviour {
         Bounds visible = default; bool found = false;
         foreach (var renderer in Root.GetComponentsInChildren<SkinnedMeshRenderer>()) {
             if (!renderer.enabled || !renderer.sharedMesh) continue;
-            var mesh = new Mesh(); renderer.BakeMesh(mesh, true);
+            var mesh = new Mesh(); renderer.BakeMesh(mesh, false);
             var bones = renderer.bones; var positions = new Vector3[bones.Length]; var tail = new bool[bones.Length];
             // Bones whose names contain "tail" are marked, and vertices closest to them are
             // skipped so the tail does not stretch the capsule.

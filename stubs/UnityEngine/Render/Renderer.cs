@@ -145,7 +145,8 @@ namespace UnityEngine
         public float GetBlendShapeWeight(int index) => blendShapeWeights.TryGetValue(index, out float weight) ? weight : 0f;
         public void SetBlendShapeWeight(int index, float value) { blendShapeWeights[index] = value; }
 
-        // Without skinning here, the baked mesh is the bind pose: a copy of the shared mesh.
+        // Without skinning here, the baked mesh is the bind pose: a copy of the shared mesh. With
+        // useScale the vertices also carry this renderer's scale, as the engine bakes them.
         public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
 
         public void BakeMesh(Mesh mesh, bool useScale)
@@ -153,6 +154,11 @@ namespace UnityEngine
             if (mesh == null) return;
             mesh.Clear();
             if (sharedMesh != null) mesh.CopyFrom(sharedMesh);
+            if (!useScale || sharedMesh == null) return;
+            Vector3 scale = transform.lossyScale;
+            var vertices = mesh.vertices;
+            for (int i = 0; i < vertices.Length; i++) vertices[i] = Vector3.Scale(vertices[i], scale);
+            mesh.vertices = vertices;
         }
     }
 

@@ -185,5 +185,20 @@ namespace DradeRa.Tests.Missions
             Assert.Equal(1.8f, Vector3.Distance(cat.position, player.transform.position), 1);
             Assert.Equal(11f, cat.position.y, 1);
         }
+
+        [Fact]
+        public void TheCatsCapsuleFitsItsScaledSkinnedBody()
+        {
+            // A body 0.2 m wide, 0.25 m high and 0.5 m long under a renderer scaled twice: 0.4 by 0.5 by 1 m as seen.
+            var cat = new GameObject("Sunny").AddComponent<CapsuleCollider>();
+            var body = new GameObject("Body").AddComponent<SkinnedMeshRenderer>();
+            body.transform.SetParent(cat.transform, false);
+            body.transform.localScale = Vector3.one * 2f;
+            body.sharedMesh = new Mesh { vertices = new[] { new Vector3(-.1f, .05f, -.25f), new Vector3(.1f, .3f, .25f) } };
+            CharacterCollisionPolicy.RegisterBody(cat, new GameObject("Cabin cat").AddComponent<CabinCat>());
+            cat.GetComponent<CharacterBodyContact>().Shape(out _, out _, out _);
+            Assert.Equal(.27f, cat.radius, 3);
+            Assert.Equal(1.04f, cat.height, 3);
+        }
     }
 }
