@@ -45,7 +45,7 @@ namespace DradeRa.CharacterReview
             }
             var skin = visual.GetComponentInChildren<SkinnedMeshRenderer>();
             var baked = new Mesh();
-            skin.BakeMesh(baked, true);
+            skin.BakeMesh(baked, false);
             var vertices = baked.vertices;
             var skinWeights = skin.sharedMesh.boneWeights;
             Vector3 World(ValueTuple<Vector3, int> v) => skin.transform.TransformPoint(v.Item1);
