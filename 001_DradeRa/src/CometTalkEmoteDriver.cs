@@ -80,7 +80,7 @@ public sealed class CometTalkEmoteDriver : MonoBehaviour
 
     private void LateUpdate()
     {
-        if (faceRenderer == null || targetAnimator == null)
+        if (targetAnimator == null)
             return;
 
         // At rest the mechanisms are tried in the same order as while speaking: talk shape at 0,

@@ -80,6 +80,20 @@ namespace DradeRa.Tests.Missions
             Assert.True(DradeRaplayHud.TryClaimContextAction(near));
         }
 
+        [Fact]
+        public void TalkMovesTheJawOfARigWithoutAFaceRenderer()
+        {
+            var rig = new GameObject("Comet");
+            rig.AddComponent<Animator>();
+            var jaw = new GameObject("Jaw").transform;
+            jaw.SetParent(rig.transform, false);
+            var talk = rig.AddComponent<CometTalkEmoteDriver>();
+            Assert.True(talk.HasTalkMechanism);
+            talk.TriggerEmote();
+            PlayerLoopRunner.Step(30);
+            Assert.True(Quaternion.Angle(Quaternion.identity, jaw.localRotation) > 1f);
+        }
+
         [Theory]
         [InlineData("K", DradeRaplayHud.ContextActionRoute.Calendar)]
         [InlineData("tab", DradeRaplayHud.ContextActionRoute.Party)]
