@@ -183,6 +183,7 @@ namespace DradeRa.Community
             if (Vector3.ProjectOnPlane(actor - destination, Vector3.up).sqrMagnitude <= 1f) return true;
             // An actor more than 0.4 off the trail rejoins it at the nearest point first.
             if (nearestActor > 0.16f) { target = actorProjection; return true; }
+            if (destinationSegment == actorSegment) return true;
             int direction2 = destinationSegment >= actorSegment ? 1 : -1;
             // Moving forward starts at the segment's end point. The result is the first point more
             // than 0.4 away, otherwise the destination.

@@ -168,6 +168,19 @@ namespace DradeRa.Tests.Community
         public void DawnBreakfastNeedsTide(int party, bool valid)
             => Assert.Equal(valid, HavenCampVisitState.ValidBreakfastParty(party));
 
+        // Job 9: a journey follower on the same trail segment as its destination, which lies back
+        // towards the segment's start, walks to it instead of to the segment's end and back.
+        [Fact]
+        public void AFollowerReachesADestinationBackAlongItsOwnTrailSegment()
+        {
+            var trail = new HavenJourneyTrail(16, 1f, 20f);
+            trail.Record(new Vector3(0, 0, 0)); trail.Record(new Vector3(10, 0, 0)); trail.Record(new Vector3(20, 0, 0));
+            Vector3 actor = new Vector3(8, 0, 0), destination = new Vector3(3, 0, 0);
+            for (int step = 0; step < 40 && trail.TryNext(actor, destination, out Vector3 target); step++)
+                actor = Vector3.MoveTowards(actor, target, .5f);
+            Assert.True(Vector3.Distance(actor, destination) <= 1f);
+        }
+
         [Fact]
         public void FreshRecordHoldsOneOccasionPerFriendAndReadsBack()
         {
