@@ -106,9 +106,9 @@ namespace DradeRa.Community
             {
                 var pondWater = pond.Find("Terrain-Fitted Pond Water");
                 var filter = pondWater.GetComponent<MeshFilter>();
-                // Height is read from the mesh bounds as stored, with no transform applied.
-                var height = filter.sharedMesh.bounds.center.y;
-                var pondCentre = filter.sharedMesh.bounds.center;
+                // Height is read from the mesh bounds centre transformed into world space.
+                var height = filter.transform.TransformPoint(filter.sharedMesh.bounds.center).y;
+                var pondCentre = filter.transform.TransformPoint(filter.sharedMesh.bounds.center);
                 var movementWasEnabled = movement.enabled;
                 movement.enabled = false;
                 cameraPrefab.transform.position = pondCentre + new Vector3(-4f, 24f, -8f);
