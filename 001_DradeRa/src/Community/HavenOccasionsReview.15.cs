@@ -267,10 +267,11 @@ namespace DradeRa.Community
         {
             SkinnedMeshRenderer[] skins = panda.GetComponentsInChildren<SkinnedMeshRenderer>();
             Vector3[][] before = new Vector3[skins.Length][], after = new Vector3[skins.Length][];
+            Mesh baked = new Mesh();
             for (int i = 0; i < skins.Length; i++)
             {
-                before[i] = new Vector3[skins[i].sharedMesh.vertexCount]; skins[i].BakeMesh(skins[i].sharedMesh, true);
-                skins[i].sharedMesh.vertices.CopyTo(before[i], 0);
+                before[i] = new Vector3[skins[i].sharedMesh.vertexCount]; skins[i].BakeMesh(baked, true);
+                baked.vertices.CopyTo(before[i], 0);
             }
             for (int frame = 0; frame < 6; frame++)
             {
@@ -284,9 +285,9 @@ namespace DradeRa.Community
                 yield return new WaitForSecondsRealtime((frame + 1) * 0.1f);
                 for (int i = 0; i < skins.Length; i++)
                 {
-                    skins[i].BakeMesh(skins[i].sharedMesh, true);
+                    skins[i].BakeMesh(baked, true);
                     // Mesh.vertices returns a new array, so each entry is a separate snapshot.
-                    after[i] = skins[i].sharedMesh.vertices;
+                    after[i] = baked.vertices;
                 }
             }
             for (int i = 0; i < skins.Length; i++)
@@ -300,6 +301,7 @@ namespace DradeRa.Community
                 // millimetre; for example, a summed delta of 0.5 over 250 vertices gives 2 mm.
                 Require(delta / after[i].Length > 0.001f, "the native panda skin reaches GPU skinning");
             }
+            Destroy(baked);
         }
 
         static bool BamboohushNeighbourFloor(DragonetteRecoveryController resident, Vector3 point,
