@@ -264,6 +264,7 @@ namespace DradeRa.Community
             // route branch in TryInteract, so the player then starts the shared dry rest and
             // Finish records the route evidence.
             if (step != 9) { Finish(step, mask); Cancel(); }
+            else route = null;
         }
 
         private bool Settle(int mask)
