@@ -20,8 +20,8 @@ namespace DradeRa.ControllerInput
         public FourCC format => new FourCC('H', 'I', 'D', ' ');
 
         /// <summary>
-        /// Child offsets are relative to their own field, so each d-pad direction reads the whole
-        /// byte at its FieldOffset. BYTE normalizes 0-255 to 0..1.
+        /// Child offsets are relative to the dpad control at byte 0, so each d-pad direction gives
+        /// its byte index as offset. BYTE normalizes 0-255 to 0..1.
         /// </summary>
         [FieldOffset(0)]
         [InputControl(name = "dpad", layout = "Dpad")]
@@ -29,15 +29,15 @@ namespace DradeRa.ControllerInput
         public byte dpadUp;
 
         [FieldOffset(1)]
-        [InputControl(name = "dpad/right", layout = "Button", format = "BYTE", offset = 0)]
+        [InputControl(name = "dpad/right", layout = "Button", format = "BYTE", offset = 1)]
         public byte dpadRight;
 
         [FieldOffset(2)]
-        [InputControl(name = "dpad/down", layout = "Button", format = "BYTE", offset = 0)]
+        [InputControl(name = "dpad/down", layout = "Button", format = "BYTE", offset = 2)]
         public byte dpadDown;
 
         [FieldOffset(3)]
-        [InputControl(name = "dpad/left", layout = "Button", format = "BYTE", offset = 0)]
+        [InputControl(name = "dpad/left", layout = "Button", format = "BYTE", offset = 3)]
         public byte dpadLeft;
 
         [FieldOffset(4)]
