@@ -191,6 +191,7 @@ namespace DradeRa.Creatures.Dragonettes
                 DragonetteCareController.TryServeFreshWelcomeMealFromHearth(
                     transform,
                     out welcomeResidentName);
+            FantasyFishSpecies cookedSpecies = cookingSpecies;
             completion?.Invoke(true);
 
             message = servedWelcome
@@ -198,13 +199,13 @@ namespace DradeRa.Creatures.Dragonettes
                 : "Fish cooked!  •  Raw " + DradeRaSave.FishInventory +
                   "  •  Cooked " + DradeRaSave.CookedFishInventory;
             messageUntil = Time.time + 3f;
-            Debug.Log("DRAGONETTE_COOKING Cooked species=" + cookingSpecies +
+            Debug.Log("DRAGONETTE_COOKING Cooked species=" + cookedSpecies +
                 " for " + cookingSeconds.ToString("0.#") + "s at '" + name +
                 "'. Raw=" + DradeRaSave.FishInventory + "; cooked=" +
                 DradeRaSave.CookedFishInventory +
                 "; welcomeServed=" + servedWelcome + ".", this);
             // Raised last, after the save and the message are updated.
-            FishCooked?.Invoke(cookingSpecies);
+            FishCooked?.Invoke(cookedSpecies);
         }
 
         private void OnDisable()
