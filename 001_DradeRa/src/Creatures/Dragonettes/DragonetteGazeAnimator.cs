@@ -134,9 +134,8 @@ namespace DradeRa.Creatures.Dragonettes
                 var currentDirection=(focus-centre).normalized;
                 var focussedDirection=(focus-eye.position).normalized;
                 var axis=Vector3.Cross(currentDirection,focussedDirection).normalized;
-                // Turn from the shared gaze direction to this eye's own line to the focus, then 2
-                // degrees further.
-                var convergence=Quaternion.AngleAxis(Vector3.Angle(currentDirection,focussedDirection)+2f,axis);
+                // Turn from the shared gaze direction to this eye's own line to the focus.
+                var convergence=Quaternion.AngleAxis(Vector3.Angle(currentDirection,focussedDirection),axis);
                 var pose=Quaternion.AngleAxis(yaw,gazeReference.up)*Quaternion.AngleAxis(-pitch,gazeReference.right);
                 var aimed=convergence*pose*restParent;
                 // As the lids close the eye blends back to rest, so a fully closed eye sits at
