@@ -160,7 +160,9 @@ namespace DradeRa.Creatures.Dragonettes
                 // tracked and destroyed in OnDestroy.
                 runtimePreviewMaterials.Add(preview);
             }
-            MissionPreviewVisual previewVisual = previewNestVisual.GetComponent<MissionPreviewVisual>() ?? previewNestVisual.AddComponent<MissionPreviewVisual>();
+            MissionPreviewVisual previewVisual = previewNestVisual.GetComponent<MissionPreviewVisual>();
+            if (previewVisual == null)
+                previewVisual = previewNestVisual.AddComponent<MissionPreviewVisual>();
             // Id -1099 stays clear of the pickups' -1000 to -1004 range.
             previewVisual.ConfigureRuntimeMarker(-1099, DisplayName, "midnight-nest", new Color(.72f,.52f,1f));
         }
