@@ -45,7 +45,7 @@ namespace DradeRa.Creatures.Wildlife
         void BeginSegment(){segmentStart=transform.position;segmentStartUp=transform.up;}
         void Move(float dt,bool retainTransitionPose=false)
         {
-            var target=route[waypoint];var delta=target-transform.position;bool lowCanopy=surfaceRoute&&waypoint<route.Length-2;var motion=!surfaceRoute?WildlifeMotion.GroundRun:descending?WildlifeMotion.Descend:lowCanopy?WildlifeMotion.BranchMove:WildlifeMotion.ClimbLoop;if(!retainTransitionPose)SetMotion(motion);var destination=Vector3.MoveTowards(transform.position,target,(surfaceRoute?climbSpeed:groundSpeed)*dt);
+            var target=route[waypoint];var delta=target-transform.position;bool lowCanopy=surfaceRoute&&waypoint<route.Length-2;var motion=!surfaceRoute?WildlifeMotion.GroundRun:descending?WildlifeMotion.Descend:lowCanopy?WildlifeMotion.ClimbLoop:WildlifeMotion.BranchMove;if(!retainTransitionPose)SetMotion(motion);var destination=Vector3.MoveTowards(transform.position,target,(surfaceRoute?climbSpeed:groundSpeed)*dt);
             // A NavMesh.Raycast hit blocks the step only if no near-straight path reaches the next
             // position.
             bool blocked=!surfaceRoute&&NavMesh.Raycast(transform.position,destination,out _,NavMesh.AllAreas)&&!HasShortGroundConnection(destination);
