@@ -77,6 +77,17 @@ public sealed class DragonAppendageMotion : MonoBehaviour
         CacheBones();
     }
 
+    private void OnDisable()
+    {
+        ApplyVisualBodyPose(0f);
+        ResetBones(leftWingBones);
+        ResetBones(rightWingBones);
+        ResetBones(leftSourceWingBones);
+        ResetBones(rightSourceWingBones);
+        ResetBones(tailBones);
+        flightPoseBlend = 0f;
+    }
+
     private void LateUpdate()
     {
         if (targetAnimator == null)
