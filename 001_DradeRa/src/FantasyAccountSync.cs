@@ -442,7 +442,7 @@ public sealed class FantasyAccountSync : MonoBehaviour
         GUILayout.Label(status, accountLabel);
         GUILayout.Space(15);
         // Every control below is disabled while an operation runs.
-        GUI.enabled = !busy;
+        GUI.enabled = !busy && !recoveryFailed;
         if (credentials == null)
         {
             GUILayout.Label("Enter the linking code from your Mac. Its five Haven slots become this device’s starting saves. Your current progress is backed up.", accountLabel);
