@@ -288,7 +288,7 @@ namespace DradeRa.Missions
             if (!mouthRenderer) { Object.Destroy(mouthMesh); ClearMealVisual(); return false; }
             // Bakes the first skinned mesh found under the cat. Its largest forward coordinate in
             // cat space marks the front tip of the cat.
-            mouthRenderer.BakeMesh(mouthMesh, true); float frontTip = float.NegativeInfinity;
+            mouthRenderer.BakeMesh(mouthMesh, false); float frontTip = float.NegativeInfinity;
             foreach (Vector3 vertex in mouthMesh.vertices) frontTip = Mathf.Max(frontTip, cat.InverseTransformPoint(mouthRenderer.transform.TransformPoint(vertex)).z);
             Object.Destroy(mouthMesh);
             // The mouth point is 8 cm ahead of that tip and 2 cm up.
@@ -565,7 +565,7 @@ namespace DradeRa.Missions
                         // Meshes without one bone weight per vertex are skipped, since the weights
                         // are indexed by the baked vertex order.
                         if (weights.Length != renderer.sharedMesh.vertexCount) continue;
-                        renderer.BakeMesh(torsoMesh, true);
+                        renderer.BakeMesh(torsoMesh, false);
                         Vector3[] vertices = torsoMesh.vertices;
                         for (int vertex = 0; vertex < vertices.Length; vertex++)
                         {
@@ -635,10 +635,11 @@ namespace DradeRa.Missions
             RaycastHit wallHit;
             if (Physics.SphereCast(cat.position + Vector3.up * .35f, .16f, direction.normalized, out wallHit, movement.magnitude + .15f, ~0, QueryTriggerInteraction.Ignore))
             { Play("Sniff"); nextBehaviour = Time.time + 2f; return; }
-            RaycastHit hit;
-            // The roaming ground may be any collider, checked 1.2 m above and 1.2 m below the
+            // The roaming ground may be any collider except the cat's own, checked 1.2 m above and 1.2 m below the
             // step. It needs slope normal.y above 0.75 and a height above 10.8 m.
-            if (Physics.Raycast(safe + Vector3.up * 1.2f, Vector3.down, out hit, 2.4f, ~0, QueryTriggerInteraction.Ignore) && hit.normal.y > .75f && hit.point.y > 10.8f)
+            RaycastHit hit = Physics.RaycastAll(safe + Vector3.up * 1.2f, Vector3.down, 2.4f, ~0, QueryTriggerInteraction.Ignore)
+                .Where(h => !h.collider.transform.IsChildOf(cat)).OrderBy(h => h.distance).FirstOrDefault();
+            if (hit.collider && hit.normal.y > .75f && hit.point.y > 10.8f)
             { cat.position = new Vector3(safe.x, hit.point.y + .005f, safe.z); cat.rotation = Quaternion.RotateTowards(cat.rotation, Quaternion.LookRotation(direction), 150f * Time.deltaTime); return; }
             Play("Watch"); nextBehaviour = Time.time + 2f;
         }

@@ -200,5 +200,26 @@ namespace DradeRa.Tests.Missions
             Assert.Equal(.27f, cat.radius, 3);
             Assert.Equal(1.04f, cat.height, 3);
         }
+
+        [Fact]
+        public void OnItsCabinPatrolTheCatWalksOnTheGroundNotOnTopOfItsOwnCapsule()
+        {
+            Transform cat = null;
+            LoadGameplayScene(scene =>
+            {
+                // The cat stands on the 11 m Haven terrain, its capsule 2 m high round its feet.
+                cat = new GameObject("Sunny", typeof(CapsuleCollider), typeof(Animation)).transform;
+                cat.position = new Vector3(0f, 11f, 0f);
+                var ground = new TerrainData { size = new Vector3(100f, 40f, 100f) };
+                var terrain = new GameObject("Haven terrain", typeof(Terrain), typeof(TerrainCollider));
+                terrain.transform.position = new Vector3(-50f, 11f, -50f);
+                terrain.GetComponent<Terrain>().terrainData = terrain.GetComponent<TerrainCollider>().terrainData = ground;
+                Player(new Vector3(30f, 11f, 30f));
+                new GameObject("Cabin cat").AddComponent<CabinCat>().Configure(cat, cat.GetComponent<Animation>(), new Vector3(20f, 11f, 20f), new[] { Vector3.zero, new Vector3(0f, 0f, 2f) });
+            });
+
+            Assert.True(StepUntil(() => cat.position.z > 1f, 60 * 60), cat.position.ToString());
+            Assert.Equal(11f, cat.position.y, 1);
+        }
     }
 }
