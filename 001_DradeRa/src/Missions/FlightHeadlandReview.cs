@@ -110,6 +110,8 @@ namespace DradeRa.Missions
             trainingPerch = perch;
             markerRadius = Mathf.Max(2f, ringRadius);
             perchRadius = Mathf.Max(2f, destinationRadius);
+            currentMarkerIndex = Mathf.Clamp(SyncedPlayerPrefs.GetInt(ProgressKey, 0), 0, MarkerCount);
+            RefreshMarkerVisibility();
         }
 
         private void Awake()

@@ -156,6 +156,17 @@ namespace DradeRa.Tests.Missions
         }
 
         [Fact]
+        public void AFirstFlightCourseConfiguredAtRuntimeResumesAtTheSavedWindRing()
+        {
+            SyncedPlayerPrefs.SetInt(DradeRaSave.Key("DradeRa.Mission.FirstFlight.WindRing"), 2);
+            var course = new GameObject("First flight").AddComponent<GaleFirstFlightCourse>();
+            var rings = new Transform[5];
+            for (int i = 0; i < rings.Length; i++) rings[i] = new GameObject("Wind ring " + i).transform;
+            course.Configure(rings, new GameObject("Training perch").transform);
+            Assert.Equal(2, course.CurrentMarkerIndex);
+        }
+
+        [Fact]
         public void AtHomeOnTheHavenTerrainTheCatWalksAfterThePlayerAndStopsBesideThem()
         {
             GameObject player = null;
