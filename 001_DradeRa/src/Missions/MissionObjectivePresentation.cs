@@ -38,6 +38,7 @@ namespace DradeRa.Missions
         private Quaternion startLocalRotation;
         private Light? aura;
         private bool highlighted;
+        private bool restPoseCaptured;
         private float phase;
 
         public bool IsHighlighted => highlighted;
@@ -47,6 +48,7 @@ namespace DradeRa.Missions
         {
             startLocalPosition = transform.localPosition;
             startLocalRotation = transform.localRotation;
+            restPoseCaptured = true;
             // Phase comes from world XZ so nearby objectives bob out of step, for example x=10,
             // z=0 gives 3.7 rad. Repeat keeps it in [0, 2π).
             phase = Mathf.Repeat(transform.position.x * 0.37f + transform.position.z * 0.19f, Mathf.PI * 2f);
@@ -72,7 +74,7 @@ namespace DradeRa.Missions
             }
             // Switching off returns the object to its rest pose. Switching on leaves the animation
             // to Update.
-            if (!value)
+            if (!value && restPoseCaptured)
             {
                 RestoreTransform();
             }

@@ -167,6 +167,19 @@ namespace DradeRa.Tests.Missions
         }
 
         [Fact]
+        public void AnObjectiveSwitchedOffBeforeItWakesKeepsItsPose()
+        {
+            var cue = new GameObject("Build cue");
+            cue.SetActive(false);
+            cue.transform.localPosition = new Vector3(0f, .85f, 0f);
+            cue.transform.localRotation = Quaternion.Euler(0f, 90f, 0f);
+            cue.AddComponent<MissionObjectivePresentation>().SetHighlighted(false);
+            cue.SetActive(true);
+            Assert.Equal(.85f, cue.transform.localPosition.y, 3);
+            Assert.Equal(90f, cue.transform.localEulerAngles.y, 1);
+        }
+
+        [Fact]
         public void AtHomeOnTheHavenTerrainTheCatWalksAfterThePlayerAndStopsBesideThem()
         {
             GameObject player = null;
