@@ -347,12 +347,12 @@ namespace DradeRa.Missions
             }
             Renderer[] allRenderers = GetComponentsInChildren<Renderer>(true);
             foreach (Renderer item in allRenderers.Where(item =>
-                item.GetComponentInParent<Light>() != null))
+                item.GetComponentInParent<Light>(true) != null))
             {
                 item.enabled = false;
             }
             renderers = allRenderers.Where(item =>
-                item.GetComponentInParent<Light>() == null).ToArray();
+                item.GetComponentInParent<Light>(true) == null).ToArray();
         }
 
         /// <summary>
