@@ -50,7 +50,8 @@ namespace DradeRa.Missions
             if (player == null) FindPlayer(); if (player == null || nextStep >= TotalSteps) return false;
             // Unlike the step check, this uses full 3D distance. The prompt appears only within 12
             // units of the next stone.
-            if (Vector3.Distance(player.position, steppingStones[nextStep].position) > 12f) return false;
+            Transform current = steppingStones[nextStep];
+            if (current == null || Vector3.Distance(player.position, current.position) > 12f) return false;
             prompt = new GameplayHudPrompt("Tide's playful trail", $"Stepping stones {nextStep}/{TotalSteps}", string.Empty,
                 nextStep == 0 ? "Start with the glowing outer stone" : "Follow the next glowing stone", 108,
                 new Color(0.48f, 0.96f, 0.78f));

@@ -1,4 +1,5 @@
 using DradeRa.Missions;
+using DradeRa.Persistence;
 using DradeRa.UI;
 using UnityEngine;
 using Xunit;
@@ -92,6 +93,21 @@ namespace DradeRa.Tests.Missions
             talk.TriggerEmote();
             PlayerLoopRunner.Step(30);
             Assert.True(Quaternion.Angle(Quaternion.identity, jaw.localRotation) > 1f);
+        }
+
+        [Fact]
+        public void ATideTrailWhoseNextStoneIsMissingShowsNoPromptAndThrowsNothing()
+        {
+            var exceptions = new System.Collections.Generic.List<string>();
+            Application.logMessageReceived += (message, stack, type) => { if (type == LogType.Exception) exceptions.Add(message); };
+            StartHud();
+            SyncedPlayerPrefs.SetInt(DradeRaSave.Key("DradeRa.Mission.Accepted.gale-young-friends"), 1);
+            var activity = new GameObject("Tide's game").AddComponent<CanonicalMissionActivity>();
+            var trail = new GameObject("Tide's trail").AddComponent<TideSteppingStoneTrail>();
+            trail.Configure(activity, new Transform[] { null }, new GameObject[0]);
+            PlayerLoopRunner.Step(40);
+            Assert.Empty(exceptions);
+            Assert.False(trail.TryGetHudPrompt(out _));
         }
 
         [Theory]
