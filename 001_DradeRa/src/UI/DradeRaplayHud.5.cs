@@ -64,7 +64,7 @@ namespace DradeRa.UI
                     DradeRa.Audio.FantasyAudioSettings.AmbienceMuted = !DradeRa.Audio.FantasyAudioSettings.AmbienceMuted;
                 // Saving waits for a MouseUp event rather than running on every drag step of a
                 // slider.
-                if (Event.current.type == EventType.MouseUp) DradeRa.Audio.FantasyAudioSettings.Save();
+                if (Event.current.rawType == EventType.MouseUp) DradeRa.Audio.FantasyAudioSettings.Save();
             }
             else if (settingsPage == 2)
             {
