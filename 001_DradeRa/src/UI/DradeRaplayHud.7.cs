@@ -170,7 +170,7 @@ namespace DradeRa.UI
             }
             if (campfireVisible)
             {
-                Rect campOption = new Rect(nameOption.x, nameOption.yMax + 49f, nameOption.width, 38f);
+                Rect campOption = new Rect(nameOption.x, nameOption.yMax + (swimmingVisible ? 49f : 5f), nameOption.width, 38f);
                 if (GUI.Button(campOption, GUIContent.none, rowButtonStyle))
                 {
                     if (journey.IsCampActivityActive) journey.EndCampActivity(true);
