@@ -250,9 +250,9 @@ namespace DradeRa.UI
         {
             Ensure(); Color color = GUI.color;
             GUI.color = new Color(0, 0, 0, .48f);
-            // Dims from the screen origin to 20 px past the panel. With MenuRect's 20 px margins,
-            // that reaches the screen edge.
-            GUI.DrawTexture(new Rect(0, 0, panel.xMax + 20, panel.yMax + 20), Texture2D.whiteTexture);
+            // Dims from the screen origin past the panel. Every caller centres its panel (MenuRect
+            // and the mission panel), so this reaches the screen edges.
+            GUI.DrawTexture(new Rect(0, 0, panel.xMax + panel.x, panel.yMax + panel.y), Texture2D.whiteTexture);
             GUI.color = Color.white;
             if (journalFrame != null) DrawFrame(journalFrame, panel, 64);
             else GUI.Box(panel, GUIContent.none, Paper);
