@@ -273,7 +273,7 @@ namespace DradeRa.Aquatic
                                 AquaticNavigation.RouteKind.Land );
                             SkinnedMeshRenderer selectedSkin = agent.Body
                                 .GetComponentInChildren<SkinnedMeshRenderer>();
-                            selectedSkin.BakeMesh( snapshot , true );
+                            selectedSkin.BakeMesh( snapshot , false );
                             Vector3[] vertices = snapshot.vertices;
                             // Only every 53rd vertex is tested, starting at index 0, so a dip at
                             // an untested vertex goes unseen.
@@ -329,7 +329,7 @@ namespace DradeRa.Aquatic
                     {
                         SkinnedMeshRenderer skin =
                             dolphin.Swimmer.GetComponentInChildren<SkinnedMeshRenderer>();
-                        skin.BakeMesh( snapshot , true );
+                        skin.BakeMesh( snapshot , false );
                         Vector3[] dolphinVertices = snapshot.vertices;
                         for( int stride = 0; stride < dolphinVertices.Length; stride += 31 )
                         {
