@@ -470,7 +470,7 @@ namespace DradeRa.CharacterReview
             var mesh = new Mesh();
             foreach (var skinned in instance.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
-                skinned.BakeMesh(mesh, true);
+                skinned.BakeMesh(mesh, false);
                 foreach (Vector3 vertex in mesh.vertices)
                 {
                     var world = skinned.transform.TransformPoint(vertex);
