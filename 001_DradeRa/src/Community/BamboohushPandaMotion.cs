@@ -326,7 +326,7 @@ namespace DradeRa.Community
             {
                 // Baked vertices keep the sharedMesh order, so the bone weights below index them
                 // directly.
-                skin.BakeMesh(baked, true);
+                skin.BakeMesh(baked, false);
                 Vector3[] vertices = baked.vertices;
                 BoneWeight[] weights = skin.sharedMesh.boneWeights;
                 for (int paw = 0; paw < 4; paw++)
