@@ -82,7 +82,7 @@ namespace DradeRa.Community
                 // Skip disabled or inactive renderers so hidden stage skins do not widen the
                 // bounds.
                 if (!sourceRenderer.enabled || !sourceRenderer.gameObject.activeInHierarchy) continue;
-                sourceRenderer.BakeMesh(mesh, true);
+                sourceRenderer.BakeMesh(mesh, false);
                 foreach (var vertex in mesh.vertices)
                 {
                     var point = sourceRenderer.transform.TransformPoint(vertex);
