@@ -60,7 +60,7 @@ namespace DradeRa.Community
    ground=floor;actors=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(residents,a=>
    {
     // Vertex selection uses the pose baked here at initialization, not a later pose.
-    var skin=a.GetComponentInChildren<SkinnedMeshRenderer>();var baked=new Mesh();skin.BakeMesh(baked,true);var weights=skin.sharedMesh.boneWeights;var vertices=baked.vertices;
+    var skin=a.GetComponentInChildren<SkinnedMeshRenderer>();var baked=new Mesh();skin.BakeMesh(baked,false);var weights=skin.sharedMesh.boneWeights;var vertices=baked.vertices;
     int[] pawVertices(string name)
     {
      int bone=System.Array.FindIndex(skin.bones,b=>b.name==name);if(bone<0){throw new System.InvalidOperationException("Missing native paw bone "+name);}
@@ -83,7 +83,7 @@ namespace DradeRa.Community
    if(actors==null||Time.timeScale<=0f||Time.unscaledTime<nextSample||Failure!=null){return;}nextSample=Time.unscaledTime+.12f;
    foreach(var actor in actors)
    {
-    actor.skin.BakeMesh(actor.baked,true);var vertices=actor.baked.vertices;
+    actor.skin.BakeMesh(actor.baked,false);var vertices=actor.baked.vertices;
     foreach(var paw in actor.paws)
     {
      float low=float.PositiveInfinity;
