@@ -1349,7 +1349,7 @@ namespace DradeRa.Creatures.Dragonettes
                 // ground on foot bones, then renderer bounds. With neither, the shift is zero.
                 if (adultSkin != null && adultSoleVertices.Length > 0 && verticalGroundView)
                 {
-                    adultSkin.BakeMesh(adultSoleMesh, true);
+                    adultSkin.BakeMesh(adultSoleMesh, false);
                     var vertices = adultSoleMesh.vertices;
                     var lowest = adultSoleVertices.Min(i =>
                         adultSkin.transform.TransformPoint(vertices[i]).y);
