@@ -207,7 +207,7 @@ Require(animation.GetClip(pose)!=null,"animation exists: "+pose);
 // AlwaysAnimate and updateWhenOffscreen make the baked mesh reflect the playing pose even when the
 // cat is off screen.
 animation.cullingType=AnimationCullingType.AlwaysAnimate;skin.updateWhenOffscreen=true;animation.Play(pose);
-yield return new WaitForSeconds(.2f);Mesh early=new Mesh();skin.BakeMesh(early,true);yield return new WaitForSeconds(.65f);Mesh late=new Mesh();skin.BakeMesh(late,true);
+yield return new WaitForSeconds(.2f);Mesh early=new Mesh();skin.BakeMesh(early,false);yield return new WaitForSeconds(.65f);Mesh late=new Mesh();skin.BakeMesh(late,false);
 Vector3[] earlyVertices=early.vertices,lateVertices=late.vertices;
 float lowest=lateVertices.Min(v=>skin.transform.TransformPoint(v).y);
 // The lowest baked vertex must lie between 1.5 cm below and 2.5 cm above the ground hit.
