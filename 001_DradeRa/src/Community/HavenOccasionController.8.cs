@@ -364,7 +364,8 @@ namespace DradeRa.Community
             // SingleOrDefault throws if more than one guest has the display name Gale.
             GatheringGuest gale = System.Linq.Enumerable.SingleOrDefault(gatheringGuests, guest => guest.Identity && guest.Identity.DisplayName == "Gale");
             if (gale == null) { return false; }
-            HavenGaleThankYouFlight flight = gale.Recovery.GetComponent<HavenGaleThankYouFlight>() ?? gale.Recovery.gameObject.AddComponent<HavenGaleThankYouFlight>();
+            HavenGaleThankYouFlight flight = gale.Recovery.GetComponent<HavenGaleThankYouFlight>();
+            if (flight == null) flight = gale.Recovery.gameObject.AddComponent<HavenGaleThankYouFlight>();
             // Gale's journey lease is ended before the flight starts. If the flight then refuses,
             // the lease is taken back. If even that fails, the gathering is ended instead.
             if (flight.IsFlyingRoute || !gale.Recovery.EndJourneyActivity(this, true)) { return false; }
