@@ -78,8 +78,11 @@ namespace DradeRa.Missions
             // Only activity 10 gets a presentation component, reusing one already on the visual.
             // RefreshVisuals drives its highlight.
             if (activityId == 10 && incompleteVisual != null)
-                objectivePresentation = incompleteVisual.GetComponent<MissionObjectivePresentation>() ??
-                                        incompleteVisual.AddComponent<MissionObjectivePresentation>();
+            {
+                objectivePresentation = incompleteVisual.GetComponent<MissionObjectivePresentation>();
+                if (objectivePresentation == null)
+                    objectivePresentation = incompleteVisual.AddComponent<MissionObjectivePresentation>();
+            }
             RefreshVisuals();
         }
 
