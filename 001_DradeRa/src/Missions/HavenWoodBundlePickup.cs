@@ -63,8 +63,9 @@ namespace DradeRa.Missions
 
         private void Awake()
         {
-            presentation = GetComponent<MissionObjectivePresentation>()
-                ?? gameObject.AddComponent<MissionObjectivePresentation>();
+            presentation = GetComponent<MissionObjectivePresentation>();
+            if (presentation == null)
+                presentation = gameObject.AddComponent<MissionObjectivePresentation>();
         }
 
         private void Update()
