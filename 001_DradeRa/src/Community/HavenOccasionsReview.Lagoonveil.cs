@@ -57,11 +57,11 @@ namespace DradeRa.Community
                       "receiptSeeds=False physicalJourney=False manualInput=False");
         }
 
-        /// <summary>The nook steps (Violet's lesson, then the prepared nook) of class tu.</summary>
-        IEnumerator RunLagoonveilNook(bool shoreOnly) => new tu(0) { hdw = this, shoreOnly = shoreOnly };
+        /// <summary>The nook steps (Violet's lesson, then the prepared nook).</summary>
+        IEnumerator RunLagoonveilNook(bool shoreOnly) => new LagoonveilNookSteps(0) { review = this, shoreOnly = shoreOnly };
 
-        /// <summary>The travellers' reading and return loop steps of class tv.</summary>
-        IEnumerator RunLagoonveilTravellersAndReturn() => new tv(0) { hef = this };
+        /// <summary>The travellers' reading and return loop steps.</summary>
+        IEnumerator RunLagoonveilTravellersAndReturn() => new LagoonveilTravellersSteps(0) { review = this };
 
         /// <summary>
         /// Controlled offshore start below a Lagoonveil bank (the first or second clue ledge, or

@@ -7,33 +7,33 @@ namespace DradeRa.Community
     public sealed partial class HavenOccasionsReview
     {
         /// <summary>
-        /// The mountain marker steps: hek is the next step and hel the value handed out. The
+        /// The mountain marker steps: state is the next step and current the value handed out. The
         /// steps themselves are those of RunMountainMarker, which this steps in turn.
         /// </summary>
-        private sealed partial class tw
+        private sealed partial class MountainMarkerSteps
         {
             private IEnumerator steps;
 
             bool IEnumerator.MoveNext()
             {
-                if (hek == 0)
+                if (state == 0)
                 {
-                    hek = 1;
-                    steps = hem.RunMountainMarker();
+                    state = 1;
+                    steps = review.RunMountainMarker();
                 }
-                if (hek != 1 || !steps.MoveNext())
+                if (state != 1 || !steps.MoveNext())
                 {
-                    hek = -1;
+                    state = -1;
                     return false;
                 }
-                hel = steps.Current;
+                current = steps.Current;
                 return true;
             }
 
-            object IEnumerator<object>.Current { get { return hel; } }
+            object IEnumerator<object>.Current { get { return current; } }
             /// <summary>Restarting is not supported; a fresh instance is needed to run again.</summary>
             void IEnumerator.Reset() { throw new NotSupportedException(); }
-            object IEnumerator.Current { get { return hel; } }
+            object IEnumerator.Current { get { return current; } }
         }
     }
 }

@@ -3,10 +3,10 @@ namespace DradeRa.Community
     public sealed partial class HavenOccasionsReview
     {
         /// <summary>
-        /// The captured locals of the mountain marker steps (tw). No step reads them, so it holds
+        /// The captured locals of the mountain marker steps. No step reads them, so it holds
         /// nothing.
         /// </summary>
-        private sealed class qk
+        private sealed class MountainMarkerLocals
         {
         }
     }
