@@ -15,40 +15,40 @@ namespace DradeRa.Community
 {
     public sealed partial class HavenOccasionsReview : MonoBehaviour
     {
-        private sealed partial class oj
+        private sealed partial class LagoonveilWalkScope
         {
-            internal sealed partial class aef : IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+            internal sealed partial class PointWalk : IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
             {
                 /// <summary>
-                /// kee 0 starts at the first point and 1 resumes after a yielded physics frame. Any
+                /// state 0 starts at the first point and 1 resumes after a yielded physics frame. Any
                 /// other value ends enumeration, so a finished or running instance returns false.
                 /// </summary>
                 bool System.Collections.IEnumerator.MoveNext()
                 {
-                    oj scope = keg;
-                    switch (kee)
+                    LagoonveilWalkScope scope = outer;
+                    switch (state)
                     {
                         case 0:
                             // Set to -1 before any work, so a repeated call while running falls to
                             // the default branch.
-                            kee = -1;
-                            keh = points;
-                            kei = 0;
+                            state = -1;
+                            walked = points;
+                            index = 0;
                             // An empty points array ends at once, with no steering and no Require
                             // check.
-                            if (kei >= keh.Length)
+                            if (index >= walked.Length)
                             {
-                                keh = null;
+                                walked = null;
                                 return false;
                             }
-                            kej = keh[kei];
+                            point = walked[index];
                             // Each point gets its own deadline: 75 seconds when shoreOnly, 300
                             // otherwise. This is game time, which does not advance while
                             // Time.timeScale is 0.
                             scope.until = Time.time + (scope.shoreOnly ? 75f : 300f);
                             break;
                         case 1:
-                            kee = -1;
+                            state = -1;
                             // After each frame, an open timeline modal is hidden through its
                             // private Hide and time scale is set back to 1. This keeps the walk
                             // moving and the game-time deadline counting.
@@ -65,39 +65,39 @@ namespace DradeRa.Community
                     {
                         // A timeout falls through to the Require below, so a stuck walk records a
                         // failure instead of hanging.
-                        if (PlanarDistance(scope.fkg.voyagePlayer.position, kej) > 0.8f && Time.time < scope.until)
+                        if (PlanarDistance(scope.review.voyagePlayer.position, point) > 0.8f && Time.time < scope.until)
                         {
                             // The lag predicate is built once and reused on later frames.
-                            if (scope.fkh == null)
+                            if (scope.isLagging == null)
                             {
                                 // A follower lags beyond catchUpStartDistance from its journey
                                 // slot. Without a formation it lags beyond half its
                                 // TeleportDistance from the player: with TeleportDistance 20, that
                                 // is past 10 units.
-                                scope.fkh = (FollowMyLeader f) => f.HasJourneyFormation
+                                scope.isLagging = (FollowMyLeader f) => f.HasJourneyFormation
                                     ? PlanarDistance(f.transform.position, f.CurrentJourneyTarget) > f.catchUpStartDistance
-                                    : PlanarDistance(f.transform.position, scope.fkg.voyagePlayer.position) > f.TeleportDistance * 0.5f;
+                                    : PlanarDistance(f.transform.position, scope.review.voyagePlayer.position) > f.TeleportDistance * 0.5f;
                             }
-                            bool flag = Enumerable.Any(scope.fkg.voyageFollowers, scope.fkh);
+                            bool flag = Enumerable.Any(scope.review.voyageFollowers, scope.isLagging);
                             // Steering passes move false while any follower lags, so the player
                             // waits for the group.
-                            scope.driver.Steer(kej, !flag);
-                            kef = scope.fkg.MountainPhysicsFrame();
-                            kee = 1;
+                            scope.driver.Steer(point, !flag);
+                            current = scope.review.MountainPhysicsFrame();
+                            state = 1;
                             return true;
                         }
                         // Stopping before the arrival check keeps input from carrying into the
                         // next point.
-                        scope.driver.Steer(kej, move: false);
-                        scope.fkg.Require(PlanarDistance(scope.fkg.voyagePlayer.position, kej) <= 0.8f, "continuous " + phase + " reaches " + kej);
-                        kej = default(Vector3);
-                        kei = kei + 1;
-                        if (kei >= keh.Length)
+                        scope.driver.Steer(point, move: false);
+                        scope.review.Require(PlanarDistance(scope.review.voyagePlayer.position, point) <= 0.8f, "continuous " + phase + " reaches " + point);
+                        point = default(Vector3);
+                        index = index + 1;
+                        if (index >= walked.Length)
                         {
-                            keh = null;
+                            walked = null;
                             return false;
                         }
-                        kej = keh[kei];
+                        point = walked[index];
                         scope.until = Time.time + (scope.shoreOnly ? 75f : 300f);
                     }
                 }
@@ -107,7 +107,7 @@ namespace DradeRa.Community
                     [System.Diagnostics.DebuggerHidden]
                     get
                     {
-                        return kef;
+                        return current;
                     }
                 }
 
@@ -123,7 +123,7 @@ namespace DradeRa.Community
                     [System.Diagnostics.DebuggerHidden]
                     get
                     {
-                        return kef;
+                        return current;
                     }
                 }
             }
