@@ -664,13 +664,13 @@ namespace DradeRa.Community
             }
         }
 
-        private sealed partial class pi
+        private sealed partial class CloudfernWelcomeScope
         {
             public HavenOccasionController owner;
 
             public IslandSceneStreamer streamer;
 
-            public HavenOccasionsReview fnn;
+            public HavenOccasionsReview review;
 
             public DragonetteRecoveryController[] friends;
 
@@ -682,7 +682,7 @@ namespace DradeRa.Community
 
             public System.Func<FollowMyLeader, bool> fnp;
 
-            public pi()
+            public CloudfernWelcomeScope()
             {
             }
 
@@ -699,7 +699,7 @@ namespace DradeRa.Community
             internal void SteerVoyage(Vector3 point, bool move)
             {
                 float num = (move ? 0.9f : 0f);
-                if (move && fnn.voyageMovement.IsSwimming)
+                if (move && review.voyageMovement.IsSwimming)
                 {
                     // The slowest friend sets the cap, so the player never outswims any of them.
                     // Enumerable.Min throws when friends is empty.
@@ -708,17 +708,17 @@ namespace DradeRa.Community
                         MidnightStageMotionProfile componentInChildren = ((Component)f).GetComponentInChildren<MidnightStageMotionProfile>();
                         return (!componentInChildren) ? ((Component)f).GetComponent<FollowMyLeader>().sharedSwimmingSpeed : componentInChildren.Pace.swim;
                     });
-                    float d = (float)typeof(WowDragonController).GetMethod("GetTargetSpeed", Private).Invoke(fnn.voyageMovement, null);
+                    float d = (float)typeof(WowDragonController).GetMethod("GetTargetSpeed", Private).Invoke(review.voyageMovement, null);
                     num = Mathf.Min(num, num2 * 0.9f / Mathf.Max(0.1f, d));
                 }
-                fnn.TickBamboohushVoyage(point, num, 0f);
-                fnn.voyageSteps++;
+                review.TickBamboohushVoyage(point, num, 0f);
+                review.voyageSteps++;
             }
 
             internal IEnumerator WalkRoute(Vector3[] points, string phase)
             {
-                aej route = new aej(0);
-                route.kfe = this;
+                WelcomeRouteWalk route = new WelcomeRouteWalk(0);
+                route.scope = this;
                 route.points = points;
                 route.phase = phase;
                 return route;

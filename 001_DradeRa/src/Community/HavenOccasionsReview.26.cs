@@ -13,7 +13,7 @@ namespace DradeRa.Community
 {
     public sealed partial class HavenOccasionsReview : MonoBehaviour
     {
-        private sealed partial class pi
+        private sealed partial class CloudfernWelcomeScope
         {
             /// <summary>
             /// Called through Where's indexed overload, so i is the position in voyageFollowers;
@@ -30,9 +30,9 @@ namespace DradeRa.Community
                 // player and their target; others use half the teleport distance, e.g. 20 gives
                 // 10.
                 return f.HasJourneyFormation
-                    ? PlanarDistance(f.transform.position, fnn.voyagePlayer.position) > f.catchUpStartDistance
+                    ? PlanarDistance(f.transform.position, review.voyagePlayer.position) > f.catchUpStartDistance
                         && PlanarDistance(f.transform.position, f.DesiredJourneyTarget) > f.catchUpStartDistance
-                    : PlanarDistance(f.transform.position, fnn.voyagePlayer.position) > f.TeleportDistance * 0.5f;
+                    : PlanarDistance(f.transform.position, review.voyagePlayer.position) > f.TeleportDistance * 0.5f;
             }
 
             /// <summary>
@@ -40,12 +40,12 @@ namespace DradeRa.Community
             /// </summary>
             internal bool HasRecoveredFollower(FollowMyLeader f, int i)
             {
-                return f.TeleportRecoveryRevision == fnn.voyageRecoveryRevisions[i];
+                return f.TeleportRecoveryRevision == review.voyageRecoveryRevisions[i];
             }
 
             internal void SteerToPlayer()
             {
-                driver.Steer(fnn.voyagePlayer.position, false);
+                driver.Steer(review.voyagePlayer.position, false);
             }
 
             internal IEnumerator TravelVoyagePoints(Vector3[] points, string phase)
@@ -57,14 +57,14 @@ namespace DradeRa.Community
                     float deadline = Time.realtimeSinceStartup + 300f;
                     // The loop stops within 0.7 but the check accepts under 0.8, leaving slack for
                     // drift after the final steer. A timeout falls through to the failing check.
-                    while (PlanarDistance(fnn.voyagePlayer.position, point) > 0.7f && Time.realtimeSinceStartup < deadline)
+                    while (PlanarDistance(review.voyagePlayer.position, point) > 0.7f && Time.realtimeSinceStartup < deadline)
                     {
                         // While the player is gathering, stragglers are ignored and the second
                         // Steer argument stays true.
-                        bool straggling = !CloudfernGroundRoutes.IsGathering(fnn.voyagePlayer)
-                            && fnn.voyageFollowers.Where(IsFollowerIdle).Any(IsFollowerStraggling);
+                        bool straggling = !CloudfernGroundRoutes.IsGathering(review.voyagePlayer)
+                            && review.voyageFollowers.Where(IsFollowerIdle).Any(IsFollowerStraggling);
                         driver.Steer(point, !straggling);
-                        yield return fnn.MountainPhysicsFrame();
+                        yield return review.MountainPhysicsFrame();
                         // Checked after every frame so the welcome receipt fails the walk the
                         // moment it appears.
                         if (phase == "welcome interruption walk" && expedition.State.Welcomed)
@@ -73,7 +73,7 @@ namespace DradeRa.Community
                         }
                     }
                     driver.Steer(point, false);
-                    fnn.Require(PlanarDistance(fnn.voyagePlayer.position, point) < 0.8f, "continuous " + phase + " reaches " + point.ToString());
+                    review.Require(PlanarDistance(review.voyagePlayer.position, point) < 0.8f, "continuous " + phase + " reaches " + point.ToString());
                 }
             }
         }

@@ -156,7 +156,7 @@ namespace DradeRa.Community
             voyageSawSwimming = new[] { false, false, false };
             voyageSteps = 0;
             var driver = gameObject.AddComponent<CloudfernPhysicsReviewDriver>();
-            var scope = new pi { owner = owner, streamer = streamer, fnn = this, friends = friends, driver = driver, expedition = expedition };
+            var scope = new CloudfernWelcomeScope { owner = owner, streamer = streamer, review = this, friends = friends, driver = driver, expedition = expedition };
             IEnumerator Corridor(Vector3[] points, string phase) => scope.TravelVoyagePoints(points, phase);
             driver.Tick = scope.SteerVoyage;
             driver.Steer(landing, false);

@@ -10,21 +10,21 @@ namespace DradeRa.Community
     public sealed partial class HavenOccasionsReview
     {
         /// <summary>
-        /// The walk of pi.WalkRoute: kfe is the welcome scope, points and phase the route. Each
+        /// The walk of CloudfernWelcomeScope.WalkRoute: points and phase are the route. Each
         /// point gets 300 real seconds; the player waits (steer without moving) while an idle
         /// follower straggles, unless the party is gathering, and must end within 0.8 of it.
         /// </summary>
-        private sealed class aej : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class WelcomeRouteWalk : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
             private object current;
             private IEnumerator steps;
-            public pi kfe;
+            public CloudfernWelcomeScope scope;
             public Vector3[] points;
             public string phase;
 
             [System.Diagnostics.DebuggerHidden]
-            public aej(int initialState) { state = initialState; }
+            public WelcomeRouteWalk(int initialState) { state = initialState; }
 
             [System.Diagnostics.DebuggerHidden]
             void IDisposable.Dispose() { steps = null; }
@@ -39,18 +39,18 @@ namespace DradeRa.Community
 
             private IEnumerator Walk()
             {
-                HavenOccasionsReview review = kfe.fnn;
+                HavenOccasionsReview review = scope.review;
                 foreach (Vector3 point in points)
                 {
                     float deadline = Time.realtimeSinceStartup + 300f;
                     while (PlanarDistance(review.voyagePlayer.position, point) > 0.7f && Time.realtimeSinceStartup < deadline)
                     {
                         bool straggling = !CloudfernGroundRoutes.IsGathering(review.voyagePlayer)
-                            && review.voyageFollowers.Where(kfe.IsFollowerIdle).Any(kfe.IsFollowerStraggling);
-                        kfe.driver.Steer(point, !straggling);
+                            && review.voyageFollowers.Where(scope.IsFollowerIdle).Any(scope.IsFollowerStraggling);
+                        scope.driver.Steer(point, !straggling);
                         yield return review.MountainPhysicsFrame();
                     }
-                    kfe.driver.Steer(point, false);
+                    scope.driver.Steer(point, false);
                     review.Require(PlanarDistance(review.voyagePlayer.position, point) < 0.8f, "continuous " + phase + " reaches " + point);
                 }
             }
