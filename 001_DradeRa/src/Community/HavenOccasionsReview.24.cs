@@ -504,11 +504,11 @@ namespace DradeRa.Community
                 return t.isActiveAndEnabled && t.drawHeightmap && t.terrainData != null;
             }
 
-            internal ab<TerrainData, Vector3, Vector3, bool[,]> TerrainHoles(Terrain t)
+            internal TerrainHoleReading<TerrainData, Vector3, Vector3, bool[,]> TerrainHoles(Terrain t)
             {
                 // Reads the whole hole grid at holesResolution by holesResolution. Position and
                 // size are kept with it so each cell can be mapped back to world space.
-                return new ab<TerrainData, Vector3, Vector3, bool[,]>(t.terrainData, t.transform.position, t.terrainData.size, t.terrainData.GetHoles(0, 0, t.terrainData.holesResolution, t.terrainData.holesResolution));
+                return new TerrainHoleReading<TerrainData, Vector3, Vector3, bool[,]>(t.terrainData, t.transform.position, t.terrainData.size, t.terrainData.GetHoles(0, 0, t.terrainData.holesResolution, t.terrainData.holesResolution));
             }
 
             internal bool IsGroundHit(RaycastHit h)

@@ -5,9 +5,9 @@ namespace DradeRa.Community
         /// <summary>
         /// Four values read together: a terrain's data, its position, its size and its hole grid.
         /// </summary>
-        private sealed class ab<TData, TPosition, TSize, THoles>
+        private sealed class TerrainHoleReading<TData, TPosition, TSize, THoles>
         {
-            public ab(TData data, TPosition position, TSize size, THoles holes)
+            public TerrainHoleReading(TData data, TPosition position, TSize size, THoles holes)
             {
                 Data = data;
                 Position = position;
