@@ -821,14 +821,14 @@ namespace DradeRa.Community
             public string phase;
             public HavenOccasionsReview review;
 
-            internal void ThrowIfRouteCancelled(ref HavenOccasionsReview.of a)
+            internal void ThrowIfRouteCancelled(ref HavenOccasionsReview.WatchedRoute watched)
             {
                 // Throws only while a monitored route is still incomplete and the private "route"
                 // field on the active expedition reads null. A monitored value of null or Complete
                 // skips the check. The field is read by name, so renaming it makes GetField return
                 // null, and the call then fails with a NullReferenceException instead of this
                 // message.
-                if (a.monitored != null && !a.monitored.Complete && typeof(LagoonveilExpedition).GetField("route", HavenOccasionsReview.Private).GetValue(LagoonveilExpedition.Active) == null)
+                if (watched.monitored != null && !watched.monitored.Complete && typeof(LagoonveilExpedition).GetField("route", HavenOccasionsReview.Private).GetValue(LagoonveilExpedition.Active) == null)
                     throw new InvalidOperationException("Actual Lagoonveil route cancelled during " + phase + " at " + review.voyagePlayer.position + "; inspect LAGOONVEIL_CANCEL. No later endpoint can substitute its lost evidence.");
             }
         }

@@ -3,7 +3,7 @@ namespace DradeRa.Community
     public sealed partial class HavenOccasionsReview
     {
         /// <summary>The route progress that a route cancellation check watches.</summary>
-        private struct of
+        private struct WatchedRoute
         {
             public LagoonveilRouteProgress monitored;
         }
