@@ -350,8 +350,8 @@ namespace DradeRa.Community
                     {
                         Vector2Int neighbour = current + offset;
                         // A neighbour joins only if it is known water, unvisited, and the midpoint
-                        // of the two cell positions passes agx.
-                        if (water.ContainsKey(neighbour) && !parents.ContainsKey(neighbour) && agx((water[current] + water[neighbour]) * 0.5f))
+                        // of the two cell positions passes IsOpenWater.
+                        if (water.ContainsKey(neighbour) && !parents.ContainsKey(neighbour) && IsOpenWater((water[current] + water[neighbour]) * 0.5f))
                         {
                             parents.Add(neighbour, current);
                             frontier.Enqueue(neighbour);
@@ -387,7 +387,7 @@ namespace DradeRa.Community
             internal bool IsWetSample(int n)
             {
                 // Sample n lies n eighths of the way along the shortcut; n = 4 is the midpoint.
-                return agx(Vector3.Lerp(shortcut.route[shortcut.from], shortcut.route[next], n / 8f));
+                return IsOpenWater(Vector3.Lerp(shortcut.route[shortcut.from], shortcut.route[next], n / 8f));
             }
         }
 

@@ -40,7 +40,7 @@ namespace DradeRa.Community
         /// A point is open water when a local water surface covers it and no terrain or mesh
         /// ground rises to within 0.55 of that surface, the depth rule of the ocean route cells.
         /// </summary>
-        static bool agx(Vector3 point)
+        static bool IsOpenWater(Vector3 point)
         {
             if (!LocalWaterSurface.TryGetSurfaceAt(point, out float surface)) return false;
             IEnumerable<RaycastHit> ground = Physics.RaycastAll(new Vector3(point.x, 500f, point.z), Vector3.down, 600f, -1,
