@@ -6,8 +6,8 @@ namespace DradeRa.Community
     public sealed partial class HavenOccasionsReview
     {
         /// <summary>
-        /// State of the nook steps in HavenOccasionsReview.38.cs: the next step, the value handed
-        /// out, and what the steps keep between them.
+        /// State of the nook steps in HavenOccasionsReview.LagoonveilAndMountainSteps.cs: the next
+        /// step, the value handed out, and what the steps keep between them.
         /// </summary>
         private sealed partial class LagoonveilNookSteps
         {
