@@ -78,10 +78,10 @@ namespace DradeRa.Community
                                     ? PlanarDistance(f.transform.position, f.CurrentJourneyTarget) > f.catchUpStartDistance
                                     : PlanarDistance(f.transform.position, scope.review.voyagePlayer.position) > f.TeleportDistance * 0.5f;
                             }
-                            bool flag = Enumerable.Any(scope.review.voyageFollowers, scope.isLagging);
+                            bool lagging = Enumerable.Any(scope.review.voyageFollowers, scope.isLagging);
                             // Steering passes move false while any follower lags, so the player
                             // waits for the group.
-                            scope.driver.Steer(point, !flag);
+                            scope.driver.Steer(point, !lagging);
                             current = scope.review.MountainPhysicsFrame();
                             state = 1;
                             return true;
@@ -151,10 +151,10 @@ namespace DradeRa.Community
             {
                 // All four input axes are zeroed, so the manual physics tick settles the
                 // controller without steering.
-                string[] array = new string[4] { "forwardInput", "strafeInput", "turnInput", "verticalInput" };
-                for (int i = 0; i < array.Length; i++)
+                string[] axes = new string[4] { "forwardInput", "strafeInput", "turnInput", "verticalInput" };
+                for (int i = 0; i < axes.Length; i++)
                 {
-                    typeof(WowDragonController).GetField(array[i], Private).SetValue(motion, 0f);
+                    typeof(WowDragonController).GetField(axes[i], Private).SetValue(motion, 0f);
                 }
                 // Water contact is refreshed before ShouldSwim, so swimming follows this tick's
                 // contact. Both happen before FixedUpdate, so the tick moves in the current mode.
@@ -315,17 +315,17 @@ namespace DradeRa.Community
             /// </summary>
             internal void SteerVoyage(Vector3 point, bool move)
             {
-                float num = (move ? 0.9f : 0f);
+                float input = (move ? 0.9f : 0f);
                 if (move && review.voyageMovement.IsSwimming)
                 {
-                    float d = (float)typeof(WowDragonController).GetMethod("GetTargetSpeed", Private).Invoke(review.voyageMovement, null);
-                    MidnightStageMotionProfile componentInChildren = ((Component)gale).GetComponentInChildren<MidnightStageMotionProfile>();
+                    float targetSpeed = (float)typeof(WowDragonController).GetMethod("GetTargetSpeed", Private).Invoke(review.voyageMovement, null);
+                    MidnightStageMotionProfile profile = ((Component)gale).GetComponentInChildren<MidnightStageMotionProfile>();
                     // Without a motion profile this reads voyageFollowers[0], so at least one
                     // follower must exist.
-                    float num2 = (componentInChildren ? componentInChildren.Pace.swim : review.voyageFollowers[0].sharedSwimmingSpeed);
-                    num = Mathf.Min(num, num2 * 0.9f / Mathf.Max(0.1f, d));
+                    float companionSwim = (profile ? profile.Pace.swim : review.voyageFollowers[0].sharedSwimmingSpeed);
+                    input = Mathf.Min(input, companionSwim * 0.9f / Mathf.Max(0.1f, targetSpeed));
                 }
-                review.TickBamboohushVoyage(point, num, 0f);
+                review.TickBamboohushVoyage(point, input, 0f);
                 review.voyageSteps++;
             }
 
@@ -340,8 +340,8 @@ namespace DradeRa.Community
                     {
                         // While the player is gathering, follower lag is ignored and the player
                         // keeps moving.
-                        bool flag = !CloudfernGroundRoutes.IsGathering(review.voyagePlayer) && Enumerable.Any(review.voyageFollowers, IsLagging);
-                        driver.Steer(point, !flag);
+                        bool lagging = !CloudfernGroundRoutes.IsGathering(review.voyagePlayer) && Enumerable.Any(review.voyageFollowers, IsLagging);
+                        driver.Steer(point, !lagging);
                         yield return review.MountainPhysicsFrame();
                     }
                     driver.Steer(point, move: false);
@@ -478,8 +478,8 @@ namespace DradeRa.Community
                     review.TraceCloudfernFollowing(player, perch.target, followers);
                     // Only followers in formation can hold the player here. Free followers never
                     // do.
-                    bool flag = !CloudfernGroundRoutes.IsGathering(player) && Enumerable.Any(followers, (FollowMyLeader f) => f.HasJourneyFormation && PlanarDistance(f.transform.position, f.DesiredJourneyTarget) > f.catchUpStartDistance);
-                    driver.Steer(perch.target, !flag);
+                    bool lagging = !CloudfernGroundRoutes.IsGathering(player) && Enumerable.Any(followers, (FollowMyLeader f) => f.HasJourneyFormation && PlanarDistance(f.transform.position, f.DesiredJourneyTarget) > f.catchUpStartDistance);
+                    driver.Steer(perch.target, !lagging);
                     yield return review.MountainPhysicsFrame();
                     // Elapsed time is floored at one fixed step, so the continuity check never
                     // sees zero time when no physics step ran.
@@ -698,20 +698,20 @@ namespace DradeRa.Community
 
             internal void SteerVoyage(Vector3 point, bool move)
             {
-                float num = (move ? 0.9f : 0f);
+                float input = (move ? 0.9f : 0f);
                 if (move && review.voyageMovement.IsSwimming)
                 {
                     // The slowest friend sets the cap, so the player never outswims any of them.
                     // Enumerable.Min throws when friends is empty.
-                    float num2 = Enumerable.Min(friends, delegate(DragonetteRecoveryController f)
+                    float slowestSwim = Enumerable.Min(friends, delegate(DragonetteRecoveryController f)
                     {
-                        MidnightStageMotionProfile componentInChildren = ((Component)f).GetComponentInChildren<MidnightStageMotionProfile>();
-                        return (!componentInChildren) ? ((Component)f).GetComponent<FollowMyLeader>().sharedSwimmingSpeed : componentInChildren.Pace.swim;
+                        MidnightStageMotionProfile profile = ((Component)f).GetComponentInChildren<MidnightStageMotionProfile>();
+                        return (!profile) ? ((Component)f).GetComponent<FollowMyLeader>().sharedSwimmingSpeed : profile.Pace.swim;
                     });
-                    float d = (float)typeof(WowDragonController).GetMethod("GetTargetSpeed", Private).Invoke(review.voyageMovement, null);
-                    num = Mathf.Min(num, num2 * 0.9f / Mathf.Max(0.1f, d));
+                    float targetSpeed = (float)typeof(WowDragonController).GetMethod("GetTargetSpeed", Private).Invoke(review.voyageMovement, null);
+                    input = Mathf.Min(input, slowestSwim * 0.9f / Mathf.Max(0.1f, targetSpeed));
                 }
-                review.TickBamboohushVoyage(point, num, 0f);
+                review.TickBamboohushVoyage(point, input, 0f);
                 review.voyageSteps++;
             }
 
