@@ -209,7 +209,7 @@ namespace DradeRa.Community
             internal bool HasName(Transform t)
             {
                 // This is an exact, case-sensitive match, so renamed instances do not match.
-                return ((Object)t).name == name;
+                return t.name == name;
             }
         }
 
@@ -319,7 +319,7 @@ namespace DradeRa.Community
                 if (move && review.voyageMovement.IsSwimming)
                 {
                     float targetSpeed = (float)typeof(WowDragonController).GetMethod("GetTargetSpeed", Private).Invoke(review.voyageMovement, null);
-                    MidnightStageMotionProfile profile = ((Component)gale).GetComponentInChildren<MidnightStageMotionProfile>();
+                    MidnightStageMotionProfile profile = gale.GetComponentInChildren<MidnightStageMotionProfile>();
                     // Without a motion profile this reads voyageFollowers[0], so at least one
                     // follower must exist.
                     float companionSwim = (profile ? profile.Pace.swim : review.voyageFollowers[0].sharedSwimmingSpeed);
@@ -393,20 +393,20 @@ namespace DradeRa.Community
             /// </summary>
             internal bool IsAwayFromStart(DragonetteRecoveryController f)
             {
-                if (!f.TryGetActivityGround(((Component)f).transform.position, out var ground, 0.55f))
+                if (!f.TryGetActivityGround(f.transform.position, out var ground, 0.55f))
                 {
                     return true;
                 }
-                if (!(Mathf.Abs(((Component)f).transform.position.y - ground.y) > 1.1f))
+                if (!(Mathf.Abs(f.transform.position.y - ground.y) > 1.1f))
                 {
-                    return !(PlanarDistance(((Component)f).transform.position, sites.Start) <= 9f);
+                    return !(PlanarDistance(f.transform.position, sites.Start) <= 9f);
                 }
                 return true;
             }
 
             internal bool IsAtStart(DragonetteRecoveryController f)
             {
-                return PlanarDistance(((Component)f).transform.position, sites.Start) <= 9f;
+                return PlanarDistance(f.transform.position, sites.Start) <= 9f;
             }
 
             internal bool IsLagging(FollowMyLeader f)
@@ -455,7 +455,7 @@ namespace DradeRa.Community
 
             internal DragonetteRecoveryController FindFriend(HavenFriend f)
             {
-                return ((Component)owner.FindCommunityFriend(f)).GetComponent<DragonetteRecoveryController>();
+                return owner.FindCommunityFriend(f).GetComponent<DragonetteRecoveryController>();
             }
 
             internal bool DetailReady()
@@ -521,9 +521,9 @@ namespace DradeRa.Community
                 }
                 // Positions are logged before the Require, so they are on record when the prompt
                 // check fails.
-                foreach (Transform transform in Enumerable.Concat(new Transform[1] { player }, Enumerable.Select(friends, (DragonetteRecoveryController f) => ((Component)f).transform)))
+                foreach (Transform transform in Enumerable.Concat(new Transform[1] { player }, Enumerable.Select(friends, (DragonetteRecoveryController f) => f.transform)))
                 {
-                    Debug.Log($"CLOUDFERN_PERCH_GATHER actor={((Object)transform).name} position={transform.position:F3} centre={sites.Centre:F3} work={sites.WorkPoint:F3} clearWork={CloudfernPerchPresentation.Active.KeepsWorkAreaClear(transform)} distance={PlanarDistance(transform.position, sites.Centre):F3}");
+                    Debug.Log($"CLOUDFERN_PERCH_GATHER actor={transform.name} position={transform.position:F3} centre={sites.Centre:F3} work={sites.WorkPoint:F3} clearWork={CloudfernPerchPresentation.Active.KeepsWorkAreaClear(transform)} distance={PlanarDistance(transform.position, sites.Centre):F3}");
                 }
                 review.Require(HasPerchPrompt(), "ordinary perch HUD becomes ready after natural companion settling");
             }
@@ -557,7 +557,7 @@ namespace DradeRa.Community
 
             internal bool IsAway(DragonetteRecoveryController f)
             {
-                return PlanarDistance(((Component)f).transform.position, target) > 10f;
+                return PlanarDistance(f.transform.position, target) > 10f;
             }
         }
 
@@ -660,7 +660,7 @@ namespace DradeRa.Community
             {
                 // A Side of 0 or more expects enabled lights. A negative Side expects disabled
                 // ones.
-                return ((Behaviour)l).enabled == view.Side >= 0;
+                return l.enabled == view.Side >= 0;
             }
         }
 
@@ -688,7 +688,7 @@ namespace DradeRa.Community
 
             internal DragonetteRecoveryController FindFriend(HavenFriend n)
             {
-                return ((Component)owner.FindCommunityFriend(n)).GetComponent<DragonetteRecoveryController>();
+                return owner.FindCommunityFriend(n).GetComponent<DragonetteRecoveryController>();
             }
 
             internal bool DetailReady()
@@ -705,8 +705,8 @@ namespace DradeRa.Community
                     // Enumerable.Min throws when friends is empty.
                     float slowestSwim = Enumerable.Min(friends, delegate(DragonetteRecoveryController f)
                     {
-                        MidnightStageMotionProfile profile = ((Component)f).GetComponentInChildren<MidnightStageMotionProfile>();
-                        return (!profile) ? ((Component)f).GetComponent<FollowMyLeader>().sharedSwimmingSpeed : profile.Pace.swim;
+                        MidnightStageMotionProfile profile = f.GetComponentInChildren<MidnightStageMotionProfile>();
+                        return (!profile) ? f.GetComponent<FollowMyLeader>().sharedSwimmingSpeed : profile.Pace.swim;
                     });
                     float targetSpeed = (float)typeof(WowDragonController).GetMethod("GetTargetSpeed", Private).Invoke(review.voyageMovement, null);
                     input = Mathf.Min(input, slowestSwim * 0.9f / Mathf.Max(0.1f, targetSpeed));
