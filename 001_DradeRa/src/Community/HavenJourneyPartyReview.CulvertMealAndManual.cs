@@ -279,8 +279,8 @@ namespace DradeRa.Community
                 {
                     // For guests 0, 1 and 2 this gives right offsets of -2, 0 and +2, all 2 units
                     // forward of the ramp foot.
-                    Vector3 anchor2 = foot + anchor.right * (i - 1) * 2f + anchor.forward * 2f;
-                    if (!invited[i].TryGetActivityGround(anchor2, out Vector3 ground, 0.35f))
+                    Vector3 guestSpot = foot + anchor.right * (i - 1) * 2f + anchor.forward * 2f;
+                    if (!invited[i].TryGetActivityGround(guestSpot, out Vector3 ground, 0.35f))
                         throw new InvalidOperationException("No dry manual approach for " + invited[i].Identity.DisplayName);
                     Move(invited[i].transform, ground);
                     typeof(DragonetteRecoveryController)

@@ -47,8 +47,8 @@ namespace DradeRa.Community
                 // leaving FollowMyLeader as the only thing steering each companion. Enum.Parse
                 // throws if the enum has no member named None.
                 r.enabled = false;
-                FieldInfo p = typeof(DragonetteRecoveryController).GetField("treeTraversalMode", Private);
-                p.SetValue(r, System.Enum.Parse(p.FieldType, "None"));
+                FieldInfo traversalField = typeof(DragonetteRecoveryController).GetField("treeTraversalMode", Private);
+                traversalField.SetValue(r, System.Enum.Parse(traversalField.FieldType, "None"));
                 r.GetComponent<Rigidbody>().isKinematic = false;
                 // The companions are spread 4 apart, 12 behind the player. Indices 0, 1 and 2 give
                 // x offsets of -4, 0 and +4.

@@ -22,10 +22,10 @@ namespace DradeRa.Community
         {
             var pond = GameObject.Find("Generated/Meadow/Southern Haven Ponds");
             Require(pond != null, "pond layer inspection finds authored habitats");
-            var camera1 = Camera.main; Require(camera1 != null, "pond layer inspection uses shipping camera"); var player1 = GameObject.FindGameObjectWithTag("Player");
-            player1.GetComponent<WowDragonController>().enabled = false; player1.GetComponent<Rigidbody>().isKinematic = true;
-            foreach (var item in camera1.GetComponents<MonoBehaviour>()) if (!(item is UniversalAdditionalCameraData)) item.enabled = false;
-            camera1.transform.SetParent(null, true);
+            var camera = Camera.main; Require(camera != null, "pond layer inspection uses shipping camera"); var player = GameObject.FindGameObjectWithTag("Player");
+            player.GetComponent<WowDragonController>().enabled = false; player.GetComponent<Rigidbody>().isKinematic = true;
+            foreach (var item in camera.GetComponents<MonoBehaviour>()) if (!(item is UniversalAdditionalCameraData)) item.enabled = false;
+            camera.transform.SetParent(null, true);
             var ocean = SceneManager.GetSceneByName("ShippingOcean"); Require(ocean.isLoaded, "additive shipping ocean is loaded for layer comparison");
             // Active roots are snapshotted once, so the PondOnly pass only re-enables roots that
             // were active to begin with.
@@ -63,10 +63,10 @@ namespace DradeRa.Community
                     Debug.Log(string.Format("POND_LAYER_LILY pond={0} name={1} parent={2} min={3:F3} max={4:F3} waterY={5:F3}", pondWater.name, face.name, face.transform.parent?.name, face.bounds.min, face.bounds.max, centre.y));
                 // The camera sits 0.6 below the surface looking level, so one frame shows both the
                 // pond and the ocean from underneath.
-                Move(player1.transform, viewCentre + new Vector3(0, -0.30f, 0)); camera1.transform.position = viewCentre + new Vector3(-2.0f, -0.60f, -2.0f); camera1.transform.LookAt(viewCentre + new Vector3(1.0f, -0.60f, 3.0f)); yield return new WaitForSeconds(0.5f); yield return CapturePondLayer("Layers-" + pondWater.name + "-Both");
-                camera1.transform.position = viewCentre + new Vector3(-6f, 1.3f, -6f); camera1.transform.LookAt(viewCentre); yield return new WaitForSeconds(.5f); yield return CapturePondLayer("Layers-" + pondWater.name + "-Bank");
+                Move(player.transform, viewCentre + new Vector3(0, -0.30f, 0)); camera.transform.position = viewCentre + new Vector3(-2.0f, -0.60f, -2.0f); camera.transform.LookAt(viewCentre + new Vector3(1.0f, -0.60f, 3.0f)); yield return new WaitForSeconds(0.5f); yield return CapturePondLayer("Layers-" + pondWater.name + "-Both");
+                camera.transform.position = viewCentre + new Vector3(-6f, 1.3f, -6f); camera.transform.LookAt(viewCentre); yield return new WaitForSeconds(.5f); yield return CapturePondLayer("Layers-" + pondWater.name + "-Bank");
                 // Hiding only the pond renderer leaves just the ocean layer for this capture.
-                camera1.transform.position = viewCentre + new Vector3(-2.0f, -0.60f, -2.0f); camera1.transform.LookAt(viewCentre + new Vector3(1.0f, -0.60f, 3.0f)); renderer.enabled = false; yield return new WaitForSeconds(0.5f); yield return CapturePondLayer("Layers-" + pondWater.name + "-OceanOnly"); renderer.enabled = true;
+                camera.transform.position = viewCentre + new Vector3(-2.0f, -0.60f, -2.0f); camera.transform.LookAt(viewCentre + new Vector3(1.0f, -0.60f, 3.0f)); renderer.enabled = false; yield return new WaitForSeconds(0.5f); yield return CapturePondLayer("Layers-" + pondWater.name + "-OceanOnly"); renderer.enabled = true;
                 foreach (var root in oceanRoots) root.SetActive(false); yield return new WaitForSeconds(0.5f); yield return CapturePondLayer("Layers-" + pondWater.name + "-PondOnly"); foreach (var root in oceanRoots) root.SetActive(true);
             }
             // This always passes. It only records that these captures are for comparison and
