@@ -154,8 +154,8 @@ namespace DradeRa.UI
             Vector2 Centre(int i) { return new Vector2((i % 2) * (listWidth - 26) * 0.5f + tile * 0.5f + 6, (i / 2) * stride + tile * 0.45f + (i % 2) * 18 + 8); }
             // The map needs ceil(n/2) rows plus 44 px. The list needs 82 px per row plus 8, e.g. 5
             // places take 418 px.
-            var content2 = crystalMapView ? Mathf.Ceil(list.Count / 2f) * stride + 44 : list.Count * 82 + 8;
-            crystalScroll = SharedHudPresentation.BeginScrollView(listRect, crystalScroll, new Rect(0, 0, listWidth - 24, Mathf.Max(listRect.height, content2)), false, true);
+            var contentHeight = crystalMapView ? Mathf.Ceil(list.Count / 2f) * stride + 44 : list.Count * 82 + 8;
+            crystalScroll = SharedHudPresentation.BeginScrollView(listRect, crystalScroll, new Rect(0, 0, listWidth - 24, Mathf.Max(listRect.height, contentHeight)), false, true);
             // Paths are drawn before the nodes so icons cover their ends. Each path joins
             // consecutive listed places.
             if (crystalMapView) for (var path = 1; path < list.Count; path++) DrawCrystalPath(Centre(path - 1), Centre(path));
@@ -235,11 +235,11 @@ namespace DradeRa.UI
                 {
                     // dx and dy are the distance from the centre, scaled so an edge is about 1.
                     var dx = Mathf.Abs((x - 31.5f) / 32f); var dy = Mathf.Abs((y - 31.5f) / 32f);
-                    // long1 is a sharp diamond core where dx + dy < 0.46. long2 makes thin rays
+                    // core is a sharp diamond where dx + dy < 0.46. rays makes thin spikes
                     // along both axes that fade toward the edges. halo adds a soft glow capped at
                     // 0.25.
-                    var long1 = Mathf.Clamp01((0.46f - dx - dy) * 12f); var long2 = Mathf.Exp(-Mathf.Min(dx, dy) * Mathf.Min(dx, dy) * 1400f) * Mathf.Clamp01(1 - Mathf.Max(dx, dy)); var halo = Mathf.Exp(-(dx * dx + dy * dy) * 12f) * 0.25f;
-                    pixels[y * 64 + x] = new Color(1, 1, 1, Mathf.Clamp01(long1 + long2 * 0.6f + halo));
+                    var core = Mathf.Clamp01((0.46f - dx - dy) * 12f); var rays = Mathf.Exp(-Mathf.Min(dx, dy) * Mathf.Min(dx, dy) * 1400f) * Mathf.Clamp01(1 - Mathf.Max(dx, dy)); var halo = Mathf.Exp(-(dx * dx + dy * dy) * 12f) * 0.25f;
+                    pixels[y * 64 + x] = new Color(1, 1, 1, Mathf.Clamp01(core + rays * 0.6f + halo));
                 }
                 // The second true drops the CPU copy, so this texture cannot be written again.
                 crystalStarTexture.SetPixels(pixels); crystalStarTexture.Apply(false, true);

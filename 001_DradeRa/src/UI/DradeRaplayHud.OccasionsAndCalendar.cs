@@ -549,8 +549,8 @@ namespace DradeRa.UI
             var panelWidth = viewport.width - panelX - 32f;
             SharedHudPresentation.Line(new Rect(gridWidth + 8f, 8f, 1f, contentHeight - 28f), new Color(.5f, .45f, .3f, .4f));
             GUI.Label(new Rect(panelX, 8f, panelWidth, 52f), ((HavenSeason)journalCalendarSeason) + " " + journalCalendarDay, SharedHudPresentation.InkHeading);
-            var names2 = CalendarOccasionNames((HavenSeason)journalCalendarSeason, journalCalendarDay, days);
-            GUI.Label(new Rect(panelX, 76f, panelWidth, 130f), names2.Length > 0 ? names2 : "A quiet Haven day. Shared invitations and special dates live in Occasions.", SharedHudPresentation.Ink);
+            var selectedDayNames = CalendarOccasionNames((HavenSeason)journalCalendarSeason, journalCalendarDay, days);
+            GUI.Label(new Rect(panelX, 76f, panelWidth, 130f), selectedDayNames.Length > 0 ? selectedDayNames : "A quiet Haven day. Shared invitations and special dates live in Occasions.", SharedHudPresentation.Ink);
             if (SharedHudPresentation.IconButton(new Rect(panelX, 228f, panelWidth, 52f), "Calendar", "Occasions & gatherings", SharedHudPresentation.SelectedButton))
             {
                 occasionsOpen = true;

@@ -280,10 +280,10 @@ namespace DradeRa.UI
             var controller = DradeRa.Community.HavenOccasionController.Active;
             if (controller == null || !controller.OwnsCurrentSave) { SetCalendarOpen(false); return; }
             var contentWidth = panel.width - 84f;
-            var y0 = Mathf.Max(90f, OccasionBodyStyle.CalcHeight(new GUIContent(controller.CommunityTraditionsText), contentWidth));
-            communityTraditionsScroll = SharedHudPresentation.BeginScrollView(new Rect(panel.x + 32, panel.y + 86, panel.width - 64, panel.height - 166), communityTraditionsScroll, new Rect(0, 0, contentWidth, y0 + 810), false, true);
-            GUI.Label(new Rect(0, 0, contentWidth, y0), controller.CommunityTraditionsText, OccasionBodyStyle);
-            var y = y0 + 18;
+            var textHeight = Mathf.Max(90f, OccasionBodyStyle.CalcHeight(new GUIContent(controller.CommunityTraditionsText), contentWidth));
+            communityTraditionsScroll = SharedHudPresentation.BeginScrollView(new Rect(panel.x + 32, panel.y + 86, panel.width - 64, panel.height - 166), communityTraditionsScroll, new Rect(0, 0, contentWidth, textHeight + 810), false, true);
+            GUI.Label(new Rect(0, 0, contentWidth, textHeight), controller.CommunityTraditionsText, OccasionBodyStyle);
+            var y = textHeight + 18;
             var previousEnabled = GUI.enabled;
             var accepted = controller.State.CommunityTraditions.Chosen;
             if (!accepted && !DradeRa.Missions.MissionTimelineController.IsAccepted("haven-our-own-traditions")) { GUI.enabled = previousEnabled && DradeRa.Community.HavenIslandMissions.Unlocked("haven-our-own-traditions"); if (GUI.Button(new Rect(0, y, contentWidth, 44), "Hear our invitation in the journal", OccasionButtonStyle)) { SetCalendarOpen(false); FindFirstObjectByType<DradeRa.Missions.MissionTimelineController>()?.OfferMission("haven-our-own-traditions"); } GUI.enabled = previousEnabled; y += 56; }
