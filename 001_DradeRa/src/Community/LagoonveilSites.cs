@@ -135,7 +135,7 @@ namespace DradeRa.Community
         /// Mission i needs the prerequisite mission, an available active expedition, at least i
         /// completions and the previous mission complete. Index 0 needs only the first two.
         /// </summary>
-        public static bool Unlocked(string id) { int i = Index(id); var x = LagoonveilExpedition.Active; return i >= 0 && x && x.IsAvailable && MissionTimelineController.IsComplete("first-family-empty-nests") && (i == 0 || x.State.CompletedCount >= i && MissionTimelineController.IsComplete(Order[i - 1])); }
+        public static bool Unlocked(string id) { int i = Index(id); var expedition = LagoonveilExpedition.Active; return i >= 0 && expedition && expedition.IsAvailable && MissionTimelineController.IsComplete("first-family-empty-nests") && (i == 0 || expedition.State.CompletedCount >= i && MissionTimelineController.IsComplete(Order[i - 1])); }
         /// <summary>
         /// A mission counts as satisfied once the completed count passes its index. For example,
         /// "lagoonveil-03" at index 2 needs 3 completions.
