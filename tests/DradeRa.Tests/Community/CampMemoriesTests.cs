@@ -14,7 +14,7 @@ namespace DradeRa.Tests.Community
     {
         const string BreakfastMission = "haven-breakfast-before-world-wakes";
 
-        // Job 9: a night at Pinewatch with Gale and Tide, each step taken as HavenCampVisitController
+        // A night at Pinewatch with Gale and Tide, each step taken as HavenCampVisitController
         // takes it (on a copy of its record, through the save's commit, then the occasions reloaded):
         // the story night, the homecoming and the next dawn breakfast write the occasions' memories,
         // and the controller then completes the breakfast mission from them.
@@ -74,7 +74,7 @@ namespace DradeRa.Tests.Community
             Assert.Empty(Exceptions);
         }
 
-        // Job 9: a dawn breakfast for a morning before the one the occasions already remember is
+        // A dawn breakfast for a morning before the one the occasions already remember is
         // refused by the save's commit: no cooked fish is paid and neither saved record changes.
         [Fact]
         public void ABreakfastBeforeTheRememberedOneIsRefusedAndNothingChanges()

@@ -31,7 +31,7 @@ namespace DradeRa.Tests.Community
             }
         }
 
-        // Job 10: a Lagoonveil route is completed from its waypoints, swim time and distance, the
+        // A Lagoonveil route is completed from its waypoints, swim time and distance, the
         // landing is recorded in the occasions record, the island joins the crystals' travel
         // memory, and both come back after a restart.
         [Fact]

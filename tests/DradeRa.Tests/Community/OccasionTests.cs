@@ -18,7 +18,7 @@ namespace DradeRa.Tests.Community
             return mask;
         }
 
-        // Job 9: the clock creates the occasions controller, which owns the save's record; Gale's
+        // The clock creates the occasions controller, which owns the save's record; Gale's
         // birthday is planned, gathered with guests, its meal paid through the save, celebrated,
         // and all of it comes back after a restart.
         [Fact]

@@ -8,7 +8,7 @@ namespace DradeRa.Tests.Creatures
     [Collection("Engine")]
     public sealed class DragonetteRescueTests : CreaturesEngine
     {
-        /// <summary>Job 8: found in the wild, befriended, carried, settled at home, grown by feeds.</summary>
+        /// <summary>Found in the wild, befriended, carried, settled at home, grown by feeds.</summary>
         [Fact]
         public void WildGaleIsRescuedCarriedSettledAndGrowsWithFeeds()
         {

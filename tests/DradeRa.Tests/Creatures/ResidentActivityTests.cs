@@ -9,7 +9,7 @@ namespace DradeRa.Tests.Creatures
     [Collection("Engine")]
     public sealed class ResidentActivityTests : CreaturesEngine
     {
-        /// <summary>Job 8: two residents reach their play seats, play, and end the session completed.</summary>
+        /// <summary>Two residents reach their play seats, play, and end the session completed.</summary>
         [Fact]
         public void APlaySessionBetweenTwoResidentsRunsToItsEnd()
         {
@@ -33,7 +33,7 @@ namespace DradeRa.Tests.Creatures
             Assert.All(social, s => Assert.Equal(DragonetteSocialActivityOutcome.Completed, s.LastOutcome));
         }
 
-        /// <summary>Job 8: after her fishing lesson, Gale's routine walks to the shoreline basket and deposits fish.</summary>
+        /// <summary>After her fishing lesson, Gale's routine walks to the shoreline basket and deposits fish.</summary>
         [Fact]
         public void GalesFishingRoutinePutsFishInTheBasket()
         {

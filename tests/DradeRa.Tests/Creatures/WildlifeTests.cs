@@ -35,7 +35,7 @@ namespace DradeRa.Tests.Creatures
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
         }
 
-        /// <summary>Job 14: a seagull rests, pecks, hops, flies its loop and lands again; a threat sends it up.</summary>
+        /// <summary>A seagull rests, pecks, hops, flies its loop and lands again; a threat sends it up.</summary>
         [Fact]
         public void SeagullStepsThroughItsRestAndFlightCycle()
         {
@@ -97,7 +97,7 @@ namespace DradeRa.Tests.Creatures
             Assert.NotEqual(WildlifeBehaviour.Flee, rabbit.Behaviour);
         }
 
-        /// <summary>Job 14: a cave penguin and her baby walk the ground of their home from place to place.</summary>
+        /// <summary>A cave penguin and her baby walk the ground of their home from place to place.</summary>
         [Fact]
         public void PenguinAndHerBabyWalkToPlacesInTheirHome()
         {
@@ -115,7 +115,7 @@ namespace DradeRa.Tests.Creatures
             Assert.True(Vector3.Distance(baby.transform.position, Vector3.zero) <= 5.2f);
         }
 
-        /// <summary>Job 14: a squirrel runs from the dragon over the ground to its refuge tree and climbs to the perch.</summary>
+        /// <summary>A squirrel runs from the dragon over the ground to its refuge tree and climbs to the perch.</summary>
         [Fact]
         public void SquirrelRunsFromTheDragonToItsRefugeAndClimbsIt()
         {
