@@ -1387,7 +1387,7 @@ namespace DradeRa.Community
                     recovery.IsTreeTraversalActive ||
                     Vector3.Distance(
                         recovery.transform.position,
-                        teacher.transform.position) > 8f)
+                        teacher.transform.position) > TeacherDistance)
                 {
                     continue;
                 }
@@ -1434,7 +1434,7 @@ namespace DradeRa.Community
                 !tide.IsTreeTraversalActive && swimmingPlayer &&
                 Vector3.Distance(
                     tide.transform.position,
-                    swimmingPlayer.transform.position) <= 8f;
+                    swimmingPlayer.transform.position) <= TeacherDistance;
         }
 
         private bool SafePracticeWater()
@@ -1595,7 +1595,7 @@ namespace DradeRa.Community
                         DragonetteRecoveryState.ResidentFollowing ||
                     Vector3.Distance(
                         practice.Recovery.transform.position,
-                        teacher.transform.position) > 8f)
+                        teacher.transform.position) > TeacherDistance)
                 {
                     StopSwimmingPractice();
                     SwimmingPracticeMessage = "Stay together near Tide to continue learning";
@@ -1642,7 +1642,7 @@ namespace DradeRa.Community
                 practice.Distance += new Vector2(movement.x, movement.z).magnitude;
                 // A student needs 12 seconds and 8 of horizontal distance of accepted motion. A
                 // rejected jump restarts both counters.
-                if (practice.Seconds >= LessonSeconds && practice.Distance >= 8f)
+                if (practice.Seconds >= LessonSeconds && practice.Distance >= LessonDistance)
                 {
                     ready.Add(entry.Key);
                 }

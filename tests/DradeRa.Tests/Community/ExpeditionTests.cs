@@ -122,13 +122,13 @@ namespace DradeRa.Tests.Community
 
         // Midnight and Tide always; the nook also needs Violet, the remembered rest three actors.
         [Theory]
-        [InlineData(LagoonveilExperience.Landing, 33, true)]
+        [InlineData(LagoonveilExperience.Landing, MidnightAndTide, true)]
         [InlineData(LagoonveilExperience.Landing, 1, false)]
-        [InlineData(LagoonveilExperience.TravellerMarks, 33, false)]
+        [InlineData(LagoonveilExperience.TravellerMarks, MidnightAndTide, false)]
         [InlineData(LagoonveilExperience.TravellerMarks, 41, true)]
-        [InlineData(LagoonveilExperience.PracticeNook, 33, false)]
+        [InlineData(LagoonveilExperience.PracticeNook, MidnightAndTide, false)]
         [InlineData(LagoonveilExperience.PracticeNook, 49, true)]
-        [InlineData(LagoonveilExperience.RememberedRest, 33, false)]
+        [InlineData(LagoonveilExperience.RememberedRest, MidnightAndTide, false)]
         [InlineData(LagoonveilExperience.RememberedRest, 37, true)]
         [InlineData(LagoonveilExperience.Landing, 0b1011_1001, false)]
         public void LagoonveilCompanies(LagoonveilExperience experience, int company, bool valid)
