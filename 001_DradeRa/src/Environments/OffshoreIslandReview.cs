@@ -794,7 +794,7 @@ namespace DradeRa.Environments
             // loaded, 920 unloads it, and 550 reloads it. The order matters because 740 is only
             // expected to stay loaded when reached from inside. Each step expects "detail loaded"
             // and "proxy hidden" to agree.
-            var steps = new[] { ((float)600f, true), ((float)740f, true), ((float)920f, false), ((float)550f, true) };
+            var steps = new[] { (600f, true), (740f, true), (920f, false), (550f, true) };
             foreach (var step in steps)
             {
                 camera.transform.position = volcano.position + new Vector3(step.Item1, 50f, 0f);
