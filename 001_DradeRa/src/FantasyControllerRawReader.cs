@@ -44,7 +44,7 @@ public static class FantasyControllerRawReader
         {
             // Skips the device node itself and noisy controls, such as sensors that change every
             // frame.
-            if (control == (InputControl)device || control.noisy) continue;
+            if (control == device || control.noisy) continue;
             string path = RelativePath(control);
             string value = FormatValue(control.ReadValueAsObject());
             current[path] = value;
@@ -65,7 +65,7 @@ public static class FantasyControllerRawReader
         initialized = true;
         string[] allControls = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OrderBy(
             System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(device.allControls,
-                control => (InputControl)control != (InputControl)device && !control.noisy),
+                control => control != device && !control.noisy),
                 control => RelativePath(control) + " [" + control.layout + "] = " + FormatValue(control.ReadValueAsObject())),
             line => line, StringComparer.OrdinalIgnoreCase));
         string recent = RecentEvents.Count == 0 ? "No transitions recorded yet. Press or move one physical control at a time."

@@ -56,7 +56,7 @@ namespace DradeRa.Creatures.Dragonettes
             }
             Light glowLight = lightTransform.GetComponent<Light>();
             if (glowLight == null) glowLight = lightTransform.gameObject.AddComponent<Light>();
-            glow.Configure((FantasyDayNightController)null, glowLight, palette);
+            glow.Configure(null, glowLight, palette);
         }
     }
 }
