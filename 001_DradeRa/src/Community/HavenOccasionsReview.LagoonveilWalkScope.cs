@@ -6,8 +6,8 @@ namespace DradeRa.Community
     public sealed partial class HavenOccasionsReview
     {
         /// <summary>
-        /// The Lagoonveil walk scope: isLagging is the cached lag check, and until the deadline of
-        /// the current point (75 s when shoreOnly, else 300 s).
+        /// The Lagoonveil walk scope: isLagging is the cached lag check, and until is the deadline
+        /// of the current point (75 s when shoreOnly, else 300 s).
         /// </summary>
         private sealed partial class LagoonveilWalkScope
         {

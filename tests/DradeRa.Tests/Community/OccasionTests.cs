@@ -168,7 +168,7 @@ namespace DradeRa.Tests.Community
         public void DawnBreakfastNeedsTide(int party, bool valid)
             => Assert.Equal(valid, HavenCampVisitState.ValidBreakfastParty(party));
 
-        // Job 9: a journey follower on the same trail segment as its destination, which lies back
+        // A journey follower on the same trail segment as its destination, which lies back
         // towards the segment's start, walks to it instead of to the segment's end and back.
         [Fact]
         public void AFollowerReachesADestinationBackAlongItsOwnTrailSegment()

@@ -9,6 +9,16 @@ namespace DradeRa.Tests.Missions
     [Collection("Engine")]
     public class MissionTimelineTests : MissionsEngine
     {
+        // The Haven terrain's flat surface stands 11 m up.
+        static void HavenTerrain()
+        {
+            var haven = new GameObject("Haven terrain");
+            haven.transform.position = new Vector3(-50f, 11f, -50f);
+            var heights = new TerrainData { size = new Vector3(100f, 40f, 100f) };
+            haven.AddComponent<Terrain>().terrainData = heights;
+            haven.AddComponent<TerrainCollider>().terrainData = heights;
+        }
+
         MissionTimelineController StartTimeline()
         {
             LoadGameplayScene(scene =>
@@ -187,12 +197,7 @@ namespace DradeRa.Tests.Missions
             SyncedPlayerPrefs.SetInt(DradeRaSave.Key("DradeRa.CabinCat.Stage"), 3);
             LoadGameplayScene(scene =>
             {
-                // The Haven terrain's flat surface stands 11 m up.
-                var haven = new GameObject("Haven terrain");
-                haven.transform.position = new Vector3(-50f, 11f, -50f);
-                var heights = new TerrainData { size = new Vector3(100f, 40f, 100f) };
-                haven.AddComponent<Terrain>().terrainData = heights;
-                haven.AddComponent<TerrainCollider>().terrainData = heights;
+                HavenTerrain();
                 player = Player(new Vector3(0f, 11f, 3f));
                 // The cat's model holds its capsule and, under it, a skinned body 0.3 m high and 0.5 m long.
                 cat = new GameObject("Sunny").transform;
@@ -234,10 +239,7 @@ namespace DradeRa.Tests.Missions
                 // The cat stands on the 11 m Haven terrain, its capsule 2 m high round its feet.
                 cat = new GameObject("Sunny", typeof(CapsuleCollider), typeof(Animation)).transform;
                 cat.position = new Vector3(0f, 11f, 0f);
-                var ground = new TerrainData { size = new Vector3(100f, 40f, 100f) };
-                var terrain = new GameObject("Haven terrain", typeof(Terrain), typeof(TerrainCollider));
-                terrain.transform.position = new Vector3(-50f, 11f, -50f);
-                terrain.GetComponent<Terrain>().terrainData = terrain.GetComponent<TerrainCollider>().terrainData = ground;
+                HavenTerrain();
                 Player(new Vector3(30f, 11f, 30f));
                 new GameObject("Cabin cat").AddComponent<CabinCat>().Configure(cat, cat.GetComponent<Animation>(), new Vector3(20f, 11f, 20f), new[] { Vector3.zero, new Vector3(0f, 0f, 2f) });
             });
