@@ -973,12 +973,14 @@ namespace DradeRa.Atmosphere
                     $"multiplier={multiplier:0.000} " +
                     $"terrains={terrainLightingStates.Count}");
             }
+            // In a cave the terrain takes full daylight, so no night tint remains.
+            float daylight = caveOverride ? 1f : currentDaylight;
             foreach (TerrainLightingState state in terrainLightingStates)
             {
-                // The tint follows currentDaylight, not the multiplier argument, and the alpha (w)
+                // The tint follows the daylight, not the multiplier argument, and the alpha (w)
                 // of each remap is left unchanged. At daylight 0 with a new moon, a red remap max
                 // of 1 becomes 1 * 0.14 * 0.72 ≈ 0.10.
-                Color tint = CalculateTerrainNightTint(currentDaylight);
+                Color tint = CalculateTerrainNightTint(daylight);
                 for (int x = 0; x < state.RuntimeLayers.Length; x++)
                 {
                     TerrainLayer runtimeLayer = state.RuntimeLayers[x];
@@ -1005,13 +1007,13 @@ namespace DradeRa.Atmosphere
                     Color treeTint = Color.Lerp(
                         new Color(.55f, .66f, .82f, 1f),
                         Color.white,
-                        currentDaylight);
+                        daylight);
                     // The square root dims trees less than the ground: a multiplier of 0.14 gives
                     // 0.374 at night.
                     float treeDimming = Mathf.Lerp(
                         Mathf.Sqrt(multiplier),
                         1f,
-                        currentDaylight);
+                        daylight);
                     TreeInstance[] trees = new TreeInstance[state.OriginalTrees.Length];
                     for (int x = 0; x < state.OriginalTrees.Length; x++)
                     {
@@ -1036,7 +1038,7 @@ namespace DradeRa.Atmosphere
 
         private bool IsTerrainLightingApplied(float multiplier)
         {
-            Color tint = CalculateTerrainNightTint(currentDaylight);
+            Color tint = CalculateTerrainNightTint(caveOverride ? 1f : currentDaylight);
             foreach (TerrainLightingState state in terrainLightingStates)
             {
                 if (state.Terrain == null || state.Terrain.terrainData == null ||

@@ -96,6 +96,22 @@ namespace DradeRa.Tests.World
         }
 
         [Fact]
+        public void EnteringACaveAtNightGivesTheTerrainAndItsTreesTheirFullDaylightColours()
+        {
+            var data = new TerrainData { terrainLayers = new[] { new TerrainLayer() } };
+            data.treeInstances = new[] { new TreeInstance { color = Color.white, lightmapColor = Color.white } };
+            new GameObject("Terrain").AddComponent<Terrain>().terrainData = data;
+            var clock = new GameObject("Clock").AddComponent<FantasyDayNightController>();
+            clock.Configure(ScriptableObject.CreateInstance<FantasyDayNightProfile>(), null, null, null);
+            clock.SetTimeOfDay(0f);
+            Assert.True(data.terrainLayers[0].diffuseRemapMax.x < 0.5f);
+
+            clock.SetCaveOverride(true);
+            Assert.Equal(Vector4.one, data.terrainLayers[0].diffuseRemapMax);
+            Assert.Equal((Color32)Color.white, data.treeInstances[0].color);
+        }
+
+        [Fact]
         public void ADefaultCycleSpendsThreeQuartersOfItsLengthInDaylight()
         {
             // 1920 s with 0.75 daylight: the day half (0.5 of the clock) takes 1440 s, the night half 480 s.
