@@ -955,12 +955,14 @@ namespace DradeRa.Atmosphere
             }
             PrepareTerrainLighting();
             multiplier = Mathf.Clamp01(multiplier);
+            // In a cave the terrain takes full daylight, so no night tint remains.
+            float daylight = caveOverride ? 1f : currentDaylight;
             const float tolerance = .002f;
             // The apply is skipped only when the multiplier is within 0.002 and the terrain still
             // holds the runtime layers at that value. With no terrains tracked, the check fails
             // every time.
             if (Mathf.Abs(multiplier - appliedTerrainMultiplier) < tolerance &&
-                IsTerrainLightingApplied(multiplier))
+                IsTerrainLightingApplied(multiplier, daylight))
             {
                 return;
             }
@@ -973,8 +975,6 @@ namespace DradeRa.Atmosphere
                     $"multiplier={multiplier:0.000} " +
                     $"terrains={terrainLightingStates.Count}");
             }
-            // In a cave the terrain takes full daylight, so no night tint remains.
-            float daylight = caveOverride ? 1f : currentDaylight;
             foreach (TerrainLightingState state in terrainLightingStates)
             {
                 // The tint follows the daylight, not the multiplier argument, and the alpha (w)
@@ -1036,9 +1036,9 @@ namespace DradeRa.Atmosphere
             }
         }
 
-        private bool IsTerrainLightingApplied(float multiplier)
+        private bool IsTerrainLightingApplied(float multiplier, float daylight)
         {
-            Color tint = CalculateTerrainNightTint(caveOverride ? 1f : currentDaylight);
+            Color tint = CalculateTerrainNightTint(daylight);
             foreach (TerrainLightingState state in terrainLightingStates)
             {
                 if (state.Terrain == null || state.Terrain.terrainData == null ||
